@@ -1,0 +1,109 @@
+using System;
+using System.ServiceModel;
+
+// ReSharper disable CheckNamespace
+namespace Flower.Services
+{
+    /// <summary>
+    /// Simplified WCF client.
+    /// </summary>
+    /// <typeparam name="T">Service interface.</typeparam>
+    public class WcfClient<T> where T : class
+    {
+        /// <summary>
+        /// Private proxy that only exposes Channel through Exec and Eval, so every call goes
+        /// through the outer open-and-close wrapper.
+        /// </summary>
+        private class Client : ClientBase<T>
+        {
+            public Client() { }
+            public Client(string endpointConfigurationName) : base(endpointConfigurationName) { }
+            public Client(string endpointConfigurationName, string remoteAddress) : base(endpointConfigurationName, remoteAddress) { }
+            public Client(string endpointConfigurationName, EndpointAddress remoteAddress) : base(endpointConfigurationName, remoteAddress) { }
+            public Client(System.ServiceModel.Channels.Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress) { }
+
+            public void Exec(Action<T> action)
+            {
+                action(Channel);
+            }
+            public TResult Eval<TResult>(Func<T, TResult> func)
+            {
+                return func(Channel);
+            }
+        }
+
+        /// <summary>
+        /// Stores how to build a proxy rather than a proxy, so each call gets a fresh channel and a
+        /// faulted one is never reused.
+        /// </summary>
+        private readonly Func<Client> _createClient;
+
+        public WcfClient()
+        {
+            _createClient = () => new Client();
+        }
+        public WcfClient(string endpointConfigurationName)
+        {
+            _createClient = () => new Client(endpointConfigurationName);
+        }
+        public WcfClient(string endpointConfigurationName, string remoteAddress)
+        {
+            _createClient = () => new Client(endpointConfigurationName, remoteAddress);
+        }
+        public WcfClient(string endpointConfigurationName, EndpointAddress remoteAddress)
+        {
+            _createClient = () => new Client(endpointConfigurationName, remoteAddress);
+        }
+        public WcfClient(System.ServiceModel.Channels.Binding binding, EndpointAddress remoteAddress)
+        {
+            _createClient = () => new Client(binding, remoteAddress);
+        }
+
+        public void Exec(Action<T> action)
+        {
+            // A new proxy per call; nothing is shared between calls, so one failed call cannot
+            // poison later ones.
+            var client = _createClient();
+            try
+            {
+                client.Exec(action);
+            }
+            finally
+            {
+                try
+                {
+                    // Close can throw when the channel is faulted or the service is unreachable,
+                    // which would hide the action's own exception.
+                    client.Close();
+                }
+                catch (Exception)
+                {
+                    // Abort tears the channel down without talking to the service, so cleanup
+                    // always finishes.
+                    client.Abort();
+                }
+            }
+        }
+        public TResult Eval<TResult>(Func<T, TResult> func)
+        {
+            var client = _createClient();
+            try
+            {
+                // The result is returned before the finally block closes the proxy, so func must
+                // not hand back anything that needs the open channel.
+                return client.Eval(func);
+            }
+            finally
+            {
+                try
+                {
+                    client.Close();
+                }
+                catch (Exception)
+                {
+                    client.Abort();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+
+namespace Flower.Models
+{
+    public class CustomerRepository: ICustomer
+    {
+        public CustomerRepository()
+        {
+
+        }
+        public bool validateEMAIL(string s)
+        {
+            using (FlowersEntities2 fl = new FlowersEntities2())
+            {
+                
+                bool valid = true;
+                try
+                { 
+                var u=fl.customer.First(y => y.email.Equals(s));
+                if ( u != null)
+                {
+                     valid = false;
+                }
+                }
+                catch(Exception)
+                {
+                  
+                }
+                return valid;
+            }
+
+
+        }
+        public void Save(customer obj)
+        {
+            using (FlowersEntities2 fl = new FlowersEntities2())
+            {
+                fl.customer.Add(obj);
+                fl.SaveChanges();
+            }
+        }
+        public void Delete(customer obj)
+        {
+            using (FlowersEntities2 fl = new FlowersEntities2())
+            {
+                fl.customer.Remove(obj);
+                fl.SaveChanges();
+            }
+        }
+        public void update(customer obj)
+        {
+            using (FlowersEntities2 fl = new FlowersEntities2())
+            {
+                fl.customer.Attach(obj);
+                fl.SaveChanges();
+            }
+        }
+    }
+}

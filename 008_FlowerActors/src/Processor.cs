@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+
+namespace Flower.Actors
+{
+    /// <summary>
+    /// A message carries its own handling logic and runs against the actor's processor.
+    /// </summary>
+    public interface IMessage<in TProcessor>
+    {
+        void Process(TProcessor processor);
+    }
+
+    /// <summary>
+    /// Common contract for single actors and actor groups; Queue may be null when no single queue
+    /// exists.
+    /// </summary>
+    public interface IActor<TMessage> : IDisposable
+    {
+        IProducerConsumerCollection<TMessage> Queue { get; }
+        void Send(TMessage message);
+        void Stop();
+        void Resume();
+        bool WaitAllMessages(TimeSpan? timeout);
+        bool IsSuspended { get; }
+        event EventHandler<ActorExceptionEventArgs<TMessage>> Error;
+    }
+}

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Jurassic;
+using Jurassic.Library;
+using Flower.Services.Data;
+using Flower.Directory.Scripting.DirectoryEntries;
+using Flower.Services;
+
+namespace Flower.Directory.Scripting.Functions {
+  /// <summary>
+  /// Exposed to scripts as __startProcess; returns an object whose pid and processorName are both
+  /// null when no processor or its folders are found.
+  /// </summary>
+  internal class StartProcess : ClrFunction {
+    public StartProcess(ScriptEngine engine)
+      :base(engine.Function.InstancePrototype, "__startProcess", engine.Function.InstancePrototype)
+    {
+    }
+
+    [JSCallFunction]
+    public ObjectInstance Exec(string workflow, ObjectInstance newProcess, ObjectInstance initialState, object localSets) {
+      try {
+        var dirObj = base.Engine.GetGlobalValue("$dir") as DirectoryObject;
+        if (dirObj == null) {
+          throw new JavaScriptException(Engine, "Error", "The directory is not set.");
+        }
+
+        var processObj = newProcess as ProcessObject;
+        if (processObj == null) {
+          throw new JavaScriptException(Engine, "Error", "The newProcess argument is not ProcessObject.");
+        }
+
+        var stateObj = initialState as StateObject;
+        if (stateObj == null) {
+          throw new JavaScriptException(Engine, "Error", "The initialState argument is not StateObject.");
+        }
+
+        var dir = dirObj.Directory;
+        var processorName = SelectProcessor.Select(dir, workflow);
+
+        if (processorName == null) {
+          return MakeReturnObject(null, null);
+        }
+
+        var pendingPath = "/Processors/" + processorName + "/Pending";
+        var pendingInfo = dir.GetInfo(pendingPath);
+        var processorInfo = dir.GetInfo("/Processors/" + processorName + "/Running");
+
+        if (pendingInfo == null || processorInfo == null) {
+          return MakeReturnObject(null, null);
+        }
+
+        var waiterAcl = pendingInfo.AccessControlList;
+        var newProcessAcl = new List<AccessControlEntry>();
+        var newStateAcl = new List<AccessControlEntry>();
+        var adminRoles = new List<string>();
+
+        // Only roles with Membership on the processor's Running folder get full access to the new
+        // process, read access to its state, and write access to local sets.
+        foreach (var acl in processorInfo.AccessControlList) {
+          if (acl.Permission.HasFlag(Permission.Membership)) {
+            newProcessAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Membership | Permission.Read | Permission.Write });
+            newStateAcl .Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
+            adminRoles.Add(acl.Role);
+          }
+        }
+
+        var proc = (Process)processObj.Entry;
+        // An access list supplied by the script wins; the derived one is used only when it is
+        // empty.
+        if (proc.AccessControlList.Count == 0) {
+          proc.AccessControlList = newProcessAcl;
+        }
+        // The saved path identifies the process and is the parent of its state and Waiters folder.
+        var path = dir.Save(pendingPath, proc);
+
+        var state = (State)stateObj.Entry;
+        if (state.AccessControlList.Count == 0) {
+          state.AccessControlList = newStateAcl;
+        }
+        dir.Save(path, state);
+
+        dir.Save(path, new Folder {
+          Name = "Waiters",
+          AccessControlList = waiterAcl
+        });
+
+        // Assumes the workflow path contains "/Workflows"; for example "/Workflows/Order" gets a
+        // link under "/Processes/Order".
+        dir.Save(workflow.Replace("/Workflows", "/Processes"), new Link {
+          Name = path,
+          Target = path
+        });
+
+        var sets = localSets as ArrayInstance;
+        if (sets != null) {
+          var prefix = "/Sets/Local/" + path;
+
+          for (var i = 0; i < sets.Length; i++) {
+            var setObj = sets[i] as SetObject;
+            if (setObj != null) {
+              var set = (Set)setObj.Entry;
+              // Sets with no access list copy the Pending folder's entries, adding Write for
+              // processor member roles.
+              if (set.AccessControlList.Count == 0) {
+                foreach (var acl in waiterAcl) {
+                  var newAcl = new AccessControlEntry {
+                    Role = acl.Role,
+                    Permission = acl.Permission,
+                  };
+
+                  if (adminRoles.Contains(acl.Role)) {
+                    newAcl.Permission |= Permission.Write;
+                  }
+
+                  set.AccessControlList.Add(newAcl);
+                }
+              }
+              // Local sets live under "/Sets/Local/" followed by the process path.
+              dir.Save(prefix, set);
+            }
+          }
+        }
+
+        return MakeReturnObject(path, processorName);
+      }
+      catch (JavaScriptException) {
+        throw;
+      }
+      catch (Exception ex) {
+        throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+      }
+    }
+
+    private ObjectInstance MakeReturnObject(string pid, string processorName) {
+      var obj = Engine.Object.Construct();
+      obj.SetPropertyValue("pid", pid, true);
+      obj.SetPropertyValue("processorName", processorName, true);
+      return obj;
+    }
+  }
+}

@@ -1,0 +1,11 @@
+namespace Flower.Processing
+{
+
+    /// <summary>
+    /// Base class of all interruptions
+    /// </summary>
+    public abstract class Interruption
+    {
+    }
+
+}

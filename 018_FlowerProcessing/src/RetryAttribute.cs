@@ -1,0 +1,11 @@
+namespace Flower.Processing
+{
+    using System;
+
+    /// <summary>
+    /// Tells the processor to wrap the method with the retrying logic.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class RetryAttribute : Attribute
+    { }
+}

@@ -1,0 +1,19 @@
+using System.Runtime.Serialization;
+
+namespace Flower.Services.Data
+{
+    /// <summary>
+    /// Service container entry whose configuration is carried as a Blob.
+    /// </summary>
+    [DataContract(Namespace = XmlNamespace.Directory)]
+    public class ServiceContainer : DirectoryEntry
+    {
+        [DataMember]
+        public Blob Configuration { get; set; }
+
+        public override void AcceptVisitor(IDirectoryEntryVisitor visitor)
+        {
+            visitor.Visit(this);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Flower.Services.Data
+{
+    /// <summary>
+    /// List of strings as a parameter; no default is set, so Value may be null.
+    /// </summary>
+    [DataContract]
+    public class StringArrayScriptParameter : ScriptParameter
+    {
+        [DataMember]
+        public IList<string> Value { get; set; }
+
+        public override void AcceptVisitor(IScriptParameterVisitor visitor)
+        {
+            visitor.Visit(this);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Transactions;
+using C5;
+using Flower.Services.Data;
+
+namespace Flower.StateService
+{
+    /// <summary>
+    /// Marked Flags, so values combine bitwise; Key | Final gives 3.
+    /// </summary>
+    [Flags]
+    public enum StateFlags
+    {
+        None = 0,
+        Key = 1,
+        Final = 2
+    }
+}
