@@ -1,0 +1,5 @@
+namespace Flower.Tests
+{
+    using Xunit;
+    public class Smoke { [Fact] public void Runs() { Assert.True(true); } }
+}
