@@ -1,5 +1,0 @@
-namespace Flower.Tests
-{
-    using Xunit;
-    public class Smoke { [Fact] public void Runs() { Assert.True(true); } }
-}
