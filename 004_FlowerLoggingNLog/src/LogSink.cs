@@ -14,12 +14,12 @@ namespace Flower.Logging.NLog {
                     return LogLevel.Fatal;
                 case LoggingLevel.Error:
                     return LogLevel.Error;
-                case LoggingLevel.Warn:
+                case LoggingLevel.Warning:
                     return LogLevel.Warn;
                 case LoggingLevel.Info:
                     return LogLevel.Info;
-                case LoggingLevel.Debug:
-                    // Debug maps to Trace, the lowest NLog level, not to NLog's Debug.
+                case LoggingLevel.Trace:
+                    // Flower's Trace maps to NLog's Trace, the lowest NLog level, not to NLog's Debug.
                     return LogLevel.Trace;
                 default:
                     // Any severity without a mapping throws here, before anything is logged for
@@ -35,7 +35,7 @@ namespace Flower.Logging.NLog {
         public void Dispatch(LogEntry entry) {
             Logger logger;
             if(!_loggers.TryGetValue(entry.Source, out logger)) {
-                logger = LogManager.GetLogger(entry.Source);
+                logger = global::NLog.LogManager.GetLogger(entry.Source);
                 _loggers.Add(entry.Source, logger);
             }
 

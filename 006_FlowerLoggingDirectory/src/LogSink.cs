@@ -44,7 +44,7 @@ namespace Flower.Logging.Directory
                             messages.Select(ent => ent.Exception != null 
                                 ? string.Format("{0} {1}: {2}\n{3}", ent.Severity.ToString().ToUpper(), ent.Timestamp, ent.Message, ent.Exception) 
                                 : string.Format("{0} {1}: {2}", ent.Severity.ToString().ToUpper(), ent.Timestamp, ent.Message)).ToList(),
-                            BlobFormat.BinaryXml);
+                            BlobFormat.BinXml);
                     }
                     catch (Exception)
                     {

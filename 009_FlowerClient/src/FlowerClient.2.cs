@@ -5,6 +5,7 @@ using Flower.Services;
 using Flower.Services.Data;
 using Flower.Workflow;
 using Flower.Logging;
+using SortOrder = Flower.Services.Data.SortOrder;
 
 namespace Flower.Client
 {

@@ -342,6 +342,7 @@ namespace Flower.Client
             {
                 _callbackQueue = new CallbackQueue();
                 _callbackHost = new ServiceHost(_callbackQueue);
+                _callbackHost.AddServiceEndpoint(typeof(IQueueService), new NetTcpBinding(SecurityMode.None), settings.CallbackEndpointAddress);
                 _callbackHost.Open();
             }
             else
@@ -933,7 +934,7 @@ namespace Flower.Client
                 var initialState = new Flower.Services.Data.State
                 {
                     Name = Guid.NewGuid().ToString(),
-                    Data = BlobUtil.ToBlob(wfDefinition, BlobFormat.Binary, true)
+                    Data = BlobUtil.ToBlob(wfDefinition, BlobFormat.BinXml, true)
                 };
 
                 string pid, processorName;
@@ -997,7 +998,7 @@ namespace Flower.Client
             using (TransactionScope tx = new TransactionScope(TransactionScopeOption.Required, options))
             {
                 var result = ScriptHelper.Enqueue(this, subset,
-                    new Message { Name = name, Data = BlobUtil.ToBlob(message, format, false) });
+                    new Message { Name = name, Data = BlobUtil.ToBlob(message, format, false) }, null);
                 tx.Complete();
                 return result;
             }
@@ -1042,7 +1043,7 @@ namespace Flower.Client
 
             using (TransactionScope tx = new TransactionScope(TransactionScopeOption.Required, options))
             {
-                LockFailure[] result = ScriptHelper.Lock(this, resources, owner);
+                LockFailure[] result = ScriptHelper.Lock(this, resources, owner, null);
                 tx.Complete();
                 return result;
             }

@@ -53,7 +53,7 @@ namespace Flower.Directory.Host.Default
 		    if (advices.HasFlag(Advices.Logging))
 		    {                
                 proxyFactory.AddAdvisor(
-					new DefaultPointcutAdvisor(new Logging(instanceName)) { Order = 10 });
+					new DefaultPointcutAdvisor(new global::Flower.Directory.Host.Default.Advices.Logging(instanceName)) { Order = 10 });
 			}
 
 			if (advices.HasFlag(Advices.ProcessorNotification))

@@ -111,7 +111,7 @@ namespace Flower.Directory.Host.Default
 			using (new AuthorizationOverride("Administrator"))
 			{
 				System.Collections.Generic.IList<DirectoryEntryInfo> activeProcesses =
-					_directory.GetChildrenInfo("/Processors/Active", DirectoryEntryTypes.Link);
+					_directory.GetChildrenInfo("/Processors/Active", DirectoryEntryTypes.Link, SortProperty.Default, SortOrder.Asc, 0, long.MaxValue);
 				Log.Trace(() => string.Format("Found {0} active processors.", activeProcesses.Count));
 
 				foreach (DirectoryEntryInfo active in activeProcesses)
@@ -168,7 +168,7 @@ namespace Flower.Directory.Host.Default
 			{
 				using (new AuthorizationOverride("Administrator"))
 				{
-					if (_directory.Exists("/Processors/Active/" + command.ProcessorName))
+					if (_directory.Exists("/Processors/Active/" + command.ProcessorName, DateTime.MinValue))
 					{
 						// The entry is taken out before its counts change and re-added after,
 						// because changing the key in place would corrupt the heap order.
@@ -192,7 +192,7 @@ namespace Flower.Directory.Host.Default
 			{
 				using (new AuthorizationOverride("Administrator"))
 				{
-					if (_directory.Exists("/Processors/Active/" + command.ProcessorName))
+					if (_directory.Exists("/Processors/Active/" + command.ProcessorName, DateTime.MinValue))
 					{
 						RegisterProcessor(command.ProcessorName);
 					}
@@ -206,19 +206,19 @@ namespace Flower.Directory.Host.Default
 			if (_processorsByName.TryGetValue(command.ProcessorName, out processorInfo))
 			{
 				// Same remove, adjust, re-add pattern as a refresh; Running moves one process from
-				// pending to running, terminal states only lower the running count.
+				// pending to running, Waiting and the end states only lower the running count.
 				_processorsByPriority.Delete(processorInfo.Handle);
 				switch (command.NewStatus)
 				{
-					case ProcessStatus.Created:
+					case ProcessStatus.Pending:
 						++processorInfo.PendingCount;
 						break;
 					case ProcessStatus.Running:
 						--processorInfo.PendingCount; ++processorInfo.RunningCount;
 						break;
+					case ProcessStatus.Waiting:
 					case ProcessStatus.Finished:
-					case ProcessStatus.Failed:
-					case ProcessStatus.Terminated:
+					case ProcessStatus.Broken:
 						--processorInfo.RunningCount;
 						break;
 				}

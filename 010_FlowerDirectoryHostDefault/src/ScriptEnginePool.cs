@@ -21,11 +21,11 @@ namespace Flower.Directory.Host.Default
 		/// Names of the globals a fresh engine has, used to strip whatever a script added before an
 		/// engine is reused.
 		/// </summary>
-		private static readonly Lazy<List<string>> GlobalDefaultProperties = new Lazy<List<string>>(
+		private static readonly Lazy<List<object>> GlobalDefaultProperties = new Lazy<List<object>>(
 			() =>
 			{
 				var scriptEngine = Scripting.Setup.CreateEngine();
-				return scriptEngine.Global.Properties.Select(p => p.Name).ToList();
+				return scriptEngine.Global.Properties.Select(p => p.Key).ToList();
 			});
 
 		private readonly int _maxSize;
@@ -78,8 +78,8 @@ namespace Flower.Directory.Host.Default
 			if (_pools.TryGetValue(userName, out coll))
 			{
 				var propertiesToDelete = scriptEngine.Global.Properties
-					.Where(p => !GlobalDefaultProperties.Value.Contains(p.Name))
-					.Select(p => p.Name);
+					.Where(p => !GlobalDefaultProperties.Value.Contains(p.Key))
+					.Select(p => p.Key);
 
 				foreach (var propName in propertiesToDelete)
 				{

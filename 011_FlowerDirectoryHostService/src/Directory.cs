@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
-using Flower.Directory.Data;
-using Flower.Directory.Service;
+using Flower.Services.Data;
+using Flower.Services;
 
 namespace Flower.Directory.Host.Service
 {

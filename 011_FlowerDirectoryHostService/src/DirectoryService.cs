@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.ServiceModel;
 using System.ServiceProcess;
-using Flower.Directory.Service;
+using Flower.Services;
 using Flower.Logging;
 
 namespace Flower.Directory.Host.Service

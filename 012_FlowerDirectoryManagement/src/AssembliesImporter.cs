@@ -73,19 +73,19 @@ namespace Flower.Directory.Management
 					Log.Info(string.Format("Uploading assembly {0}.", assembly.FullName));
 					// An existing entry's Id is reused below, so a second upload of the same
 					// version replaces the entry instead of adding a sibling.
-					var info = directory.GetInfo(name.AssemblyNameToPath());
+					var info = directory.GetInfo(DirectoryUtil.AssemblyNameToPath(name));
 					if (info != null)
 					{
 						Log.Warning(string.Format("Assembly {0} is already uploaded. Rewriting.", assembly.FullName));
 					}
-					var parent = name.MakeAssemblyEntryParentPath();
+					var parent = DirectoryUtil.MakeAssemblyEntryParentPath(name);
 					// Workflows are updated before the image is saved, so a failure here leaves
 					// the assembly entry untouched.
 					directory.UpdateWorkflowsOfAssembly(assembly);
 					var assembly2 = new Services.Data.Assembly
 					{
 						Id = (info != null) ? info.Id : null,
-						Name = name.MakeAssemblyEntryName(),
+						Name = DirectoryUtil.MakeAssemblyEntryName(name),
 						AccessControlList = new List<AccessControlEntry>
 						{
 							new AccessControlEntry
@@ -116,7 +116,7 @@ namespace Flower.Directory.Management
 						var fullPath = directory.GetPathById(lastAssemblyLink.Target);
 						string path;
 						string text2;
-						fullPath.CutPathTailSegment(out path, out text2);
+						DirectoryUtil.CutPathTailSegment(fullPath, out path, out text2);
 						// new Version throws if the target's last segment is not a version string.
 						if (name.Version.CompareTo(new Version(text2)) > 0)
 						{
@@ -157,7 +157,7 @@ namespace Flower.Directory.Management
 				dependencies.Where(dep =>
 					!dep.Name.StartsWith("System", StringComparison.Ordinal) &&
 					!dep.Name.StartsWith("Flower", StringComparison.Ordinal) &&
-					!directory.Exists(dep.AssemblyNameToPath(), DateTime.MinValue)).Select(
+					!directory.Exists(DirectoryUtil.AssemblyNameToPath(dep), DateTime.MinValue)).Select(
 						dep => dep.FullName).ToList();
 			if (list.Count > 0)
 			{
@@ -186,7 +186,7 @@ namespace Flower.Directory.Management
 				}
 				string path;
 				string exact;
-				text.CutPathTailSegment(out path, out exact);
+				DirectoryUtil.CutPathTailSegment(text, out path, out exact);
 				var directoryEntry = directory.Get(text);
 				var workflow = directoryEntry as Services.Data.Workflow;
 				if (directoryEntry != null)
@@ -195,7 +195,7 @@ namespace Flower.Directory.Management
 					{
 						// Version comparison needs an assembly-qualified definition type with a
 						// version; otherwise the entry is only logged.
-						var assemblyName = workflow.DefinitionType.AssemblyNameFromTypeName();
+						var assemblyName = DirectoryUtil.AssemblyNameFromTypeName(workflow.DefinitionType);
 						if (assemblyName != null)
 						{
 							if (assemblyName.Version != null)

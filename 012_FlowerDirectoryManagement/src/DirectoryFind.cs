@@ -18,7 +18,7 @@ namespace Flower.Directory.Management
 			this IDirectory dir, string what, DirectoryEntryTypes entryTypes)
 		{
 			var found = new ConcurrentBag<DirectoryEntry>();
-			FindRecursively(dir, found, dir.Get("/"), what.SplitPath());
+			FindRecursively(dir, found, dir.Get("/"), DirectoryUtil.SplitPath(what));
 			var typesMatcher = new DirectoryEntryTypesMatcher(entryTypes);
 			// One matcher instance is reused; each Accept call overwrites Match before it is read.
 			return found.Where(ent =>
@@ -194,7 +194,7 @@ namespace Flower.Directory.Management
 			int limit = batchSize;
 			while (true)
 			{
-				var children = dir.GetChildren(parent, DirectoryEntryTypes.All, SortProperty.None, SortOrder.Ascending,
+				var children = dir.GetChildren(parent, DirectoryEntryTypes.All, SortProperty.Default, SortOrder.Asc,
 					offset, limit);
 				foreach (var child in children)
 				{

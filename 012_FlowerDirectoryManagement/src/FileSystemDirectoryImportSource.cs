@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using Flower.Directory.Io;
 using Flower.Logging;
 
 using SearchOption = System.IO.SearchOption;
@@ -26,7 +25,7 @@ namespace Flower.Directory.Management
 
 		public bool DirectoryExists(string path)
 		{
-			return Directory.Exists(path);
+			return System.IO.Directory.Exists(path);
 		}
 		
 		public T ReadFile<T>(string path, Func<Stream, T> readAction)
@@ -42,7 +41,7 @@ namespace Flower.Directory.Management
 		public IEnumerable<string> EnumerateFiles(string path, string pattern)
 		{
 			// Only the given folder is searched; files in subfolders are not listed.
-			return Directory.EnumerateFiles(path, pattern, SearchOption.TopDirectoryOnly);
+			return System.IO.Directory.EnumerateFiles(path, pattern, SearchOption.TopDirectoryOnly);
 		}
 
 		#endregion

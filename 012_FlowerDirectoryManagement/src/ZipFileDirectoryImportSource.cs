@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using Ionic.Zip;
 
-using Flower.Directory.Io;
 using Flower.Logging;
 
 namespace Flower.Directory.Management

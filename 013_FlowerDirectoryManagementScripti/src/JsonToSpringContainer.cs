@@ -31,7 +31,7 @@ namespace Flower.Directory.Management.Scripting
                 foreach(var pair in json.Properties) {
                     var value = pair.Value as ObjectInstance;
                     if(value != null) {
-                        WriteObject(writer, pair.Name, value);
+                        WriteObject(writer, pair.Key.ToString(), value);
                     }
                 }
                 writer.WriteEndElement();
@@ -68,11 +68,11 @@ namespace Flower.Directory.Management.Scripting
             foreach(var pair in json.Properties) {
                 // This filter must list the same keys as the WriteAttribute calls above, otherwise
                 // a key is emitted both as an attribute and as a property element.
-                if(pair.Name != "$type" && pair.Name != "$factoryMethod" && pair.Name != "$factoryObject" && pair.Name != "$scope") {
+                if(pair.Key.ToString() != "$type" && pair.Key.ToString() != "$factoryMethod" && pair.Key.ToString() != "$factoryObject" && pair.Key.ToString() != "$scope") {
                     // An array gives positional constructor-arg elements and an object gives named
                     // ones; ArrayInstance is tested first because an array is also an
                     // ObjectInstance.
-                    if(pair.Name == "$constructor") {
+                    if(pair.Key.ToString() == "$constructor") {
                         var arrayArgs = pair.Value as ArrayInstance;
                         var objArgs = pair.Value as ObjectInstance;
                         if(arrayArgs != null) {
@@ -83,12 +83,12 @@ namespace Flower.Directory.Management.Scripting
                         }
                         else {
                             // A primitive $constructor value aborts the whole conversion.
-                            throw new JavaScriptException(Engine, "Error", "Value of $constructor attribute must be either an array or an object.");
+                            throw new JavaScriptException(ErrorType.Error, "Value of $constructor attribute must be either an array or an object.");
                         }
                         continue;
                     }
                     writer.WriteStartElement("property", XMLNS);
-                    writer.WriteAttributeString("name", pair.Name);
+                    writer.WriteAttributeString("name", pair.Key.ToString());
                     WriteValue(writer, pair.Value);
                     writer.WriteEndElement();
                 }
@@ -109,7 +109,7 @@ namespace Flower.Directory.Management.Scripting
         {
             foreach(var pair in args.Properties) {
                 writer.WriteStartElement("constructor-arg", XMLNS);
-                writer.WriteAttributeString("name", pair.Name);
+                writer.WriteAttributeString("name", pair.Key.ToString());
                 WriteValue(writer, pair.Value);
                 writer.WriteEndElement();
             }
@@ -151,7 +151,7 @@ namespace Flower.Directory.Management.Scripting
 
                 foreach(var pair in obj.Properties) {
                     writer.WriteStartElement("entry", XMLNS);
-                    writer.WriteAttributeString("key", pair.Name);
+                    writer.WriteAttributeString("key", pair.Key.ToString());
                     WriteValue(writer, pair.Value);
                     writer.WriteEndElement();
                 }

@@ -94,7 +94,7 @@ namespace Flower.Directory.Management.Scripting
             // W and CC together.
             var rls = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.Read) select perm.Role; 
             var wls = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.Write) select perm.Role; 
-            var cls = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.ChangeContainer) select perm.Role; 
+            var cls = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.CreateChildren) select perm.Role; 
             writer.WriteLine("R: {0} W: {1} CC: {2}", String.Join(", ", rls), String.Join(", ", wls), String.Join(", ", cls));
         }
 
@@ -181,7 +181,7 @@ namespace Flower.Directory.Management.Scripting
             foreach(var pnv in obj.Properties) {
                 // skip functions, they can't be serialized
                 if(!(pnv.Value is FunctionInstance)) {
-                    writer.Write("{0}{1}: ", Indentation(indSize + 1), pnv.Name);
+                    writer.Write("{0}{1}: ", Indentation(indSize + 1), pnv.Key);
                     PrintObjectValue(writer, pnv.Value, indSize, false, true);
                     writer.WriteLine(",");
                 }

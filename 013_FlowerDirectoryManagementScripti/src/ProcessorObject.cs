@@ -30,7 +30,7 @@ namespace Flower.Directory.Management.Scripting
             catch(Exception ex) {
                 // Only the message is carried over, so the inner exception and stack trace are
                 // lost to the script.
-                throw new JavaScriptException(Engine, "Error", ex.Message);
+                throw new JavaScriptException(ErrorType.Error, ex.Message);
             }
         }
 
@@ -41,7 +41,7 @@ namespace Flower.Directory.Management.Scripting
                 _processor.IsRunning(false);
             }
             catch(Exception ex) {
-                throw new JavaScriptException(Engine, "Error", ex.Message);
+                throw new JavaScriptException(ErrorType.Error, ex.Message);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace Flower.Directory.Management.Scripting
         {
             var directory = Engine.GetGlobalValue("$dir") as DirectoryObject;
             if(directory == null) {
-                throw new JavaScriptException(Engine, "Error", "The directory is not initialized.");
+                throw new JavaScriptException(ErrorType.Error, "The directory is not initialized.");
             }
 
             // The catch below also wraps the JavaScriptExceptions thrown inside this try, so those
@@ -31,23 +31,23 @@ namespace Flower.Directory.Management.Scripting
 
                 var processorEntry = entry as Processor;
                 if(processorEntry == null) {
-                    throw new JavaScriptException(Engine, "Error", "The processor not found.");
+                    throw new JavaScriptException(ErrorType.Error, "The processor not found.");
                 }
 
                 if(processorEntry.Configuration == null) {
-                    throw new JavaScriptException(Engine, "Error", "The processor has no endpoint configured property.");
+                    throw new JavaScriptException(ErrorType.Error, "The processor has no endpoint configured property.");
                 }
 
                 // The service is resolved from the entry's configuration under the name processor.
                 var processor = DirectoryUtil.GetService<IProcessor>(processorEntry, "processor");
                 if(processor == null) {
-                    throw new JavaScriptException(Engine, "Error", "The processor has no endpoint configured property.");
+                    throw new JavaScriptException(ErrorType.Error, "The processor has no endpoint configured property.");
                 }
 
                 return new ProcessorObject(Engine.Object.InstancePrototype, processor);
             }
             catch (Exception ex) {
-                throw new JavaScriptException(Engine, "Error", String.Format("Failed to create an instance of a processor: {0}.", ex.Message), ex);
+                throw new JavaScriptException(ErrorType.Error, String.Format("Failed to create an instance of a processor: {0}.", ex.Message), ex);
             }
         }
     }

@@ -42,7 +42,7 @@ namespace Flower.Directory.Management.Scripting
                 return result;
             }
             catch(Exception ex) {
-                throw new JavaScriptException(Engine, "Error", ex.Message);
+                throw new JavaScriptException(ErrorType.Error, ex.Message);
             }
         }
 
@@ -78,7 +78,7 @@ namespace Flower.Directory.Management.Scripting
                 return result;
             }
             catch(Exception ex) {
-                throw new JavaScriptException(Engine, "Error", ex.Message);
+                throw new JavaScriptException(ErrorType.Error, ex.Message);
             }
         }
 
@@ -129,7 +129,7 @@ namespace Flower.Directory.Management.Scripting
                 return result;
             }
             catch(Exception ex) {
-                throw new JavaScriptException(Engine, "Error", ex.Message);
+                throw new JavaScriptException(ErrorType.Error, ex.Message);
             }
         }
 
@@ -145,7 +145,7 @@ namespace Flower.Directory.Management.Scripting
                 _queueService.RemoveMessages(guidIds);
             }
             catch(Exception ex) {
-                throw new JavaScriptException(Engine, "Error", ex.Message);
+                throw new JavaScriptException(ErrorType.Error, ex.Message);
             }
         }
 
@@ -161,7 +161,7 @@ namespace Flower.Directory.Management.Scripting
                 _queueService.RemoveRecipients(list);
             }
             catch(Exception ex) {
-                throw new JavaScriptException(Engine, "Error", ex.Message);
+                throw new JavaScriptException(ErrorType.Error, ex.Message);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace Flower.Directory.Management.Scripting
         {
             var directory = Engine.GetGlobalValue("$dir") as DirectoryObject;
             if(directory == null) {
-                throw new JavaScriptException(Engine, "Error", "The directory is not initialized");
+                throw new JavaScriptException(ErrorType.Error, "The directory is not initialized");
             }
 
             try {
@@ -33,13 +33,13 @@ namespace Flower.Directory.Management.Scripting
                 var folder = directory.Directory.Get(path);
 
                 if(folder == null) {
-                    throw new JavaScriptException(Engine, "Error", "The entry not found");
+                    throw new JavaScriptException(ErrorType.Error, "The entry not found");
                 }
 
                 var queue = DirectoryUtil.GetService<IQueueService>(folder, name);
 
                 if(queue == null) {
-                    throw new JavaScriptException(Engine, "Error", "The queue doesn't exist");
+                    throw new JavaScriptException(ErrorType.Error, "The queue doesn't exist");
                 }
 
                 return new QueueObject(Engine.Object.InstancePrototype, queue);
@@ -50,7 +50,7 @@ namespace Flower.Directory.Management.Scripting
                 if(ex is JavaScriptException) {
                     throw;
                 }
-                throw new JavaScriptException(Engine, "Error", String.Format("Failed to create an instance of a queue: {0}", ex.Message), ex);
+                throw new JavaScriptException(ErrorType.Error, String.Format("Failed to create an instance of a queue: {0}", ex.Message), ex);
             }
         }
     }

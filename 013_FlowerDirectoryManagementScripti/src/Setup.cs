@@ -35,7 +35,7 @@ namespace Flower.Directory.Management.Scripting
     /// </summary>
     static Setup()
     {
-      var assembly = Assembly.GetExecutingAssembly();
+      var assembly = System.Reflection.Assembly.GetExecutingAssembly();
       var names = assembly.GetManifestResourceNames();
 
       var sb = new StringBuilder();
@@ -78,7 +78,7 @@ namespace Flower.Directory.Management.Scripting
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -90,7 +90,7 @@ namespace Flower.Directory.Management.Scripting
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -113,7 +113,7 @@ namespace Flower.Directory.Management.Scripting
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -133,7 +133,7 @@ namespace Flower.Directory.Management.Scripting
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -155,7 +155,7 @@ namespace Flower.Directory.Management.Scripting
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -175,7 +175,7 @@ namespace Flower.Directory.Management.Scripting
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -211,11 +211,11 @@ namespace Flower.Directory.Management.Scripting
           string loadExceptionMsgs = string.Empty;
           if (ex.LoaderExceptions != null)
             loadExceptionMsgs = string.Join(" --> ", ex.LoaderExceptions.Select(e => e.Message));
-          throw new JavaScriptException(engine, "Error", ex.Message + ", " + loadExceptionMsgs, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message + ", " + loadExceptionMsgs, ex);
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -237,7 +237,7 @@ namespace Flower.Directory.Management.Scripting
           // original error object and message.
           if (ex is JavaScriptException)
             throw;
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 
@@ -252,16 +252,14 @@ namespace Flower.Directory.Management.Scripting
             if (what == null || what is Null || what is Undefined)
               throw new InvalidOperationException("Argument 'what' must be specified.");
 
-            // entryTypes must arrive as a Number object; a bare numeric value does not pass this
-            // check.
-            var entryTypesTyped = entryTypes as NumberInstance;
-            if (entryTypesTyped == null)
+            // entryTypes may arrive as a Number object or as a bare numeric value (the DET_ flags).
+            if (!(entryTypes is NumberInstance) && !TypeUtilities.IsNumeric(entryTypes))
               throw new InvalidOperationException("Argument 'entryTypes' must be specified as a single or concatenation of the DET_ flags.");
 
             // The result array is created through the directory object's engine so the returned
             // entries belong to the same engine as the DirectoryObject that produced them.
             var result = dirObjTyped.Engine.Array.New();
-            var foundEntries = DirectoryFind.Find(dirObjTyped.Directory, what.ToString(), (DirectoryEntryTypes) (int) entryTypesTyped.Value);
+            var foundEntries = DirectoryFind.Find(dirObjTyped.Directory, what.ToString(), (DirectoryEntryTypes) TypeConverter.ToInt32(entryTypes));
             var foundEntryObjs = foundEntries.Select(ent => JsConvert.EntryToObject(dirObjTyped.Engine, ent));
             foreach (var entryObj in foundEntryObjs)
             {
@@ -274,7 +272,7 @@ namespace Flower.Directory.Management.Scripting
         }
         catch (Exception ex)
         {
-          throw new JavaScriptException(engine, "Error", ex.Message, ex);
+          throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
         }
       }));
 

@@ -16,7 +16,7 @@ namespace Flower.Directory.Scripting {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
   }

@@ -48,7 +48,7 @@ namespace Flower.Directory.Scripting
             {
                 // Every failure, including argument conversion, surfaces to scripts as a plain
                 // Error with the original message.
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -69,7 +69,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -89,7 +89,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -127,7 +127,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -162,7 +162,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -183,7 +183,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -209,7 +209,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -231,7 +231,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -254,7 +254,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -273,7 +273,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -291,7 +291,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 
@@ -333,7 +333,7 @@ namespace Flower.Directory.Scripting
             }
             catch (Exception ex)
             {
-                throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+                throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
             }
         }
 

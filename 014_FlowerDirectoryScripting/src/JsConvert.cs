@@ -91,6 +91,9 @@ namespace Flower.Directory.Scripting
                 return new BoolScriptParameter { Name = name, Value = ((BooleanInstance)value).Value };
             if (value is Int32)
                 return new IntScriptParameter { Name = name, Value = (int)value };
+            // The engine may hold a whole number, such as an array length, as uint.
+            if (value is UInt32)
+                return new IntScriptParameter { Name = name, Value = (int)(uint)value };
             if (value is Double)
                 return new DoubleScriptParameter { Name = name, Value = (double)value };
             if (value is NumberInstance)
@@ -99,6 +102,8 @@ namespace Flower.Directory.Scripting
                 return new StringScriptParameter { Name = name, Value = (string)value };
             if (value is StringInstance)
                 return new StringScriptParameter { Name = name, Value = ((StringInstance)value).Value };
+            if (value is ConcatenatedString)
+                return new StringScriptParameter { Name = name, Value = value.ToString() };
             if (value is DirectoryEntryObject)
                 return new DirectoryEntryScriptParameter { Name = name, Value = ((DirectoryEntryObject)value).Entry };
             if (value is DirectoryEntry)
@@ -215,7 +220,7 @@ namespace Flower.Directory.Scripting
 
             foreach (var name in obj.Properties)
             {
-                var param = MakeScriptParameter(name.Name, name.Value);
+                var param = MakeScriptParameter(name.Key.ToString(), name.Value);
                 if (param != null)
                     yield return param;
             }
@@ -235,7 +240,7 @@ namespace Flower.Directory.Scripting
             {
                 if (prop.Value != Jurassic.Null.Value)
                 {
-                    obj[prop.Name] = Jurassic.Null.Value;
+                    obj[prop.Key] = Jurassic.Null.Value;
                 }
             }
         }

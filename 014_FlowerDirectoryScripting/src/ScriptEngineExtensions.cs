@@ -14,7 +14,7 @@ namespace Flower.Directory.Scripting
             var dir = engine.GetGlobalValue("$dir") as DirectoryObject;
 
             if (dir == null)
-                throw new JavaScriptException(engine, "Error", "The directory is not set.");
+                throw new JavaScriptException(Jurassic.Library.ErrorType.Error, "The directory is not set.");
 
             return dir.Directory;
         }

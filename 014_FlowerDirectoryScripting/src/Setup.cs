@@ -97,7 +97,7 @@ namespace Flower.Directory.Scripting
             engine.SetGlobalValue("stringToXml", new StringToXmlFunction(engine));
             engine.SetGlobalValue("__demandLock", new DemandLock(engine));
             engine.SetGlobalValue("__startProcess", new StartProcess(engine));
-            engine.SetGlobalValue("__selectProcessor", new SelectProcessor(engine));
+            engine.SetGlobalValue("__selectProcessor", new Functions.Processes.SelectProcessor(engine));
             engine.SetGlobalValue("__saveState", new SaveState(engine));
             engine.SetGlobalValue("__waitProcess", new WaitProcess(engine));
             engine.SetGlobalValue("__changeProcessStatus", new ChangeProcessStatus(engine));

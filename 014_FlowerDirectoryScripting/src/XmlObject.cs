@@ -102,7 +102,7 @@ namespace Flower.Directory.Scripting
                     let value = name.Value
                     where value != null && !(value is Null) && !(value is Undefined)
                     select name)
-                    nsmgr.AddNamespace(ns.Name, ns.Value.ToString());
+                    nsmgr.AddNamespace(ns.Key.ToString(), ns.Value.ToString());
             var nodes = Xml.SelectNodes(xpath, nsmgr);
             if (nodes != null)
                 foreach (XmlNode node in nodes)
@@ -279,7 +279,7 @@ namespace Flower.Directory.Scripting
                 _xml = new Lazy<XmlNode>(() =>
                 {
                     var xmlDoc = new XmlDocument();
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((bool)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((bool)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }
@@ -299,7 +299,7 @@ namespace Flower.Directory.Scripting
                 _xml = new Lazy<XmlNode>(() =>
                 {
                     var xmlDoc = new XmlDocument();
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((int)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((int)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }
@@ -311,7 +311,7 @@ namespace Flower.Directory.Scripting
                     var xmlDoc = new XmlDocument();
                     // A uint above int.MaxValue wraps to a negative int, for example 4294967295
                     // becomes -1.
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((int)(uint)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((int)(uint)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }
@@ -322,7 +322,7 @@ namespace Flower.Directory.Scripting
                 {
                     var xmlDoc = new XmlDocument();
                     // The cast truncates toward zero, so 3.9 is stored as 3 and -3.9 as -3.
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((int)(double)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((int)(double)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }
@@ -342,7 +342,7 @@ namespace Flower.Directory.Scripting
                 _xml = new Lazy<XmlNode>(() =>
                 {
                     var xmlDoc = new XmlDocument();
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((double)(int)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((double)(int)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }
@@ -352,7 +352,7 @@ namespace Flower.Directory.Scripting
                 _xml = new Lazy<XmlNode>(() =>
                 {
                     var xmlDoc = new XmlDocument();
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((double)(uint)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((double)(uint)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }
@@ -362,7 +362,7 @@ namespace Flower.Directory.Scripting
                 _xml = new Lazy<XmlNode>(() =>
                 {
                     var xmlDoc = new XmlDocument();
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((double)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((double)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }
@@ -382,7 +382,7 @@ namespace Flower.Directory.Scripting
                 _xml = new Lazy<XmlNode>(() =>
                 {
                     var xmlDoc = new XmlDocument();
-                    BlobUtil.ReadBlob(BlobUtil.ToBlob((string)value, BlobFormat.UTF8), xmlDoc.Load);
+                    BlobUtil.ReadBlob(BlobUtil.ToBlob((string)value, BlobFormat.TextXml), xmlDoc.Load);
                     return xmlDoc;
                 });
             }

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml;
 
@@ -22,18 +23,20 @@ namespace Flower.Directory.Util
         {
             switch (format)
             {
-                case BlobFormat.Xml:
+                case BlobFormat.TextXml:
                     // Text XML is written as UTF-8, and the final true lets the writer close the
                     // memory stream so the caller can still read it with ToArray.
                     return XmlDictionaryWriter.CreateTextWriter(stream, Encoding.UTF8, true);
-                case BlobFormat.Binary:
+                case BlobFormat.BinXml:
                     // The binary writer is given no dictionary and no session, so every name is
                     // stored in full and the reader needs no shared dictionary.
                     return XmlDictionaryWriter.CreateBinaryWriter(stream, null, null, true);
-                case BlobFormat.CompressedXml:
+                case BlobFormat.GZipXml:
                     // The GZip stream is closed by the writer and closes the memory stream too,
                     // which is needed because the gzip footer is written only on close.
                     return XmlDictionaryWriter.CreateTextWriter(new GZipStream(stream, CompressionMode.Compress, false), Encoding.UTF8, true);
+                case BlobFormat.Json:
+                    return JsonReaderWriterFactory.CreateJsonWriter(stream, Encoding.UTF8, true);
                 default:
                     throw new ArgumentException(string.Format("Unknown BLOB format {0}", format), "format");
             }
@@ -43,19 +46,29 @@ namespace Flower.Directory.Util
         {
             switch (format)
             {
-                case BlobFormat.Xml:
+                case BlobFormat.TextXml:
                     // Max quotas lift the default size and depth limits, so a large stored object
                     // can be read in full.
                     return XmlDictionaryReader.CreateTextReader(stream, XmlDictionaryReaderQuotas.Max);
-                case BlobFormat.Binary:
+                case BlobFormat.BinXml:
                     return XmlDictionaryReader.CreateBinaryReader(stream, XmlDictionaryReaderQuotas.Max);
-                case BlobFormat.CompressedXml:
+                case BlobFormat.GZipXml:
                     // The empty close callback is there only to fill the overload that takes an
                     // encoding and quotas together.
                     return XmlDictionaryReader.CreateTextReader(new GZipStream(stream, CompressionMode.Decompress), Encoding.UTF8, XmlDictionaryReaderQuotas.Max, r => { });
+                case BlobFormat.Json:
+                    return JsonReaderWriterFactory.CreateJsonReader(stream, XmlDictionaryReaderQuotas.Max);
                 default:
                     throw new ArgumentException(string.Format("Unknown BLOB format {0}", format), "format");
             }
+        }
+
+        /// <summary>
+        /// JSON blobs take the JSON data contract serializer; the others the XML one.
+        /// </summary>
+        private static XmlObjectSerializer CreateSerializer(BlobFormat format, Type type)
+        {
+            return format == BlobFormat.Json ? (XmlObjectSerializer)new DataContractJsonSerializer(type) : new DataContractSerializer(type);
         }
 
         /// <summary>
@@ -121,7 +134,7 @@ namespace Flower.Directory.Util
         {
             // With useRealType, a derived object is written under its own contract, so it must be
             // read back with that same type and not with T.
-            return WriteBlob(format, writer => new DataContractSerializer(useRealType ? obj.GetType() : typeof(T)).WriteObject(writer, obj));
+            return WriteBlob(format, writer => CreateSerializer(format, useRealType ? obj.GetType() : typeof(T)).WriteObject(writer, obj));
         }
 
         /// <summary>
@@ -194,7 +207,7 @@ namespace Flower.Directory.Util
         /// <typeparam name="T">Any serializable type.</typeparam>
         public static T Clone<T>(this T obj)
         {
-            return ToBlob(obj, BlobFormat.Binary).To<T>();
+            return ToBlob(obj, BlobFormat.BinXml).To<T>();
         }
 
         /// <summary>
@@ -205,7 +218,7 @@ namespace Flower.Directory.Util
         /// <returns></returns>
         public static T To<T>(this Blob blob)
         {
-            return ReadBlob(blob, reader => (T)new DataContractSerializer(typeof(T)).ReadObject(reader));
+            return ReadBlob(blob, reader => (T)CreateSerializer(blob.Format, typeof(T)).ReadObject(reader));
         }
 
         /// <summary>
@@ -214,7 +227,7 @@ namespace Flower.Directory.Util
         /// </summary>
         public static object To(this Blob blob, Type type)
         {
-            return ReadBlob(blob, reader => new DataContractSerializer(type).ReadObject(reader));
+            return ReadBlob(blob, reader => CreateSerializer(blob.Format, type).ReadObject(reader));
         }
     }
 }

@@ -170,7 +170,7 @@ namespace Flower.MemoryDirectory
 				case Message _:
 					type = DirectoryEntryTypes.Message;
 					break;
-				case Process _:
+				case Services.Data.Process _:
 					type = DirectoryEntryTypes.Process;
 					break;
 				case Processor _:
@@ -180,7 +180,7 @@ namespace Flower.MemoryDirectory
 					type = DirectoryEntryTypes.Role;
 					break;
 				case ServiceContainer _:
-					type = DirectoryEntryTypes.Service;
+					type = DirectoryEntryTypes.ServiceContainer;
 					break;
 				case Set _:
 					type = DirectoryEntryTypes.Set;
@@ -216,22 +216,22 @@ namespace Flower.MemoryDirectory
 				case SortProperty.Default:
 					// Default order is insertion order, since children are appended as they are
 					// saved. Descending reverses that order.
-					sorted = order == SortOrder.Ascending ?
+					sorted = order == SortOrder.Asc ?
 						sorted :
 						sorted.Reverse();
 					break;
 				case SortProperty.Name:
-					sorted = order == SortOrder.Ascending ?
+					sorted = order == SortOrder.Asc ?
 						sorted.OrderBy(ent => ent.Entry.Name) :
 						sorted.OrderByDescending(ent => ent.Entry.Name);
 					break;
 				case SortProperty.UpdatedOn:
-					sorted = order == SortOrder.Ascending ?
+					sorted = order == SortOrder.Asc ?
 						sorted.OrderBy(ent => ent.Entry.UpdatedOn) :
 						sorted.OrderByDescending(ent => ent.Entry.UpdatedOn);
 					break;
 				case SortProperty.CreatedOn:
-					sorted = order == SortOrder.Ascending ?
+					sorted = order == SortOrder.Asc ?
 						sorted.OrderBy(ent => ent.Entry.CreatedOn) :
 						sorted.OrderByDescending(ent => ent.Entry.CreatedOn);
 					break;
@@ -471,7 +471,7 @@ namespace Flower.MemoryDirectory
 						throw new InvalidOperationException("For new entries the parent must be specified.");
 					// Names must be unique among siblings, because lookups go by path.
 					if (parentContainer.Children.Any(chld => chld.Entry.Name == entry.Name))
-						throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.EntryAlreadyExists }, "Parent entry already contains an entry with the same name.");
+						throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.NameCollision }, "Parent entry already contains an entry with the same name.");
 
 					entry.Id = DirectoryUtil.MakeId(_idCounter++);
 					// A new entry without a name falls back to its id as its name.
@@ -488,6 +488,9 @@ namespace Flower.MemoryDirectory
 					var container = _root.GetRecursively(DirectoryUtil.SplitPath(GetPathById(entry.Id)), 0);
 					container.Entry = entry;
 					entry.UpdatedOn = DateTime.Now;
+					// A changed name changes the paths of the entry and of everything below it.
+					foreach (var ent in container.GetSubtree())
+						_idMap[ent.Entry.Id] = ent.GetPath();
 					// A parent that differs from the current one turns the update into a move, so
 					// the entry is relocated after it is replaced.
 					if (parentContainer != null && parentContainer.Entry.Id != container.Parent.Entry.Id)
@@ -524,17 +527,18 @@ namespace Flower.MemoryDirectory
 				// detach.
 				var whereEnt = AppendNonExistingParts(DirectoryUtil.SplitPath(wherePath));
 				if (whereEnt.Children.Any(chld => chld.Entry.Name == whatEnt.Entry.Name))
-					throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.EntryAlreadyExists }, "Destination already contains an entry with the same name.");
+					throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.NameCollision }, "Destination already contains an entry with the same name.");
 
-				// Detaching drops ids from the map through the callback. The moved entry's own id
-				// is added back below, but its descendants' ids are not re-added here.
+				// Detaching drops ids from the map through the callback. The ids of the moved entry
+				// and of everything below it are mapped to their new paths below.
 				whatEnt.RemoveFromParent(id => _idMap.Remove(id));
 				whereEnt.Children.Add(whatEnt);
 				whatEnt.Parent = whereEnt;
 				// Only the destination's timestamp changes. The moved entry and its old parent
 				// keep their UpdatedOn.
 				whereEnt.Entry.UpdatedOn = DateTime.Now;
-				_idMap[whatEnt.Entry.Id] = whatEnt.GetPath();
+				foreach (var ent in whatEnt.GetSubtree())
+					_idMap[ent.Entry.Id] = ent.GetPath();
 			}
 			finally
 			{
@@ -556,6 +560,10 @@ namespace Flower.MemoryDirectory
 				// Removing a path that does not exist does nothing. An id that is not known still
 				// throws from GetPathById.
 				whatEnt?.RemoveFromParent(id => _idMap.Remove(id));
+				// The entries below the removed one go with it, and so do their ids.
+				if (whatEnt != null)
+					foreach (var ent in whatEnt.GetSubtree())
+						_idMap.Remove(ent.Entry.Id);
 			}
 			finally
 			{

@@ -41,7 +41,7 @@ namespace Flower.MemoryDirectory
                 else if (value is Services.Data.Role)
                     _entryType = DirectoryEntryTypes.Role;
                 else if (value is Services.Data.ServiceContainer)
-                    _entryType = DirectoryEntryTypes.Service;
+                    _entryType = DirectoryEntryTypes.ServiceContainer;
                 else if (value is Services.Data.Set)
                     _entryType = DirectoryEntryTypes.Set;
                 else if (value is Services.Data.State)
@@ -109,6 +109,14 @@ namespace Flower.MemoryDirectory
             while (current != null);
             // Null means fewer than n + 1 matching nodes up to the root.
             return null;
+        }
+
+        /// <summary>
+        /// This node followed by all the nodes below it.
+        /// </summary>
+        public IEnumerable<DirectoryEntryContainer> GetSubtree()
+        {
+            return new[] { this }.Concat(Children.SelectMany(child => child.GetSubtree()));
         }
 
         public string GetPath()

@@ -50,12 +50,12 @@ namespace Flower.Processing
         {
             switch (format)
             {
-                case MessageFormat.Binary:
-                    return BlobFormat.Binary;
+                case MessageFormat.BinXml:
+                    return BlobFormat.BinXml;
                 case MessageFormat.Json:
                     return BlobFormat.Json;
-                case MessageFormat.Xml:
-                    return BlobFormat.Xml;
+                case MessageFormat.TextXml:
+                    return BlobFormat.TextXml;
                 default:
                     // Any value outside the three known formats is rejected rather than stored
                     // with a guessed format.

@@ -47,7 +47,7 @@ namespace Flower.Processing
         public ProcessState GetLatestState(string pid)
         {
             // Asks for one child sorted descending, which is the newest state, or nothing.
-            var stateDescriptor = _flowerClient.Directory.GetChildren(pid, DirectoryEntryTypes.State, SortProperty.Root, SortOrder.Desc, 0, 1);
+            var stateDescriptor = _flowerClient.Directory.GetChildren(pid, DirectoryEntryTypes.State, SortProperty.CreatedOn, SortOrder.Desc, 0, 1);
             // Returns null, not an exception, for a process with no saved state.
             if (stateDescriptor == null || stateDescriptor.Count <= 0)
                 return null;

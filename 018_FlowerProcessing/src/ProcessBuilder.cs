@@ -351,8 +351,7 @@ namespace Flower.Processing {
 		}
 
 		/// <summary>
-		/// Jumps straight back to the loop condition, so in a For loop the step action added at End
-		/// is skipped on Continue.
+		/// Jumps back to the loop condition; in a For loop the step action runs first, as at End.
 		/// </summary>
 		public IProcessBuilder Continue() {
 			if(_activities.Count == 0)
@@ -367,6 +366,9 @@ namespace Flower.Processing {
 			UnrollScopes(scope, "Continue", statementIndex);
 
 			_activities.Add(AssignNameAndLocation(new End(), "Continue", statementIndex));
+
+			if(scope.Type == ScopeType.For)
+				_activities.Add(AssignNameAndLocation(new Execute { Action = _forLoopActions.Peek() }, "Continue", statementIndex));
 
 			_activities.Add(AssignNameAndLocation(new Jump { Position = scope.Start }, "Continue", statementIndex));
 

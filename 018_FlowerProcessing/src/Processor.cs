@@ -305,7 +305,7 @@ namespace Flower.Processing
         private IEnumerable<IActivity> Compile(Process process)
         {
             var builder = new ProcessBuilder(process, _settings.EmitBreakpoints);
-            process.DefineProcess(builder);
+            ((IProcessDefinition)process).DefineProcess(builder);
             builder.CheckEndState();
             return builder.Activities;
         }
@@ -410,12 +410,12 @@ namespace Flower.Processing
             // the directory instead. Any other exception type is passed on to the caller.
             try
             {
-                stateId = _stateService.Save(_pid, _state.ToBlob(BlobFormat.WcfBinary, true), isKeyState);
+                stateId = _stateService.Save(_pid, _state.ToBlob(BlobFormat.BinXml, true), isKeyState);
             }
             catch(WcfClientException ex)
             {
                 Log.Warning(string.Format("Failed to save the state via the state service '{0}'. Saving to the directory.", ex.InnerException.Message));
-                stateId = _passThroughStateService.Save(_pid, _state.ToBlob(BlobFormat.WcfBinary, true), isKeyState);
+                stateId = _passThroughStateService.Save(_pid, _state.ToBlob(BlobFormat.BinXml, true), isKeyState);
             }
             
             Log.Trace(() => string.Format("State {0} saved.", stateId));
@@ -442,6 +442,11 @@ namespace Flower.Processing
                         _stateService.MarkLatestStateAsFinalState(_pid);
                     }
 
+                    if (interruption is Finish)
+                    {
+                        break;
+                    }
+
                     if (interruption != null)
                     {
                         return interruption;
@@ -454,8 +459,9 @@ namespace Flower.Processing
                 }
             }
 
-            // Reached only when the loop ends without an interruption, so the last saved state is
-            // marked final before reporting Finish.
+            // Reached when the loop ends or on Finish, so the last state is saved and marked final
+            // before reporting Finish.
+            SaveState(false);
             _stateService.MarkLatestStateAsFinalState(_pid);
             return Finish.Instance;
         }
@@ -473,9 +479,11 @@ namespace Flower.Processing
                     var interruption = NextActivity.Do(this);
 
                     // The finish check runs before the interruption check, so an interruption
-                    // returned by the last activity is replaced by Finish.
-                    if (IsFinished)
+                    // returned by the last activity is replaced by Finish. The last state is saved
+                    // and marked final.
+                    if (IsFinished || interruption is Finish)
                     {
+                        SaveState(false);
                         _stateService.MarkLatestStateAsFinalState(_pid);
                         return Finish.Instance;
                     }

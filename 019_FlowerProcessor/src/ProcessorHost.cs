@@ -40,8 +40,8 @@ namespace Flower.Processor
 		};
 		private readonly ObjectPool<LoadAndExecuteProcessCommand> _loadAndExecuteProcessCommandPool =
 			new ObjectPool<LoadAndExecuteProcessCommand>(
-				removeFromPoolAction: null,
-				returnToPoolAction: cmd =>
+				init: null,
+				cleanup: cmd =>
 				{
 					cmd.Pid = null;
 				});
@@ -137,7 +137,7 @@ namespace Flower.Processor
 
 			_nonBlockingProcessor = new MultiActor<ProcessorHost, Command>(
 				_settings.NonBlockingThreadsCount,
-				i => new Actor<ProcessorHost, Command>(this, new ConcurrentQueue<Command>(), actionTimeout: _settings.NonBlockingActivityTimeout));
+				i => new Actor<ProcessorHost, Command>(this, new ConcurrentQueue<Command>(), processingTimeout: _settings.NonBlockingActivityTimeout));
 
 			_blockingProcessor.Error += (sender, args) =>
 			{

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Transactions;
 using Flower.Actors;
 using Flower.Client;
-using Flower.Client.Script;
 using Flower.Directory.Util;
 using Flower.Logging;
 using Flower.Processing;
@@ -24,6 +23,7 @@ using Flower.Services.Clients;
 using Flower.Services.Data;
 using Flower.Workflow;
 using Process=Flower.Services.Data.Process;
+using SortOrder = Flower.Services.Data.SortOrder;
 
 namespace Flower.Processor
 {
@@ -680,8 +680,8 @@ namespace Flower.Processor
 					{
 						// Always reads from offset 0. This relies on taken processes leaving the
 						// pending folder once their status is changed to Running.
-						batch = _flowerClient.Directory.GetChildren(_pendingFolderPath, DirectoryEntryTypes.Process, SortProperty.None,
-						                                            SortOrder.None, 0, PROCESSES_CHECK_BATCH_SIZE);
+						batch = _flowerClient.Directory.GetChildren(_pendingFolderPath, DirectoryEntryTypes.Process, SortProperty.Default,
+						                                            SortOrder.Asc, 0, PROCESSES_CHECK_BATCH_SIZE);
 						pendingProcesses.Clear();
 						foreach (Process p in batch)
 						{
@@ -883,7 +883,7 @@ namespace Flower.Processor
 					                                    parentDomain.BaseDirectory, 
 				                                        parentDomain.RelativeSearchPath,
 					                                    false);
-					processorHost = (IProcessorHost) domain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName,
+					processorHost = (IProcessorHost) domain.CreateInstanceAndUnwrap(System.Reflection.Assembly.GetExecutingAssembly().FullName,
 					                                                                typeof (ProcessorHost).FullName ??
 					                                                                typeof (ProcessorHost).Name);
 					// Without a sponsor, the remote proxy's lease could expire and later calls
@@ -1001,8 +1001,8 @@ namespace Flower.Processor
 				TransactionHelper.Scope(IsolationLevel.ReadCommitted, TimeSpan.FromSeconds(30), () => runningProcesses.AddRange(
 				                                                              _flowerClient.Directory.GetChildren(_runningFolderPath,
 				                                                                                                  DirectoryEntryTypes.Process,
-				                                                                                                  SortProperty.None,
-				                                                                                                  SortOrder.None, offset, limit)));
+				                                                                                                  SortProperty.Default,
+				                                                                                                  SortOrder.Asc, offset, limit)));
 				// GetChildren is given an end position here, not a page size. The first read
 				// covers 0 to 100, the next 100 to 200.
 				offset = limit;
@@ -1028,8 +1028,8 @@ namespace Flower.Processor
 			{
 				batch = TransactionHelper.Scope(IsolationLevel.ReadCommitted, TimeSpan.FromSeconds(30), () =>
 				                               _flowerClient.Directory.GetChildren(_waitingFolderPath,
-				                                                                   DirectoryEntryTypes.Process, SortProperty.None,
-				                                                                   SortOrder.None, offset,
+				                                                                   DirectoryEntryTypes.Process, SortProperty.Default,
+				                                                                   SortOrder.Asc, offset,
 				                                                                   offset + PROCESSES_CHECK_BATCH_SIZE));
 				foreach (Process process in batch)
 				{
@@ -1083,6 +1083,8 @@ namespace Flower.Processor
 			} finally {
 				_suspentionsLock.ExitWriteLock();
 			}
+			// A suspended process frees its slot as a waiting one does; MarkRunning takes it again on resume.
+			MarkWaiting(pid);
 		}
 		
 		/// <summary>

@@ -176,7 +176,7 @@ namespace Flower.Security
             // the lookup.
             if (_rolesLoadingFailure)
             {
-                throw new FaultException<DirectoryFault>(new DirectoryFault {Code = DirectoryFaultCode.Unknown},
+                throw new FaultException<DirectoryFault>(new DirectoryFault {Code = DirectoryFaultCode.ServerError},
                     "Authorization failed.");
             }
             _lock.EnterReadLock();
@@ -206,7 +206,7 @@ namespace Flower.Security
                 roles =
                     TransactionHelper.Scope(IsolationLevel.ReadCommitted, TimeSpan.FromSeconds(30),
                         () =>
-                            _directory.GetChildren(basePath, DirectoryEntryTypes.Role, SortProperty.Path, SortOrder.Ascending, 0L,
+                            _directory.GetChildren(basePath, DirectoryEntryTypes.Role, SortProperty.Name, SortOrder.Asc, 0L,
                                 long.MaxValue));
             }
             var nestedRoles = new RoleContainer[roles.Count];

@@ -13,6 +13,8 @@ namespace Flower.Services.Data
         [EnumMember]
         BinXml,
         [EnumMember]
-        GZipXml
+        GZipXml,
+        [EnumMember]
+        Json
     }
 }

@@ -223,7 +223,7 @@ namespace Flower.Services.Host
 				// The domain shares the base directory and probing path, so it loads the same
 				// assemblies.
 				var appDomain = AppDomain.CreateDomain(configurationPath, null, currentAppDomain.BaseDirectory, currentAppDomain.RelativeSearchPath, false);
-				var manager = (IServiceHostManager)appDomain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(ServiceHostManager).FullName ?? typeof(ServiceHostManager).Name);
+				var manager = (IServiceHostManager)appDomain.CreateInstanceAndUnwrap(System.Reflection.Assembly.GetExecutingAssembly().FullName, typeof(ServiceHostManager).FullName ?? typeof(ServiceHostManager).Name);
 				_sponsor.Register((MarshalByRefObject)manager);
 				appDomain.UnhandledException += OnUnhandledServiceException;
 				// A host that reports it did not start has its domain unloaded at once and is not
@@ -251,7 +251,7 @@ namespace Flower.Services.Host
 			if (_queueService != null)
 			{
 				Log.Trace("Stopping the queue service.");
-				_queueServiceHost.Close();
+				CloseHost(_queueServiceHost);
 				var disposable = _queueService as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -260,7 +260,7 @@ namespace Flower.Services.Host
 			if (_stateService != null)
 			{
 				Log.Trace("Stopping the state service.");
-				_stateServiceHost.Close();
+				CloseHost(_stateServiceHost);
 				var disposable = _stateService as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -269,7 +269,7 @@ namespace Flower.Services.Host
 			if (_directory != null)
 			{
 				Log.Trace("Stopping the directory service.");
-				_directoryServiceHost.Close();
+				CloseHost(_directoryServiceHost);
 				var disposable = _directory as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -278,6 +278,17 @@ namespace Flower.Services.Host
 			if (_serviceHosts != null) _serviceHosts.AsParallel().ForAll(StopServiceHost);
 
 			Log.Info("Service stopped.");
+		}
+
+		/// <summary>
+		/// A host that failed to be created or opened in DoStart is skipped or aborted, so the
+		/// other services are still stopped.
+		/// </summary>
+		private static void CloseHost(System.ServiceModel.ServiceHost host)
+		{
+			if (host == null) return;
+			if (host.State == CommunicationState.Opened) host.Close();
+			else host.Abort();
 		}
 
 		private void StopServiceHost(ServiceHostInfo serviceHost)
@@ -357,7 +368,7 @@ namespace Flower.Services.Host
 			// The override covers only the listing; it is disposed before any processor is
 			// contacted.
 			using (new AuthorizationOverride("Administrator"))
-				processors = _directory.GetChildren("/Processors", DirectoryEntryTypes.Processor, SortProperty.None, SortOrder.None, 0, long.MaxValue);
+				processors = _directory.GetChildren("/Processors", DirectoryEntryTypes.Processor, SortProperty.Default, SortOrder.Asc, 0, long.MaxValue);
 			// Entries that are not Processor are skipped. A failing processor is logged and does
 			// not stop the others.
 			processors.OfType<Processor>().AsParallel().ForAll(processor =>
@@ -365,7 +376,7 @@ namespace Flower.Services.Host
 				IProcessor iprocessor;
 				try
 				{
-					iprocessor = processor.GetService<IProcessor>("processor");
+					iprocessor = DirectoryUtil.GetService<IProcessor>(processor, "processor");
 				}
 				catch (Exception ex)
 				{

@@ -408,7 +408,7 @@ namespace Flower.SqlServer.Directory
 			}
 			catch (Exception)
 			{
-				throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.BadPath },
+				throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.InvalidIdFormat },
 					"Invalid id format");
 			}
 
@@ -427,7 +427,7 @@ namespace Flower.SqlServer.Directory
 					if (path == null)
 					{
 						throw new FaultException<DirectoryFault>(
-							new DirectoryFault {Code = DirectoryFaultCode.NotFound},
+							new DirectoryFault {Code = DirectoryFaultCode.EntryNotFound},
 							"Entry with the specified id doesn't exist.");
 					}
 
@@ -583,7 +583,7 @@ namespace Flower.SqlServer.Directory
 
 					if (aclLoadingException != null)
 					{
-						throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.AclLoadingFailed }); 
+						throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.ServerError }); 
 					}
 
 					return directoryEntry;
@@ -712,14 +712,13 @@ namespace Flower.SqlServer.Directory
 						// The follow-up data queries run in parallel with each other and with the
 						// ACL query below, all on this one connection. They share the ambient
 						// transaction because it is captured before the tasks start.
-						specificFieldsReader = new SpecificFieldsReader();
 						foreach (var kvp in typeIdMap)
 						{
 							var entryTypeName = kvp.Key.ToString();
 							var ids = kvp.Value;
 							// Folders have no specific data. Roles need their users and get a
-							// separate branch. A Workflow takes the first branch, so its "else if"
-							// below never runs for it.
+							// separate branch. A Workflow takes the first branch for its data and
+							// the separate "if" below for its preferred processors.
 							if (kvp.Key != DirectoryEntryTypes.Folder && kvp.Key != DirectoryEntryTypes.Role)
 							{
 								tasks.Add(Task.Factory.StartNew(() =>
@@ -739,8 +738,9 @@ namespace Flower.SqlServer.Directory
 
 											// ReadApplyData matches each row to its entry by
 											// "#"+DirectoryEntryId. An entry with no data row
-											// keeps its type-specific fields unset.
-											readSpecificCommand.ExecuteReaderWithAction(rdr => ReadApplyData(specificFieldsReader, children, rdr));
+											// keeps its type-specific fields unset. Each row gets its
+											// own reader, since the tasks run in parallel.
+											readSpecificCommand.ExecuteReaderWithAction(rdr => ReadApplyData(new SpecificFieldsReader(), children, rdr));
 										}
 									}
 									catch (Exception ex)
@@ -782,7 +782,7 @@ namespace Flower.SqlServer.Directory
 									}
 								}));
 							}
-							else if (kvp.Key == DirectoryEntryTypes.Workflow)
+							if (kvp.Key == DirectoryEntryTypes.Workflow)
 							{
 								tasks.Add(Task.Factory.StartNew(() =>
 								{
@@ -898,7 +898,7 @@ namespace Flower.SqlServer.Directory
 
 				if (aclLoadingException != null)
 				{
-					throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.AclLoadingFailed });
+					throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.ServerError });
 				}
 
 				return children;
@@ -1086,10 +1086,10 @@ namespace Flower.SqlServer.Directory
 						{
 							case 1:
 								throw new FaultException<DirectoryFault>(
-									new DirectoryFault {Code = DirectoryFaultCode.NotFound},
+									new DirectoryFault {Code = DirectoryFaultCode.EntryNotFound},
 									string.Format("Parent entry {0} doesn't exist.", parent));
 							case 2:
-								throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.NotFound },
+								throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.EntryNotFound },
 									string.Format("Entry {0} doesn't exist.", entry.Id));
 							case 3:
 								throw new FaultException<DirectoryFault>(
@@ -1098,7 +1098,7 @@ namespace Flower.SqlServer.Directory
 									);
 							case 4:
 								throw new FaultException<DirectoryFault>(new DirectoryFault 
-								{Code = DirectoryFaultCode.NameConflict},
+								{Code = DirectoryFaultCode.NameCollision},
 									string.Format("Parent entry {0} already contains an entry with the name {1}.", parent, entry.Name)
 									);
 							default:
@@ -1152,13 +1152,13 @@ namespace Flower.SqlServer.Directory
 						switch (ex.Result)
 						{
 							case 1:
-								throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.NotFound },
+								throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.EntryNotFound },
 									"Entry with the specified id or path doesn't exist.");
 							case 2:
 								throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.AccessDenied },
 									"You have no permission to perform the operation.");
 							case 3:
-								throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.NameConflict }, 
+								throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.NameCollision }, 
 									"Parent entry already contains an entry with the same name.");
 							default:
 								throw;

@@ -238,8 +238,8 @@ namespace Flower.SqlServer.QueueService
                     messages.AddRange(command
                         .SetText("dbo.GetMessagesByRecipient")
                         .AddParameter("@Recipients", recipients)
-                        .AddParameter<DateTime?>("@Start", null)
-                        .AddParameter<DateTime?>("@End", null)
+                        .AddParameter("@Start", (DateTime?)null)
+                        .AddParameter("@End", (DateTime?)null)
                         .ExecuteReader(MapQueueServiceMessage));
                 }
 

@@ -520,11 +520,11 @@ namespace Flower.StateService
                             {
                             // An existing entry means this state was already written, for example
                             // by an earlier attempt or a repeated mark, so this counts as success.
-                            case DirectoryFaultCode.EntryExists:
+                            case DirectoryFaultCode.NameCollision:
                                 break;
                             // A missing directory entry is not retried either. Propagation just
                             // goes on with the final-state cleanup.
-                            case DirectoryFaultCode.DirectoryEntryNotFound:
+                            case DirectoryFaultCode.EntryNotFound:
                                 break;
                             default:
                                 throw;

@@ -21,7 +21,8 @@ namespace Flower.Workflow
     {
         TextXml = 0,
         BinXml = 1,
-        GZipXml = 2
+        GZipXml = 2,
+        Json = 3
     }
 
     public enum MessageProperty

@@ -39,7 +39,7 @@ namespace Sample.Workflows
             // Every run of this process throws from the invoked action, so the process never
             // reaches a normal end. The invoke target is null, and the lambda ignores the service
             // argument it is given.
-            process.Invoke<object>(null, (_, svc) => { throw new Exception("Test exception."); });
+            process.Invoke<object>((object)null, (_, svc) => { throw new Exception("Test exception."); });
         }
     }
 }

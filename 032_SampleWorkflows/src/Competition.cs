@@ -74,7 +74,7 @@ namespace Sample.Workflows
         {
             // The parent seeds Counter with 0, starts CompetitorsCount children and then joins
             // every child. Each child runs IterationsCount times. Each time, it takes the lock,
-            // reads the single smallest Counter value, writes back that value plus 1, and unlocks.
+            // reads the one Counter message, writes back that value plus 1, and unlocks.
             // Because the lock is held around the read and the write, they do not interleave
             // between children. If the lock keeps them serialized, 3 children with 5 iterations
             // each leave Counter at 15. The same field _i drives each loop in turn, and each loop
@@ -98,7 +98,7 @@ namespace Sample.Workflows
             .Else()
                 .For(c => this._i = 0, _ => this._i < this._request.IterationsCount, c => this._i++)
                     .Lock(_ => new[] { $"/Sets/Local/{this._request.ParentId}/Lock" }, ctx => ctx.Pid, _ => true)
-                        .ForEach<int>(_ => $"/Sets/Local/{this._request.ParentId}/Counter", _ => MessageProperty.Value, _ => SortOrder.Ascending, _ => 1, _ => false, (i, c) => this._c = c)
+                        .ForEach<int>(_ => $"/Sets/Local/{this._request.ParentId}/Counter", _ => MessageProperty.Default, _ => SortOrder.Asc, _ => 1, _ => false, (i, c) => this._c = c)
                             .UpdateCurrent<int>(_ => null, _ => this._c + 1, _ => MessageFormat.Json)
                         .End()
                         .Unlock(_ => new[] { $"/Sets/Local/{this._request.ParentId}/Lock" }, ctx => ctx.Pid)

@@ -46,13 +46,13 @@ namespace Sample.Workflows {
 
         /// <summary>
         /// Only leaf instances (Depth 0 or less) run the echo payload; inner instances just fork
-        /// and join. An Action other than Echo or EchoAsync does nothing.
+        /// and join. An Action other than Invoke or ExecAsync does nothing.
         /// </summary>
         public void DefineProcess(IProcessBuilder process) {
             process.If(_ => _request.Depth > 0).
                 Begin("Fork").
                 For(c => _i = 0, _ => _i < _request.Factor, c => _i++).
-                StartProcess<ForkBombRequest, object>(_ => "Tests/ForkBomb", _ => new ForkBombRequest { Factor=_request.Factor, Depth=_request.Depth - 1 }, (c,pid, res) => _pids.Add(pid)).
+                StartProcess<ForkBombRequest, object>(_ => "Tests/ForkBomb", _ => new ForkBombRequest { Factor=_request.Factor, Depth=_request.Depth - 1, Action=_request.Action }, (c,pid, res) => _pids.Add(pid)).
                 End().
                 End().
                 Begin("Join").
@@ -62,9 +62,9 @@ namespace Sample.Workflows {
                 End().
             Else().
                 Begin("Payload").
-                    If(_ => _request.Action == Sample.DataContracts.Action.Echo).
+                    If(_ => _request.Action == PayloadAction.Invoke).
                         Invoke<IEchoAsync>(_echoService, (c, svc) => _echoResult = svc.Echo("Echo")).
-                    ElseIf(_ => _request.Action == Sample.DataContracts.Action.EchoAsync).
+                    ElseIf(_ => _request.Action == PayloadAction.ExecAsync).
                         ExecAsync(async c => _echoResult = await _echoService.EchoAsync("Echo")).
                     End().
                 End().

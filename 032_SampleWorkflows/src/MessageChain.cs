@@ -50,7 +50,7 @@ namespace Sample.Workflows {
                     Dequeue<int>(_ => String.Format("/Sets/Local/{0}/Retval", _pids[_i]), (c,msg) => { ; }).
                 End().
             End().
-            Enqueue<int>(_ => "Retval", _ => 0, _ => MessageFormat.Payload);
+            Enqueue<int>(_ => "Retval", _ => 0, _ => MessageFormat.Json);
         }
     }
 }

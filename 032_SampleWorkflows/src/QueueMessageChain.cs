@@ -47,7 +47,7 @@ namespace Sample.Workflows {
                     Dequeue<int>(_ => _pids[_i], (c, msg) => { ; }).
                 End().
             End().
-            Enqueue<int>(_ => 0, _ => MessageFormat.Payload);
+            Enqueue<int>(_ => 0, _ => MessageFormat.Json);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Flower.Directory.Host.Default.Advices
                     }
 
                     // A non-empty string that is not a valid id is also reported with the
-                    // ArgumentNull code and the "is null" message.
+                    // InvalidArgument code and the "is null" message.
                     if (!DirectoryUtil.IsId(id))
                     {
                         ThrowArgumentNull("id");
@@ -244,16 +244,16 @@ namespace Flower.Directory.Host.Default.Advices
         private static void ThrowArgumentNull(string argName)
         {
             throw new FaultException<DirectoryFault>(
-                new DirectoryFault {Code = DirectoryFaultCode.ArgumentNull},
+                new DirectoryFault {Code = DirectoryFaultCode.InvalidArgument},
                 string.Format("Argument {0} is null.", argName));
         }
 
         private static void ThrowInvalidArgument(string reason)
         {
-            // This uses the ArgumentNull code as well, so callers tell the two kinds apart only by
-            // the message text.
+            // This uses the same InvalidArgument code as ThrowArgumentNull, so callers tell the two
+            // kinds apart only by the message text.
             throw new FaultException<DirectoryFault>(
-                new DirectoryFault {Code = DirectoryFaultCode.ArgumentNull},
+                new DirectoryFault {Code = DirectoryFaultCode.InvalidArgument},
                 reason);
         }
 

@@ -23,7 +23,7 @@ namespace Flower.Directory.Host.Default.Advices
                 Log.Error("Exception wrapped.", ex);
 
                 throw new FaultException<DirectoryFault>(
-                    new DirectoryFault {Code = DirectoryFaultCode.Internal},
+                    new DirectoryFault {Code = DirectoryFaultCode.ServerError},
                     "Unexpected server error occured");
             }
         }

@@ -205,11 +205,11 @@ namespace Flower.Directory.Host.Default.Advices
                         _dispatcher.ProcessStatusChanged(ParseProcessStatus(status), name);
                     }
                 }
-                else if (path.StartsWith("/Workflows/"))
+                else if ((path + "/").StartsWith("/Workflows/"))
                 {
-                    // Path and name are joined as given, so a path ending in "/" like
-                    // "/Workflows/" plus "Flow1" yields "/Workflows/Flow1".
-                    _dispatcher.RefreshWorkflow(path + entry.Name);
+                    // Path and name are joined with one "/", so "/Workflows" or "/Workflows/"
+                    // plus "Flow1" yields "/Workflows/Flow1".
+                    _dispatcher.RefreshWorkflow(path.TrimEnd('/') + "/" + entry.Name);
                 }
             }
         }
@@ -263,7 +263,6 @@ namespace Flower.Directory.Host.Default.Advices
                 case "Waiting": return ProcessStatus.Waiting;
                 case "Finished": return ProcessStatus.Finished;
                 case "Broken": return ProcessStatus.Broken;
-                case "Migrated": return ProcessStatus.Migrated;
                 default: throw new ArgumentException(string.Format("Unknown process status {0}.", status), "status");
             }
 

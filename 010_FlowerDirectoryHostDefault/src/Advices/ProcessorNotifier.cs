@@ -234,7 +234,7 @@ namespace Flower.Directory.Host.Default.Advices
             using (new AuthorizationOverride("Administrator"))
             {
                 return _directory
-                    .GetChildren("/Processors", DirectoryEntryTypes.Processor, SortProperty.None, SortOrder.Asc, 0, long.MaxValue)
+                    .GetChildren("/Processors", DirectoryEntryTypes.Processor, SortProperty.Default, SortOrder.Asc, 0, long.MaxValue)
                     .Select(processorEntry => ProcessorEntryToProcessorInfo((Processor)processorEntry))
                     .ToList();
             }

@@ -41,7 +41,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         /// Falls back to this constructor's own prototype when none is given.
         /// </summary>
         [JSConstructorFunction]
-        public AssemblyObject Create(ObjectInstance prototype)
+        public AssemblyObject Create(ObjectInstance prototype = null)
         {
             return new AssemblyObject(prototype ?? this.InstancePrototype);
         }

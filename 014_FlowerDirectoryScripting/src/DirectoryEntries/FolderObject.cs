@@ -42,7 +42,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         /// Falls back to this constructor's own prototype when none is given.
         /// </summary>
         [JSConstructorFunction]
-        public FolderObject Create(ObjectInstance prototype)
+        public FolderObject Create(ObjectInstance prototype = null)
         {
             return new FolderObject(prototype ?? this.InstancePrototype);
         }

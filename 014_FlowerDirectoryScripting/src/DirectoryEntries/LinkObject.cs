@@ -59,7 +59,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         /// Falls back to this constructor's own prototype when none is given.
         /// </summary>
         [JSConstructorFunction]
-        public LinkObject Create(ObjectInstance prototype)
+        public LinkObject Create(ObjectInstance prototype = null)
         {
             return new LinkObject(prototype ?? this.InstancePrototype);
         }

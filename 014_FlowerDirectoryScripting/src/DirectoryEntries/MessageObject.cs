@@ -58,7 +58,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         /// Falls back to this constructor's own prototype when none is given.
         /// </summary>
         [JSConstructorFunction]
-        public MessageObject Create(ObjectInstance prototype)
+        public MessageObject Create(ObjectInstance prototype = null)
         {
             return new MessageObject(prototype ?? this.InstancePrototype);
         }

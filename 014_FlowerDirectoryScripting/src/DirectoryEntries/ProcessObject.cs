@@ -59,7 +59,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         /// Falls back to this constructor's own prototype when none is given.
         /// </summary>
         [JSConstructorFunction]
-        public ProcessObject Create(ObjectInstance prototype)
+        public ProcessObject Create(ObjectInstance prototype = null)
         {
             return new ProcessObject(prototype ?? this.InstancePrototype);
         }

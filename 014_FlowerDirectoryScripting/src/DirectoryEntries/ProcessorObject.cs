@@ -70,7 +70,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         }
 
         [JSConstructorFunction]
-        public ProcessorObject Create(ObjectInstance prototype)
+        public ProcessorObject Create(ObjectInstance prototype = null)
         {
             // A null prototype falls back to this constructor's instance prototype.
             return new ProcessorObject(prototype ?? this.InstancePrototype);

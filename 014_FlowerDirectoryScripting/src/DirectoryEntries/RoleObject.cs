@@ -44,7 +44,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries {
     public RoleObjectConstructor(ScriptEngine engine): base(engine.Function.InstancePrototype, "Role", engine.Object.InstancePrototype) {}
 
     [JSConstructorFunction]
-    public RoleObject Create(ObjectInstance prototype) {
+    public RoleObject Create(ObjectInstance prototype = null) {
       // Falls back to the constructor's own prototype when the script passes none.
       return new RoleObject(prototype ?? InstancePrototype);
     }

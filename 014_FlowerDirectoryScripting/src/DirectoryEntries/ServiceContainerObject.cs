@@ -70,7 +70,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         }
 
         [JSConstructorFunction]
-        public ServiceContainerObject Create(ObjectInstance prototype)
+        public ServiceContainerObject Create(ObjectInstance prototype = null)
         {
             return new ServiceContainerObject(prototype ?? this.InstancePrototype);
         }

@@ -74,7 +74,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         }
 
         [JSConstructorFunction]
-        public SetObject Create(ObjectInstance prototype)
+        public SetObject Create(ObjectInstance prototype = null)
         {
             return new SetObject(prototype ?? this.InstancePrototype);
         }

@@ -68,7 +68,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         }
 
         [JSConstructorFunction]
-        public StateObject Create(ObjectInstance prototype)
+        public StateObject Create(ObjectInstance prototype = null)
         {
             return new StateObject(prototype ?? this.InstancePrototype);
         }

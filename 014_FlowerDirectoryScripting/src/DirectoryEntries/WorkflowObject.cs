@@ -73,7 +73,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         }
 
         [JSConstructorFunction]
-        public WorkflowObject Create(ObjectInstance prototype)
+        public WorkflowObject Create(ObjectInstance prototype = null)
         {
             return new WorkflowObject(prototype ?? this.InstancePrototype);
         }

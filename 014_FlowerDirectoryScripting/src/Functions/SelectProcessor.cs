@@ -23,7 +23,7 @@ namespace Flower.Directory.Scripting.Functions {
       try {
         var dirObj = base.Engine.GetGlobalValue("$dir") as DirectoryObject;
         if (dirObj == null) {
-          throw new JavaScriptException(Engine, "Error", "The directory is not set.");
+          throw new JavaScriptException(ErrorType.Error, "The directory is not set.");
         }
 
         var dir = dirObj.Directory;
@@ -33,7 +33,7 @@ namespace Flower.Directory.Scripting.Functions {
         throw;
       }
       catch (Exception ex) {
-        throw new JavaScriptException(Engine, "Error", ex.Message, ex);
+        throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
       }
     }
 
@@ -41,11 +41,11 @@ namespace Flower.Directory.Scripting.Functions {
       var holder = dir as IProcessesDispatcherHolder;
       IProcessesDispatcher dispatcher;
 
-      // Without a dispatcher, falls back to the first active processor folder, or null when none
+      // Without a dispatcher, falls back to the first active processor link, or null when none
       // is active.
       if (holder == null || (dispatcher = holder.ProcessesDispatcher) == null) {
         var list = dir.GetChildrenInfo(
-          "/Processors/Active", DirectoryEntryTypes.Folder, SortProperty.None, SortOrder.None, 0, 1);
+          "/Processors/Active", DirectoryEntryTypes.Link, SortProperty.Default, SortOrder.Asc, 0, 1);
 
         if (list.Count <= 0) {
           return null;

@@ -9,8 +9,8 @@ using Flower.Services;
 
 namespace Flower.Directory.Scripting.Functions {
   /// <summary>
-  /// Exposed to scripts as __startProcess; returns an object whose pid and processorName are both
-  /// null when no processor or its folders are found.
+  /// Exposed to scripts as __startProcess and to callers as @StartProcess; gives pid and
+  /// processorName, both null when no processor or its folders are found.
   /// </summary>
   internal class StartProcess : ClrFunction {
     public StartProcess(ScriptEngine engine)
@@ -23,24 +23,39 @@ namespace Flower.Directory.Scripting.Functions {
       try {
         var dirObj = base.Engine.GetGlobalValue("$dir") as DirectoryObject;
         if (dirObj == null) {
-          throw new JavaScriptException(Engine, "Error", "The directory is not set.");
+          throw new JavaScriptException(ErrorType.Error, "The directory is not set.");
         }
 
         var processObj = newProcess as ProcessObject;
         if (processObj == null) {
-          throw new JavaScriptException(Engine, "Error", "The newProcess argument is not ProcessObject.");
+          throw new JavaScriptException(ErrorType.Error, "The newProcess argument is not ProcessObject.");
         }
 
         var stateObj = initialState as StateObject;
         if (stateObj == null) {
-          throw new JavaScriptException(Engine, "Error", "The initialState argument is not StateObject.");
+          throw new JavaScriptException(ErrorType.Error, "The initialState argument is not StateObject.");
         }
 
-        var dir = dirObj.Directory;
+        var sets = localSets as ArrayInstance;
+        var result = Exec(dirObj.Directory, workflow, (Process)processObj.Entry, (State)stateObj.Entry,
+          sets == null ? null : sets.ElementValues.OfType<SetObject>().Select(setObj => setObj.Entry).ToList());
+
+        return MakeReturnObject((string)result["pid"], (string)result["processorName"]);
+      }
+      catch (JavaScriptException) {
+        throw;
+      }
+      catch (Exception ex) {
+        throw new JavaScriptException(ErrorType.Error, ex.Message, ex);
+      }
+    }
+
+    [ClrScript]
+    public static Dictionary<string, Object> Exec(IDirectory dir, string workflow, Process newProcess, State initialState, IList<DirectoryEntry> localSets) {
         var processorName = SelectProcessor.Select(dir, workflow);
 
         if (processorName == null) {
-          return MakeReturnObject(null, null);
+          return MakeResult(null, null);
         }
 
         var pendingPath = "/Processors/" + processorName + "/Pending";
@@ -48,7 +63,7 @@ namespace Flower.Directory.Scripting.Functions {
         var processorInfo = dir.GetInfo("/Processors/" + processorName + "/Running");
 
         if (pendingInfo == null || processorInfo == null) {
-          return MakeReturnObject(null, null);
+          return MakeResult(null, null);
         }
 
         var waiterAcl = pendingInfo.AccessControlList;
@@ -56,17 +71,17 @@ namespace Flower.Directory.Scripting.Functions {
         var newStateAcl = new List<AccessControlEntry>();
         var adminRoles = new List<string>();
 
-        // Only roles with Membership on the processor's Running folder get full access to the new
+        // Only roles with CreateChildren on the processor's Running folder get full access to the new
         // process, read access to its state, and write access to local sets.
         foreach (var acl in processorInfo.AccessControlList) {
-          if (acl.Permission.HasFlag(Permission.Membership)) {
-            newProcessAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Membership | Permission.Read | Permission.Write });
+          if (acl.Permission.HasFlag(Permission.CreateChildren)) {
+            newProcessAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.CreateChildren | Permission.Read | Permission.Write });
             newStateAcl .Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
             adminRoles.Add(acl.Role);
           }
         }
 
-        var proc = (Process)processObj.Entry;
+        var proc = newProcess;
         // An access list supplied by the script wins; the derived one is used only when it is
         // empty.
         if (proc.AccessControlList.Count == 0) {
@@ -75,7 +90,7 @@ namespace Flower.Directory.Scripting.Functions {
         // The saved path identifies the process and is the parent of its state and Waiters folder.
         var path = dir.Save(pendingPath, proc);
 
-        var state = (State)stateObj.Entry;
+        var state = initialState;
         if (state.AccessControlList.Count == 0) {
           state.AccessControlList = newStateAcl;
         }
@@ -93,14 +108,12 @@ namespace Flower.Directory.Scripting.Functions {
           Target = path
         });
 
-        var sets = localSets as ArrayInstance;
-        if (sets != null) {
+        if (localSets != null) {
           var prefix = "/Sets/Local/" + path;
 
-          for (var i = 0; i < sets.Length; i++) {
-            var setObj = sets[i] as SetObject;
-            if (setObj != null) {
-              var set = (Set)setObj.Entry;
+          for (var i = 0; i < localSets.Count; i++) {
+            var set = localSets[i] as Set;
+            if (set != null) {
               // Sets with no access list copy the Pending folder's entries, adding Write for
               // processor member roles.
               if (set.AccessControlList.Count == 0) {
@@ -123,14 +136,11 @@ namespace Flower.Directory.Scripting.Functions {
           }
         }
 
-        return MakeReturnObject(path, processorName);
-      }
-      catch (JavaScriptException) {
-        throw;
-      }
-      catch (Exception ex) {
-        throw new JavaScriptException(Engine, "Error", ex.Message, ex);
-      }
+        return MakeResult(path, processorName);
+    }
+
+    private static Dictionary<string, Object> MakeResult(string pid, string processorName) {
+      return new Dictionary<string, Object> { { "pid", pid }, { "processorName", processorName } };
     }
 
     private ObjectInstance MakeReturnObject(string pid, string processorName) {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Flower.Services.Data;
 using Flower.Workflow;
+using SortOrder = Flower.Workflow.SortOrder;
 
 namespace Flower.Processing.Activities
 {
@@ -440,7 +441,7 @@ namespace Flower.Processing.Activities
                             Id = msg.Id, 
                             Name = msg.Name, 
                             Data = msg.Data != null ? msg.Data.Data : null, 
-                            DataFormat = (int)(msg.Data != null ? msg.Data.Format : BlobFormat.Binary)
+                            DataFormat = (int)(msg.Data != null ? msg.Data.Format : BlobFormat.BinXml)
                         };
                 })
                 .ToList();
@@ -992,7 +993,7 @@ namespace Flower.Processing.Activities
                 Data = msg == null ? null : Directory.Util.BlobUtil.ToBlob(msg, Convert(Format(processor)))
             };
 
-            processor.Client.Directory.Save(Subset(processor), m);
+            processor.Client.Directory.Save(Directory.Util.DirectoryUtil.LocalSubsetToGlobal(processor.Pid, Subset(processor)), m);
 
             processor.State.__ActivityPointer += 1;
             return null;

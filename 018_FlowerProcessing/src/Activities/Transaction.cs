@@ -1,4 +1,3 @@
-using Flower.Processing.Operations;
 using System.Transactions;
 
 namespace Flower.Processing.Activities

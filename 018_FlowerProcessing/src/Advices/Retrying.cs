@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using AopAlliance.Intercept;
 using Flower.Client;
-using Flower.Client.Script;
 using Flower.Processing.Interruptions;
 using Flower.Workflow;
 
@@ -31,7 +30,7 @@ namespace Flower.Processing.Advices
             if (invocation.Arguments.Length < 1) return invocation.Proceed();
 
             var flags = invocation.Target as IExecutionFlagsHolder;
-            if (flags != null && flags.ExecutionFlags.HasFlag(ExecutionFlags.DisableRetrying))
+            if (flags != null && flags.ExecutionFlags.HasFlag(ExecutionFlags.DontRetry))
                 return invocation.Proceed();
 
             var processor = invocation.Arguments[0] as Processor;

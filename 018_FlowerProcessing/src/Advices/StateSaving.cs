@@ -17,7 +17,7 @@ namespace Flower.Processing.Advices
             if (processor == null) return invocation.Proceed();
 
             var flags = invocation.Target as IExecutionFlagsHolder;
-            if (flags != null && flags.ExecutionFlags.HasFlag(ExecutionFlags.DisableStateSaving))
+            if (flags != null && flags.ExecutionFlags.HasFlag(ExecutionFlags.DontSave))
                 return invocation.Proceed();
 
             // If the call throws, nothing is saved here, so the last saved state stays in place.

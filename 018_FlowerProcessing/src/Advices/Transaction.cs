@@ -24,7 +24,7 @@ namespace Flower.Processing.Advices
             if (processor == null) return invocation.Proceed();
 
             var flags = invocation.Target as IExecutionFlagsHolder;
-            if (flags != null && flags.ExecutionFlags.HasFlag(ExecutionFlags.DisableTransaction))
+            if (flags != null && flags.ExecutionFlags.HasFlag(ExecutionFlags.NoTransaction))
                 return invocation.Proceed();
 
             var trOptions = new System.Transactions.TransactionOptions

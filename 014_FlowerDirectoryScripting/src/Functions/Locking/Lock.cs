@@ -33,7 +33,7 @@ namespace Flower.Directory.Scripting.Functions.Locking {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
 
@@ -45,7 +45,7 @@ namespace Flower.Directory.Scripting.Functions.Locking {
         // The demand lock serialises callers on the resource, so the read of the queue and the
         // write of the count act as one step.
         Flower.Directory.Util.DemandLock.Acquire(r);
-        var q = dir.GetChildren(r, DirectoryEntryTypes.Message, SortProperty.CreatedOn, SortOrder.Ascending, 0, long.MaxValue);
+        var q = dir.GetChildren(r, DirectoryEntryTypes.Message, SortProperty.CreatedOn, SortOrder.Asc, 0, long.MaxValue);
         var lockAcquired = true;
         // The lock is free only when the queue is empty or the caller already heads it; for
         // example, a holder at count 2 locking again goes to 3.
@@ -62,7 +62,7 @@ namespace Flower.Directory.Scripting.Functions.Locking {
           else {
             // The first holder is added as a message with count 1 through the normal enqueue path,
             // so set capacity and ACL rules apply.
-            Messaging.EnqueueMessage.Exec(dir, r, new Message { Name = owner, Data = (1).ToBlob(), }, pid);
+            Messaging.EnqueueMessage.Exec(dir, r, new Message { Name = owner, Data = (1).ToBlob(BlobFormat.TextXml), }, pid);
           }
         }
         else {

@@ -23,7 +23,7 @@ namespace Flower.Directory.Scripting.Functions.Locking {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
 

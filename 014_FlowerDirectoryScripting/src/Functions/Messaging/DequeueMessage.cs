@@ -22,14 +22,14 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
 
     [ClrScript]
     public static Dictionary<string, Object> Exec(IDirectory dir, string subset, string pid) {
       Flower.Directory.Util.DemandLock.Acquire(subset);
-      var children = dir.GetChildren(subset, Services.Data.DirectoryEntryTypes.Message, Services.Data.SortProperty.CreatedOn, Services.Data.SortOrder.Ascending, 0, 1);
+      var children = dir.GetChildren(subset, Services.Data.DirectoryEntryTypes.Message, Services.Data.SortProperty.CreatedOn, Services.Data.SortOrder.Asc, 0, 1);
       if (children.Count == 0) {
         Wait.Exec(dir, subset, pid, "/GetWaiters");
         return null;

@@ -27,7 +27,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
 
@@ -53,7 +53,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
         Wait.Exec(dir, subset, pid, "/PutWaiters");
         return FalseResult;
       }
-      if (message.AccessControlList == null) {
+      if (message.AccessControlList.Count == 0) {
         // A message without its own ACL inherits one built from the set's ACL.
         message.AccessControlList = SetAclToMessageAcl(q.AccessControlList);
       }
@@ -64,8 +64,8 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
     }
 
     /// <summary>
-    /// Keeps Read, turns Write into Complete and drops roles left with no rights; for example,
-    /// Write alone becomes Complete. A null ACL gives null.
+    /// Keeps Read and Write, drops CreateChildren and drops roles left with no rights; for
+    /// example, CreateChildren alone is dropped. A null ACL gives null.
     /// </summary>
     private static ICollection<AccessControlEntry> SetAclToMessageAcl(ICollection<AccessControlEntry> setAcl) {
       if (setAcl != null) {
@@ -76,9 +76,9 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
             Permission = (acl.Permission & Permission.Read)
           };
           if (acl.Permission.HasFlag(Permission.Write)) {
-            newAcl.Permission |= Permission.Complete;
+            newAcl.Permission |= Permission.Write;
           }
-          if (newAcl.Permission != Permission.None) {
+          if (newAcl.Permission != 0) {
             l.Add(newAcl);
           }
         }

@@ -19,7 +19,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
 

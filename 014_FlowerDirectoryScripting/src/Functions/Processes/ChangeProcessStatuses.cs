@@ -21,7 +21,7 @@ namespace Flower.Directory.Scripting.Functions.Processes {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
 

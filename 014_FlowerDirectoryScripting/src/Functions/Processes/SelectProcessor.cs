@@ -20,7 +20,7 @@ namespace Flower.Directory.Scripting.Functions.Processes {
         throw;
       }
       catch (Exception e) {
-        throw new JavaScriptException(Engine, "Error", e.Message, e);
+        throw new JavaScriptException(ErrorType.Error, e.Message, e);
       }
     }
 
@@ -29,7 +29,7 @@ namespace Flower.Directory.Scripting.Functions.Processes {
       var holder = dir as IProcessesDispatcherHolder;
       var dispatcher = holder == null ? null : holder.ProcessesDispatcher;
       if (dispatcher == null) {
-        var processors = dir.GetChildrenInfo("/Processors/Active", Services.Data.DirectoryEntryTypes.Host, Services.Data.SortProperty.CreatedOn, Services.Data.SortOrder.Ascending, 0, 1);
+        var processors = dir.GetChildrenInfo("/Processors/Active", Services.Data.DirectoryEntryTypes.Link, Services.Data.SortProperty.CreatedOn, Services.Data.SortOrder.Asc, 0, 1);
         if (processors.Count <= 0) {
           return null;
         }

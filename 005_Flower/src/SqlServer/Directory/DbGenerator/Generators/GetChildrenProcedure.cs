@@ -32,12 +32,12 @@ namespace Flower.SqlServer.Directory.DbGenerator.Generators
                     { SortProperty.Name, "[Name]" },
                     { SortProperty.CreatedOn, "[CreatedOn]" },
                     { SortProperty.UpdatedOn, "[UpdatedOn]" },
-                    { SortProperty.Id, "[Id]" }
+                    { SortProperty.Default, "[Id]" }
                 };
 
             FilterNameSuffixes = new[] { string.Empty, "Offset", "OffsetLimit" };
 
-            Assembly assembly = Assembly.GetExecutingAssembly();
+            System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
 
             using (StreamReader reader = new StreamReader(assembly.GetManifestResourceStream("Flower.SqlServer.Directory.DbGenerator.Scripts.GetChildren.sql")))
             {
@@ -117,8 +117,8 @@ namespace Flower.SqlServer.Directory.DbGenerator.Generators
             // The sort is written twice: the sort clause placeholder always, but a trailing ORDER
             // BY only without paging, since the paged wrapper applies its own row filter.
             childrenSelect.Replace("/*--EntryType--*/", entryDefinition != null ? string.Format("AND [Type] = {0}", entryDefinition.DirectoryEntryType) : string.Format("AND [Type] & @Type <> 0"))
-                .Replace("/*--SortClause--*/", string.Format("{0} {1}", SortPropertyToColumnMap[property], order == SortOrder.Ascending ? "ASC" : "DESC"))
-                .Replace("/*--OrderByClause--*/", offsetLimit == 0 ? string.Format("ORDER BY {0} {1}", SortPropertyToColumnMap[property], order == SortOrder.Ascending ? "ASC": "DESC") : string.Empty);
+                .Replace("/*--SortClause--*/", string.Format("{0} {1}", SortPropertyToColumnMap[property], order == SortOrder.Asc ? "ASC" : "DESC"))
+                .Replace("/*--OrderByClause--*/", offsetLimit == 0 ? string.Format("ORDER BY {0} {1}", SortPropertyToColumnMap[property], order == SortOrder.Asc ? "ASC": "DESC") : string.Empty);
 
             string childrenSelectStr = Helper.Tabify(childrenSelect.ToString(), "\t");
 

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Flower.MvcApplication" Language="C#" %>

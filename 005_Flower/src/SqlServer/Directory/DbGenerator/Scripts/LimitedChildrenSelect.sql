@@ -1,0 +1,7 @@
+SELECT *
+FROM
+(
+/*--ChildrenSelect--*/
+) children
+WHERE children.[N] >= @Offset /*--LimitFilter--*/
+ORDER BY children.[N]

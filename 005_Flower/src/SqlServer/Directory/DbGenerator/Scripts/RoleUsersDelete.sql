@@ -1,0 +1,1 @@
+DELETE FROM [dbo].[RoleUser] WHERE [DirectoryEntryId] = @EntryId;

@@ -1,0 +1,2 @@
+		INSERT INTO [dbo].[RoleUser] ([DirectoryEntryId], [UserName])
+		SELECT @NewId, [Value] FROM @Users;

@@ -1,0 +1,2 @@
+		INSERT INTO [dbo].[/*--EntryName--*/] ([DirectoryEntryId], /*--SpecificDataColumns--*/)
+		VALUES (@NewId, /*--SpecificDataValues--*/);

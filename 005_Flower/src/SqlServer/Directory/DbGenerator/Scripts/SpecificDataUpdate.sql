@@ -1,0 +1,3 @@
+		UPDATE [dbo].[/*--EntryName--*/] SET
+/*--SpecificDataSets--*/
+		WHERE [DirectoryEntryId] = @NewId;

@@ -1,0 +1,1 @@
+DELETE FROM [dbo].[/*--EntryName--*/] WHERE [DirectoryEntryId] = @EntryId;

@@ -1,0 +1,1 @@
+DELETE FROM [dbo].[WorkflowPreferredProcessor] WHERE [DirectoryEntryId] = @EntryId;

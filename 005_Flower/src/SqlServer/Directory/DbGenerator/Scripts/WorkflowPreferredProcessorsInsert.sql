@@ -1,0 +1,2 @@
+		INSERT INTO [dbo].[WorkflowPreferredProcessor] ([DirectoryEntryId], [ProcessorName])
+		SELECT @NewId, [Value] FROM @PreferredProcessors;

@@ -1,0 +1,2 @@
+/* Working path shown in the console prompt. */
+var $wd = "/";

@@ -1,0 +1,43 @@
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Threading.Tasks;
+
+using Flower.Services;
+using Sample.ServiceContracts;
+
+namespace Sample.Services {
+    /// <summary>
+    /// The sample Echo service: hosted by the services host from the ServiceHostConfiguration in
+    /// /Services/Samples/Hosts, and answers each message with the message itself.
+    /// </summary>
+    public class EchoService : IEchoAsync {
+        public string Echo(string message) {
+            return message;
+        }
+
+        public Task<string> EchoAsync(string message) {
+            return Task.FromResult(Echo(message));
+        }
+    }
+
+    /// <summary>
+    /// Client of the Echo service, the object "Echo" of the container /Services/Samples/Clients.
+    /// Each call opens a fresh channel; EchoAsync runs the Echo operation on a task, since Mono's
+    /// WCF doesn't carry task-based operations.
+    /// </summary>
+    public class EchoClient : IEchoAsync {
+        private readonly WcfClient<IEchoAsync> _client;
+
+        public EchoClient(Binding binding, EndpointAddress remoteAddress) {
+            _client = new WcfClient<IEchoAsync>(binding, remoteAddress);
+        }
+
+        public string Echo(string message) {
+            return _client.Eval(svc => svc.Echo(message));
+        }
+
+        public Task<string> EchoAsync(string message) {
+            return Task.Factory.StartNew(() => Echo(message));
+        }
+    }
+}

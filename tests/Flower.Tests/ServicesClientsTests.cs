@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text;
+using System.Threading;
+using Flower.Services.Clients;
+using Spring.Context;
+using Spring.Context.Support;
+using Spring.Core.IO;
+using Xunit;
+
+namespace Flower.Tests
+{
+    [ServiceContract]
+    public interface IEchoService
+    {
+        [OperationContract]
+        string Echo(string text);
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class EchoService : IEchoService
+    {
+        public int Calls;
+
+        public string Echo(string text)
+        {
+            Interlocked.Increment(ref Calls);
+            if (text == "fault")
+                throw new FaultException("refused");
+            return "echo " + text;
+        }
+    }
+
+    public class ServicesClientsTests
+    {
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static ServiceHost Host(EchoService service, int port)
+        {
+            var host = new ServiceHost(service, new Uri("http://127.0.0.1:" + port + "/echo"));
+            host.AddServiceEndpoint(typeof(IEchoService), new BasicHttpBinding(), "");
+            host.Open();
+            return host;
+        }
+
+        /// <summary>A failover client over two endpoints, made the way a Spring config makes it (the non-generic factory).</summary>
+        private static IEchoService FailoverClient(int firstPort, int secondPort)
+        {
+            var xml = @"<objects xmlns='http://www.springframework.net'>
+  <object id='factory' type='Flower.Services.Clients.WcfClientFactory, Flower.Services.Clients'>
+    <property name='Contract' value='" + typeof(IEchoService).AssemblyQualifiedName + @"' />
+  </object>
+  <object id='binding' type='System.ServiceModel.BasicHttpBinding, System.ServiceModel' />
+  <object id='echo' factory-object='factory' factory-method='CreateFailoverClient'>
+    <constructor-arg>
+      <list>
+        <object factory-object='factory' factory-method='Create'>
+          <constructor-arg ref='binding' /><constructor-arg value='http://127.0.0.1:" + firstPort + @"/echo' />
+        </object>
+        <object factory-object='factory' factory-method='Create'>
+          <constructor-arg ref='binding' /><constructor-arg value='http://127.0.0.1:" + secondPort + @"/echo' />
+        </object>
+      </list>
+    </constructor-arg>
+  </object>
+</objects>";
+            IApplicationContext context = new XmlApplicationContext(new XmlApplicationContextArgs
+            {
+                ConfigurationResources = new IResource[] { new InputStreamResource(new MemoryStream(Encoding.UTF8.GetBytes(xml)), "test") }
+            });
+            return (IEchoService)context.GetObject("echo");
+        }
+
+        [Fact]
+        public void FailoverClientMovesToSecondEndpointWhenFirstIsDown()
+        {
+            var service = new EchoService();
+            int downPort = FreePort(), livePort = FreePort();
+            using (Host(service, livePort))
+            {
+                var client = FailoverClient(downPort, livePort);
+
+                Assert.Equal("echo hi", client.Echo("hi"));
+                Assert.Equal(1, service.Calls);
+            }
+        }
+
+        /// <summary>A fault is the service's own answer: the failover client doesn't try the next endpoint.</summary>
+        [Fact]
+        public void FailoverClientRethrowsFaultWithoutTryingNextEndpoint()
+        {
+            EchoService first = new EchoService(), second = new EchoService();
+            int firstPort = FreePort(), secondPort = FreePort();
+            using (Host(first, firstPort))
+            using (Host(second, secondPort))
+            {
+                var client = FailoverClient(firstPort, secondPort);
+
+                var ex = Assert.Throws<WcfClientException>(() => client.Echo("fault"));
+                Assert.IsAssignableFrom<FaultException>(ex.InnerException);
+                Assert.Equal(1, first.Calls);
+                Assert.Equal(0, second.Calls);
+            }
+        }
+    }
+}
