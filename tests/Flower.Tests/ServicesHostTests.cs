@@ -38,17 +38,19 @@ namespace Flower.Tests
     {
         public class Host : MarshalByRefObject
         {
-            private static Service StartService()
+            private static Service StartService(out IDirectory directory)
             {
                 var context = new XmlApplicationContext(Path.Combine(ProgramDomain.BinDir, "Flower.Services.Host.config"));
                 var service = (Service)context.GetObject("service");
+                directory = (IDirectory)context.GetObject("directory");
                 service.DoStart();
                 return service;
             }
 
             public string[] SaveGetAndRunScript()
             {
-                var service = StartService();
+                IDirectory hosted;
+                var service = StartService(out hosted);
                 try
                 {
                     var directory = new WcfClientFactory<IDirectory>().Create("Directory");
@@ -56,7 +58,7 @@ namespace Flower.Tests
                     var folder = directory.Get("/Test");
                     var output = directory.ExecuteScript("$out.name = $dir.get($in.path).name;",
                         new List<ScriptParameter> { new StringScriptParameter { Name = "path", Value = "/Test" } });
-                    return new[] { id, folder.Id, folder.Name, ((StringScriptParameter)output.Single(p => p.Name == "name")).Value };
+                    return new[] { id, folder.Id, hosted.Get("/Test").Id, folder.Name, ((StringScriptParameter)output.Single(p => p.Name == "name")).Value };
                 }
                 finally
                 {
@@ -64,15 +66,16 @@ namespace Flower.Tests
                 }
             }
 
-            public string StopAfterFailedStart()
+            public bool StopAfterFailedStart()
             {
-                var first = StartService();
+                IDirectory hosted;
+                var first = StartService(out hosted);
                 try
                 {
                     // The second host finds the directory's address taken, so its directory host fails to open.
-                    var second = StartService();
+                    var second = StartService(out _);
                     second.DoStop();
-                    return new WcfClientFactory<IDirectory>().Create("Directory").Get("/Processors").Name;
+                    return new WcfClientFactory<IDirectory>().Create("Directory").Save("/", new Folder { Name = "Test" }) == hosted.Get("/Test").Id;
                 }
                 finally
                 {
@@ -88,15 +91,16 @@ namespace Flower.Tests
             {
                 var result = host.SaveGetAndRunScript();
                 Assert.Equal(result[0], result[1]);
-                Assert.Equal("Test", result[2]);
+                Assert.Equal(result[0], result[2]);
                 Assert.Equal("Test", result[3]);
+                Assert.Equal("Test", result[4]);
             });
         }
 
         [Fact]
         public void StopWorksAfterAServiceFailedToStart()
         {
-            ProgramDomain.Run<Host>("Flower.Services.Host.exe.config", host => Assert.Equal("Processors", host.StopAfterFailedStart()));
+            ProgramDomain.Run<Host>("Flower.Services.Host.exe.config", host => Assert.True(host.StopAfterFailedStart()));
         }
     }
 }
