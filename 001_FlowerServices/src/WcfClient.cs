@@ -63,6 +63,9 @@ namespace Flower.Services
         {
             // A new proxy per call; nothing is shared between calls, so one failed call cannot
             // poison later ones.
+            // Mono's net.tcp channel factory leaves a transaction scope of its own current on open,
+            // so the caller's ambient transaction is put back after the call.
+            var transaction = System.Transactions.Transaction.Current;
             var client = _createClient();
             try
             {
@@ -82,10 +85,12 @@ namespace Flower.Services
                     // always finishes.
                     client.Abort();
                 }
+                System.Transactions.Transaction.Current = transaction;
             }
         }
         public TResult Eval<TResult>(Func<T, TResult> func)
         {
+            var transaction = System.Transactions.Transaction.Current;
             var client = _createClient();
             try
             {
@@ -103,6 +108,7 @@ namespace Flower.Services
                 {
                     client.Abort();
                 }
+                System.Transactions.Transaction.Current = transaction;
             }
         }
     }

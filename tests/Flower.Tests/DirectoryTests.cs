@@ -197,5 +197,65 @@ namespace Flower.Tests
             _dir.Save("/Workflows", v);
             Assert.Equal("P1", start("/Workflows/V")["processorName"]);
         }
+
+        [Fact]
+        public void JoiningProcessIsWokenWhenTheProcessFinishes()
+        {
+            string target = NewProcess("P"), joiner = NewProcess("P");
+
+            var join = Run("@WaitProcess", "pid", target, "waiterPid", joiner);
+            Assert.Equal(true, join["wait"]);
+            Assert.Equal("Waiting", StatusOf(joiner));
+
+            Run("@ChangeProcessStatus", "pid", target, "status", "Finished");
+            Assert.Equal("Pending", StatusOf(joiner));
+            // The released link is already gone; erasing the process's wait links still succeeds.
+            Run("@RemoveAll", "items", new List<string> { (string)join["waitLinkId"] });
+            Assert.Equal(false, Run("@WaitProcess", "pid", target, "waiterPid", joiner)["wait"]);
+        }
+
+        [Fact]
+        public void SuspendedProcessIsListedForItsProcessorUntilResumed()
+        {
+            var pid = NewProcess("P");
+            var linkId = (string)Run("@Suspend", "pid", pid, "until", 1500000000000.25)["linkId"];
+            Assert.Equal("Waiting", StatusOf(pid));
+
+            var page = Run("@GetSuspended", "processorName", "P", "offset", 0, "limit", 100);
+            Assert.Equal(new[] { pid }, (IList<string>)page["pids"]);
+            Assert.Equal(new[] { 1500000000000.25 }, (IList<double>)page["timeouts"]);
+            Assert.Equal(new[] { linkId }, (IList<string>)page["linkIds"]);
+
+            // Resuming as the processor does: back to Pending, and the link removed.
+            Run("@ChangeProcessStatus", "pid", pid, "status", "Pending");
+            _dir.Remove(linkId);
+            Assert.Empty((IList<string>)Run("@GetSuspended", "processorName", "P", "offset", 0, "limit", 100)["pids"]);
+        }
+
+        [Fact]
+        public void ServiceContainersAndAssembliesAreResolvedForTheClient()
+        {
+            Func<string, ServiceContainer> container = name => new ServiceContainer { Name = name, Configuration = 0.ToBlob(BlobFormat.TextXml) };
+            _dir.Save("/Services/Flower", container("G"));
+            var mailId = _dir.Save("/Services", container("Mail"));
+
+            var first = Run("@GetServiceContainer", "serviceContainerPath", "/Services/Mail", "globalServiceContainers", new List<DirectoryEntry>());
+            var globals = (IList<DirectoryEntry>)first["globalServiceContainers"];
+            Assert.Equal("G", globals.Single().Name);
+            Assert.Equal(mailId, ((DirectoryEntry)first["serviceContainer"]).Id);
+            // A client holding the current global containers gets none back.
+            Assert.False(Run("@GetServiceContainer", "serviceContainerPath", "/Services/Mail", "globalServiceContainers", globals).ContainsKey("globalServiceContainers"));
+
+            var known = new List<DirectoryEntry> { _dir.Get(mailId) };
+            Func<IList<string>> expired = () => (IList<string>)Run("@GetExpiredServiceContainersIds", "serviceContainers", known)["expiredServiceContainersIds"];
+            Assert.Empty(expired());
+            System.Threading.Thread.Sleep(20);
+            _dir.Save(null, _dir.Get(mailId));
+            Assert.Equal(new[] { mailId }, expired());
+
+            _dir.Save("/Assemblies/A", new Assembly { Name = "1.0.0.0", Image = new byte[] { 42 } });
+            _dir.Save("/Assemblies/A", new Link { Name = "Latest", Target = "/Assemblies/A/1.0.0.0" });
+            Assert.Equal(new byte[] { 42 }, ((Assembly)Run("@GetResolveLinks", "path", "/Assemblies/A/Latest")["result"]).Image);
+        }
     }
 }

@@ -36,7 +36,7 @@ namespace Flower.Directory.Scripting.Functions.Waiting {
       if (DirectoryUtil.LastPathSegment(DirectoryUtil.AncestorPath(path, 1)) == "Finished") {
         return new Dictionary<string, Object> { { "wait", false }, { "waitLinkId", null } };
       }
-      return new Dictionary<string, Object> { { "wait", true }, { "waitLinkId", Wait.Exec(dir, path, waiterPid, "/Waiters") } };
+      return new Dictionary<string, Object> { { "wait", true }, { "waitLinkId", Wait.Exec(dir, path, waiterPid, WaitingFolders.Waiters) } };
     }
   }
 }
