@@ -10,7 +10,7 @@ using Flower.Services;
 using Flower.Services.Data;
 using Jurassic;
 using Xunit;
-using MemoryDirectory = Flower.MemoryDirectory.Directory;
+using InMemoryDirectory = Flower.MemoryDirectory.Directory;
 
 namespace Flower.Tests
 {
@@ -19,7 +19,7 @@ namespace Flower.Tests
     /// </summary>
     public class ConsoleTests
     {
-        private readonly IDirectory _dir = new MemoryDirectory(null);
+        private readonly IDirectory _dir = new InMemoryDirectory(null);
         private readonly ScriptEngine _engine;
 
         public ConsoleTests()
