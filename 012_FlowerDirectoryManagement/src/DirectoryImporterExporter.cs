@@ -53,7 +53,11 @@ namespace Flower.Directory.Management
 			using (var zipFile = new ZipFile())
 			{
 				Export(directory, entryTypes,
-					folder => zipFile.AddDirectoryByName(folder.Replace('\\', '/')),
+					folder =>
+					{
+						if (!zipFile.ContainsEntry(folder.Replace('\\', '/') + "/"))
+							zipFile.AddDirectoryByName(folder.Replace('\\', '/'));
+					},
 					(file, data) => zipFile.AddEntry(file.Replace('\\', '/'), data));
 				zipFile.Save(path);
 			}

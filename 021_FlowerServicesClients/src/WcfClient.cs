@@ -57,6 +57,9 @@ namespace Flower.Services.Clients
 		/// </summary>
 		public object InvokeChannel(IMethodInvocation invocation)
 		{
+			// Mono's net.tcp channel replaces Transaction.Current with one of its own on every call,
+			// which breaks the caller's TransactionScope; the caller's transaction is put back.
+			var callerTransaction = System.Transactions.Transaction.Current;
 			try
 			{
 				// Method comes from the contract interface, so it can be invoked on Channel, which
@@ -77,6 +80,11 @@ namespace Flower.Services.Clients
 
 				// Let other exceptions bubble outwards
 				throw;
+			}
+			finally
+			{
+				if (System.Transactions.Transaction.Current != callerTransaction)
+					System.Transactions.Transaction.Current = callerTransaction;
 			}
 		}
 	}

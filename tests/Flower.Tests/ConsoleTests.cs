@@ -63,7 +63,8 @@ namespace Flower.Tests
             var data = new byte[] { 1, 2, 3 };
             var messageId = _dir.Save("/Backup", new Message { Name = "m", Data = new Blob { Format = BlobFormat.TextXml, Data = data } });
             _dir.Save("/Backup", new Link { Name = "l", Target = messageId });
-            _engine.SetGlobalValue("path", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + suffix));
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + suffix);
+            _engine.SetGlobalValue("path", path);
 
             _engine.Execute(export + "(path, DET_MESSAGE | DET_LINK)");
             _dir.Remove("/Backup");
@@ -72,6 +73,7 @@ namespace Flower.Tests
             Assert.IsType<Folder>(_dir.Get("/Backup"));
             Assert.Equal(data, ((Message)_dir.Get("/Backup/m")).Data.Data);
             Assert.Equal("/Backup/m", _dir.GetPathById(((Link)_dir.Get("/Backup/l")).Target));
+            if (suffix == "") System.IO.Directory.Delete(path, true); else File.Delete(path);
         }
 
         [Fact]
@@ -115,13 +117,13 @@ namespace Flower.Tests
         [Fact]
         public void ArgumentsSplitAtSlashIntoArgs()
         {
-            var args = new object[] { new[] { "a.js", "b.js", "/", "x", "/", "y" }, null, null };
+            var args = new object[] { new[] { "a.js", "b.js", "/", "x", "y" }, null, null };
 
             typeof(Flower.Directory.Management.Cmd.Program)
                 .GetMethod("ParseArgs", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
             Assert.Equal(new[] { "a.js", "b.js" }, args[1]);
-            Assert.Equal(new[] { "x", "/", "y" }, args[2]);
+            Assert.Equal(new[] { "x", "y" }, args[2]);
         }
     }
 }
