@@ -4,10 +4,14 @@ namespace Flower.Tests
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.ServiceModel;
+    using System.Text;
+    using Flower.Client;
     using Flower.Services;
     using Flower.Services.Clients;
     using Flower.Services.Data;
     using Flower.Services.Host;
+    using Flower.Workflow;
     using Spring.Context.Support;
     using Xunit;
 
@@ -21,16 +25,35 @@ namespace Flower.Tests
 
         public static void Run<T>(string exeConfig, Action<T> test) where T : MarshalByRefObject
         {
+            // The domain is not unloaded: Mono 6.8 crashes (SIGSEGV) unloading a domain whose
+            // services have run.
             var domain = AppDomain.CreateDomain(exeConfig, null,
                 new AppDomainSetup { ApplicationBase = BinDir, ConfigurationFile = Path.Combine(BinDir, exeConfig) });
-            try
-            {
-                test((T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            test((T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName));
+        }
+    }
+
+    [ServiceContract]
+    public interface IHostedEcho
+    {
+        [OperationContract]
+        string Echo(string message);
+    }
+
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class HostedEcho : IHostedEcho
+    {
+        private IFlowerClient _client;
+
+        [Init]
+        private void Init(IFlowerClient client)
+        {
+            _client = client;
+        }
+
+        public string Echo(string message)
+        {
+            return _client.GetService<ServiceHostConfiguration>("Test/echo") != null ? message : null;
         }
     }
 
@@ -66,21 +89,46 @@ namespace Flower.Tests
                 }
             }
 
-            public bool StopAfterFailedStart()
+            public string HostServiceFromItsContainer()
             {
                 IDirectory hosted;
                 var first = StartService(out hosted);
+                hosted.Save("/Services", new ServiceContainer
+                {
+                    Name = "Test",
+                    Configuration = new Blob { Format = BlobFormat.TextXml, Data = Encoding.UTF8.GetBytes(
+@"<objects xmlns='http://www.springframework.net'>
+  <object id='echo' type='Flower.Services.Host.ServiceHostConfiguration, Flower.Services.Host'>
+    <property name='Service'><object type='Flower.Tests.HostedEcho, Flower.Tests' /></property>
+    <property name='Endpoints'><list>
+      <object type='Flower.Services.Host.ServiceEndpointConfiguration, Flower.Services.Host'>
+        <property name='Contract' value='Flower.Tests.IHostedEcho' />
+        <property name='Binding'><object type='System.ServiceModel.NetTcpBinding, System.ServiceModel'><constructor-arg value='flower' /></object></property>
+        <property name='Address' value='net.tcp://127.0.0.1:8197/Echo' />
+      </object>
+    </list></property>
+  </object>
+</objects>") }
+                });
+                // What Service.StartServiceHost runs in the app domain it makes for each hosted
+                // service; Mono gives that domain the process's config, not this domain's.
+                var manager = new ServiceHostManager();
                 try
                 {
-                    // The second host finds the directory's address taken, so its directory host fails to open.
-                    var second = StartService(out _);
-                    second.DoStop();
-                    return new WcfClientFactory<IDirectory>().Create("Directory").Save("/", new Folder { Name = "Test" }) == hosted.Get("/Test").Id;
+                    return manager.Start("Test/echo")
+                        ? new ChannelFactory<IHostedEcho>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:8197/Echo").CreateChannel().Echo("hello")
+                        : null;
                 }
                 finally
                 {
+                    manager.Stop();
                     first.DoStop();
                 }
+            }
+
+            public void StopAfterFailedStart()
+            {
+                StartService(out _).DoStop();
             }
         }
 
@@ -98,9 +146,21 @@ namespace Flower.Tests
         }
 
         [Fact]
+        public void HostedServiceOpensFromItsContainerWithItsInitRun()
+        {
+            ProgramDomain.Run<Host>("Flower.Services.Host.exe.config", host => Assert.Equal("hello", host.HostServiceFromItsContainer()));
+        }
+
+        [Fact]
         public void StopWorksAfterAServiceFailedToStart()
         {
-            ProgramDomain.Run<Host>("Flower.Services.Host.exe.config", host => Assert.True(host.StopAfterFailedStart()));
+            // The directory's service entry names a behavior configuration that doesn't exist, so its host can't be made.
+            var config = Path.Combine(Path.GetTempPath(), "Flower.Services.Host.broken.exe.config");
+            var text = File.ReadAllText(Path.Combine(ProgramDomain.BinDir, "Flower.Services.Host.exe.config"))
+                .Replace("\"Flower.Services.Host.Directory\" behaviorConfiguration=\"flower\"", "\"Flower.Services.Host.Directory\" behaviorConfiguration=\"missing\"");
+            Assert.Contains("\"missing\"", text);
+            File.WriteAllText(config, text);
+            ProgramDomain.Run<Host>(config, host => host.StopAfterFailedStart());
         }
     }
 }
