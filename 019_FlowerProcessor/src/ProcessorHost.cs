@@ -56,7 +56,10 @@ namespace Flower.Processor
 		private IActor<Command> _nonBlockingProcessor;
 		private ProcessorsCache _processorsCache;
 		private IProcessingManager _processingManager;
-		private readonly CountdownEvent _asyncTasksCount = new CountdownEvent(0);
+		/// <summary>
+		/// Starts at one for the host itself, which Stop signals, as AddCount on a zero count throws.
+		/// </summary>
+		private readonly CountdownEvent _asyncTasksCount = new CountdownEvent(1);
 		private volatile bool _isStopped;
 
 		public AppDomain AppDomain
@@ -173,6 +176,7 @@ namespace Flower.Processor
 			_processorsCache.Dispose();
 
 			// Waits for pending async continuations, which send commands to the actors.
+			_asyncTasksCount.Signal();
 			_asyncTasksCount.Wait();
 			_asyncTasksCount.Dispose();
 
