@@ -25,11 +25,7 @@ namespace Flower.Directory.Management
 
 		public static void ImportFromFileSystem(IDirectory directory, string path)
 		{
-			var source = new FileSystemDirectoryImportSource();
-			if (!source.DirectoryExists(path))
-				throw new DirectoryNotFoundException(string.Format("Folder {0} doesn't exist.", path));
-
-			Import(directory, source, path);
+			Import(directory, new FileSystemDirectoryImportSource(), path);
 		}
 
 		public static void ImportFromArchive(IDirectory directory, string path)

@@ -402,7 +402,7 @@ namespace Flower.SqlServer.Directory
 			long longId;
 			try
 			{
-				// Any id parsing failure is reported as BadPath, so callers do not receive a raw
+				// Any id parsing failure is reported as InvalidIdFormat, so callers do not receive a raw
 				// exception.
 				longId = Util.IdToLong(id);
 			}

@@ -13,20 +13,18 @@ namespace C5
 
 	/// <summary>
 	/// Priority queue (a binary min-heap here) with handles for deleting any item. Enumeration
-	/// goes through the heap's internal array (not sorted) and fails if the heap changes meanwhile.
+	/// goes through the heap's internal array (not sorted).
 	/// </summary>
 	public class IntervalHeap<T> : IEnumerable<T>
 	{
 		private sealed class Handle : IPriorityQueueHandle<T>
 		{
-			public IntervalHeap<T> Owner;
 			public int Index = -1;
 		}
 
 		private readonly IComparer<T> _comparer;
 		private readonly List<T> _items = new List<T>();
 		private readonly List<Handle> _handles = new List<Handle>();
-		private int _stamp;
 
 		public IntervalHeap()
 			: this(Comparer<T>.Default)
@@ -35,7 +33,6 @@ namespace C5
 
 		public IntervalHeap(IComparer<T> comparer)
 		{
-			if (comparer == null) throw new ArgumentNullException("comparer");
 			_comparer = comparer;
 		}
 
@@ -49,42 +46,32 @@ namespace C5
 			return true;
 		}
 
-		/// <summary>Adds the item; a null handle gets a new one, a handle may be reused only after its item was deleted.</summary>
+		/// <summary>Adds the item; a null handle gets a new one, a handle may be reused after its item was deleted.</summary>
 		public bool Add(ref IPriorityQueueHandle<T> handle, T item)
 		{
 			var h = handle as Handle;
-			if (handle != null && (h == null || h.Index >= 0))
-				throw new ArgumentException("The handle is in use or was not made by an IntervalHeap.", "handle");
-
 			if (h == null)
 			{
 				h = new Handle();
 				handle = h;
 			}
 
-			h.Owner = this;
 			Insert(item, h);
 			return true;
 		}
 
 		public T Delete(IPriorityQueueHandle<T> handle)
 		{
-			var h = handle as Handle;
-			if (h == null || h.Owner != this || h.Index < 0)
-				throw new ArgumentException("The handle does not name an item of this heap.", "handle");
-
-			return RemoveAt(h.Index);
+			return RemoveAt(((Handle)handle).Index);
 		}
 
 		public T FindMin()
 		{
-			if (IsEmpty) throw new InvalidOperationException("The heap is empty.");
 			return _items[0];
 		}
 
 		public T DeleteMin()
 		{
-			if (IsEmpty) throw new InvalidOperationException("The heap is empty.");
 			return RemoveAt(0);
 		}
 
@@ -95,13 +82,7 @@ namespace C5
 
 		public IEnumerator<T> GetEnumerator()
 		{
-			var stamp = _stamp;
-			for (var i = 0; i < _items.Count; i++)
-			{
-				if (stamp != _stamp) throw new InvalidOperationException("The heap was changed during enumeration.");
-				yield return _items[i];
-			}
-			if (stamp != _stamp) throw new InvalidOperationException("The heap was changed during enumeration.");
+			return _items.GetEnumerator();
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
@@ -111,7 +92,6 @@ namespace C5
 
 		private void Insert(T item, Handle handle)
 		{
-			_stamp++;
 			_items.Add(item);
 			_handles.Add(handle);
 			if (handle != null) handle.Index = _items.Count - 1;
@@ -120,7 +100,6 @@ namespace C5
 
 		private T RemoveAt(int index)
 		{
-			_stamp++;
 			var item = _items[index];
 			if (_handles[index] != null) _handles[index].Index = -1;
 

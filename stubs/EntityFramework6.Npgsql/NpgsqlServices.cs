@@ -35,13 +35,8 @@ namespace Npgsql
             var generator = new SqlGenerator(command);
             command.CommandText = generator.Generate(commandTree);
             foreach (var parameter in commandTree.Parameters)
-                command.Parameters.Add(new NpgsqlParameter { ParameterName = parameter.Key, DbType = SqlGenerator.DbTypeOf(parameter.Value) });
+                command.Parameters.Add(new NpgsqlParameter { ParameterName = parameter.Key, DbType = DbType.String });
             return CreateCommandDefinition(command);
-        }
-
-        protected override bool DbDatabaseExists(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
-        {
-            return true;
         }
     }
 
@@ -64,11 +59,7 @@ namespace Npgsql
                 case PrimitiveTypeKind.Binary:
                     return TypeUsage.CreateBinaryTypeUsage(edmType, false);
                 case PrimitiveTypeKind.Decimal:
-                    Facet precision, scale;
-                    if (storeType.Facets.TryGetValue("Precision", false, out precision) && storeType.Facets.TryGetValue("Scale", false, out scale)
-                        && precision.Value != null && scale.Value != null)
-                        return TypeUsage.CreateDecimalTypeUsage(edmType, (byte)precision.Value, (byte)scale.Value);
-                    return TypeUsage.CreateDecimalTypeUsage(edmType);
+                    return TypeUsage.CreateDecimalTypeUsage(edmType, (byte)storeType.Facets["Precision"].Value, (byte)storeType.Facets["Scale"].Value);
                 default:
                     return TypeUsage.CreateDefaultTypeUsage(edmType);
             }
@@ -80,8 +71,6 @@ namespace Npgsql
             switch (((PrimitiveType)edmType.EdmType).PrimitiveTypeKind)
             {
                 case PrimitiveTypeKind.Int32: name = "int4"; break;
-                case PrimitiveTypeKind.Int64: name = "int8"; break;
-                case PrimitiveTypeKind.Boolean: name = "bool"; break;
                 case PrimitiveTypeKind.Decimal: name = "numeric"; break;
                 case PrimitiveTypeKind.String: name = "text"; break;
                 case PrimitiveTypeKind.Binary: name = "bytea"; break;
@@ -105,19 +94,6 @@ namespace Npgsql
             _command = command;
         }
 
-        public static DbType DbTypeOf(TypeUsage type)
-        {
-            switch (((PrimitiveType)type.EdmType).PrimitiveTypeKind)
-            {
-                case PrimitiveTypeKind.Int32: return DbType.Int32;
-                case PrimitiveTypeKind.Int64: return DbType.Int64;
-                case PrimitiveTypeKind.Boolean: return DbType.Boolean;
-                case PrimitiveTypeKind.Decimal: return DbType.Decimal;
-                case PrimitiveTypeKind.Binary: return DbType.Binary;
-                default: return DbType.String;
-            }
-        }
-
         public string Generate(DbCommandTree tree)
         {
             var query = tree as DbQueryCommandTree;
@@ -132,20 +108,16 @@ namespace Npgsql
         private string Insert(DbInsertCommandTree tree)
         {
             var clauses = tree.SetClauses.Cast<DbSetClause>().ToList();
-            var sql = "INSERT INTO " + Table((DbScanExpression)tree.Target.Expression)
+            return "INSERT INTO " + Table((DbScanExpression)tree.Target.Expression)
                 + " (" + string.Join(", ", clauses.Select(c => Quote(((DbPropertyExpression)c.Property).Property.Name))) + ")"
-                + " VALUES (" + string.Join(", ", clauses.Select(c => Sql(c.Value))) + ")";
-            if (tree.Returning != null)
-                sql += " RETURNING " + Columns((DbNewInstanceExpression)tree.Returning, p => Quote(((DbPropertyExpression)p).Property.Name));
-            return sql;
+                + " VALUES (" + string.Join(", ", clauses.Select(c => Sql(c.Value))) + ")"
+                + " RETURNING " + Columns((DbNewInstanceExpression)tree.Returning, p => Quote(((DbPropertyExpression)p).Property.Name));
         }
 
         private string Sql(DbExpression e)
         {
             switch (e.ExpressionKind)
             {
-                case DbExpressionKind.Scan:
-                    return "SELECT * FROM " + Table((DbScanExpression)e);
                 case DbExpressionKind.Filter:
                     var filter = (DbFilterExpression)e;
                     return "SELECT * FROM " + From(filter.Input) + " WHERE " + Sql(filter.Predicate);
@@ -164,20 +136,14 @@ namespace Npgsql
                     return "@" + ((DbParameterReferenceExpression)e).ParameterName;
                 case DbExpressionKind.Constant:
                     return Constant((DbConstantExpression)e);
-                case DbExpressionKind.Null:
-                    return "NULL";
                 case DbExpressionKind.IsNull:
                     return "(" + Sql(((DbIsNullExpression)e).Argument) + " IS NULL)";
-                case DbExpressionKind.Not:
-                    return "(NOT " + Sql(((DbNotExpression)e).Argument) + ")";
                 case DbExpressionKind.And:
                     return Binary((DbBinaryExpression)e, "AND");
                 case DbExpressionKind.Or:
                     return Binary((DbBinaryExpression)e, "OR");
                 case DbExpressionKind.Equals:
                     return Binary((DbBinaryExpression)e, "=");
-                case DbExpressionKind.NotEquals:
-                    return Binary((DbBinaryExpression)e, "<>");
                 default:
                     throw new NotSupportedException(e.ExpressionKind + " expressions are not supported");
             }
@@ -190,7 +156,7 @@ namespace Npgsql
 
         private string Constant(DbConstantExpression e)
         {
-            if (e.Value is int || e.Value is long)
+            if (e.Value is int)
                 return Convert.ToString(e.Value, CultureInfo.InvariantCulture);
             var name = "p" + _command.Parameters.Count;
             _command.Parameters.Add(new NpgsqlParameter(name, e.Value));
@@ -212,7 +178,7 @@ namespace Npgsql
         private static string Table(DbScanExpression scan)
         {
             var set = scan.Target;
-            return (set.Schema != null ? Quote(set.Schema) + "." : "") + Quote(set.Table ?? set.Name);
+            return Quote(set.Schema) + "." + Quote(set.Table);
         }
 
         private static string Quote(string name)

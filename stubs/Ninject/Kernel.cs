@@ -9,7 +9,6 @@ namespace Ninject
 {
     public interface IContext
     {
-        IKernel Kernel { get; }
     }
 
     public interface IBindingToSyntax<T>
@@ -29,8 +28,6 @@ namespace Ninject
     public class StandardKernel : IKernel, IContext
     {
         private readonly Dictionary<Type, Func<IContext, object>> _bindings = new Dictionary<Type, Func<IContext, object>>();
-
-        public IKernel Kernel { get { return this; } }
 
         public IBindingToSyntax<T> Bind<T>()
         {

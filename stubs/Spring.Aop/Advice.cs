@@ -13,9 +13,9 @@ namespace Spring.Aop
 	}
 
 	/// <summary>
-	/// Marker: the class declares one or more public methods named AfterThrowing taking one
-	/// exception parameter; the one for the most specific matching exception type runs when the
-	/// target throws. If it returns normally the original exception is rethrown.
+	/// Marker: the class declares a public method named AfterThrowing taking one exception
+	/// parameter; it runs when the target throws. If it returns normally the original exception is
+	/// rethrown.
 	/// </summary>
 	public interface IThrowsAdvice : IAdvice
 	{

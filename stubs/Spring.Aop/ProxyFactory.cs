@@ -32,31 +32,21 @@ namespace Spring.Aop.Framework
 
 		public ProxyFactory(object target)
 		{
-			if (target == null) throw new ArgumentNullException("target");
-
 			_target = target;
 			// A target that is itself a proxy brings Castle's own interfaces along; those are left out.
 			_interfaces = target.GetType().GetInterfaces()
 				.Where(i => i.Assembly != typeof(ProxyGenerator).Assembly && ProxyUtil.IsAccessible(i))
 				.ToArray();
-
-			if (_interfaces.Length == 0)
-				throw new ArgumentException(string.Format("Type {0} implements no public interface to proxy.", target.GetType()), "target");
 		}
 
 		public ProxyFactory(Type proxyInterface, IAopInterceptor interceptor)
 		{
-			if (proxyInterface == null) throw new ArgumentNullException("proxyInterface");
-			if (!proxyInterface.IsInterface) throw new ArgumentException(proxyInterface + " is not an interface.", "proxyInterface");
-			if (interceptor == null) throw new ArgumentNullException("interceptor");
-
 			_interfaces = new[] { proxyInterface };
 			AddAdvisor(new DefaultPointcutAdvisor(interceptor));
 		}
 
 		public void AddAdvisor(IAdvisor advisor)
 		{
-			if (advisor == null) throw new ArgumentNullException("advisor");
 			_advisors.Add(advisor);
 		}
 
@@ -174,14 +164,13 @@ namespace Spring.Aop.Framework
 				}
 			}
 
-			/// <summary>Runs the AfterThrowing(ex) overload for the most specific exception type, if any.</summary>
+			/// <summary>Runs the AfterThrowing(ex) method whose parameter takes the exception, if any.</summary>
 			private static void InvokeAfterThrowing(IThrowsAdvice advice, Exception ex)
 			{
 				var handler = advice.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
 					.Where(m => m.Name == "AfterThrowing")
 					.Select(m => new { Method = m, Parameters = m.GetParameters() })
 					.Where(m => m.Parameters.Length == 1 && m.Parameters[0].ParameterType.IsInstanceOfType(ex))
-					.OrderByDescending(m => Depth(m.Parameters[0].ParameterType))
 					.Select(m => m.Method)
 					.FirstOrDefault();
 
@@ -196,14 +185,6 @@ namespace Spring.Aop.Framework
 				{
 					ExceptionDispatchInfo.Capture(tiex.InnerException).Throw();
 				}
-			}
-
-			private static int Depth(Type type)
-			{
-				var depth = 0;
-				for (; type != null; type = type.BaseType)
-					depth++;
-				return depth;
 			}
 		}
 	}

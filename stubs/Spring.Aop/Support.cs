@@ -25,12 +25,6 @@ namespace Spring.Aop.Support
 			Advice = advice;
 		}
 
-		public DefaultPointcutAdvisor(IPointcut pointcut, IAdvice advice)
-			: this(advice)
-		{
-			Pointcut = pointcut;
-		}
-
 		public IAdvice Advice { get; set; }
 
 		public IPointcut Pointcut { get; set; }
@@ -39,44 +33,20 @@ namespace Spring.Aop.Support
 	}
 
 	/// <summary>
-	/// Matches methods by name: an exact name or a pattern with '*' at its start and/or end.
+	/// Matches methods by their exact name.
 	/// </summary>
 	public class NameMatchMethodPointcut : IPointcut
 	{
-		private string[] _mappedNames = new string[0];
+		private string _mappedName;
 
 		public string MappedName
 		{
-			set { _mappedNames = new[] { value }; }
-		}
-
-		public string[] MappedNames
-		{
-			set { _mappedNames = value ?? new string[0]; }
+			set { _mappedName = value; }
 		}
 
 		public bool Matches(MethodInfo method, Type targetType)
 		{
-			return _mappedNames.Any(pattern => IsMatch(method.Name, pattern));
-		}
-
-		private static bool IsMatch(string name, string pattern)
-		{
-			if (pattern == null)
-				return false;
-			if (pattern == "*")
-				return true;
-
-			bool start = pattern.StartsWith("*"), end = pattern.EndsWith("*");
-			string core = pattern.Trim('*');
-
-			if (start && end)
-				return name.Contains(core);
-			if (start)
-				return name.EndsWith(core, StringComparison.Ordinal);
-			if (end)
-				return name.StartsWith(core, StringComparison.Ordinal);
-			return name == pattern;
+			return method.Name == _mappedName;
 		}
 	}
 
@@ -90,7 +60,6 @@ namespace Spring.Aop.Support
 
 		public AttributeMatchingPointcut(Type attributeType)
 		{
-			if (attributeType == null) throw new ArgumentNullException("attributeType");
 			_attributeType = attributeType;
 		}
 
@@ -110,7 +79,6 @@ namespace Spring.Aop.Support
 
 		public ComposablePointcut Intersection(IPointcut other)
 		{
-			if (other == null) throw new ArgumentNullException("other");
 			_parts.Add(other);
 			return this;
 		}

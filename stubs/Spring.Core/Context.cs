@@ -41,17 +41,15 @@ namespace Spring.Context.Support
 	{
 		private readonly XmlObjectFactory _factory;
 
-		/// <param name="configurationLocations">Paths of XML files (a "file://" prefix is allowed).</param>
+		/// <param name="configurationLocations">Paths of XML files.</param>
 		public XmlApplicationContext(params string[] configurationLocations)
 		{
-			if (configurationLocations == null) throw new ArgumentNullException("configurationLocations");
 			_factory = new XmlObjectFactory(null, configurationLocations.Select(l => (IResource)new FileResource(l)));
 		}
 
 		public XmlApplicationContext(XmlApplicationContextArgs args)
 		{
-			if (args == null) throw new ArgumentNullException("args");
-			_factory = new XmlObjectFactory(args.ParentContext, args.ConfigurationResources ?? new IResource[0]);
+			_factory = new XmlObjectFactory(args.ParentContext, args.ConfigurationResources);
 		}
 
 		public object GetObject(string name)

@@ -10,10 +10,7 @@ namespace Spring.Objects.Factory
 		public NoSuchObjectDefinitionException(string name)
 			: base(string.Format("No object named '{0}' is defined.", name))
 		{
-			ObjectName = name;
 		}
-
-		public string ObjectName { get; private set; }
 	}
 
 	/// <summary>

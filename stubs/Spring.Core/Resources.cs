@@ -23,9 +23,8 @@ namespace Spring.Core.IO
 
 		public InputStreamResource(Stream inputStream, string description)
 		{
-			if (inputStream == null) throw new ArgumentNullException("inputStream");
 			_stream = inputStream;
-			_description = description ?? string.Empty;
+			_description = description;
 		}
 
 		public Stream InputStream { get { return _stream; } }
@@ -41,8 +40,6 @@ namespace Spring.Core.IO
 		public FileResource(string location)
 		{
 			var path = location;
-			if (path.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
-				path = path.Substring("file://".Length);
 			if (Path.DirectorySeparatorChar != '\\')
 				path = path.Replace('\\', Path.DirectorySeparatorChar);
 			_path = Path.GetFullPath(path);

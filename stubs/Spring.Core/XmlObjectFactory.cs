@@ -1,14 +1,13 @@
 // Stand-in for the object container behind Spring.NET's XmlApplicationContext, written from the
 // callers and configuration forms of this project; not the maker's code.
 //
-// Reads <objects> documents with <object id|name type factory-method factory-object scope
-// singleton> holding <constructor-arg index|name value|ref|child> and <property name value|ref|child>.
-// Value children: <value [type]>, <ref object|local|parent>, <object> (inner, no id), <list
-// [element-type]>, <dictionary> of <entry key [value|value-ref|child]>, <null/>.
+// Reads <objects> documents with <object id type factory-method factory-object scope> holding
+// <constructor-arg [name] value|ref|child> and <property name value|ref|child>.
+// Value children: <value>, <ref object>, <object> (inner, no id), <list>, <dictionary> of
+// <entry key child>, <null/>.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -35,7 +34,6 @@ namespace Spring.Context.Support
 		/// <summary>A &lt;list&gt; before it is converted to the type of what it is given to.</summary>
 		private sealed class ManagedList : List<object>
 		{
-			public Type ElementType;
 		}
 
 		/// <summary>A &lt;dictionary&gt; before it is converted to the type of what it is given to.</summary>
@@ -45,7 +43,6 @@ namespace Spring.Context.Support
 
 		private sealed class Argument
 		{
-			public int? Index;
 			public string Name;
 			public object Value;
 		}
@@ -53,7 +50,6 @@ namespace Spring.Context.Support
 		private readonly IApplicationContext _parent;
 		private readonly Dictionary<string, Definition> _definitions = new Dictionary<string, Definition>();
 		private readonly Dictionary<string, object> _singletons = new Dictionary<string, object>();
-		private readonly HashSet<string> _inCreation = new HashSet<string>();
 		private readonly object _sync = new object();
 
 		public XmlObjectFactory(IApplicationContext parent, IEnumerable<IResource> resources)
@@ -77,47 +73,28 @@ namespace Spring.Context.Support
 					string.Format("Failed to read XML object definitions from {0}: {1}", resource.Description, ex.Message), ex);
 			}
 
-			var root = document.Root;
-			if (root == null || root.Name.LocalName != "objects")
-				throw new ObjectDefinitionStoreException(
-					string.Format("The root element of {0} must be <objects>.", resource.Description), null);
-
-			foreach (var element in root.Elements().Where(e => e.Name.LocalName == "object"))
+			foreach (var element in document.Root.Elements().Where(e => e.Name.LocalName == "object"))
 			{
-				var names = new List<string>();
 				var id = (string)element.Attribute("id");
-				if (!string.IsNullOrEmpty(id))
-					names.Add(id);
-				var aliases = (string)element.Attribute("name");
-				if (aliases != null)
-					names.AddRange(aliases.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries));
 
-				// An object with no name can't be asked for, and objects are made only when asked for.
-				if (names.Count == 0)
+				// An object with no id can't be asked for, and objects are made only when asked for.
+				if (string.IsNullOrEmpty(id))
 					continue;
 
-				var definition = new Definition
+				_definitions[id] = new Definition
 				{
-					Name = names[0],
+					Name = id,
 					Element = element,
 					Source = resource.Description,
 					IsSingleton = IsSingletonElement(element),
 				};
-
-				foreach (var name in names)
-					_definitions[name] = definition;
 			}
 		}
 
 		private static bool IsSingletonElement(XElement element)
 		{
 			var scope = (string)element.Attribute("scope");
-			if (scope != null)
-				return !string.Equals(scope.Trim(), "prototype", StringComparison.OrdinalIgnoreCase);
-			var singleton = (string)element.Attribute("singleton");
-			if (singleton != null)
-				return !string.Equals(singleton.Trim(), "false", StringComparison.OrdinalIgnoreCase);
-			return true;
+			return scope == null || !string.Equals(scope.Trim(), "prototype", StringComparison.OrdinalIgnoreCase);
 		}
 
 		public bool IsSingleton(string name)
@@ -132,8 +109,6 @@ namespace Spring.Context.Support
 
 		public object GetObject(string name)
 		{
-			if (name == null) throw new ArgumentNullException("name");
-
 			Definition definition;
 			if (!_definitions.TryGetValue(name, out definition))
 			{
@@ -148,17 +123,7 @@ namespace Spring.Context.Support
 				if (definition.IsSingleton && _singletons.TryGetValue(definition.Name, out instance))
 					return instance;
 
-				if (!_inCreation.Add(definition.Name))
-					throw new InvalidOperationException(string.Format(
-						"Object '{0}' defined in {1} refers to itself while being made.", definition.Name, definition.Source));
-				try
-				{
-					instance = CreateObject(definition.Element, definition.Name, definition.Source);
-				}
-				finally
-				{
-					_inCreation.Remove(definition.Name);
-				}
+				instance = CreateObject(definition.Element, definition.Name, definition.Source);
 
 				if (definition.IsSingleton)
 					_singletons[definition.Name] = instance;
@@ -174,10 +139,7 @@ namespace Spring.Context.Support
 
 				foreach (var property in element.Elements().Where(e => e.Name.LocalName == "property"))
 				{
-					var propertyName = (string)property.Attribute("name");
-					if (string.IsNullOrEmpty(propertyName))
-						throw new InvalidOperationException("A <property> has no name.");
-					SetProperty(instance, propertyName, ResolveHolderValue(property));
+					SetProperty(instance, (string)property.Attribute("name"), ResolveHolderValue(property));
 				}
 
 				return instance;
@@ -194,9 +156,8 @@ namespace Spring.Context.Support
 			var arguments = element.Elements().Where(e => e.Name.LocalName == "constructor-arg")
 				.Select(e => new Argument
 				{
-					Index = e.Attribute("index") != null ? int.Parse((string)e.Attribute("index"), CultureInfo.InvariantCulture) : (int?)null,
 					Name = (string)e.Attribute("name"),
-					Value = ConvertToDeclaredType(e, ResolveHolderValue(e)),
+					Value = ResolveHolderValue(e),
 				})
 				.ToList();
 
@@ -206,15 +167,11 @@ namespace Spring.Context.Support
 
 			if (factoryObjectName != null)
 			{
-				if (factoryMethod == null)
-					throw new InvalidOperationException("factory-object needs a factory-method.");
 				var factory = GetObject(factoryObjectName);
 				var methods = factory.GetType().GetMethods(InstanceMembers).Where(m => m.Name == factoryMethod);
 				return Invoke(factory, methods, arguments, factory.GetType() + "." + factoryMethod);
 			}
 
-			if (typeName == null)
-				throw new InvalidOperationException("The object has no type.");
 			var type = ResolveType(typeName);
 
 			if (factoryMethod != null)
@@ -223,9 +180,6 @@ namespace Spring.Context.Support
 					.Where(m => m.Name == factoryMethod);
 				return Invoke(null, methods, arguments, type + "." + factoryMethod);
 			}
-
-			if (arguments.Count == 0 && type.IsValueType)
-				return Activator.CreateInstance(type);
 
 			// Non-public constructors are allowed, as configuration may make internal classes.
 			return Invoke(null, type.GetConstructors(InstanceMembers), arguments, type + " constructor");
@@ -240,9 +194,6 @@ namespace Spring.Context.Support
 
 			foreach (var candidate in candidates)
 			{
-				if (candidate.IsGenericMethodDefinition)
-					continue;
-
 				object[] values;
 				int cost;
 				if (TryBind(candidate.GetParameters(), arguments, out values, out cost) && cost < bestCost)
@@ -287,10 +238,6 @@ namespace Spring.Context.Support
 				{
 					index = Array.FindIndex(parameters, p => p.Name == argument.Name);
 				}
-				else if (argument.Index != null)
-				{
-					index = argument.Index.Value;
-				}
 				else
 				{
 					while (next < parameters.Length && filled[next])
@@ -325,22 +272,8 @@ namespace Spring.Context.Support
 			return true;
 		}
 
-		private static void SetProperty(object instance, string path, object value)
+		private static void SetProperty(object owner, string name, object value)
 		{
-			var names = path.Split('.');
-			var owner = instance;
-
-			for (var i = 0; i < names.Length - 1; i++)
-			{
-				var nested = FindProperty(owner.GetType(), names[i]);
-				if (nested == null || nested.GetGetMethod(true) == null)
-					throw new InvalidOperationException(string.Format("{0} has no readable property {1}.", owner.GetType(), names[i]));
-				owner = nested.GetValue(owner, null);
-				if (owner == null)
-					throw new InvalidOperationException(string.Format("Property {0} of {1} is null.", names[i], path));
-			}
-
-			var name = names[names.Length - 1];
 			var property = FindProperty(owner.GetType(), name);
 			if (property == null || property.GetSetMethod(true) == null)
 				throw new InvalidOperationException(string.Format("{0} has no writable property {1}.", owner.GetType(), name));
@@ -349,7 +282,7 @@ namespace Spring.Context.Support
 			int cost;
 			if (!TryConvert(value, property.PropertyType, out converted, out cost))
 				throw new InvalidOperationException(string.Format(
-					"Can't set property {0} of type {1} from {2}.", path, property.PropertyType, Describe(value)));
+					"Can't set property {0} of type {1} from {2}.", name, property.PropertyType, Describe(value)));
 
 			try
 			{
@@ -357,7 +290,7 @@ namespace Spring.Context.Support
 			}
 			catch (TargetInvocationException ex)
 			{
-				throw new InvalidOperationException("Setting property " + path + " failed: " + ex.InnerException.Message, ex.InnerException);
+				throw new InvalidOperationException("Setting property " + name + " failed: " + ex.InnerException.Message, ex.InnerException);
 			}
 		}
 
@@ -379,14 +312,11 @@ namespace Spring.Context.Support
 			if (value != null)
 				return value.Value;
 
-			var reference = (string)holder.Attribute("ref") ?? (string)holder.Attribute("value-ref");
+			var reference = (string)holder.Attribute("ref");
 			if (reference != null)
 				return GetObject(reference);
 
-			var child = holder.Elements().FirstOrDefault(e => e.Name.LocalName != "description" && e.Name.LocalName != "key");
-			if (child == null)
-				throw new InvalidOperationException(string.Format("<{0}> has no value.", holder.Name.LocalName));
-			return ResolveValueElement(child);
+			return ResolveValueElement(holder.Elements().First());
 		}
 
 		private object ResolveValueElement(XElement element)
@@ -394,67 +324,31 @@ namespace Spring.Context.Support
 			switch (element.Name.LocalName)
 			{
 				case "value":
-					var typeName = (string)element.Attribute("type");
-					return typeName != null ? ConvertTo(element.Value, ResolveType(typeName)) : element.Value;
+					return element.Value;
 
 				case "null":
 					return null;
 
 				case "ref":
-					var parentName = (string)element.Attribute("parent");
-					if (parentName != null)
-					{
-						if (_parent == null)
-							throw new NoSuchObjectDefinitionException(parentName);
-						return _parent.GetObject(parentName);
-					}
-					var name = (string)element.Attribute("object") ?? (string)element.Attribute("local");
-					if (name == null)
-						throw new InvalidOperationException("<ref> names no object.");
-					return GetObject(name);
+					return GetObject((string)element.Attribute("object"));
 
 				case "object":
-					var id = (string)element.Attribute("id");
-					return CreateObject(element, id, "an inner object");
+					return CreateObject(element, null, "an inner object");
 
 				case "list":
 					var list = new ManagedList();
-					var elementType = (string)element.Attribute("element-type");
-					if (elementType != null)
-						list.ElementType = ResolveType(elementType);
-					list.AddRange(element.Elements().Where(e => e.Name.LocalName != "description").Select(ResolveValueElement));
+					list.AddRange(element.Elements().Select(ResolveValueElement));
 					return list;
 
 				case "dictionary":
 					var dictionary = new ManagedDictionary();
 					foreach (var entry in element.Elements().Where(e => e.Name.LocalName == "entry"))
-					{
-						var key = (string)entry.Attribute("key");
-						if (key == null)
-							throw new InvalidOperationException("<entry> has no key.");
-						dictionary.Add(new KeyValuePair<object, object>(key, ResolveHolderValue(entry)));
-					}
+						dictionary.Add(new KeyValuePair<object, object>((string)entry.Attribute("key"), ResolveHolderValue(entry)));
 					return dictionary;
 
 				default:
 					throw new InvalidOperationException(string.Format("Unknown value element <{0}>.", element.Name.LocalName));
 			}
-		}
-
-		/// <summary>A constructor-arg with a type= attribute has its value converted to that type.</summary>
-		private static object ConvertToDeclaredType(XElement argument, object value)
-		{
-			var typeName = (string)argument.Attribute("type");
-			return typeName == null ? value : ConvertTo(value, ResolveType(typeName));
-		}
-
-		private static object ConvertTo(object value, Type type)
-		{
-			object result;
-			int cost;
-			if (!TryConvert(value, type, out result, out cost))
-				throw new InvalidOperationException(string.Format("Can't convert {0} to {1}.", Describe(value), type));
-			return result;
 		}
 
 		/// <summary>
@@ -543,47 +437,16 @@ namespace Spring.Context.Support
 					return true;
 				}
 
-				if (type.IsPrimitive || type == typeof(decimal))
+				if (type.IsPrimitive)
 				{
 					result = Convert.ChangeType(trimmed, type, CultureInfo.InvariantCulture);
-					return true;
-				}
-
-				if (type == typeof(Type))
-				{
-					result = ResolveType(trimmed);
-					return true;
-				}
-
-				if (type.IsArray)
-				{
-					var elementType = type.GetElementType();
-					var parts = trimmed.Length == 0 ? new string[0] : trimmed.Split(',');
-					var array = Array.CreateInstance(elementType, parts.Length);
-					for (var i = 0; i < parts.Length; i++)
-					{
-						object element;
-						int cost;
-						if (!TryConvert(elementType == typeof(string) ? parts[i].Trim() : parts[i], elementType, out element, out cost))
-							return false;
-						array.SetValue(element, i);
-					}
-					result = array;
-					return true;
-				}
-
-				var converter = TypeDescriptor.GetConverter(type);
-				if (converter != null && converter.CanConvertFrom(typeof(string)))
-				{
-					result = converter.ConvertFromInvariantString(trimmed);
 					return true;
 				}
 			}
 			catch (Exception ex)
 			{
 				if (ex is FormatException || ex is OverflowException || ex is ArgumentException ||
-					ex is InvalidCastException || ex is NotSupportedException || ex is TypeLoadException ||
-					ex is UriFormatException)
+					ex is InvalidCastException)
 				{
 					result = null;
 					return false;
@@ -598,44 +461,21 @@ namespace Spring.Context.Support
 		{
 			result = null;
 
-			Type elementType;
-			if (type.IsArray)
-			{
-				elementType = type.GetElementType();
-				var array = Array.CreateInstance(elementType, list.Count);
-				for (var i = 0; i < list.Count; i++)
-				{
-					object element;
-					if (!TryConvertElement(list[i], elementType, list.ElementType, out element))
-						return false;
-					array.SetValue(element, i);
-				}
-				result = array;
-				return true;
-			}
-
-			elementType = FindGenericArgument(type, typeof(IEnumerable<>));
-			if (elementType == null && list.ElementType != null && type.IsAssignableFrom(typeof(List<>).MakeGenericType(list.ElementType)))
-				elementType = list.ElementType;
-
+			var elementType = FindGenericArgument(type, typeof(IEnumerable<>));
 			if (elementType != null)
 			{
 				var listType = typeof(List<>).MakeGenericType(elementType);
-				var collectionType = type.IsAssignableFrom(listType) ? listType
-					: !type.IsAbstract && !type.IsInterface && type.GetConstructor(Type.EmptyTypes) != null
-						&& typeof(ICollection<>).MakeGenericType(elementType).IsAssignableFrom(type) ? type
-					: null;
-				if (collectionType == null)
+				if (!type.IsAssignableFrom(listType))
 					return false;
 
-				var collection = Activator.CreateInstance(collectionType);
-				var add = typeof(ICollection<>).MakeGenericType(elementType).GetMethod("Add");
+				var collection = (IList)Activator.CreateInstance(listType);
 				foreach (var item in list)
 				{
 					object element;
-					if (!TryConvertElement(item, elementType, list.ElementType, out element))
+					int cost;
+					if (!TryConvert(item, elementType, out element, out cost))
 						return false;
-					add.Invoke(collection, new[] { element });
+					collection.Add(element);
 				}
 				result = collection;
 				return true;
@@ -647,7 +487,8 @@ namespace Spring.Context.Support
 				foreach (var item in list)
 				{
 					object element;
-					if (!TryConvertElement(item, typeof(object), list.ElementType, out element))
+					int cost;
+					if (!TryConvert(item, typeof(object), out element, out cost))
 						return false;
 					arrayList.Add(element);
 				}
@@ -658,52 +499,28 @@ namespace Spring.Context.Support
 			return false;
 		}
 
-		private static bool TryConvertElement(object item, Type elementType, Type declaredType, out object element)
-		{
-			int cost;
-			if (declaredType != null && !TryConvert(item, declaredType, out item, out cost))
-			{
-				element = null;
-				return false;
-			}
-			return TryConvert(item, elementType, out element, out cost);
-		}
-
 		private static bool TryConvertDictionary(ManagedDictionary entries, Type type, out object result)
 		{
 			result = null;
 
 			var arguments = FindGenericArguments(type, typeof(IDictionary<,>));
-			if (arguments != null)
+			if (arguments == null)
+				return false;
+
+			var dictionaryType = typeof(Dictionary<,>).MakeGenericType(arguments);
+			if (!type.IsAssignableFrom(dictionaryType))
+				return false;
+			var dictionary = (IDictionary)Activator.CreateInstance(dictionaryType);
+			foreach (var entry in entries)
 			{
-				var dictionaryType = typeof(Dictionary<,>).MakeGenericType(arguments);
-				if (!type.IsAssignableFrom(dictionaryType))
+				object key, value;
+				int cost;
+				if (!TryConvert(entry.Key, arguments[0], out key, out cost) || !TryConvert(entry.Value, arguments[1], out value, out cost))
 					return false;
-				var dictionary = (IDictionary)Activator.CreateInstance(dictionaryType);
-				foreach (var entry in entries)
-				{
-					object key, value;
-					int cost;
-					if (!TryConvert(entry.Key, arguments[0], out key, out cost) || !TryConvert(entry.Value, arguments[1], out value, out cost))
-						return false;
-					dictionary[key] = value;
-				}
-				result = dictionary;
-				return true;
+				dictionary[key] = value;
 			}
-
-			if (type.IsAssignableFrom(typeof(Hashtable)))
-			{
-				var table = new Hashtable();
-				foreach (var entry in entries)
-					table[entry.Key] = entry.Value is ManagedList || entry.Value is ManagedDictionary
-						? ConvertTo(entry.Value, typeof(object))
-						: entry.Value;
-				result = table;
-				return true;
-			}
-
-			return false;
+			result = dictionary;
+			return true;
 		}
 
 		private static Type FindGenericArgument(Type type, Type genericInterface)

@@ -45,6 +45,20 @@ namespace Flower.Tests
             return port;
         }
 
+        /// <summary>
+        /// Mono's WCF leaves a completed TransactionScope current on the thread that hosts and calls
+        /// these services, which would fail every later test run on that thread.
+        /// </summary>
+        private static void OnOwnThread(Action action)
+        {
+            Exception failure = null;
+            var thread = new Thread(() => failure = Record.Exception(action));
+            thread.Start();
+            thread.Join();
+            if (failure != null)
+                throw failure;
+        }
+
         private static ServiceHost Host(EchoService service, int port)
         {
             var host = new ServiceHost(service, new Uri("http://127.0.0.1:" + port + "/echo"));
@@ -86,13 +100,15 @@ namespace Flower.Tests
         {
             var service = new EchoService();
             int downPort = FreePort(), livePort = FreePort();
-            using (Host(service, livePort))
+            string answer = null;
+            OnOwnThread(() =>
             {
-                var client = FailoverClient(downPort, livePort);
+                using (Host(service, livePort))
+                    answer = FailoverClient(downPort, livePort).Echo("hi");
+            });
 
-                Assert.Equal("echo hi", client.Echo("hi"));
-                Assert.Equal(1, service.Calls);
-            }
+            Assert.Equal("echo hi", answer);
+            Assert.Equal(1, service.Calls);
         }
 
         /// <summary>A fault is the service's own answer: the failover client doesn't try the next endpoint.</summary>
@@ -101,16 +117,17 @@ namespace Flower.Tests
         {
             EchoService first = new EchoService(), second = new EchoService();
             int firstPort = FreePort(), secondPort = FreePort();
-            using (Host(first, firstPort))
-            using (Host(second, secondPort))
+            Exception ex = null;
+            OnOwnThread(() =>
             {
-                var client = FailoverClient(firstPort, secondPort);
+                using (Host(first, firstPort))
+                using (Host(second, secondPort))
+                    ex = Record.Exception(() => FailoverClient(firstPort, secondPort).Echo("fault"));
+            });
 
-                var ex = Assert.Throws<WcfClientException>(() => client.Echo("fault"));
-                Assert.IsAssignableFrom<FaultException>(ex.InnerException);
-                Assert.Equal(1, first.Calls);
-                Assert.Equal(0, second.Calls);
-            }
+            Assert.IsAssignableFrom<FaultException>(Assert.IsType<WcfClientException>(ex).InnerException);
+            Assert.Equal(1, first.Calls);
+            Assert.Equal(0, second.Calls);
         }
     }
 }

@@ -9,8 +9,8 @@ using Flower.Services;
 
 namespace Flower.Directory.Scripting.Functions {
   /// <summary>
-  /// Exposed to scripts as __selectProcessor; picks the processor that should run a new process of
-  /// a workflow.
+  /// Picks the processor that should run a new process of a workflow; scripts get
+  /// __selectProcessor from Processes.SelectProcessor, and StartProcess calls Select.
   /// </summary>
   internal class SelectProcessor : ClrFunction {
     public SelectProcessor(ScriptEngine engine)

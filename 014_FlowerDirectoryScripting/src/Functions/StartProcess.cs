@@ -115,7 +115,7 @@ namespace Flower.Directory.Scripting.Functions {
             var set = localSets[i] as Set;
             if (set != null) {
               // Sets with no access list copy the Pending folder's entries, adding Write for
-              // processor member roles.
+              // the roles with CreateChildren on the Running folder.
               if (set.AccessControlList.Count == 0) {
                 foreach (var acl in waiterAcl) {
                   var newAcl = new AccessControlEntry {
