@@ -52,7 +52,9 @@ namespace Flower.Directory.Management
 					folder =>
 					{
 						if (!zipFile.ContainsEntry(folder.Replace('\\', '/') + "/"))
+						{
 							zipFile.AddDirectoryByName(folder.Replace('\\', '/'));
+						}
 					},
 					(file, data) => zipFile.AddEntry(file.Replace('\\', '/'), data));
 				zipFile.Save(path);
@@ -78,7 +80,9 @@ namespace Flower.Directory.Management
 				for (var ancestor = DirectoryUtil.AncestorPath(entryPath, 1); ancestor != "/"; ancestor = DirectoryUtil.AncestorPath(ancestor, 1))
 				{
 					if (!entries.ContainsKey(ancestor))
+					{
 						entries[ancestor] = directory.Get(ancestor);
+					}
 				}
 			}
 
@@ -89,10 +93,14 @@ namespace Flower.Directory.Management
 				var file = Path.Combine(segments);
 				var link = pair.Value as Link;
 				if (link != null && DirectoryUtil.IsId(link.Target))
+				{
 					link.Target = directory.GetPathById(link.Target);
+				}
 
 				if (segments.Length > 1)
+				{
 					writeFolder(Path.Combine(segments.Take(segments.Length - 1).ToArray()));
+				}
 
 				using (var stream = new MemoryStream())
 				{
@@ -137,11 +145,15 @@ namespace Flower.Directory.Management
 				Log.Info(string.Format("Imported {0}.", entryPath));
 
 				if (entry is Link && !DirectoryUtil.IsId(((Link) entry).Target))
+				{
 					links.Add((Link) entry);
+				}
 
 				var folder = Path.Combine(path, entry.Name);
 				if (source.DirectoryExists(folder))
+				{
 					ImportFolder(directory, source, folder, entryPath, links);
+				}
 			}
 		}
 	}

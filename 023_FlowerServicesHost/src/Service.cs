@@ -251,7 +251,7 @@ namespace Flower.Services.Host
 			if (_queueService != null)
 			{
 				Log.Trace("Stopping the queue service.");
-				CloseHost(_queueServiceHost);
+				_queueServiceHost.Close();
 				var disposable = _queueService as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -260,7 +260,7 @@ namespace Flower.Services.Host
 			if (_stateService != null)
 			{
 				Log.Trace("Stopping the state service.");
-				CloseHost(_stateServiceHost);
+				_stateServiceHost.Close();
 				var disposable = _stateService as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -269,7 +269,7 @@ namespace Flower.Services.Host
 			if (_directory != null)
 			{
 				Log.Trace("Stopping the directory service.");
-				CloseHost(_directoryServiceHost);
+				_directoryServiceHost.Close();
 				var disposable = _directory as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -278,17 +278,6 @@ namespace Flower.Services.Host
 			if (_serviceHosts != null) _serviceHosts.AsParallel().ForAll(StopServiceHost);
 
 			Log.Info("Service stopped.");
-		}
-
-		/// <summary>
-		/// A host that failed to be created or opened in DoStart is skipped or aborted, so the
-		/// other services are still stopped.
-		/// </summary>
-		private static void CloseHost(System.ServiceModel.ServiceHost host)
-		{
-			if (host == null) return;
-			if (host.State == CommunicationState.Opened) host.Close();
-			else host.Abort();
 		}
 
 		private void StopServiceHost(ServiceHostInfo serviceHost)

@@ -128,7 +128,7 @@ namespace Flower.SqlServer.Directory
 				// parameter it declares.
 				if (message.Data == null)
 				{
-					Command.AddParameterNull("@Data").AddParameterNull("@DataFormat");
+					Command.AddParameter("@Data", (byte[]) null).AddParameterNull("@DataFormat");
 					return;
 				}
 				Command.AddParameter("@Data", message.Data.Data).AddParameter("@DataFormat", (int) message.Data.Format);
@@ -143,7 +143,7 @@ namespace Flower.SqlServer.Directory
 			{
 				if (processor.Configuration == null)
 				{
-					Command.AddParameterNull("@Configuration").AddParameterNull("@ConfigurationFormat");
+					Command.AddParameter("@Configuration", (byte[]) null).AddParameterNull("@ConfigurationFormat");
 					return;
 				}
 				Command.AddParameter("@Configuration", processor.Configuration.Data).AddParameter("@ConfigurationFormat", (int) processor.Configuration.Format);

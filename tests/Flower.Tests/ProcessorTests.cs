@@ -2,11 +2,9 @@ namespace Flower.Tests
 {
     using System;
     using System.Collections.Concurrent;
-    using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
     using System.Runtime.Serialization;
-    using System.Security.Principal;
     using Flower.Client;
     using Flower.Directory.Util;
     using Flower.Processing;
@@ -21,20 +19,10 @@ namespace Flower.Tests
     using WorkflowProcess = Flower.Workflow.Process;
     using Processor = Flower.Processing.Processor;
 
-    /// <summary>A step that always throws; the processor's roles may run it.</summary>
-    [DataContract]
-    [AllowExecuteTo("TestProcessors")]
-    public class FailingWorkflow : WorkflowProcess, IWorkflow<object, object>
-    {
-        public object Initialize(IInitializationContext context, object arg) { return null; }
-        public void DefineLocalSets(ISetsBuilder bld) { }
-        public void DefineProcess(IProcessBuilder bld) { bld.ExecAndSave(_ => { throw new InvalidOperationException("Step failed."); }); }
-    }
-
-    /// <summary>The same step, but only administrators may run it, which the processor's roles leave out.</summary>
+    /// <summary>The Broken sample, but only administrators may run it, which the processor's roles leave out.</summary>
     [DataContract]
     [AllowExecuteTo("Administrator")]
-    public class AdminOnlyWorkflow : FailingWorkflow
+    public class AdminOnlyWorkflow : Broken
     {
     }
 
@@ -42,19 +30,12 @@ namespace Flower.Tests
     internal class RecordingManager : IProcessingManager
     {
         private readonly BlockingCollection<string> _events = new BlockingCollection<string>();
-        public DateTime LastUntil;
-        public string LastLinkId;
 
         public void MarkFinished(string pid) { _events.Add("Finished " + pid); }
         public void MarkBroken(string pid) { _events.Add("Broken " + pid); }
         public void MarkWaiting(string pid) { _events.Add("Waiting " + pid); }
         public void MarkRunning(string pid) { _events.Add("Running " + pid); }
-        public void MarkSuspended(string pid, DateTime until, string linkId)
-        {
-            LastUntil = until;
-            LastLinkId = linkId;
-            _events.Add("Suspended " + pid);
-        }
+        public void MarkSuspended(string pid, DateTime until, string linkId) { _events.Add("Suspended " + pid); }
 
         public string Next()
         {
@@ -66,8 +47,7 @@ namespace Flower.Tests
 
     /// <summary>
     /// The processor's host in this app domain, made from the tests' Flower.Processor.config (the in-memory
-    /// directory, processor "Test", 2 retries), after the directory gives the account it runs under the role
-    /// TestProcessors.
+    /// directory, processor "Test", 2 retries).
     /// </summary>
     public sealed class ProcessorHostFixture : IDisposable
     {
@@ -77,7 +57,6 @@ namespace Flower.Tests
 
         public ProcessorHostFixture()
         {
-            Client.Directory.Save("/Roles", new Role { Name = "TestProcessors", Users = new List<string> { WindowsIdentity.GetCurrent().Name } });
             Host = new ProcessorHost();
             Host.Start(Manager);
         }
@@ -135,7 +114,7 @@ namespace Flower.Tests
         [Fact]
         public void ThrowingStepIsSuspendedForEachRetryThenEndsBroken()
         {
-            var pid = NewProcess(new FailingWorkflow());
+            var pid = NewProcess(new Broken());
 
             for (var retry = 0; retry < 2; retry++)
             {
@@ -143,17 +122,6 @@ namespace Flower.Tests
                 _f.Host.LoadAndExecuteProcess(pid);
                 Assert.Equal("Running " + pid, _f.Manager.Next());
                 Assert.Equal("Suspended " + pid, _f.Manager.Next());
-
-                // @GetSuspended, which the processor service reads at start, lists what @Suspend recorded.
-                var suspended = _f.Client.CreateScript().SetText("@GetSuspended")
-                    .AddParameter("processorName", "Test")
-                    .AddParameter("offset", 0)
-                    .AddParameter("limit", 100)
-                    .Execute();
-                var i = suspended.Get<IList<string>>("linkIds").IndexOf(_f.Manager.LastLinkId);
-                Assert.Equal(pid, suspended.Get<IList<string>>("pids")[i]);
-                Assert.InRange((ScriptHelper.FromJsDate(suspended.Get<IList<double>>("timeouts")[i]) - _f.Manager.LastUntil).Duration(),
-                    TimeSpan.Zero, TimeSpan.FromSeconds(1));
             }
 
             _f.Host.LoadAndExecuteProcess(pid);

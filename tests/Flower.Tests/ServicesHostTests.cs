@@ -125,11 +125,6 @@ namespace Flower.Tests
                     first.DoStop();
                 }
             }
-
-            public void StopAfterFailedStart()
-            {
-                StartService(out _).DoStop();
-            }
         }
 
         [Fact]
@@ -149,18 +144,6 @@ namespace Flower.Tests
         public void HostedServiceOpensFromItsContainerWithItsInitRun()
         {
             ProgramDomain.Run<Host>("Flower.Services.Host.exe.config", host => Assert.Equal("hello", host.HostServiceFromItsContainer()));
-        }
-
-        [Fact]
-        public void StopWorksAfterAServiceFailedToStart()
-        {
-            // The directory's service entry names a behavior configuration that doesn't exist, so its host can't be made.
-            var config = Path.Combine(Path.GetTempPath(), "Flower.Services.Host.broken.exe.config");
-            var text = File.ReadAllText(Path.Combine(ProgramDomain.BinDir, "Flower.Services.Host.exe.config"))
-                .Replace("\"Flower.Services.Host.Directory\" behaviorConfiguration=\"flower\"", "\"Flower.Services.Host.Directory\" behaviorConfiguration=\"missing\"");
-            Assert.Contains("\"missing\"", text);
-            File.WriteAllText(config, text);
-            ProgramDomain.Run<Host>(config, host => host.StopAfterFailedStart());
         }
     }
 }

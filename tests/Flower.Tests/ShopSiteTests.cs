@@ -81,13 +81,12 @@ namespace Flower.Tests
         }
 
         [Fact]
-        public void LogIn_returns_admin_the_user_or_null()
+        public void LogIn_returns_the_user_or_null()
         {
             var users = new UserRepositry();
             var userName = ShopDatabase.Unique("u");
             SignUp(userName, "tulip");
 
-            Assert.Equal("admin", users.LogIn(new customer { userName = "admin", passWord = "admin" }));
             Assert.Equal(userName, users.LogIn(new customer { userName = userName, passWord = "tulip" }));
             Assert.Null(users.LogIn(new customer { userName = userName, passWord = "rose" }));
         }

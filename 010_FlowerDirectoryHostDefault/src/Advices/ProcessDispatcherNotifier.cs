@@ -263,6 +263,7 @@ namespace Flower.Directory.Host.Default.Advices
                 case "Waiting": return ProcessStatus.Waiting;
                 case "Finished": return ProcessStatus.Finished;
                 case "Broken": return ProcessStatus.Broken;
+                case "Migrated": return ProcessStatus.Migrated;
                 default: throw new ArgumentException(string.Format("Unknown process status {0}.", status), "status");
             }
 

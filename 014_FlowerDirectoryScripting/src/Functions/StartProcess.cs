@@ -52,91 +52,91 @@ namespace Flower.Directory.Scripting.Functions {
 
     [ClrScript]
     public static Dictionary<string, Object> Exec(IDirectory dir, string workflow, Process newProcess, State initialState, IList<DirectoryEntry> localSets) {
-        var processorName = SelectProcessor.Select(dir, workflow);
+      var processorName = SelectProcessor.Select(dir, workflow);
 
-        if (processorName == null) {
-          return MakeResult(null, null);
+      if (processorName == null) {
+        return MakeResult(null, null);
+      }
+
+      var pendingPath = "/Processors/" + processorName + "/Pending";
+      var pendingInfo = dir.GetInfo(pendingPath);
+      var processorInfo = dir.GetInfo("/Processors/" + processorName + "/Running");
+
+      if (pendingInfo == null || processorInfo == null) {
+        return MakeResult(null, null);
+      }
+
+      var waiterAcl = pendingInfo.AccessControlList;
+      var newProcessAcl = new List<AccessControlEntry>();
+      var newStateAcl = new List<AccessControlEntry>();
+      var adminRoles = new List<string>();
+
+      // Only roles with CreateChildren on the processor's Running folder get full access to the new
+      // process, read access to its state, and write access to local sets.
+      foreach (var acl in processorInfo.AccessControlList) {
+        if (acl.Permission.HasFlag(Permission.CreateChildren)) {
+          newProcessAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.CreateChildren | Permission.Read | Permission.Write });
+          newStateAcl .Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
+          adminRoles.Add(acl.Role);
         }
+      }
 
-        var pendingPath = "/Processors/" + processorName + "/Pending";
-        var pendingInfo = dir.GetInfo(pendingPath);
-        var processorInfo = dir.GetInfo("/Processors/" + processorName + "/Running");
+      var proc = newProcess;
+      // An access list supplied by the script wins; the derived one is used only when it is
+      // empty.
+      if (proc.AccessControlList.Count == 0) {
+        proc.AccessControlList = newProcessAcl;
+      }
+      // The saved path identifies the process and is the parent of its state and Waiters folder.
+      var path = dir.Save(pendingPath, proc);
 
-        if (pendingInfo == null || processorInfo == null) {
-          return MakeResult(null, null);
-        }
+      var state = initialState;
+      if (state.AccessControlList.Count == 0) {
+        state.AccessControlList = newStateAcl;
+      }
+      dir.Save(path, state);
 
-        var waiterAcl = pendingInfo.AccessControlList;
-        var newProcessAcl = new List<AccessControlEntry>();
-        var newStateAcl = new List<AccessControlEntry>();
-        var adminRoles = new List<string>();
+      dir.Save(path, new Folder {
+        Name = "Waiters",
+        AccessControlList = waiterAcl
+      });
 
-        // Only roles with CreateChildren on the processor's Running folder get full access to the new
-        // process, read access to its state, and write access to local sets.
-        foreach (var acl in processorInfo.AccessControlList) {
-          if (acl.Permission.HasFlag(Permission.CreateChildren)) {
-            newProcessAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.CreateChildren | Permission.Read | Permission.Write });
-            newStateAcl .Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
-            adminRoles.Add(acl.Role);
-          }
-        }
+      // Assumes the workflow path contains "/Workflows"; for example "/Workflows/Order" gets a
+      // link under "/Processes/Order".
+      dir.Save(workflow.Replace("/Workflows", "/Processes"), new Link {
+        Name = path,
+        Target = path
+      });
 
-        var proc = newProcess;
-        // An access list supplied by the script wins; the derived one is used only when it is
-        // empty.
-        if (proc.AccessControlList.Count == 0) {
-          proc.AccessControlList = newProcessAcl;
-        }
-        // The saved path identifies the process and is the parent of its state and Waiters folder.
-        var path = dir.Save(pendingPath, proc);
+      if (localSets != null) {
+        var prefix = "/Sets/Local/" + path;
 
-        var state = initialState;
-        if (state.AccessControlList.Count == 0) {
-          state.AccessControlList = newStateAcl;
-        }
-        dir.Save(path, state);
+        for (var i = 0; i < localSets.Count; i++) {
+          var set = localSets[i] as Set;
+          if (set != null) {
+            // Sets with no access list copy the Pending folder's entries, adding Write for
+            // the roles with CreateChildren on the Running folder.
+            if (set.AccessControlList.Count == 0) {
+              foreach (var acl in waiterAcl) {
+                var newAcl = new AccessControlEntry {
+                  Role = acl.Role,
+                  Permission = acl.Permission,
+                };
 
-        dir.Save(path, new Folder {
-          Name = "Waiters",
-          AccessControlList = waiterAcl
-        });
-
-        // Assumes the workflow path contains "/Workflows"; for example "/Workflows/Order" gets a
-        // link under "/Processes/Order".
-        dir.Save(workflow.Replace("/Workflows", "/Processes"), new Link {
-          Name = path,
-          Target = path
-        });
-
-        if (localSets != null) {
-          var prefix = "/Sets/Local/" + path;
-
-          for (var i = 0; i < localSets.Count; i++) {
-            var set = localSets[i] as Set;
-            if (set != null) {
-              // Sets with no access list copy the Pending folder's entries, adding Write for
-              // the roles with CreateChildren on the Running folder.
-              if (set.AccessControlList.Count == 0) {
-                foreach (var acl in waiterAcl) {
-                  var newAcl = new AccessControlEntry {
-                    Role = acl.Role,
-                    Permission = acl.Permission,
-                  };
-
-                  if (adminRoles.Contains(acl.Role)) {
-                    newAcl.Permission |= Permission.Write;
-                  }
-
-                  set.AccessControlList.Add(newAcl);
+                if (adminRoles.Contains(acl.Role)) {
+                  newAcl.Permission |= Permission.Write;
                 }
+
+                set.AccessControlList.Add(newAcl);
               }
-              // Local sets live under "/Sets/Local/" followed by the process path.
-              dir.Save(prefix, set);
             }
+            // Local sets live under "/Sets/Local/" followed by the process path.
+            dir.Save(prefix, set);
           }
         }
+      }
 
-        return MakeResult(path, processorName);
+      return MakeResult(path, processorName);
     }
 
     private static Dictionary<string, Object> MakeResult(string pid, string processorName) {

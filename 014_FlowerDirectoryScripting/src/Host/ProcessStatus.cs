@@ -9,6 +9,7 @@ namespace Flower.Directory.Host
         Running,
         Waiting,
         Finished,
-        Broken
+        Broken,
+        Migrated
     }
 }
