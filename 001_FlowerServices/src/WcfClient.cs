@@ -81,11 +81,15 @@ namespace Flower.Services
                 }
                 catch (Exception)
                 {
-                    // Abort tears the channel down without talking to the service, so cleanup
-                    // always finishes.
+                    // Abort tears the channel down without talking to the service. On Mono it
+                    // makes the channel again when none was made, which sets a transaction of its
+                    // own and throws when the service is unreachable, hence the finally below.
                     client.Abort();
                 }
-                System.Transactions.Transaction.Current = transaction;
+                finally
+                {
+                    System.Transactions.Transaction.Current = transaction;
+                }
             }
         }
         public TResult Eval<TResult>(Func<T, TResult> func)
@@ -108,7 +112,10 @@ namespace Flower.Services
                 {
                     client.Abort();
                 }
-                System.Transactions.Transaction.Current = transaction;
+                finally
+                {
+                    System.Transactions.Transaction.Current = transaction;
+                }
             }
         }
     }

@@ -8,8 +8,10 @@ using Sample.ServiceContracts;
 namespace Sample.Services {
     /// <summary>
     /// The sample Echo service: hosted by the services host from the ServiceHostConfiguration in
-    /// /Services/Samples/Hosts, and answers each message with the message itself.
+    /// /Services/Samples/Hosts, and answers each message with the message itself. Each call gets
+    /// its own instance, so leaves calling at the same time don't wait on each other.
     /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class EchoService : IEchoAsync {
         public string Echo(string message) {
             return message;

@@ -51,10 +51,14 @@ namespace Flower.Examples.StartProcess
 				var result = Start(client, workflow, args);
 
 				Console.WriteLine("Started process {0} of {1} on the processor {2}.", result.Pid, workflow, result.ProcessorName);
-				if (workflow == CALLBACK_WORKFLOW && !callback.Wait(TimeSpan.FromMinutes(1)))
+				if (workflow == CALLBACK_WORKFLOW)
 				{
-					Console.Error.WriteLine("Nothing received at {0} within a minute.", recipient);
-					return 1;
+					if (!callback.Wait(TimeSpan.FromMinutes(1)))
+					{
+						Console.Error.WriteLine("Nothing received at {0} within a minute.", recipient);
+						return 1;
+					}
+					WaitWhileRunning(client, result.Pid);
 				}
 				return 0;
 			}
@@ -70,6 +74,19 @@ namespace Flower.Examples.StartProcess
 					client.Dispose();
 				}
 				LogManager.Flush();
+			}
+		}
+
+		/// <summary>
+		/// The message comes inside the processor's call to the callback queue, and the process
+		/// ends only once that call has been answered; the callback host is kept open until then
+		/// (at most a minute), since closing it drops the answer.
+		/// </summary>
+		private static void WaitWhileRunning(IFlowerClient client, string pid)
+		{
+			for (var i = 0; i < 600 && client.Directory.GetPathById(pid).Contains("/Running/"); i++)
+			{
+				Thread.Sleep(100);
 			}
 		}
 

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.ServiceModel;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Transactions;
 using Flower.Directory.Management.Scripting;
@@ -14,6 +17,14 @@ using InMemoryDirectory = Flower.MemoryDirectory.Directory;
 
 namespace Flower.Tests
 {
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class RecordingProcessor : IProcessor
+    {
+        public readonly List<bool> States = new List<bool>();
+        public void CheckPendingProcesses() { }
+        public void IsRunning(bool state) { States.Add(state); }
+    }
+
     /// <summary>
     /// The management console's jobs: 013's Setup on a 014 engine, $dir over the in-memory directory.
     /// </summary>
@@ -112,6 +123,52 @@ namespace Flower.Tests
 
             _engine.Execute("transaction(function() { enlist(); })");
             Assert.Equal("commit", enlistment.Outcome);
+        }
+
+        [Fact]
+        public void PromptShowsTheWorkingPathFromTheBundledScripts()
+        {
+            // As Program.RunInteractively writes the prompt; $wd is defined by 013's bundled Globals.js.
+            Assert.Equal("/", _engine.Evaluate<string>("$wd"));
+        }
+
+        [Fact]
+        public void ProcessorStopAndStartReachTheProcessorThroughItsEntry()
+        {
+            var processor = new RecordingProcessor();
+            var address = "net.tcp://127.0.0.1:" + ServicesClientsTests.FreePort() + "/Processor";
+            // The configuration register-processor.js gives the processor's entry.
+            _dir.Save("/Processors", new Flower.Services.Data.Processor { Name = "P", Configuration = new Blob { Format = BlobFormat.TextXml, Data = Encoding.UTF8.GetBytes(
+                "<objects xmlns='http://www.springframework.net'>" +
+                " <object id='processor' type='Flower.Directory.Host.Default.ProcessorClient, Flower.Directory.Host.Default'>" +
+                "  <constructor-arg name='binding'><object type='System.ServiceModel.NetTcpBinding, System.ServiceModel'><constructor-arg name='securityMode' value='None' /></object></constructor-arg>" +
+                "  <constructor-arg name='remoteAddress'><object type='System.ServiceModel.EndpointAddress, System.ServiceModel'><constructor-arg name='uri' value='" + address + "' /></object></constructor-arg>" +
+                " </object>" +
+                "</objects>") } });
+
+            ServicesClientsTests.OnOwnThread(() =>
+            {
+                var host = new ServiceHost(processor);
+                host.AddServiceEndpoint(typeof(IProcessor), new NetTcpBinding(SecurityMode.None), address);
+                host.Open();
+                try { _engine.Execute("processor('P').stop(); processor('P').start();"); }
+                finally { host.Close(); }
+            });
+
+            Assert.Equal(new[] { false, true }, processor.States);
+            Assert.Contains("The processor not found", Assert.Throws<JavaScriptException>(() => _engine.Execute("processor('Nope').start()")).Message);
+        }
+
+        [Fact]
+        public void DecommissionProcessorRemovesItsActiveLink()
+        {
+            var id = _dir.Save("/Processors", new Flower.Services.Data.Processor { Name = "P" });
+            _dir.Save("/Processors/Active", new Link { Name = "P", Target = id });
+
+            _engine.Execute("decommissionProcessor('P')");
+
+            Assert.False(_dir.Exists("/Processors/Active/P", DateTime.MinValue));
+            Assert.True(_dir.Exists("/Processors/P", DateTime.MinValue));
         }
 
         [Fact]

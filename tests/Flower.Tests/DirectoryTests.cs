@@ -90,8 +90,7 @@ namespace Flower.Tests
                 "$out.id = $dir.save($in.parent, f);" +
                 "$out.count = $dir.countChildren($in.parent, DET_FOLDER);" +
                 "$out.first = $dir.getChildren($in.parent, DET_ALL, SORT_BY_NAME, DESC, 0, 1)[0].name;" +
-                "$out.label = $in.name + '!'; $out.n = [1, 2, 3].length;" +
-                "$out.wd = $wd;",
+                "$out.label = $in.name + '!'; $out.n = [1, 2, 3].length;",
                 "parent", "/Z", "name", "F");
 
             Assert.Equal("/Z/F2", _dir.GetPathById((string)result["id"]));
@@ -99,7 +98,6 @@ namespace Flower.Tests
             Assert.Equal("F2", result["first"]);
             Assert.Equal("F!", result["label"]);
             Assert.Equal(3, result["n"]);
-            Assert.Equal("/", result["wd"]);
         }
 
         [Fact]

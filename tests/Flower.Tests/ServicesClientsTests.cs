@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
+using System.Transactions;
 using Flower.Services.Clients;
 using Spring.Context;
 using Spring.Context.Support;
@@ -36,7 +37,7 @@ namespace Flower.Tests
 
     public class ServicesClientsTests
     {
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -49,7 +50,7 @@ namespace Flower.Tests
         /// Mono's WCF leaves a completed TransactionScope current on the thread that hosts and calls
         /// these services, which would fail every later test run on that thread.
         /// </summary>
-        private static void OnOwnThread(Action action)
+        internal static void OnOwnThread(Action action)
         {
             Exception failure = null;
             var thread = new Thread(() => failure = Record.Exception(action));
@@ -93,6 +94,27 @@ namespace Flower.Tests
                 ConfigurationResources = new IResource[] { new InputStreamResource(new MemoryStream(Encoding.UTF8.GetBytes(xml)), "test") }
             });
             return (IEchoService)context.GetObject("echo");
+        }
+
+        /// <summary>
+        /// 001's WcfClient, as the processor calls a service that is gone: Mono's Abort makes the channel
+        /// again, which puts a transaction of its own on the thread and throws; the caller's stays current.
+        /// </summary>
+        [Fact]
+        public void FailedCallOfAnUnreachableServiceLeavesTheCallersTransactionCurrent()
+        {
+            OnOwnThread(() =>
+            {
+                using (var scope = new TransactionScope())
+                {
+                    var transaction = Transaction.Current;
+                    var client = new Flower.Services.WcfClient<IEchoService>(new NetTcpBinding(SecurityMode.None),
+                        new EndpointAddress("net.tcp://127.0.0.1:" + FreePort() + "/echo"));
+                    Assert.ThrowsAny<Exception>(() => client.Eval(svc => svc.Echo("hi")));
+                    Assert.Same(transaction, Transaction.Current);
+                    scope.Complete();
+                }
+            });
         }
 
         [Fact]
