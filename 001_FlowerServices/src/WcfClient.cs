@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.Threading;
 
 // ReSharper disable CheckNamespace
 namespace Flower.Services
@@ -38,6 +39,9 @@ namespace Flower.Services
         /// </summary>
         private readonly Func<Client> _createClient;
 
+        private static readonly TimeSpan OpenWait = TimeSpan.FromSeconds(10);
+        private const int OpenTries = 3;
+
         public WcfClient()
         {
             _createClient = () => new Client();
@@ -59,6 +63,39 @@ namespace Flower.Services
             _createClient = () => new Client(binding, remoteAddress);
         }
 
+        /// <summary>
+        /// Opens the proxy's channel. Mono's net.tcp listener can leave an accepted connection
+        /// unread, and the open then waits for ever: an open that has not ended within OpenWait is
+        /// aborted (nothing has been sent yet) and made again on a new proxy; the last one ends with
+        /// its own error.
+        /// </summary>
+        private void Open(ref Client client)
+        {
+            for (var tries = 1; ; tries++)
+            {
+                var opening = client;
+                var givenUp = false;
+                using (new Timer(_ =>
+                {
+                    if (opening.State != CommunicationState.Opening)
+                        return;
+                    givenUp = true;
+                    opening.Abort();
+                }, null, OpenWait, Timeout.InfiniteTimeSpan))
+                {
+                    try
+                    {
+                        client.Open();
+                        return;
+                    }
+                    catch (Exception) when (givenUp && tries < OpenTries)
+                    {
+                    }
+                }
+                client = _createClient();
+            }
+        }
+
         public void Exec(Action<T> action)
         {
             // A new proxy per call; nothing is shared between calls, so one failed call cannot
@@ -69,6 +106,7 @@ namespace Flower.Services
             var client = _createClient();
             try
             {
+                Open(ref client);
                 client.Exec(action);
             }
             finally
@@ -98,6 +136,7 @@ namespace Flower.Services
             var client = _createClient();
             try
             {
+                Open(ref client);
                 // The result is returned before the finally block closes the proxy, so func must
                 // not hand back anything that needs the open channel.
                 return client.Eval(func);

@@ -1,5 +1,7 @@
+using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Threading;
 using AopAlliance.Intercept;
 
 namespace Flower.Services.Clients
@@ -48,6 +50,42 @@ namespace Flower.Services.Clients
 			:
 			base(binding, remoteAddress)
 		{
+		}
+
+		/// <summary>
+		/// Set when Open(wait) has aborted an open that had not ended in time.
+		/// </summary>
+		public bool OpenGivenUp { get; private set; }
+
+		/// <summary>
+		/// Opens the channel, and aborts the open when it has not ended within
+		/// <paramref name="wait"/>. Mono's open, like a call, replaces Transaction.Current; its
+		/// error comes out as WcfClientException, as a call's does.
+		/// </summary>
+		public void Open(TimeSpan wait)
+		{
+			var callerTransaction = System.Transactions.Transaction.Current;
+			using (new Timer(_ =>
+			{
+				if (State != CommunicationState.Opening)
+					return;
+				OpenGivenUp = true;
+				Abort();
+			}, null, wait, Timeout.InfiniteTimeSpan))
+			{
+				try
+				{
+					Open();
+				}
+				catch (Exception ex)
+				{
+					throw new WcfClientException(ex);
+				}
+				finally
+				{
+					System.Transactions.Transaction.Current = callerTransaction;
+				}
+			}
 		}
 
 		/// <summary>

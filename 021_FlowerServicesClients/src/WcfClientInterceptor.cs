@@ -18,6 +18,9 @@ namespace Flower.Services.Clients
 		private readonly Func<WcfClient<TSvc>> _createClient;
 		private readonly IList<IEndpointBehavior> _behaviors;
 
+		private static readonly TimeSpan OpenWait = TimeSpan.FromSeconds(10);
+		private const int OpenTries = 3;
+
 		public WcfClientInterceptor(Func<WcfClient<TSvc>> createClient, IList<IEndpointBehavior> behaviors)
 		{
 			_createClient = createClient;
@@ -25,6 +28,11 @@ namespace Flower.Services.Clients
 		}
 
 		public object Invoke(IMethodInvocation invocation)
+		{
+			return Invoke(invocation, 1);
+		}
+
+		private object Invoke(IMethodInvocation invocation, int tries)
 		{
 			// A new client per call means no channel is shared between calls or threads.
 			var client = _createClient();
@@ -39,6 +47,19 @@ namespace Flower.Services.Clients
 					{
 						client.Endpoint.EndpointBehaviors.Add(behavior);
 					}
+				}
+
+				// Mono's net.tcp listener can leave an accepted connection unread, and the open then
+				// waits for ever: an open that has not ended within OpenWait is aborted (nothing has
+				// been sent yet) and the call goes to a new client; the last one ends with
+				// the open's own error.
+				try
+				{
+					client.Open(OpenWait);
+				}
+				catch (WcfClientException) when (client.OpenGivenUp && tries < OpenTries)
+				{
+					return Invoke(invocation, tries + 1);
 				}
 
 				var result = client.InvokeChannel(invocation);

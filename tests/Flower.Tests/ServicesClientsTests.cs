@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Transactions;
 using Flower.Services.Clients;
 using Spring.Context;
@@ -115,6 +116,37 @@ namespace Flower.Tests
                     scope.Complete();
                 }
             });
+        }
+
+        /// <summary>
+        /// A service that takes the connection and never answers the open, as Mono's listener can leave
+        /// one: 001's and 021's clients give the open up, try again on new connections and end with an
+        /// error instead of waiting for ever.
+        /// </summary>
+        [Fact]
+        public void CallsEndWithAnErrorWhenTheOpenIsNeverAnswered()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var binding = new NetTcpBinding(SecurityMode.None);
+            var address = "net.tcp://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/echo";
+
+            var calls = new[]
+            {
+                Task.Run(() => Record.Exception(() =>
+                    new Flower.Services.WcfClient<IEchoService>(binding, new EndpointAddress(address)).Eval(svc => svc.Echo("hi")))),
+                Task.Run(() => Record.Exception(() =>
+                    new WcfClientFactory<IEchoService>().Create(binding, address).Echo("hi")))
+            };
+
+            Assert.True(Task.WaitAll(calls, TimeSpan.FromSeconds(60)));
+            Assert.NotNull(calls[0].Result);
+            Assert.IsType<WcfClientException>(calls[1].Result);
+            var connections = 0;
+            for (; listener.Pending(); connections++)
+                listener.AcceptTcpClient().Close();
+            listener.Stop();
+            Assert.Equal(6, connections);
         }
 
         [Fact]
