@@ -65,32 +65,34 @@ namespace Flower.Services
 
         /// <summary>
         /// Opens the proxy's channel. Mono's net.tcp listener can leave an accepted connection
-        /// unread, and the open then waits for ever: an open that has not ended within OpenWait is
-        /// aborted (nothing has been sent yet) and made again on a new proxy; the last one ends with
-        /// its own error.
+        /// unread, and the open then waits for ever, or drop it, and the open fails: an open that
+        /// has not ended within OpenWait is aborted, and a failed open is made again on a new
+        /// proxy (nothing has been sent yet); the last one ends with its own error. The wait is a
+        /// registered wait on an event that the end of the open sets, not a Timer: Mono's timer
+        /// scheduler thread and a Timer's constructor or Dispose can lock each other out.
         /// </summary>
         private void Open(ref Client client)
         {
             for (var tries = 1; ; tries++)
             {
                 var opening = client;
-                var givenUp = false;
-                using (new Timer(_ =>
+                var opened = new ManualResetEvent(false);
+                ThreadPool.RegisterWaitForSingleObject(opened, (_, timedOut) =>
                 {
-                    if (opening.State != CommunicationState.Opening)
-                        return;
-                    givenUp = true;
-                    opening.Abort();
-                }, null, OpenWait, Timeout.InfiniteTimeSpan))
+                    if (timedOut && opening.State == CommunicationState.Opening)
+                        opening.Abort();
+                }, null, OpenWait, true);
+                try
                 {
-                    try
-                    {
-                        client.Open();
-                        return;
-                    }
-                    catch (Exception) when (givenUp && tries < OpenTries)
-                    {
-                    }
+                    client.Open();
+                    return;
+                }
+                catch (Exception) when (tries < OpenTries)
+                {
+                }
+                finally
+                {
+                    opened.Set();
                 }
                 client = _createClient();
             }

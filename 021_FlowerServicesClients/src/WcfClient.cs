@@ -53,38 +53,33 @@ namespace Flower.Services.Clients
 		}
 
 		/// <summary>
-		/// Set when Open(wait) has aborted an open that had not ended in time.
-		/// </summary>
-		public bool OpenGivenUp { get; private set; }
-
-		/// <summary>
 		/// Opens the channel, and aborts the open when it has not ended within
-		/// <paramref name="wait"/>. Mono's open, like a call, replaces Transaction.Current; its
-		/// error comes out as WcfClientException, as a call's does.
+		/// <paramref name="wait"/>. The wait is a registered wait on an event that the end of the
+		/// open sets, not a Timer, whose scheduler thread can lock Mono's open out. Mono's open, like a
+		/// call, replaces Transaction.Current; its error comes out as WcfClientException, as a
+		/// call's does.
 		/// </summary>
 		public void Open(TimeSpan wait)
 		{
 			var callerTransaction = System.Transactions.Transaction.Current;
-			using (new Timer(_ =>
+			var opened = new ManualResetEvent(false);
+			ThreadPool.RegisterWaitForSingleObject(opened, (_, timedOut) =>
 			{
-				if (State != CommunicationState.Opening)
-					return;
-				OpenGivenUp = true;
-				Abort();
-			}, null, wait, Timeout.InfiniteTimeSpan))
+				if (timedOut && State == CommunicationState.Opening)
+					Abort();
+			}, null, wait, true);
+			try
 			{
-				try
-				{
-					Open();
-				}
-				catch (Exception ex)
-				{
-					throw new WcfClientException(ex);
-				}
-				finally
-				{
-					System.Transactions.Transaction.Current = callerTransaction;
-				}
+				Open();
+			}
+			catch (Exception ex)
+			{
+				throw new WcfClientException(ex);
+			}
+			finally
+			{
+				opened.Set();
+				System.Transactions.Transaction.Current = callerTransaction;
 			}
 		}
 

@@ -50,14 +50,14 @@ namespace Flower.Services.Clients
 				}
 
 				// Mono's net.tcp listener can leave an accepted connection unread, and the open then
-				// waits for ever: an open that has not ended within OpenWait is aborted (nothing has
-				// been sent yet) and the call goes to a new client; the last one ends with
-				// the open's own error.
+				// waits for ever, or drop it, and the open fails: an open that has not ended within
+				// OpenWait is aborted, and after a failed open (nothing has been sent yet) the call
+				// goes to a new client; the last one ends with the open's own error.
 				try
 				{
 					client.Open(OpenWait);
 				}
-				catch (WcfClientException) when (client.OpenGivenUp && tries < OpenTries)
+				catch (WcfClientException) when (tries < OpenTries)
 				{
 					return Invoke(invocation, tries + 1);
 				}

@@ -149,6 +149,58 @@ namespace Flower.Tests
             Assert.Equal(6, connections);
         }
 
+        /// <summary>
+        /// A service whose connections are reset during the open every other time, as Mono's listener
+        /// can drop one: 001's and 021's clients open again on a new connection, and the call goes
+        /// through. The service is reached through a relay, which resets a connection and hands the next
+        /// one on to the service's own port.
+        /// </summary>
+        [Fact]
+        public void CallsOpenAgainWhenTheConnectionIsReset()
+        {
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            var port = FreePort();
+            var connections = 0;
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    var connection = relay.AcceptTcpClient();
+                    if (Interlocked.Increment(ref connections) % 2 == 1)
+                    {
+                        connection.Client.LingerState = new LingerOption(true, 0);
+                        connection.Close();
+                        continue;
+                    }
+                    var service = new TcpClient("127.0.0.1", port).GetStream();
+                    connection.GetStream().CopyToAsync(service);
+                    service.CopyToAsync(connection.GetStream());
+                }
+            });
+
+            var binding = new NetTcpBinding(SecurityMode.None);
+            var address = "net.tcp://127.0.0.1:" + ((IPEndPoint)relay.LocalEndpoint).Port + "/echo";
+            string[] answers = null;
+            OnOwnThread(() =>
+            {
+                using (var host = new ServiceHost(new EchoService()))
+                {
+                    host.AddServiceEndpoint(typeof(IEchoService), binding, address, new Uri("net.tcp://127.0.0.1:" + port + "/echo"));
+                    host.Open();
+                    answers = new[]
+                    {
+                        new Flower.Services.WcfClient<IEchoService>(binding, new EndpointAddress(address)).Eval(svc => svc.Echo("hi")),
+                        new WcfClientFactory<IEchoService>().Create(binding, address).Echo("hi")
+                    };
+                }
+            });
+            relay.Stop();
+
+            Assert.Equal(new[] { "echo hi", "echo hi" }, answers);
+            Assert.Equal(4, connections);
+        }
+
         [Fact]
         public void FailoverClientMovesToSecondEndpointWhenFirstIsDown()
         {
