@@ -27,7 +27,16 @@ namespace Flower.Examples.StartProcess
 
 		private static readonly Log Log = LogManager.CreateLog("StartProcess");
 
-		public static int Main(string[] args)
+		/// <summary>
+		/// Mono waits with no time limit for its idle pool threads when Main returns, and one of
+		/// them now and then sleeps on for up to a minute; Exit ends the process with Run's code.
+		/// </summary>
+		public static void Main(string[] args)
+		{
+			Environment.Exit(Run(args));
+		}
+
+		private static int Run(string[] args)
 		{
 			var workflow = args.Length > 0 ? args[0] : "FlowerSamples/BubbleSort";
 			var recipient = args.Length > 1 ? args[1] : DEFAULT_RECIPIENT;

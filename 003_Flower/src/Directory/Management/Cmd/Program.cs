@@ -63,6 +63,10 @@ namespace Flower.Directory.Management.Cmd
                 Console.Error.WriteLine("Error:");
                 Console.Error.WriteLine(e);
             }
+
+            // Mono waits with no time limit for its idle pool threads when Main returns, and one
+            // of them now and then sleeps on for up to a minute; Exit ends the process now.
+            Environment.Exit(0);
         }
 
         private static void ParseArgs(string[] procArgs, out string[] scripts, out string[] args)
