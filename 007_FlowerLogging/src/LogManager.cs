@@ -86,11 +86,6 @@ namespace Flower.Logging
 				// The object is cast to LogManager; a wrong type lands in the general catch and
 				// the fallback is used.
 				Instance = (LogManager) AppContext.GetObject(logManagerId);
-
-				// Both events are hooked so that queued entries get flushed whether the domain
-				// unloads or the process exits.
-				AppDomain.CurrentDomain.DomainUnload += (sender, args) => Instance.Stop();
-				AppDomain.CurrentDomain.ProcessExit += (sender, args) => Instance.Stop();
 			}
 			catch (ObjectDefinitionStoreException ex)
 			{
@@ -113,6 +108,11 @@ namespace Flower.Logging
 				Console.Error.WriteLine("Flower.Logging: Failed to initialize logging.\n" + ex);
 				Instance = new LogManager(fallbackSettings);
 			}
+
+			// Both events are hooked, for the fallback too, so that queued entries get flushed
+			// whether the domain unloads or the process exits.
+			AppDomain.CurrentDomain.DomainUnload += (sender, args) => Instance.Stop();
+			AppDomain.CurrentDomain.ProcessExit += (sender, args) => Instance.Stop();
 		}
 
 		/// <summary>
@@ -181,10 +181,11 @@ namespace Flower.Logging
 
 			while (loop)
 			{
+				var cmd = default(LogCommand);
 				try
 				{
 					// Take blocks until a command arrives; commands reach the sink in queue order.
-					var cmd = _logChannels[i].Take();
+					cmd = _logChannels[i].Take();
 						
 					switch (cmd.Type)
 					{
@@ -203,11 +204,6 @@ namespace Flower.Logging
 						default:
 							throw new ArgumentOutOfRangeException();
 					}
-
-					// Skipped if the sink threw, so a waiting Flush(true) caller can block for
-					// good.
-					if (cmd.Processed != null)
-						cmd.Processed.Set();
 				}
 				catch (ThreadAbortException)
 				{
@@ -215,6 +211,12 @@ namespace Flower.Logging
 				}
 				catch (Exception)
 				{
+				}
+				finally
+				{
+					// Set also if the sink threw, so a waiting Flush(true) caller is always released.
+					if (cmd.Processed != null)
+						cmd.Processed.Set();
 				}
 			}
 		}

@@ -90,9 +90,12 @@ namespace Flower.Actors
                 switch (WaitHandle.WaitAny(wh))
                 {
                     case 0: // start processing
-                        // In case of an infinite processing
+                        // In case of an infinite processing. The finish is checked again under the
+                        // lock the worker sets it under, so the abort lands only inside its try.
                         if (!_processingFinished.WaitOne(_processingTimeout.Value))
-                            _thread.Abort(TimeoutSignal);
+                            lock (_processingFinished)
+                                if (!_processingFinished.WaitOne(0))
+                                    _thread.Abort(TimeoutSignal);
                         break;
                     case 1: // stop watching
                         return;
@@ -140,7 +143,8 @@ namespace Flower.Actors
 
                     message.Process(processor);
 
-                    _processingFinished.Set();
+                    lock (_processingFinished)
+                        _processingFinished.Set();
                     message = null;
                 }
                 catch (ActorSuspendException)
@@ -179,7 +183,8 @@ namespace Flower.Actors
                         if (tae != null && tae.ExceptionState == TimeoutSignal)
                             Thread.ResetAbort();
                         else
-                            _processingFinished.Set();
+                            lock (_processingFinished)
+                                _processingFinished.Set();
                     }
                     catch (ThreadAbortException tae)
                     {
@@ -208,9 +213,10 @@ namespace Flower.Actors
             {
                 _queue.TryAdd(message);
                 _canTake.Set();
-                // Capacity 0 means unbounded. Equality is checked because each add passes through
-                // here one at a time under the lock.
-                if (_queueCapacity > 0 && _queue.Count == _queueCapacity)
+                // Capacity 0 means unbounded. Senders that passed the gate together may each add,
+                // so the count can go past the capacity. After Stop the gate stays open, since the
+                // worker no longer takes.
+                if (_queueCapacity > 0 && _queue.Count >= _queueCapacity && !_isAddingCompleted)
                     _canAdd.Reset();
             }
         }
@@ -222,12 +228,20 @@ namespace Flower.Actors
                 _isDisposed = true;
                 if (!_isAddingCompleted)
                     Stop();
+
+                _canAdd.Dispose();
+                _canTake.Dispose();
+                _processingStarted.Dispose();
+                _processingFinished.Dispose();
+                _stopWatching.Dispose();
+                _resume.Dispose();
             }
         }
 
         /// <summary>
-        /// Stops taking messages, releases a suspended worker, waits for the worker and then the
-        /// watchdog. Queued messages are left unprocessed. Exceptions are swallowed.
+        /// Stops taking messages, releases a suspended worker and waiting senders, waits for the
+        /// worker and then the watchdog. Queued messages are left unprocessed. Exceptions are
+        /// swallowed.
         /// </summary>
         public void Stop()
         {
@@ -237,6 +251,7 @@ namespace Flower.Actors
                 {
                     _isAddingCompleted = true;
                     _canTake.Set();
+                    _canAdd.Set();
                 }
 
                 _resume.Set();
@@ -257,6 +272,9 @@ namespace Flower.Actors
 
         public void Resume()
         {
+            if (_isDisposed)
+                return;
+
             _resume.Set();
         }
 

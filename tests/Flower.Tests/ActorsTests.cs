@@ -1,6 +1,7 @@
 namespace Flower.Tests
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
@@ -54,6 +55,45 @@ namespace Flower.Tests
                 Assert.True(actor.WaitAllMessages(TimeSpan.FromSeconds(10)));
             }
             lock (done) Assert.Equal(new[] { -1, 1, 3, 5, 7, 9 }, done);
+        }
+
+        /// <summary>
+        /// Two senders that pass the open gate of a bounded actor together both add; the gate
+        /// still closes at the capacity later on, and Stop releases a sender waiting on it.
+        /// </summary>
+        [Fact]
+        public void BoundedActorKeepsItsCapacityAndStopReleasesAWaitingSender()
+        {
+            var done = new List<int>();
+            var gate0 = new ManualResetEventSlim(false);
+            var gate1 = new ManualResetEventSlim(false);
+            var queue = new ConcurrentQueue<Msg>();
+            var actor = new Actor<List<int>, Msg>(done, queue, 1);
+            actor.Send(new Msg { Gate = gate0 });
+            while (queue.Count > 0) Thread.Sleep(5);
+
+            Thread[] senders;
+            lock (queue)
+            {
+                senders = new[] { new Thread(() => actor.Send(new Msg { Gate = gate1 })), new Thread(() => actor.Send(new Msg { Gate = gate1 })) };
+                foreach (var t in senders) t.Start();
+                while (senders.Any(t => (t.ThreadState & ThreadState.WaitSleepJoin) == 0)) Thread.Sleep(5);
+            }
+            foreach (var t in senders) Assert.True(t.Join(5000));
+            gate0.Set();
+            while (queue.Count > 1) Thread.Sleep(5);
+
+            var late = new Thread(() => { actor.Send(new Msg()); actor.Send(new Msg()); }) { IsBackground = true };
+            late.Start();
+            Assert.False(late.Join(500));
+
+            var stopper = new Thread(actor.Stop) { IsBackground = true };
+            stopper.Start();
+            while ((stopper.ThreadState & ThreadState.WaitSleepJoin) == 0) Thread.Sleep(5);
+            gate1.Set();
+            Assert.True(stopper.Join(5000));
+            Assert.True(late.Join(5000));
+            actor.Dispose();
         }
 
         private class Pooled { public int Inits, Cleanups; }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using Flower.Logging;
 using NLog.Config;
 using NLog.Targets;
@@ -37,6 +40,27 @@ namespace Flower.Tests
             Assert.StartsWith("Info ", lines[0]);
             Assert.Contains("[LoggingTests]: info " + marker, lines[0]);
             Assert.False(traceEvaluated);
+        }
+
+        private class FailingFlushSink : ILogSink
+        {
+            public void Dispatch(LogEntry entry) { }
+            public void Flush() { throw new InvalidOperationException("flush failed"); }
+        }
+
+        /// <summary>
+        /// A blocking flush returns even when a sink throws while flushing.
+        /// </summary>
+        [Fact]
+        public void BlockingFlushReturnsWhenASinkThrows()
+        {
+            var manager = new LogManager(new LogManagerSettings { LoggingLevel = LoggingLevel.Info, Sinks = new List<ILogSink> { new FailingFlushSink() } });
+            var flush = typeof(LogManager).GetMethod("Flush", BindingFlags.NonPublic | BindingFlags.Instance);
+            var flusher = new Thread(() => flush.Invoke(manager, new object[] { true })) { IsBackground = true };
+            flusher.Start();
+
+            Assert.True(flusher.Join(5000));
+            manager.Stop();
         }
 
         /// <summary>
