@@ -25,6 +25,7 @@ namespace Flower.Logging.Directory
             var entriesGroupedBySrc = entries
                 .Where(e => e.Source.StartsWith("Process#"))
                 .GroupBy(e => e.Source.Substring(e.Source.IndexOf('#')));
+            var posts = new List<Task>();
 
             foreach (var entryGroup in entriesGroupedBySrc)
             {
@@ -33,9 +34,8 @@ namespace Flower.Logging.Directory
                 // never enumerates the lazy grouping.
                 var messages = entryGroup.ToList();
 
-                // Fire and forget: Flush returns before posting finishes, and groups may post in
-                // any order.
-                Task.Factory.StartNew(() =>
+                // Groups post in parallel and in any order; Flush returns once all are posted.
+                posts.Add(Task.Factory.StartNew(() =>
                 {
                     try
                     {
@@ -50,8 +50,10 @@ namespace Flower.Logging.Directory
                     {
                         // ignore any exception
                     }
-                });
+                }));
             }
+
+            Task.WaitAll(posts.ToArray());
         }
     }
 }

@@ -524,6 +524,8 @@ namespace Flower.Client
                             if (DateTime.Now - lastCheckTime >= _settings.ApplicationContextExpirationCheckInterval)
                             {
                                 Log.Trace("Checking service containers for expiration.");
+                                // Taken before the check, so its duration does not delay the next one.
+                                var checkTime = DateTime.Now;
 
                                 // _globalServiceContainers is read without the global lock; the
                                 // reference is replaced whole under the write lock, so this reads
@@ -574,7 +576,7 @@ namespace Flower.Client
                                         }
                                     }
                                 }
-                                lastCheckTime = DateTime.Now;
+                                lastCheckTime = checkTime;
                             }
                             break;
 

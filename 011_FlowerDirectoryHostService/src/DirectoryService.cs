@@ -88,6 +88,7 @@ namespace Flower.Directory.Host.Service
 			}
 			// Close waits for calls already in progress, up to the host's close timeout.
 			_serviceHost.Close();
+			_serviceHost= null;
 			Log.Info("Service stopped.");
 		}
 		/// <summary>
