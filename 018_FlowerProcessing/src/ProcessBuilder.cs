@@ -99,16 +99,18 @@ namespace Flower.Processing {
 		}
 
 		/// <summary>
-		/// The innermost loop or try scope is itself on _scopes but not in its own NestedScopes, so
-		/// nothing is popped from NestedScopes when that scope itself closes.
+		/// The innermost loop or try scope is itself on _scopes but not in its own NestedScopes: it
+		/// was recorded in the enclosing loop or try scope, so it is popped from that one's.
 		/// </summary>
 		private Scope PopScope() {
 			Scope scope = _scopes.Pop();
-			if (_loopScopes.Count > 0 && _loopScopes.Peek() != scope) {
-				_loopScopes.Peek().NestedScopes.Pop();
+			LoopScope loopScope = _loopScopes.FirstOrDefault(s => s != scope);
+			if (loopScope != null) {
+				loopScope.NestedScopes.Pop();
 			}
-			if (_tryCatchScopes.Count > 0 && _tryCatchScopes.Peek() != scope) {
-				_tryCatchScopes.Peek().NestedScopes.Pop();
+			TryCatchScope tryCatchScope = _tryCatchScopes.FirstOrDefault(s => s != scope);
+			if (tryCatchScope != null) {
+				tryCatchScope.NestedScopes.Pop();
 			}
 			return scope;
 		}
@@ -452,6 +454,7 @@ namespace Flower.Processing {
 			switch (scope.Type) {
 				case ScopeType.ForEach:
 					_forEachSubsets.Pop();
+					_activities.Add(AssignNameAndLocation(new Execute { Action = ctx => _process.__ForEachData.RemoveAt(_process.__ForEachData.Count - 1) }, "End", statementIndex));
 					break;
 				case ScopeType.Wait:
 					_activities.Add(AssignNameAndLocation(new EraseWaitBackLinks(), "End", statementIndex));
@@ -463,8 +466,8 @@ namespace Flower.Processing {
 
 		/// <summary>
 		/// An Execute is emitted before the ForEach activity and pushes a fresh ForEachData, which
-		/// End does not remove and Break, Continue and Catch drop through UnrollScopes. The loop
-		/// scope starts at the ForEach activity itself, so the back jump does not add more data.
+		/// End removes after the loop and Break, Continue and Catch drop through UnrollScopes. The
+		/// loop scope starts at the ForEach activity itself, so the back jump does not add more data.
 		/// </summary>
 		public IProcessBuilder ForEach<T>(
 						Expression<Func<IContext, string>> subset,
@@ -563,8 +566,8 @@ namespace Flower.Processing {
 				throw new ProcessBuilderException(string.Format("Unexpected Catch after {0}.", _activities[_activities.Count - 1].Name));
 
 			// A Jump to Finally or End precedes each handler, so the Try body and earlier handlers
-			// skip it. Every activity from the Try start up to here, including earlier handlers
-			// and that Jump, gets this handler's container, and the handler begins by releasing
+			// skip it. Every activity from the Try start up to that Jump, including earlier handlers
+			// and the Jump, gets this handler's container, and the handler begins by releasing
 			// locks and ForEach data opened in the Try.
 			var statementIndex = GetStatementIndex("Catch");
 			var jump = new Jump();
@@ -577,7 +580,7 @@ namespace Flower.Processing {
 
 			var tryCatchScope = _tryCatchScopes.Peek();
 			var exceptionContainer = new ExceptionContainer { ExceptionType = typeof(TException), HandlerPosition = handlerPosition };
-			for (int i = tryCatchScope.Start; i < _activities.Count; i++) {
+			for (int i = tryCatchScope.Start; i < handlerPosition; i++) {
 				((Activity) _activities[i]).ExceptionContainers.Add(exceptionContainer);
 			}
 

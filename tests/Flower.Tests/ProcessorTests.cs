@@ -2,9 +2,11 @@ namespace Flower.Tests
 {
     using System;
     using System.Collections.Concurrent;
+    using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
     using System.Runtime.Serialization;
+    using System.Threading.Tasks;
     using Flower.Client;
     using Flower.Directory.Util;
     using Flower.Processing;
@@ -24,6 +26,46 @@ namespace Flower.Tests
     [AllowExecuteTo("Administrator")]
     public class AdminOnlyWorkflow : Broken
     {
+    }
+
+    /// <summary>Records the messages of a ForEach over Outer with a ForEach over Inner nested in it, then one more pass over Inner left by Break.</summary>
+    [DataContract]
+    public class NestedForEachWorkflow : WorkflowProcess, IWorkflow<object, object>
+    {
+        [DataMember] public string Outer, Inner;
+        [DataMember] public List<string> Visited = new List<string>();
+
+        public object Initialize(IInitializationContext context, object arg) { return null; }
+        public void DefineLocalSets(ISetsBuilder bld) { }
+        public void DefineProcess(IProcessBuilder bld)
+        {
+            bld.ForEach<int>(_ => Outer, _ => MessageProperty.Default, _ => Flower.Workflow.SortOrder.Asc, _ => 10, _ => false, (name, v) => Visited.Add(name))
+                    .ForEach<int>(_ => Inner, _ => MessageProperty.Default, _ => Flower.Workflow.SortOrder.Asc, _ => 10, _ => false, (name, v) => Visited.Add(name))
+                    .End()
+                .End()
+                .While(_ => true)
+                    .ForEach<int>(_ => Inner, _ => MessageProperty.Default, _ => Flower.Workflow.SortOrder.Asc, _ => 10, _ => false, (name, v) => Visited.Add(name))
+                    .End()
+                    .Break()
+                .End();
+        }
+    }
+
+    /// <summary>Runs an ExecAsync step in each of two passes of a loop and counts the actions started.</summary>
+    [DataContract]
+    public class LoopedExecAsyncWorkflow : WorkflowProcess, IWorkflow<object, object>
+    {
+        [DataMember] public int Passes, Started;
+
+        public object Initialize(IInitializationContext context, object arg) { return null; }
+        public void DefineLocalSets(ISetsBuilder bld) { }
+        public void DefineProcess(IProcessBuilder bld)
+        {
+            bld.While(_ => Passes < 2)
+                    .ExecAsync(_ => Task.Run(() => Started++))
+                    .Exec(_ => Passes++)
+                .End();
+        }
     }
 
     /// <summary>Stands for the processor service: records what the host reports.</summary>
@@ -109,6 +151,44 @@ namespace Flower.Tests
             Assert.True(reloaded.IsFinished);
             Assert.Equal(20, array.Length);
             Assert.Equal(array.OrderBy(x => x), array);
+        }
+
+        /// <summary>Runs the process's steps in this thread, waiting for each ExecAsync task, up to its end.</summary>
+        private Processor RunToEnd(WorkflowProcess workflow)
+        {
+            var settings = new Processor.Settings { ProcessorTransactionTimeout = TimeSpan.FromMinutes(1), MinWaitOnErrorSeconds = 1, MaxRetries = 1 };
+            var processor = new Processor("Test", _f.Client, null, settings);
+            processor.LoadProcess(NewProcess(workflow));
+            Interruption interruption = null;
+            for (var steps = 0; interruption != Finish.Instance && steps < 1000; steps++)
+            {
+                interruption = processor.ExecuteActivity();
+                if (interruption is Async)
+                    ((Async)interruption).Task.Wait();
+            }
+            Assert.Same(Finish.Instance, interruption);
+            return processor;
+        }
+
+        [Fact]
+        public void NestedForEachLoopsEachGoThroughTheirOwnMessagesOnce()
+        {
+            var root = "/Sets/Shared/ForEach" + Guid.NewGuid().ToString("N");
+            foreach (var name in new[] { "a1", "a2" })
+                _f.Client.Directory.Save(root + "/Outer", new Message { Name = name, Data = 1.ToBlob(BlobFormat.BinXml) });
+            _f.Client.Directory.Save(root + "/Inner", new Message { Name = "b1", Data = 2.ToBlob(BlobFormat.BinXml) });
+
+            var processor = RunToEnd(new NestedForEachWorkflow { Outer = root + "/Outer", Inner = root + "/Inner" });
+
+            Assert.Equal(new[] { "a1", "b1", "a2", "b1", "b1" }, ((NestedForEachWorkflow)processor.State).Visited);
+        }
+
+        [Fact]
+        public void ExecAsyncInALoopStartsItsActionOnEachPass()
+        {
+            var processor = RunToEnd(new LoopedExecAsyncWorkflow());
+
+            Assert.Equal(2, ((LoopedExecAsyncWorkflow)processor.State).Started);
         }
 
         [Fact]

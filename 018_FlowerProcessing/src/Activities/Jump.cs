@@ -140,6 +140,11 @@ namespace Flower.Processing.Activities
                 Message(processor, blob == null ? default(TMsg) : Directory.Util.BlobUtil.To<TMsg>(blob));
             }
 
+            if (WaitingFinished != null)
+            {
+                WaitingFinished(processor);
+            }
+
             // A message was received: jump past the waiting branch to Position.
             processor.State.__ActivityPointer = Position;
 
@@ -356,7 +361,9 @@ namespace Flower.Processing.Activities
                 return new Interruptions.Async {Task = _runningTask};
             }
 
-            // Second call: rethrows the task's failure here so normal exception handling applies.
+            // Second call: clears the task, so the step starts the action again when it runs
+            // next, and rethrows the task's failure here so normal exception handling applies.
+            _runningTask = null;
             if (_runningTaskExcepton != null)
                 throw _runningTaskExcepton;
 

@@ -75,10 +75,13 @@ namespace Flower.Processing.Advices
                     },
                     (methodName, stat) =>
                     {
-                        // These increments are not atomic; AddOrUpdate can run this delegate
-                        // concurrently on the same entry.
-                        ++stat.NumberOfExecutions;
-                        stat.TotalTime += ended - started;
+                        // AddOrUpdate can run this delegate concurrently on the same entry, so
+                        // the increments are made under the entry's lock.
+                        lock (stat)
+                        {
+                            ++stat.NumberOfExecutions;
+                            stat.TotalTime += ended - started;
+                        }
 
                         return stat;
                     });
