@@ -35,9 +35,9 @@ namespace Flower.Directory.Management
 				var argument = new AssemblyName(args.Name);
 				foreach (var path in paths)
 				{
-					// Ordinal suffix test: an input "C:\x\Foo.dll" serves a request for "Foo", but
-					// so would "C:\x\MyFoo.dll".
-					if (path.EndsWith(argument.Name + ".dll", StringComparison.Ordinal))
+					// Ordinal file name test: an input "C:\x\Foo.dll" serves a request for "Foo",
+					// "C:\x\MyFoo.dll" does not.
+					if (Path.GetFileName(path.Replace('\\', '/')) == argument.Name + ".dll")
 					{
 						Log.Trace(
 							string.Format("Assembly {0} found in the input. Loading from {1}.", args.Name, path));

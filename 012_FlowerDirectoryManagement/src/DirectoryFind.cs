@@ -46,17 +46,22 @@ namespace Flower.Directory.Management
 					FindRecursivelyByPathEnd(dir, found, child, path, pathStart, currentPath);
 				}
 			}
-			else if (dir.CountChildren(parent.Id, DirectoryEntryTypes.All) == 0)
+			else
 			{
 				bool excludedByJokerMatch = false;
 				for (int i = 1; i <= path.Length - pathStart; ++i)
 				{
 					var pathElem = path[path.Length - i];
 					var currentPathIndex = currentPath.Count - i;
-					// Matching stops at an earlier "**" or when the walked path is shorter than
-					// the tail, and either case counts as a match.
-					if (pathElem == "**" || currentPathIndex < 0)
+					// Matching stops at an earlier "**", which counts as a match; a walked path
+					// shorter than the tail does not match.
+					if (pathElem == "**")
 					{
+						break;
+					}
+					if (currentPathIndex < 0)
+					{
+						excludedByJokerMatch = true;
 						break;
 					}
 					if (pathElem.StartsWith("*") && !pathElem.EndsWith("*"))
@@ -99,9 +104,6 @@ namespace Flower.Directory.Management
 				{
 					found.Add(parent);
 				}
-			}
-			else
-			{
 				foreach (var child in EnumerateChildren(dir, parent.Id))
 				{
 					FindRecursivelyByPathEnd(dir, found, child, path, pathStart, currentPath);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using Flower.Directory.Scripting;
@@ -172,7 +173,7 @@ namespace Flower.Directory.Management.Scripting
             writer.WriteStartElement("value", XMLNS);
             // Booleans are lowercased so True becomes true as Spring expects; CDATA keeps markup
             // characters in string values literal.
-            writer.WriteCData(value is bool ? value.ToString().ToLower(): value.ToString());
+            writer.WriteCData(value is bool ? value.ToString().ToLower(): Convert.ToString(value, CultureInfo.InvariantCulture));
             writer.WriteEndElement();
         }
     }

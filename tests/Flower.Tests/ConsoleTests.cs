@@ -63,6 +63,9 @@ namespace Flower.Tests
             Assert.Equal("Bx", _engine.Evaluate<string>("find('/A/B*', DET_ALL)[0].name"));
             Assert.Equal("m2", _engine.Evaluate<string>("find('/**/*B/m*', DET_MESSAGE)[0].name"));
             Assert.Equal(3, _engine.Evaluate<int>("find('/**', DET_ROLE | DET_SET).length"));
+            // The tail after "**" is matched at entries with children too, and in full.
+            Assert.Equal("xB", _engine.Evaluate<string>("find('/**/A/*B', DET_FOLDER)[0].name"));
+            Assert.Equal(0, _engine.Evaluate<int>("find('/A/Bx/**/A/m1', DET_MESSAGE).length"));
             Assert.Throws<JavaScriptException>(() => _engine.Evaluate("find('/A/*')"));
         }
 
@@ -130,6 +133,29 @@ namespace Flower.Tests
         {
             // As Program.RunInteractively writes the prompt; $wd is defined by 013's bundled Globals.js.
             Assert.Equal("/", _engine.Evaluate<string>("$wd"));
+        }
+
+        [Fact]
+        public void PromptEndsWhenTheInputEndsWithoutExit()
+        {
+            var run = typeof(Flower.Directory.Management.Cmd.Program).GetMethod("RunInteractively", BindingFlags.NonPublic | BindingFlags.Static);
+            TextReader stdin = Console.In;
+            TextWriter stdout = Console.Out, stderr = Console.Error;
+            var output = new StringWriter();
+            Console.SetIn(new StringReader("1+1\n"));
+            Console.SetOut(output);
+            Console.SetError(TextWriter.Null);
+            try
+            {
+                Assert.True(System.Threading.Tasks.Task.Run(() => run.Invoke(null, new object[] { _engine })).Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                Console.SetIn(stdin);
+                Console.SetOut(stdout);
+                Console.SetError(stderr);
+            }
+            Assert.Matches(new Regex(@"^/>2\r?\n/>$"), output.ToString());
         }
 
         [Fact]

@@ -109,6 +109,35 @@ namespace Flower.Tests
 
     public class ShopControllerTests
     {
+        private class Session : HttpSessionStateBase
+        {
+            private readonly System.Collections.Generic.Dictionary<string, object> _values = new System.Collections.Generic.Dictionary<string, object>();
+            public override object this[string name]
+            {
+                get { object value; _values.TryGetValue(name, out value); return value; }
+                set { _values[name] = value; }
+            }
+        }
+
+        private class Http : HttpContextBase
+        {
+            private readonly Session _session = new Session();
+            public override HttpSessionStateBase Session { get { return _session; } }
+        }
+
+        private static T InSession<T>(T controller, Http http) where T : Controller
+        {
+            controller.ControllerContext = new ControllerContext(http, new System.Web.Routing.RouteData(), controller);
+            return controller;
+        }
+
+        private static AdminController AsAdmin(AdminController controller)
+        {
+            var http = new Http();
+            http.Session["user"] = "admin";
+            return InSession(controller, http);
+        }
+
         private class Products : IProduct
         {
             public product Saved;
@@ -141,7 +170,7 @@ namespace Flower.Tests
         public void Upload_is_refused_without_a_file_over_2_MB_or_of_another_type(int length, string type, string error)
         {
             var products = new Products();
-            var controller = new AdminController(products);
+            var controller = AsAdmin(new AdminController(products));
 
             var result = controller.Admin(new product { productName = "Rose" }, length < 0 ? null : new Upload(length, type));
 
@@ -157,7 +186,7 @@ namespace Flower.Tests
         {
             var products = new Products();
 
-            var result = (RedirectToRouteResult)new AdminController(products).Admin(new product { productName = "Rose", productCost = 3m }, new Upload(2097152, type));
+            var result = (RedirectToRouteResult)AsAdmin(new AdminController(products)).Admin(new product { productName = "Rose", productCost = 3m }, new Upload(2097152, type));
 
             Assert.Equal("Gallery", result.RouteValues["action"]);
             Assert.Equal(2097152, products.Saved.ImageData.Length);
@@ -176,12 +205,28 @@ namespace Flower.Tests
         [InlineData(null, null)]
         public void LogIn_sends_admin_to_Admin_users_to_Main_and_others_back_to_the_form(string user, string controllerName)
         {
-            var result = new LogInController(new Users { Result = user }).LogIn(new customer());
+            var result = InSession(new LogInController(new Users { Result = user }), new Http()).LogIn(new customer());
 
             if (controllerName == null)
                 Assert.IsType<ViewResult>(result);
             else
                 Assert.Equal(controllerName, ((RedirectToRouteResult)result).RouteValues["controller"]);
+        }
+
+        [Fact]
+        public void Upload_is_only_for_the_admin_that_logged_in()
+        {
+            var http = new Http();
+            var products = new Products();
+            var controller = InSession(new AdminController(products), http);
+
+            var anonymous = (RedirectToRouteResult)controller.Admin(new product { productName = "Rose" }, new Upload(100, "image/jpeg"));
+            InSession(new LogInController(new Users { Result = "admin" }), http).LogIn(new customer());
+            var admin = (RedirectToRouteResult)controller.Admin(new product { productName = "Rose" }, new Upload(100, "image/jpeg"));
+
+            Assert.Equal("LogIn", anonymous.RouteValues["controller"]);
+            Assert.Equal("Gallery", admin.RouteValues["action"]);
+            Assert.Equal("Rose", products.Saved.productName);
         }
     }
 }

@@ -18,12 +18,16 @@ namespace Flower.Controllers
         // GET: /Admin/
         public ActionResult Admin()
         {
+            if (!IsAdmin())
+                return RedirectToAction("LogIn", "LogIn");
             return View();
         }
 
         [HttpPost]
         public ActionResult Admin(product Model, HttpPostedFileBase uploadFile)
         {
+            if (!IsAdmin())
+                return RedirectToAction("LogIn", "LogIn");
             if (uploadFile == null)
             {
                 ModelState.AddModelError("CustomError", "Please select a file");
@@ -54,6 +58,12 @@ namespace Flower.Controllers
                 return RedirectToAction("Gallery");
             }
 
+        }
+
+        // Only the admin that logged in (LogInController keeps the user in the session) adds products.
+        private bool IsAdmin()
+        {
+            return "admin".Equals(Session["user"]);
         }
 
         public ActionResult Gallery()

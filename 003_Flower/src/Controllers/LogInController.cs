@@ -29,6 +29,8 @@ namespace Flower.Controllers
         {
             String result = iu.LogIn(cu);
             String ad = "admin";
+            // The session keeps who logged in, for the pages only the admin may use.
+            Session["user"] = result;
 
             if (result == ad)
             {

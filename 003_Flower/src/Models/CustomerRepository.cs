@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using System.Web;
 
@@ -17,17 +18,10 @@ namespace Flower.Models
             {
                 
                 bool valid = true;
-                try
-                { 
-                var u=fl.customer.First(y => y.email.Equals(s));
+                var u=fl.customer.FirstOrDefault(y => y.email.Equals(s));
                 if ( u != null)
                 {
                      valid = false;
-                }
-                }
-                catch(Exception)
-                {
-                  
                 }
                 return valid;
             }
@@ -46,6 +40,7 @@ namespace Flower.Models
         {
             using (FlowersEntities2 fl = new FlowersEntities2())
             {
+                fl.customer.Attach(obj);
                 fl.customer.Remove(obj);
                 fl.SaveChanges();
             }
@@ -55,6 +50,7 @@ namespace Flower.Models
             using (FlowersEntities2 fl = new FlowersEntities2())
             {
                 fl.customer.Attach(obj);
+                fl.Entry(obj).State = EntityState.Modified;
                 fl.SaveChanges();
             }
         }

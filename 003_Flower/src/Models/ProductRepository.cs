@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Web;
 
 namespace Flower.Models
@@ -22,6 +23,7 @@ namespace Flower.Models
         {
             using (FlowersEntities2 fl = new FlowersEntities2())
             {
+                fl.product.Attach(obj);
                 fl.product.Remove(obj);
                 fl.SaveChanges();
             }
@@ -31,6 +33,7 @@ namespace Flower.Models
             using (FlowersEntities2 fl = new FlowersEntities2())
             {
                 fl.product.Attach(obj);
+                fl.Entry(obj).State = EntityState.Modified;
                 fl.SaveChanges();
             }
         }

@@ -103,6 +103,9 @@ namespace Flower.Directory.Management.Cmd
                     // The prompt shows the current working path read from the script global $wd.
                     Console.Write(scriptEngine.Evaluate<string>("$wd") + ">");
                     string line = Console.ReadLine();
+                    // The input ended without exit(): there is nothing more to run.
+                    if (line == null)
+                        break;
 
                     // Every line typed is evaluated in its own transaction, so one failing line
                     // does not undo earlier lines.
