@@ -168,7 +168,8 @@ namespace Flower.Services.Host
 
 				// Runs on a background task so that contacting processors does not hold up
 				// startup.
-				Task.Factory.StartNew(NotifyProcessorsOnStartup);
+				Task.Factory.StartNew(NotifyProcessorsOnStartup)
+					.ContinueWith(task => Log.Error("Failed to notify processors on startup.", task.Exception), TaskContinuationOptions.OnlyOnFaulted);
 			}
 
 			if (_stateService != null)
@@ -214,6 +215,7 @@ namespace Flower.Services.Host
 
 		private void StartServiceHost(string configurationPath, IProducerConsumerCollection<ServiceHostInfo> serviceHosts)
 		{
+			AppDomain appDomain = null;
 			try
 			{
 				Log.Trace(() => string.Format("Starting service host {0}.", configurationPath));
@@ -222,7 +224,7 @@ namespace Flower.Services.Host
 				// Named by the configuration path, which StopServiceHost later uses in its logs.
 				// The domain shares the base directory and probing path, so it loads the same
 				// assemblies.
-				var appDomain = AppDomain.CreateDomain(configurationPath, null, currentAppDomain.BaseDirectory, currentAppDomain.RelativeSearchPath, false);
+				appDomain = AppDomain.CreateDomain(configurationPath, null, currentAppDomain.BaseDirectory, currentAppDomain.RelativeSearchPath, false);
 				var manager = (IServiceHostManager)appDomain.CreateInstanceAndUnwrap(System.Reflection.Assembly.GetExecutingAssembly().FullName, typeof(ServiceHostManager).FullName ?? typeof(ServiceHostManager).Name);
 				_sponsor.Register((MarshalByRefObject)manager);
 				appDomain.UnhandledException += OnUnhandledServiceException;
@@ -236,6 +238,8 @@ namespace Flower.Services.Host
 			catch (Exception ex)
 			{
 				Log.Error(string.Format("Failed to start service host {0}.", configurationPath), ex);
+				if (appDomain != null)
+					AppDomain.Unload(appDomain);
 			}
 		}
 
@@ -251,7 +255,7 @@ namespace Flower.Services.Host
 			if (_queueService != null)
 			{
 				Log.Trace("Stopping the queue service.");
-				_queueServiceHost.Close();
+				CloseServiceHost(_queueServiceHost);
 				var disposable = _queueService as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -260,7 +264,7 @@ namespace Flower.Services.Host
 			if (_stateService != null)
 			{
 				Log.Trace("Stopping the state service.");
-				_stateServiceHost.Close();
+				CloseServiceHost(_stateServiceHost);
 				var disposable = _stateService as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -269,7 +273,7 @@ namespace Flower.Services.Host
 			if (_directory != null)
 			{
 				Log.Trace("Stopping the directory service.");
-				_directoryServiceHost.Close();
+				CloseServiceHost(_directoryServiceHost);
 				var disposable = _directory as IDisposable;
 				if (disposable != null)
 					disposable.Dispose();
@@ -278,6 +282,20 @@ namespace Flower.Services.Host
 			if (_serviceHosts != null) _serviceHosts.AsParallel().ForAll(StopServiceHost);
 
 			Log.Info("Service stopped.");
+		}
+
+		/// <summary>
+		/// A host that failed to construct is null and one that failed to open is faulted; Close
+		/// would throw on either, so the first is skipped and the second aborted.
+		/// </summary>
+		private static void CloseServiceHost(System.ServiceModel.ServiceHost serviceHost)
+		{
+			if (serviceHost == null)
+				return;
+			if (serviceHost.State == CommunicationState.Faulted)
+				serviceHost.Abort();
+			else
+				serviceHost.Close();
 		}
 
 		private void StopServiceHost(ServiceHostInfo serviceHost)

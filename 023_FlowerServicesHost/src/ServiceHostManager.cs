@@ -195,17 +195,22 @@ namespace Flower.Services.Host
             try
             {
                 // Release methods on the singleton run before the host closes, mirroring the Init
-                // call in Start.
-                if(_singletonInstance != null)
+                // call in Start. The host closes even if one of them throws.
+                try
                 {
-                    var instanceProvider = new InstanceProvider(_flowerClient);
+                    if(_singletonInstance != null)
+                    {
+                        var instanceProvider = new InstanceProvider(_flowerClient);
 
-                    instanceProvider.ReleaseService(_singletonInstance);
+                        instanceProvider.ReleaseService(_singletonInstance);
+                    }
                 }
-
-                // If Start failed before the host was created, this throws and is logged by the
-                // catch below.
-                _serviceHost.Close();
+                finally
+                {
+                    // If Start failed before the host was created, this throws and is logged by
+                    // the catch below.
+                    _serviceHost.Close();
+                }
             }
             catch (Exception e)
             {

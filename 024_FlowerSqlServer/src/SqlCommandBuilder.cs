@@ -375,9 +375,8 @@ namespace Flower.SqlServer
 			if (returnValue > 0)
 				throw new SqlCommandErrorResultException(returnValue);
 
-			// A null from ExecuteScalar for an empty result is not DBNull, so the int cast throws
-			// in that case.
-			return id is DBNull ? 0 : (int)id;
+			// ExecuteScalar gives null for an empty result and DBNull for a NULL value; both give 0.
+			return id == null || id is DBNull ? 0 : (int)id;
 		}
 
 		public long ExecuteLong()
@@ -397,8 +396,9 @@ namespace Flower.SqlServer
 			if (returnValue > 0)
 				throw new SqlCommandErrorResultException(returnValue);
 
-			// The scalar must already be a long; an int column fails the unboxing cast.
-			return id is DBNull ? 0 : (long)id;
+			// The scalar must already be a long; an int column fails the unboxing cast. An empty
+			// result (null) or a NULL value gives 0.
+			return id == null || id is DBNull ? 0 : (long)id;
 		}
 
 		public string ExecuteString()

@@ -156,8 +156,12 @@ namespace Flower.SqlServer.Directory
 
 			public void Visit(ServiceContainer serviceContainer)
 			{
-				// Configuration must not be null here, unlike Processor, which maps null to NULL
-				// parameters.
+				// As for Processor, a null configuration is sent as two NULL parameters.
+				if (serviceContainer.Configuration == null)
+				{
+					Command.AddParameter("@Configuration", (byte[]) null).AddParameterNull("@ConfigurationFormat");
+					return;
+				}
 				Command.AddParameter("@Configuration", serviceContainer.Configuration.Data).AddParameter("@ConfigurationFormat", (int) serviceContainer.Configuration.Format);
 			}
 
@@ -494,6 +498,8 @@ namespace Flower.SqlServer.Directory
 
 					if (directoryEntry == null) return null;
 
+					// The users or processors load on a task while the ACL loads here, on the same
+					// connection, which runs one command at a time; each takes a lock on it.
 					Task fillDataTask = null;
 					// Captured on the request thread because the ambient transaction does not flow
 					// into Task.Factory.StartNew on this framework.
@@ -507,6 +513,7 @@ namespace Flower.SqlServer.Directory
 							Transaction.Current = transaction;
 							try
 							{
+								lock (connection)
 								using (var readUsersCommand = new SqlCommandBuilder(connection))
 								{
 									readUsersCommand
@@ -540,6 +547,7 @@ namespace Flower.SqlServer.Directory
 							Transaction.Current = transaction;
 							try
 							{
+								lock (connection)
 								using (var readProcessorsCommand = new SqlCommandBuilder(connection))
 								{
 									readProcessorsCommand
@@ -568,7 +576,8 @@ namespace Flower.SqlServer.Directory
 					Exception aclLoadingException = null;
 					try
 					{
-						LoadAcl(connection, directoryEntry);
+						lock (connection)
+							LoadAcl(connection, directoryEntry);
 					}
 					catch (Exception ex)
 					{
@@ -710,7 +719,8 @@ namespace Flower.SqlServer.Directory
 					if (!singleEntryTypeFilter)
 					{
 						// The follow-up data queries run in parallel with each other and with the
-						// ACL query below, all on this one connection. They share the ambient
+						// ACL query below, all on this one connection, which runs one command at a
+						// time, so each command takes a lock on it. They share the ambient
 						// transaction because it is captured before the tasks start.
 						foreach (var kvp in typeIdMap)
 						{
@@ -730,6 +740,7 @@ namespace Flower.SqlServer.Directory
 									Transaction.Current = transaction;
 									try
 									{
+										lock (connection)
 										using (var readSpecificCommand = new SqlCommandBuilder(connection))
 										{
 											readSpecificCommand
@@ -762,6 +773,7 @@ namespace Flower.SqlServer.Directory
 									Transaction.Current = transaction;
 									try
 									{
+										lock (connection)
 										using (var readUsersCommand = new SqlCommandBuilder(connection))
 										{
 											readUsersCommand
@@ -790,6 +802,7 @@ namespace Flower.SqlServer.Directory
 									Transaction.Current = transaction;
 									try
 									{
+										lock (connection)
 										using (var readProcessorsCommand = new SqlCommandBuilder(connection))
 										{
 											readProcessorsCommand
@@ -822,6 +835,7 @@ namespace Flower.SqlServer.Directory
 								Transaction.Current = transaction;
 								try
 								{
+									lock (connection)
 									using (var readUsersCommand = new SqlCommandBuilder(connection))
 									{
 										readUsersCommand
@@ -850,6 +864,7 @@ namespace Flower.SqlServer.Directory
 								Transaction.Current = transaction;
 								try
 								{
+									lock (connection)
 									using (var readProcessorsCommand = new SqlCommandBuilder(connection))
 									{
 										readProcessorsCommand
@@ -878,6 +893,7 @@ namespace Flower.SqlServer.Directory
 				Exception aclLoadingException = null;
 				try
 				{
+					lock (connection)
 					using (var getAclCommand = new SqlCommandBuilder(connection))
 					{
 						getAclCommand

@@ -167,7 +167,7 @@ namespace Flower.SqlServerDirectory
         if (message.Data == null)
         {
           Command
-            .AddParameterNull("@Data")
+            .AddParameter("@Data", (byte[]) null)
             .AddParameterNull("@DataFormat");
         }
         else
@@ -189,7 +189,7 @@ namespace Flower.SqlServerDirectory
         if (processor.Configuration == null)
         {
           Command
-            .AddParameterNull("@Configuration")
+            .AddParameter("@Configuration", (byte[]) null)
             .AddParameterNull("@ConfigurationFormat");
         }
         else
@@ -208,11 +208,19 @@ namespace Flower.SqlServerDirectory
 
       public void Visit(ServicesContainer serviceContainer)
       {
-        // There is no null check here, unlike for processors, so a services container needs its
-        // Configuration set.
-        Command
-          .AddParameter("@Configuration", serviceContainer.Configuration.Data)
-          .AddParameter("@ConfigurationFormat", (int) serviceContainer.Configuration.Format);
+        // As for processors, a missing Configuration is saved as NULLs.
+        if (serviceContainer.Configuration == null)
+        {
+          Command
+            .AddParameter("@Configuration", (byte[]) null)
+            .AddParameterNull("@ConfigurationFormat");
+        }
+        else
+        {
+          Command
+            .AddParameter("@Configuration", serviceContainer.Configuration.Data)
+            .AddParameter("@ConfigurationFormat", (int) serviceContainer.Configuration.Format);
+        }
       }
 
       public void Visit(Set set)
@@ -523,7 +531,8 @@ namespace Flower.SqlServerDirectory
           }
 
           // Role users and workflow preferred processors load on a worker task while the ACL loads
-          // here, and both use the same connection.
+          // here. Both use the same connection, which runs one command at a time, so each takes a
+          // lock on it.
           Task loadRestTask = null;
           // The caller's ambient transaction is captured so the worker task can run inside it.
           Transaction currentTransaction = Transaction.Current;
@@ -536,6 +545,7 @@ namespace Flower.SqlServerDirectory
                 Transaction.Current = currentTransaction;
                 try {
                   try {
+                    lock (connection)
                     using (var cmduser = new SqlCommandBuilder(connection))
                     {
                       cmduser
@@ -567,6 +577,7 @@ namespace Flower.SqlServerDirectory
                 Transaction.Current = currentTransaction;
                 try {
                   try {
+                    lock (connection)
                     using (var cmduser = new SqlCommandBuilder(connection))
                     {
                       cmduser
@@ -594,25 +605,25 @@ namespace Flower.SqlServerDirectory
           // disposed while the task still uses it.
           Exception exceptionOccurredDuringLoading = null;
           try {
-            LoadAcl(connection, directoryEntry);
+            lock (connection)
+              LoadAcl(connection, directoryEntry);
           }
           catch (Exception ex) {
             exceptionOccurredDuringLoading = ex;
           }
 
-          // When there is no worker task, an ACL failure is held and then dropped, and the entry
-          // is returned without its ACL.
           if (loadRestTask != null) {
             // Wait throws an AggregateException if the task failed. The Exception check below only
             // matters if Wait returns normally.
             loadRestTask.Wait();
-            if (exceptionOccurredDuringLoading != null) {
-              throw new DataException("ACL loading failed.", exceptionOccurredDuringLoading);
-            }
 
             if (loadRestTask.Exception != null) {
               throw new DataException("Parallel loading failed.", loadRestTask.Exception);
             }
+          }
+
+          if (exceptionOccurredDuringLoading != null) {
+            throw new DataException("ACL loading failed.", exceptionOccurredDuringLoading);
           }
 
           return directoryEntry;
@@ -749,7 +760,7 @@ namespace Flower.SqlServerDirectory
               // call. Workflows fall through here and also get preferred processors below.
               if (typeIdPair.Key != DirectoryEntryTypes.Folder && typeIdPair.Key != DirectoryEntryTypes.Role) {
                 // Each task runs on the same open connection as the ACL query on the calling
-                // thread. The commands on it can therefore overlap.
+                // thread. A lock on the connection keeps the commands on it from overlapping.
                 tasks.Add(Task.Factory.StartNew(() =>
                 {
                   // The previous ambient transaction is restored in the finally block, so a pooled
@@ -758,6 +769,7 @@ namespace Flower.SqlServerDirectory
                   Transaction.Current = transaction;
                   try {
                     try {
+                      lock (connection)
                       using (var dataCommand = new SqlCommandBuilder(connection))
                       {
                         dataCommand
@@ -784,6 +796,7 @@ namespace Flower.SqlServerDirectory
                     Transaction.Current = transaction;
                     try {
                       try {
+                        lock (connection)
                         using (var dataCommand = new SqlCommandBuilder(connection))
                         {
                           dataCommand
@@ -814,6 +827,7 @@ namespace Flower.SqlServerDirectory
                     Transaction.Current = transaction;
                     try {
                       try {
+                        lock (connection)
                         using (var dataCommand = new SqlCommandBuilder(connection))
                         {
                           dataCommand
@@ -843,6 +857,7 @@ namespace Flower.SqlServerDirectory
                 Transaction.Current = transaction;
                 try {
                   try {
+                    lock (connection)
                     using (var cmduser = new SqlCommandBuilder(connection))
                     {
                       cmduser
@@ -867,6 +882,7 @@ namespace Flower.SqlServerDirectory
                 Transaction.Current = transaction;
                 try {
                   try {
+                    lock (connection)
                     using (var cmduser = new SqlCommandBuilder(connection))
                     {
                       cmduser
@@ -888,10 +904,11 @@ namespace Flower.SqlServerDirectory
           }
         }
 
-        // ACLs load on this thread while the tasks run. The finally block waits for every task
-        // even if the ACL query throws, so no task is left using the connection after it is
-        // disposed.
+        // ACLs load on this thread while the tasks run, under the same lock. The finally block
+        // waits for every task even if the ACL query throws, so no task is left using the
+        // connection after it is disposed.
         try {
+          lock (connection)
           using (var aclCommand = new SqlCommandBuilder(connection))
           {
             aclCommand

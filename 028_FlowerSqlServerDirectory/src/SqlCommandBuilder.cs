@@ -539,14 +539,14 @@ namespace Flower.SqlServerDirectory
                 SqlDbType = SqlDbType.Int
             });
             // ExecuteScalar returns the first column of the first row, or null when there are no
-            // rows. In that case the cast below throws instead of returning 0.
+            // rows. In that case 0 is returned.
             var result = _command.ExecuteScalar();
             var resultValue = (int)resultParam.Value;
             if (resultValue > 0)
             {
                 throw new SqlCommandErrorResultException(resultValue);
             }
-            return (int)result;
+            return result == null ? 0 : (int)result;
         } 
         
         /// <summary>
@@ -574,8 +574,8 @@ namespace Flower.SqlServerDirectory
                 throw new SqlCommandErrorResultException(resultValue);
             }
             // The unboxing cast works only if the column is BIGINT. An INT column throws
-            // InvalidCastException.
-            return (long)result;
+            // InvalidCastException. No rows (null) give 0.
+            return result == null ? 0 : (long)result;
         }
 
         /// <summary>

@@ -127,6 +127,13 @@ namespace Flower.StateService
             catch (Exception ex)
             {
                 Log.Error("Startup failed.", ex);
+
+                // Nobody can dispose a service whose constructor throws, so what it has started
+                // is stopped here.
+                if (_retriesTimer != null) _retriesTimer.Dispose();
+                if (_stateTimeoutsTimer != null) _stateTimeoutsTimer.Dispose();
+                _stopTasksWatching.Set();
+                if (_tasksCompletionWatch != null) _tasksCompletionWatch.Join();
                 throw;
             }
 
@@ -446,7 +453,10 @@ namespace Flower.StateService
         private void UnregisterState(StateInfo state)
         {
             Log.Trace(() => string.Format("Unregistering state {0}.", state.Id));
-            _currentStates.Remove(state.Pid);
+            // A newer state of the same process may have replaced this one; it stays current.
+            StateInfo currentState;
+            if (_currentStates.TryGetValue(state.Pid, out currentState) && currentState == state)
+                _currentStates.Remove(state.Pid);
             if (state.Handle != null)
             {
                 _stateTimeouts.Delete(state.Handle);

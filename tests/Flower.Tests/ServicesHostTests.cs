@@ -89,6 +89,12 @@ namespace Flower.Tests
                 }
             }
 
+            public void StartAndStop()
+            {
+                IDirectory hosted;
+                StartService(out hosted).DoStop();
+            }
+
             public string HostServiceFromItsContainer()
             {
                 IDirectory hosted;
@@ -138,6 +144,16 @@ namespace Flower.Tests
                 Assert.Equal("Test", result[3]);
                 Assert.Equal("Test", result[4]);
             });
+        }
+
+        [Fact]
+        public void StopsWhenTheDirectoryFailedToStart()
+        {
+            // A behavior configuration that the exe.config lacks: the directory's host can't be made.
+            var exeConfig = Path.GetTempFileName();
+            File.WriteAllText(exeConfig, File.ReadAllText(Path.Combine(ProgramDomain.BinDir, "Flower.Services.Host.exe.config"))
+                .Replace("behaviorConfiguration=\"flower\"", "behaviorConfiguration=\"flowers\""));
+            ProgramDomain.Run<Host>(exeConfig, host => host.StartAndStop());
         }
 
         [Fact]

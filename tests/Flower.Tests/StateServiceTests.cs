@@ -21,11 +21,17 @@ namespace Flower.Tests
         private class Storage : IStateStorage
         {
             public readonly ConcurrentDictionary<Guid, StateInfo> States = new ConcurrentDictionary<Guid, StateInfo>();
+            public Action<Guid> Deleting = id => { };
+            public bool FailRestore;
 
             public void Save(StateInfo state) { States[state.Id] = state; }
-            public void Delete(Guid stateId) { StateInfo state; States.TryRemove(stateId, out state); }
+            public void Delete(Guid stateId) { Deleting(stateId); StateInfo state; States.TryRemove(stateId, out state); }
             public StateInfo GetLatestState(string pid) { throw new NotSupportedException(); }
-            public IEnumerable<StateInfo> GetAllStates() { return States.Values.ToList(); }
+            public IEnumerable<StateInfo> GetAllStates()
+            {
+                foreach (var state in States.Values.ToList()) yield return state;
+                if (FailRestore) throw new InvalidOperationException("Storage failed.");
+            }
             public void UpdateFlags(Guid stateId, StateFlags flags) { States[stateId].Flags = flags; }
         }
 
@@ -101,6 +107,48 @@ namespace Flower.Tests
                 Assert.True(Eventually(() => service.GetLatestState(pid) == null));
                 Assert.True(InDirectory(pid, id));
                 Assert.False(_storage.States.ContainsKey(id));
+            }
+        }
+
+        [Fact]
+        public void KeepsANewerStateSavedWhileATimedOutOneIsPushed()
+        {
+            var pid = NewProcess();
+            var old = new StateInfo { Id = Guid.NewGuid(), Pid = pid, Data = Blob(0), ArrivedOn = DateTime.Now.AddHours(-1) };
+            _storage.Save(old);
+            var pushing = new ManualResetEventSlim();
+            var saved = new ManualResetEventSlim();
+            // Holds the push of the timed-out state before it commits, until the newer one is saved.
+            _storage.Deleting = id => { if (id == old.Id && !pushing.IsSet) { pushing.Set(); saved.Wait(); } };
+
+            using (var client = new FlowerClient(_dir))
+            using (var service = new StateService(client, _storage, new StateServiceSettings { StateTimeout = TimeSpan.FromMinutes(1) }, true))
+            {
+                Assert.True(pushing.Wait(TimeSpan.FromSeconds(10)));
+                var newer = service.Save(pid, Blob(1), false);
+                saved.Set();
+
+                Thread.Sleep(500);
+                Assert.Equal(newer, service.GetLatestState(pid).Id);
+            }
+        }
+
+        [Fact]
+        public void StopsItsTimersWhenRestoringFails()
+        {
+            var pid = NewProcess();
+            var restored = new StateInfo { Id = Guid.NewGuid(), Pid = pid, Data = Blob(0), ArrivedOn = DateTime.Now.AddHours(-1) };
+            _storage.Save(restored);
+            _storage.FailRestore = true;
+
+            using (var client = new FlowerClient(_dir))
+            {
+                Assert.Throws<InvalidOperationException>(() => new StateService(client, _storage, new StateServiceSettings { StateTimeout = TimeSpan.FromSeconds(1) }, true));
+
+                // A running timeout timer would push the restored state within about a second.
+                Thread.Sleep(3000);
+                Assert.True(_storage.States.ContainsKey(restored.Id));
+                Assert.False(InDirectory(pid, restored.Id));
             }
         }
     }

@@ -82,10 +82,9 @@ namespace Flower.SqlServer.Directory.DbGenerator.Generators
                     // Builds data for all SPs:
                     for (int i = 0; i < list.Count; i++)
                     {
-                        // Separators go only before included columns, so an excluded column never
-                        // leaves a stray comma. A first column that is excluded still lets the
-                        // second start with ", ".
-                        if (i > 0
+                        // Separators go only before included columns that follow an included
+                        // one, so an excluded column never leaves a stray comma.
+                        if (specificDataColumnsBuilder.Length > 0
                             && !list[i].Value.DontGenrateInsertUpdate)
                         {
                             specificDataSetsBuilder.AppendLine(",");
