@@ -66,12 +66,13 @@ namespace Flower.Directory.Scripting
         /// </summary>
         public static ObjectInstance Set(this ObjectInstance obj, string propertyName, ICollection<string> value)
         {
-            // A null collection throws in the loop; an empty one gives an empty array.
+            // A null collection throws in the loop; an empty one gives an empty array. A null
+            // entry is stored as script null, so GetStrings maps it back to null.
             var arrayObj = obj.Engine.Array.Construct();
 
             foreach (var str in value)
             {
-                arrayObj.Push(str);
+                arrayObj.Push(str ?? (object)Null.Value);
             }
 
             obj[propertyName] = arrayObj;
@@ -267,15 +268,15 @@ namespace Flower.Directory.Scripting
 
                 foreach (var v in arrayObj.ElementValues)
                 {
-                    // A script null element stays a null entry, but a ConcatenatedString element
-                    // is rejected here, unlike in GetString.
+                    // A script null element stays a null entry, and a ConcatenatedString element
+                    // is turned into a plain string, as in GetString.
                     if (v is Null)
                     {
                         list.Add(null);
                     }
                     else
                     {
-                        var str = v as string;
+                        var str = v as string ?? (v as ConcatenatedString)?.ToString();
 
                         if (str != null)
                         {
@@ -320,10 +321,13 @@ namespace Flower.Directory.Scripting
             if (value is int)
                 return (int)value;
 
+            // The engine holds most numbers, such as the result of 10 / 2, as a plain double.
+            if (value is double)
+                return (int)(double)value;
+
             var number = value as NumberInstance;
 
-            // A fractional number is truncated toward zero, so 3.7 becomes 3; a plain double value
-            // is rejected.
+            // A fractional number is truncated toward zero, so 3.7 becomes 3.
             if (number != null)
                 return (int)number.Value;
 

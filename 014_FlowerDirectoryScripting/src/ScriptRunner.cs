@@ -165,14 +165,14 @@ namespace Flower.Directory.Scripting
                 engine.SetGlobalValue("$dir", _directoryObjectsPool.GetOrAdd(engine, (eng) => { return new DirectoryObject(eng, _directory); }));
                 var jsIn = _inputObjectsPool.GetOrAdd(engine, (eng) => { return eng.Object.Construct(); });
                 var jsOut = _outputObjectsPool.GetOrAdd(engine, (eng) => { return eng.Object.Construct(); });
+                // The cached input and output objects are cleared before each run, so the
+                // properties of an earlier run, even one whose script threw, never reach this one.
+                JsConvert.CleanupObject(jsIn);
+                JsConvert.CleanupObject(jsOut);
                 engine.SetGlobalValue("$in", JsConvert.ScriptParamsToObject(jsIn, args));
                 engine.SetGlobalValue("$out", jsOut);
                 engine.Execute(script);
                 var ret = JsConvert.ObjectToScriptParams(engine.GetGlobalValue<ObjectInstance>("$out")).ToList();
-                // The cached input and output objects are cleared only after a successful run. If
-                // the script throws, they keep their properties until the next run on that engine.
-                JsConvert.CleanupObject(jsIn);
-                JsConvert.CleanupObject(jsOut);
                 return ret;
             }
             finally

@@ -53,12 +53,11 @@ namespace Flower.Directory.Scripting
             string script = scriptsBuilder.ToString();
             var regexes = new Dictionary<Regex, string>();
             // Removes block comments before whitespace collapsing. Line comments are left in
-            // place, and after the next step turns newlines into spaces, a "//" comment would
-            // swallow the rest of the joined script.
+            // place; the next step keeps the newlines, so a "//" comment still ends at its line.
             regexes.Add(new Regex(@"/\*(?>(?:(?>[^*]+)|\*(?!/))*)\*/"), String.Empty); //http://stackoverflow.com/a/25411310
-            // Any run of two or more whitespace characters, including newlines, becomes a single
-            // space. This also changes string literals that contain such runs.
-            regexes.Add(new Regex(@"\s{2,}"), " ");
+            // Any run of two or more spaces or tabs becomes a single space. This also changes
+            // string literals that contain such runs.
+            regexes.Add(new Regex(@"[ \t]{2,}"), " ");
             // Dictionary enumeration order is not guaranteed by contract. This code relies on the
             // comment regex running before the whitespace regex.
             foreach (var regex in regexes)

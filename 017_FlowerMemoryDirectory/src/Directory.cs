@@ -522,6 +522,11 @@ namespace Flower.MemoryDirectory
 				if (whatEnt is null)
 					throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.EntryNotFound }, "Entry with the specified id or path doesn't exist.");
 				var wherePath = DirectoryUtil.IsId(where) ? GetPathById(where) : where;
+				// An entry moved below itself would be cut off from the tree. The check runs on the
+				// existing part of the destination, so a refused move creates no folders.
+				for (var ancestor = _root.GetDeepestExistingRecursively(DirectoryUtil.SplitPath(wherePath), 0, out _); ancestor != null; ancestor = ancestor.Parent)
+					if (ancestor == whatEnt)
+						throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.InvalidArgument }, "An entry can't be moved below itself.");
 				// The destination is resolved only after the source is found, so a failed lookup
 				// of the source creates no folders. The name clash check must run before the
 				// detach.
@@ -529,10 +534,12 @@ namespace Flower.MemoryDirectory
 				if (whereEnt.Children.Any(chld => chld.Entry.Name == whatEnt.Entry.Name))
 					throw new FaultException<DirectoryFault>(new DirectoryFault { Code = DirectoryFaultCode.NameCollision }, "Destination already contains an entry with the same name.");
 
-				// Detaching drops ids from the map through the callback. The ids of the moved entry
-				// and of everything below it are mapped to their new paths below.
-				whatEnt.RemoveFromParent(id => _idMap.Remove(id));
+				// The entry joins the destination before the detach, so the pruning of emptied
+				// folders inside a Set never takes the destination. Detaching drops ids from the map
+				// through the callback. The ids of the moved entry and of everything below it are
+				// mapped to their new paths below.
 				whereEnt.Children.Add(whatEnt);
+				whatEnt.RemoveFromParent(id => _idMap.Remove(id));
 				whatEnt.Parent = whereEnt;
 				// Only the destination's timestamp changes. The moved entry and its old parent
 				// keep their UpdatedOn.

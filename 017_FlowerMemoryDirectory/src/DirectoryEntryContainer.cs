@@ -64,9 +64,9 @@ namespace Flower.MemoryDirectory
         {
             Parent.Children.Remove(this);
             idRemoved(Entry.Id);
-            // The search starts at this node and still walks up because Parent is kept after the
-            // detach, so pruning only happens inside a Set.
-            DirectoryEntryContainer set = GetAncestor(DirectoryEntryTypes.Set, 0);
+            // The search starts at the former parent, which is kept after the detach, so pruning
+            // only happens inside a Set.
+            DirectoryEntryContainer set = Parent.GetAncestor(DirectoryEntryTypes.Set, 0);
             // Pruning starts at the former parent, which may just have lost its last child.
             if (set != null) Parent.CutEmptySubsets(idRemoved);
         }
@@ -124,13 +124,13 @@ namespace Flower.MemoryDirectory
             DirectoryEntryContainer current = this;
             List<string> pathList = new List<string>();
             // The loop stops before the root, so the root's name is left out: for root > a > b
-            // this gives "/a/b".
+            // this gives "/a/b", and for the root itself "/".
             do
             {
                 pathList.Add(current.Entry.Name);
                 current = current.Parent;
             }
-            while (current.Parent != null);
+            while (current?.Parent != null);
             pathList.Reverse();
             return "/" + string.Join("/", pathList);
         }

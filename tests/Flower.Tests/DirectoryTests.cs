@@ -82,6 +82,27 @@ namespace Flower.Tests
         }
 
         [Fact]
+        public void MovesAndARootSaveKeepEntriesInTheTree()
+        {
+            var a = _dir.Save("/M", new Folder { Name = "A" });
+            _dir.Save("/M/A", new Folder { Name = "B" });
+            Assert.Throws<FaultException<DirectoryFault>>(() => _dir.Move("/M/A", "/M/A/B"));
+            Assert.Equal("/M/A", _dir.GetPathById(a));
+
+            // Moved up inside a Set: the emptied subset folder goes, the destination stays.
+            _dir.Save("/Sets/Shared", new Set { Name = "S", MessageType = "T" });
+            var m = _dir.Save("/Sets/Shared/S/a/b", new Message { Name = "m" });
+            _dir.Move(m, "/Sets/Shared/S/a");
+            Assert.Equal("m", _dir.Get("/Sets/Shared/S/a/m").Name);
+            Assert.Null(_dir.Get("/Sets/Shared/S/a/b"));
+
+            var dir = new Flower.MemoryDirectory.Directory(new ScriptEnginePool(1));
+            var root = dir.Get("/");
+            dir.Save(null, root);
+            Assert.Equal("/", dir.GetPathById(root.Id));
+        }
+
+        [Fact]
         public void JsScriptUsesDirInAndOut()
         {
             _dir.Save("/Z", new Folder { Name = "F" });
@@ -98,6 +119,20 @@ namespace Flower.Tests
             Assert.Equal("F2", result["first"]);
             Assert.Equal("F!", result["label"]);
             Assert.Equal(3, result["n"]);
+        }
+
+        [Fact]
+        public void JsScriptMapsComputedValuesAndGivesOnlyItsOwnOutputs()
+        {
+            Run("var s = new Set(); s.name = 'S'; s.messageType = 'T'; s.capacity = 10 / 2; $dir.save('/Sets/Shared', s);" +
+                "var w = new Workflow(); w.name = 'W'; w.definitionType = 'T'; w.preferredProcessors = ['P' + $in.n]; $dir.save('/Workflows', w);",
+                "n", "1");
+            Assert.Equal(5, ((Set)_dir.Get("/Sets/Shared/S")).Capacity);
+            Assert.Equal(new[] { "P1" }, ((Workflow)_dir.Get("/Workflows/W")).PreferredProcessors);
+
+            // The same pooled engine runs both scripts.
+            Assert.ThrowsAny<Exception>(() => Run("$out.a = 1; $out.b = 2; throw new Error('x');"));
+            Assert.Equal(new[] { "a" }, Run("$out.a = 3;").Keys);
         }
 
         [Fact]

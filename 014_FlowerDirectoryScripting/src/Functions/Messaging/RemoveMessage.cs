@@ -31,6 +31,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
         message = dir.GetPathById(message);
       }
       string subset = DirectoryUtil.AncestorPath(message, 1);
+      Flower.Directory.Util.DemandLock.Acquire(subset);
       dir.Remove(message);
       // Removing a message frees a slot, so one producer is woken.
       ReleaseWaiters.Exec(dir, subset, "/PutWaiters", 1);
