@@ -135,19 +135,19 @@ namespace Flower.Directory.Host.Default
 				ProcessorInfo processorInfo = _processorsByPriority.FindMin();
 
 				C5.HashSet<string> workflowProcessors = GetWorkflowPreferredProcessors(command.Workflow);
-				// With preferred processors, the heap is scanned for the first preferred one; a
-				// preferred set with no active member yields null rather than falling back to any
-				// processor.
+				// With preferred processors, the whole heap is scanned (it enumerates in no load
+				// order) for the least loaded preferred one; a preferred set with no active member
+				// yields null rather than falling back to any processor.
 				if (workflowProcessors != null)
 				{
 					processorInfo = null;
 
 					foreach (ProcessorInfo pi in _processorsByPriority)
 					{
-						if (workflowProcessors.Contains(pi.Name))
+						if (workflowProcessors.Contains(pi.Name) &&
+						    (processorInfo == null || ProcessorInfoComparer.Instance.Compare(pi, processorInfo) < 0))
 						{
 							processorInfo = pi;
-							break;
 						}
 					}
 				}
@@ -156,6 +156,7 @@ namespace Flower.Directory.Host.Default
 			}
 			catch (Exception ex)
 			{
+				Log.Error(string.Format("Failed to select a processor for the workflow {0}.", command.Workflow), ex);
 				// Any failure still answers null so the waiting caller is released.
 				command.ProcessorName.Add(null);
 			}
@@ -243,6 +244,12 @@ namespace Flower.Directory.Host.Default
 			{
 				Name = processorName
 			};
+
+			// A processor registered before (the directory assigned again) leaves the heap first, so
+			// no stale entry of it stays there.
+			ProcessorInfo registered;
+			if (_processorsByName.TryGetValue(processorName, out registered))
+				_processorsByPriority.Delete(registered.Handle);
 
 			_processorsByName[processorInfo.Name] = processorInfo;
 			processorInfo.PendingCount = _directory.CountChildren("/Processors/" + processorInfo.Name + "/Pending", DirectoryEntryTypes.Process);

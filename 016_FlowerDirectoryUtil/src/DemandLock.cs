@@ -141,29 +141,42 @@ namespace Flower.Directory.Util
                         {
                             Log.Trace(() => string.Format("Transaction {0} is completed.", args.Transaction.TransactionInformation.LocalIdentifier));
 
-                            if (beforeRelease != null)
-                                beforeRelease(args.Transaction);
+                            // A failing beforeRelease goes to onError and does not keep the
+                            // barrier from being released.
+                            try
+                            {
+                                if (beforeRelease != null)
+                                    beforeRelease(args.Transaction);
+                            }
+                            catch (Exception e)
+                            {
+                                if (onError != null)
+                                    onError(e);
+                            }
 
                             // Remove barriers for this and all the completed transactions from the front of the queue.
                             ConcurrentQueue<AutodisposableEvent> bq = barriersQueue;
                             AutodisposableEvent bar;
-                            bool queueDrained = true;
-                            // Barriers of transactions that already completed are dequeued from
-                            // the front, with this one, so later waiters do not stall on them.
-                            while (bq.TryPeek(out bar))
+                            // The draining and the release are made under lock (Locks), so of two
+                            // transactions completing at once the second sees the first's barrier
+                            // set, and no set barrier is left at the front of the queue.
+                            lock (Locks)
                             {
-                                if (!ReferenceEquals(thisBarrier, bar) && !bar.IsSet)
+                                bool queueDrained = true;
+                                // Barriers of transactions that already completed are dequeued from
+                                // the front, with this one, so later waiters do not stall on them.
+                                while (bq.TryPeek(out bar))
                                 {
-                                    queueDrained = false;
-                                    break;
+                                    if (!ReferenceEquals(thisBarrier, bar) && !bar.IsSet)
+                                    {
+                                        queueDrained = false;
+                                        break;
+                                    }
+                                    else
+                                        bq.TryDequeue(out bar);
                                 }
-                                else
-                                    bq.TryDequeue(out bar);
-                            }
 
-                            if (queueDrained)
-                            {
-                                lock (Locks)
+                                if (queueDrained)
                                 {
                                     // Remove queue from locks.
                                     if (bq.Count == 0)
@@ -173,10 +186,10 @@ namespace Flower.Directory.Util
                                         Locks.Remove(resource);
                                     }
                                 }
-                            }
 
-                            // Release the barrier.
-                            thisBarrier.Set();
+                                // Release the barrier.
+                                thisBarrier.Set();
+                            }
 
                             // Remove barrier from ConcurrentDictionary.
                             TransactionLocks.TryRemove(args.Transaction.TransactionInformation.LocalIdentifier + "_" + resource, out bar);

@@ -4,11 +4,15 @@ namespace Flower.Tests
     using System.Collections.Generic;
     using System.Linq;
     using System.ServiceModel;
+    using System.Text;
+    using System.Threading;
+    using AopAlliance.Intercept;
     using Flower.Directory.Host.Default;
     using Flower.Directory.Scripting;
     using Flower.Directory.Util;
     using Flower.Services;
     using Flower.Services.Data;
+    using Spring.Aop.Support;
     using Xunit;
 
     /// <summary>
@@ -229,6 +233,63 @@ namespace Flower.Tests
             v.PreferredProcessors = new List<string> { "P1" };
             _dir.Save("/Workflows", v);
             Assert.Equal("P1", start("/Workflows/V")["processorName"]);
+        }
+
+        [Fact]
+        public void DispatcherPicksTheLeastLoadedOfSeveralPreferredProcessors()
+        {
+            var dir = new Flower.MemoryDirectory.Directory(null);
+            foreach (var p in new[] { Tuple.Create("P1", 0), Tuple.Create("P2", 2), Tuple.Create("P3", 1) })
+            {
+                dir.Save("/Processors", new Processor { Name = p.Item1 });
+                dir.Save("/Processors/" + p.Item1, new Folder { Name = "Pending" });
+                dir.Save("/Processors/" + p.Item1, new Folder { Name = "Running" });
+                for (int i = 0; i < p.Item2; i++)
+                    dir.Save("/Processors/" + p.Item1 + "/Pending", new Process { Workflow = "/Workflows/V" });
+                dir.Save("/Processors/Active", new Link { Name = p.Item1, Target = "/Processors/" + p.Item1 });
+            }
+            dir.Save("/Workflows", new Workflow { Name = "V", DefinitionType = "T", PreferredProcessors = new List<string> { "P2", "P3" } });
+
+            Assert.Equal("P3", new ProcessesDispatcher { Directory = dir }.SelectProcessor("/Workflows/V"));
+        }
+
+        /// <summary>Notified by the processor notifier through the processor's configuration.</summary>
+        public class NotifiedProcessor : IProcessor
+        {
+            public static readonly ManualResetEventSlim Notified = new ManualResetEventSlim();
+            public void CheckPendingProcesses() { Notified.Set(); }
+            public void IsRunning(bool state) { }
+        }
+
+        private class FailingFirstGetChildren : IMethodInterceptor
+        {
+            private int _calls;
+
+            public object Invoke(IMethodInvocation invocation)
+            {
+                if (invocation.Method.Name == "GetChildren" && Interlocked.Increment(ref _calls) == 1)
+                    throw new InvalidOperationException("The directory is not reachable.");
+                return invocation.Proceed();
+            }
+        }
+
+        [Fact]
+        public void ProcessorIsNotifiedAfterTheFirstLoadOfProcessorsFailed()
+        {
+            var memory = new Flower.MemoryDirectory.Directory(null);
+            memory.Save("/Processors", new Processor { Name = "N", Configuration = new Blob { Format = BlobFormat.TextXml, Data = Encoding.UTF8.GetBytes(
+                "<objects xmlns='http://www.springframework.net'>" +
+                " <object id='processor' type='Flower.Tests.DirectoryTests+NotifiedProcessor, Flower.Tests' />" +
+                "</objects>") } });
+            memory.Save("/Processors/N", new Folder { Name = "Pending" });
+            var flaky = new DirectoryProxyProvider(new[] { new DefaultPointcutAdvisor(new FailingFirstGetChildren()) }).MakeProxy(memory, 0);
+            var dir = new DirectoryProxyProvider().MakeProxy(flaky, DirectoryProxyProvider.Advices.ProcessorNotification);
+
+            // The first save's notification finds the directory failing; the second one's must get through.
+            dir.Save("/Processors/N/Pending", new Process { Workflow = "/Workflows/W" });
+            dir.Save("/Processors/N/Pending", new Process { Workflow = "/Workflows/W" });
+
+            Assert.True(NotifiedProcessor.Notified.Wait(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

@@ -69,5 +69,32 @@ namespace Flower.Tests
             Assert.True(Task.WaitAll(new[] { first, second }, TimeSpan.FromSeconds(30)));
             Assert.Equal(new[] { "first acquired", "first completing", "second acquired" }, events);
         }
+
+        /// <summary>
+        /// A beforeRelease that throws goes to onError, and the resource is still released.
+        /// </summary>
+        [Fact]
+        public void DemandLockReleasesTheResourceWhenBeforeReleaseThrows()
+        {
+            var resource = "resource-" + Guid.NewGuid();
+            var errors = new ConcurrentQueue<Exception>();
+            using (var scope = new TransactionScope())
+            {
+                DemandLock.Acquire(resource, txn => { throw new InvalidOperationException("Before release failed."); }, null, errors.Enqueue);
+                scope.Complete();
+            }
+
+            var next = Task.Factory.StartNew(() =>
+            {
+                using (var scope = new TransactionScope())
+                {
+                    DemandLock.Acquire(resource);
+                    scope.Complete();
+                }
+            }, TaskCreationOptions.LongRunning);
+
+            Assert.True(next.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal("Before release failed.", Assert.Single(errors).Message);
+        }
     }
 }

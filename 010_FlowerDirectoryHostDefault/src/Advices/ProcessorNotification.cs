@@ -46,10 +46,9 @@ namespace Flower.Directory.Host.Default.Advices
                 { "Remove", OnRemove }
             };
             // Lazy defers directory access until the first notification instead of doing it at
-            // construction. Its default thread-safe mode loads the list once even when handlers
-            // race.
-            _processors = new Lazy<List<ProcessorInfo>>(LoadProcessors);
-            _processorsFolderId = new Lazy<String>(GetProcessorsFolderId);
+            // construction. A load that throws is not kept, so the next notification loads again.
+            _processors = new Lazy<List<ProcessorInfo>>(LoadProcessors, LazyThreadSafetyMode.PublicationOnly);
+            _processorsFolderId = new Lazy<String>(GetProcessorsFolderId, LazyThreadSafetyMode.PublicationOnly);
         }
         
         public Object Invoke(IMethodInvocation invocation)
@@ -200,23 +199,22 @@ namespace Flower.Directory.Host.Default.Advices
         }
 
         /// <summary>
-        /// The search runs before the write lock is taken. Under OnRemove the caller holds the
-        /// upgradeable read lock, so this is the only thread that can get the write lock and the
-        /// index stays valid. From Notify no lock is held during the search.
+        /// The search runs under the write lock, so the index stays valid up to the removal, both
+        /// under OnRemove's upgradeable read lock and from Notify, which holds no lock.
         /// </summary>
         private void RemoveProcessor(List<ProcessorInfo> processors, Func<ProcessorInfo, Boolean> criteria)
         {
-            var procIndex = -1;
-            for (var i = 0; i < processors.Count; i++)
-                if (criteria(processors[i]))
-                {
-                    procIndex = i;
-                    break;
-                }
-            if (procIndex >= 0)
+            _processorsLock.EnterWriteLock();
+            try
             {
-                _processorsLock.EnterWriteLock();
-                try
+                var procIndex = -1;
+                for (var i = 0; i < processors.Count; i++)
+                    if (criteria(processors[i]))
+                    {
+                        procIndex = i;
+                        break;
+                    }
+                if (procIndex >= 0)
                 {
                     var processor = processors[procIndex].NotificationInterface;
                     processors.RemoveAt(procIndex);
@@ -229,10 +227,10 @@ namespace Flower.Directory.Host.Default.Advices
                             processorDispose.Dispose();
                     }
                 }
-                finally
-                {
-                    _processorsLock.ExitWriteLock();
-                }
+            }
+            finally
+            {
+                _processorsLock.ExitWriteLock();
             }
         }
         
@@ -316,8 +314,8 @@ namespace Flower.Directory.Host.Default.Advices
         {
             var processors = _processors.Value;
             var what = (String)invocation.Arguments[0];
-            // The upgradeable lock lets RemoveProcessor scan without holding the write lock and
-            // then upgrade to it. Only one thread at a time can hold this mode.
+            // The upgradeable lock lets RemoveProcessor upgrade to the write lock. Only one thread
+            // at a time can hold this mode.
             _processorsLock.EnterUpgradeableReadLock();
             try
             {

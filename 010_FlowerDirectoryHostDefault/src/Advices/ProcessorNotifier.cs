@@ -45,7 +45,7 @@ namespace Flower.Directory.Host.Default.Advices
         }
 
         private readonly Dictionary<string, Func<IMethodInvocation, Command>> _commandFactories;
-        private readonly IActor<Command> _actor;
+        private readonly Lazy<IActor<Command>> _actor;
         private readonly Lazy<List<ProcessorInfo>> _processors;
         private readonly Lazy<string> _processorsFolderId;
         private readonly ReaderWriterLockSlim _processorsLock = new ReaderWriterLockSlim();
@@ -71,21 +71,26 @@ namespace Flower.Directory.Host.Default.Advices
                 }
             };
 
-            // The thread count is read here, in the constructor, before any property is set, so a
-            // NotificationThreadsCount assigned afterwards does not change how many actors run.
-            _actor = new MultiActor<ProcessorNotifier, Command>(
-                _notificationThreadsCount,
-                _ => new Actor<ProcessorNotifier, Command>(
-                    this,
-                    new PriorityQueue<Command>(CommandComparer.Instance),
-                    MaxQueueSize));
+            // The actors are made on first use, so a NotificationThreadsCount set after construction
+            // decides how many run.
+            _actor = new Lazy<IActor<Command>>(() =>
+            {
+                var actor = new MultiActor<ProcessorNotifier, Command>(
+                    _notificationThreadsCount,
+                    _ => new Actor<ProcessorNotifier, Command>(
+                        this,
+                        new PriorityQueue<Command>(CommandComparer.Instance),
+                        MaxQueueSize));
 
-            // Log errors here
-            _actor.Error += (sender, args) => Log.Error("Unexpected error.", args.Exception);
+                // Log errors here
+                actor.Error += (sender, args) => Log.Error("Unexpected error.", args.Exception);
+                return actor;
+            });
 
-            // Loaded on first use, after _directory is captured from a call target.
-            _processors = new Lazy<List<ProcessorInfo>>(LoadProcessors);
-            _processorsFolderId = new Lazy<string>(GetProcessorsFolderId);
+            // Loaded on first use, after _directory is captured from a call target. A load that
+            // throws is not kept, so the next command loads again.
+            _processors = new Lazy<List<ProcessorInfo>>(LoadProcessors, LazyThreadSafetyMode.PublicationOnly);
+            _processorsFolderId = new Lazy<string>(GetProcessorsFolderId, LazyThreadSafetyMode.PublicationOnly);
         }
 
         private class CommandComparer : IComparer<Command>
@@ -157,7 +162,7 @@ namespace Flower.Directory.Host.Default.Advices
                     var transaction = System.Transactions.Transaction.Current;
                     if (transaction == null)
                     {
-                        _actor.Send(commandFactory(invocation));
+                        _actor.Value.Send(commandFactory(invocation));
                     }
                     else
                     {
@@ -169,7 +174,7 @@ namespace Flower.Directory.Host.Default.Advices
                             {
                                 try
                                 {
-                                    _actor.Send(commandFactory(invocation));
+                                    _actor.Value.Send(commandFactory(invocation));
                                 }
                                 catch (Exception ex)
                                 {

@@ -51,10 +51,13 @@ namespace Flower.Directory.Host.Default.Advices
 					},
 					(methodName, stat) =>
 					{
-						// The update delegate mutates the shared entry without locking, so
-						// concurrent calls to one method can lose increments.
-						stat.NumberOfCalls++;
-						stat.TotalTime += ended - started;
+						// Concurrent calls to one method update the same entry, so it is updated
+						// under its lock.
+						lock (stat)
+						{
+							stat.NumberOfCalls++;
+							stat.TotalTime += ended - started;
+						}
 						return stat;
 					});
 			}
