@@ -103,14 +103,17 @@ namespace Flower.Processor
             }
         }
 
+        /// <summary>
+        /// Enumerates a snapshot taken under the lock, so writers cannot change it mid-enumeration.
+        /// </summary>
         public IEnumerator<T> GetEnumerator()
         {
-            return _heap.GetEnumerator();
+            return ((IEnumerable<T>)ToArray()).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return _heap.GetEnumerator();
+            return GetEnumerator();
         }
 
         public void CopyTo(Array array, int index)

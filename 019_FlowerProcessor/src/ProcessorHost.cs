@@ -62,6 +62,15 @@ namespace Flower.Processor
 		private readonly CountdownEvent _asyncTasksCount = new CountdownEvent(1);
 		private volatile bool _isStopped;
 
+		/// <summary>
+		/// No lease: the host lives as long as its app domain. Mono drops a sponsored lease once its
+		/// time is up, and the sponsor's Unregister and finalizer then throw.
+		/// </summary>
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
+
 		public AppDomain AppDomain
 		{
 			get
@@ -118,8 +127,8 @@ namespace Flower.Processor
 
 			_processingManager = processingManager;
 
-			// Only a remoted manager has a lease; sponsoring it keeps the proxy alive for as long
-			// as the host runs.
+			// A remoted manager that has a lease is sponsored, which keeps the proxy alive for as
+			// long as the host runs (ProcessorService has none).
 			var marshalByRefObject = processingManager as MarshalByRefObject;
 			if (marshalByRefObject != null)
 			{
@@ -170,6 +179,7 @@ namespace Flower.Processor
 			// All three pools are stopped together before disposal so no command is mid-flight.
 			Parallel.ForEach(actors, a => a.Stop());
 
+			_loader.Dispose();
 			_blockingProcessor.Dispose();
 			_nonBlockingProcessor.Dispose();
 
@@ -350,8 +360,14 @@ namespace Flower.Processor
 				_asyncTasksCount.AddCount();
 				async.Task.ContinueWith(t =>
 				{
-					SelectActorToExecuteNextActivity(command.Processor).Send(command);
-					_asyncTasksCount.Signal();
+					try
+					{
+						SelectActorToExecuteNextActivity(command.Processor).Send(command);
+					}
+					finally
+					{
+						_asyncTasksCount.Signal();
+					}
 				});
 
 				ManualResetEventSlim theLock;
@@ -448,6 +464,7 @@ namespace Flower.Processor
 
 			_loader.Resume();
 			_blockingProcessor.Resume();
+			_nonBlockingProcessor.Resume();
 		}
 	}
 }

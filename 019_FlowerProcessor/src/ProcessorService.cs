@@ -43,8 +43,8 @@ namespace Flower.Processor
 		private readonly Dictionary<string, string> _pidToAppDomainMap = new Dictionary<string, string>();
 
 		/// <summary>
-		/// Keeps the remoting leases of cross-domain host proxies alive. Hosts are registered when
-		/// created and unregistered before their domain is unloaded.
+		/// Keeps the remoting leases of cross-domain host proxies that have one alive (ProcessorHost
+		/// has none). Hosts are registered when created and unregistered before their domain is unloaded.
 		/// </summary>
 		private readonly System.Runtime.Remoting.Lifetime.ClientSponsor
 			_sponsor = new System.Runtime.Remoting.Lifetime.ClientSponsor();
@@ -131,6 +131,16 @@ namespace Flower.Processor
 			_waitingFolderPath = "/Processors/" + _settings.ProcessorName + "/Waiting";
 			_finishedFolderPath = "/Processors/" + _settings.ProcessorName + "/Finished";
 			_brokenFolderPath = "/Processors/" + _settings.ProcessorName + "/Broken";
+		}
+
+		/// <summary>
+		/// No lease: the service lives as long as the process, also for the hosts that call it from
+		/// their app domains. Mono drops a sponsored lease once its time is up, and the sponsor's
+		/// Unregister and finalizer then throw.
+		/// </summary>
+		public override object InitializeLifetimeService()
+		{
+			return null;
 		}
 
 		protected override void OnStart(string[] args)
@@ -343,6 +353,7 @@ namespace Flower.Processor
 				
 				if (_isInitialized) {
 					_idlenessCheckTimer.Dispose();
+					_pendingProcessesCheckingTimer.Dispose();
 
 					// Setting the event ends the checker loop at its next wait. Join blocks until
 					// any resume in progress has finished.
@@ -886,8 +897,8 @@ namespace Flower.Processor
 					processorHost = (IProcessorHost) domain.CreateInstanceAndUnwrap(System.Reflection.Assembly.GetExecutingAssembly().FullName,
 					                                                                typeof (ProcessorHost).FullName ??
 					                                                                typeof (ProcessorHost).Name);
-					// Without a sponsor, the remote proxy's lease could expire and later calls
-					// through it would fail.
+					// Without a sponsor, a remote proxy's lease could expire and later calls
+					// through it would fail; ProcessorHost has no lease.
 					_sponsor.Register((MarshalByRefObject)processorHost);
 				} else {
 					processorHost = new ProcessorHost();
@@ -1193,8 +1204,16 @@ namespace Flower.Processor
 					// work. Queued messages get at most 30 seconds before the hosts are stopped.
 					_actor.WaitAllMessages(MaxActorWaitTime);
 					StopAllProcessors();
-					// Cleared because resuming rebuilds the mapping from the directory.
+					// Cleared because resuming rebuilds the mapping and the suspensions from the directory.
 					_pidToAppDomainMap.Clear();
+					_suspentionsLock.EnterWriteLock();
+					try {
+						while (_suspentions.Count > 0) {
+							_suspentions.Pop();
+						}
+					} finally {
+						_suspentionsLock.ExitWriteLock();
+					}
 					Log.Info("Processor is suspended.");
 				}
 			} catch (Exception ex) {

@@ -145,6 +145,8 @@ namespace Flower.Processor
 				// Joins the checker thread so no removal runs after disposal.
 				_expirationCheckingThread.Join();
 				_isDisposed = true;
+				_cachedProcessorsLock.Dispose();
+				_expirationCheckerStopEvent.Dispose();
 			}
 
 			GC.SuppressFinalize(this);

@@ -35,7 +35,10 @@ namespace Flower.Security
         private Timer _rolesRefreshTimer;
         private readonly TimeSpan _rolesRefreshInterval;
         private RoleContainer _roles;
-        private bool _rolesLoadingFailure;
+        /// <summary>
+        /// Set until roles are first loaded, so lookups fail rather than read an empty tree.
+        /// </summary>
+        private bool _rolesLoadingFailure = true;
         private IDirectory _directory;
 
         public IDirectory Directory
@@ -216,7 +219,16 @@ namespace Flower.Security
                 // the order follows the sorted directory listing.
                 Parallel.For(0, nestedRoles.Length,
                     i =>
-                        nestedRoles[i] = LoadRoles((Role) roles[i], basePath + "/" + roles[i].Name, exceptions));
+                    {
+                        try
+                        {
+                            nestedRoles[i] = LoadRoles((Role) roles[i], basePath + "/" + roles[i].Name, exceptions);
+                        }
+                        catch (Exception ex)
+                        {
+                            exceptions.TryAdd(ex);
+                        }
+                    });
             }
             if (isRoot && exceptions.Count > 0) throw new AggregateException(exceptions);
             return new RoleContainer

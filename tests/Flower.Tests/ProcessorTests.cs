@@ -7,11 +7,17 @@ namespace Flower.Tests
     using System.Reflection;
     using System.Runtime.Serialization;
     using System.Threading.Tasks;
+    using System.Security.Principal;
+    using System.ServiceModel;
+    using System.Threading;
     using Flower.Client;
     using Flower.Directory.Util;
     using Flower.Processing;
     using Flower.Processing.Interruptions;
     using Flower.Processor;
+    using Flower.Security;
+    using Flower.Services;
+    using Flower.Services.Clients;
     using Flower.Services.Data;
     using Flower.Workflow;
     using Sample.DataContracts;
@@ -20,6 +26,7 @@ namespace Flower.Tests
     using ProcessEntry = Flower.Services.Data.Process;
     using WorkflowProcess = Flower.Workflow.Process;
     using Processor = Flower.Processing.Processor;
+    using SortOrder = Flower.Services.Data.SortOrder;
 
     /// <summary>The Broken sample, but only administrators may run it, which the processor's roles leave out.</summary>
     [DataContract]
@@ -218,6 +225,87 @@ namespace Flower.Tests
 
             Assert.Equal("Running " + pid, _f.Manager.Next());
             Assert.Equal("Broken " + pid, _f.Manager.Next());
+        }
+
+        [Fact]
+        public void PriorityQueueEnumerationGoesOnOverAnAdd()
+        {
+            var queue = new Flower.Processor.PriorityQueue<int>();
+            queue.TryAdd(2);
+            queue.TryAdd(1);
+
+            var items = new List<int>();
+            foreach (var item in queue)
+            {
+                items.Add(item);
+                queue.TryAdd(3);
+            }
+
+            Assert.Equal(new[] { 1, 2 }, items.OrderBy(i => i));
+            Assert.Equal(4, queue.Count);
+        }
+    }
+
+    /// <summary>Roles /Roles/A/B, B holding "user"; Down fails every read and NestedDown the read of B's children, as an unreachable directory does.</summary>
+    internal class RolesDirectory : IDirectory
+    {
+        public volatile bool Down, NestedDown;
+        public int NestedFailures;
+
+        public IList<DirectoryEntry> GetChildren(string parent, DirectoryEntryTypes entryTypes, SortProperty property, SortOrder order, long offset, long limit)
+        {
+            if (Down || (NestedDown && parent == "/Roles/A/B"))
+            {
+                if (parent == "/Roles/A/B") Interlocked.Increment(ref NestedFailures);
+                throw new WcfClientException(new CommunicationException("The directory is unreachable."));
+            }
+            if (parent == "/Roles") return new List<DirectoryEntry> { new Role { Name = "A" } };
+            if (parent == "/Roles/A") return new List<DirectoryEntry> { new Role { Name = "B", Users = { "user" } } };
+            return new List<DirectoryEntry>();
+        }
+
+        public string GetPathById(string id) { throw new NotSupportedException(); }
+        public DirectoryEntry Get(string what) { throw new NotSupportedException(); }
+        public DirectoryEntryInfo GetInfo(string what) { throw new NotSupportedException(); }
+        public IList<DirectoryEntryInfo> GetChildrenInfo(string parent, DirectoryEntryTypes entryTypes, SortProperty property, SortOrder order, long offset, long limit) { throw new NotSupportedException(); }
+        public long CountChildren(string parent, DirectoryEntryTypes entryTypes) { throw new NotSupportedException(); }
+        public DirectoryEntry GetAncestor(string child, int n, DirectoryEntryTypes ancestorEntryTypes) { throw new NotSupportedException(); }
+        public DirectoryEntryInfo GetAncestorInfo(string child, int n, DirectoryEntryTypes ancestorEntryTypes) { throw new NotSupportedException(); }
+        public string Save(string parent, DirectoryEntry entry) { throw new NotSupportedException(); }
+        public void Move(string what, string where) { throw new NotSupportedException(); }
+        public void Remove(string what) { throw new NotSupportedException(); }
+        public bool Exists(string what, DateTime timestamp) { throw new NotSupportedException(); }
+        public ICollection<ScriptParameter> ExecuteScript(string script, ICollection<ScriptParameter> args) { throw new NotSupportedException(); }
+    }
+
+    public class AuthorizationProviderTests
+    {
+        [Fact]
+        public void RolesAreRefusedUntilFirstLoadedAndKeptOverACommunicationError()
+        {
+            var user = new GenericIdentity("user", "test");
+            var directory = new RolesDirectory { Down = true };
+            using (var provider = new AuthorizationProvider(TimeSpan.FromMilliseconds(100)) { Directory = directory })
+            {
+                // Unreachable at the first load: no roles to look in yet.
+                Assert.Throws<FaultException<DirectoryFault>>(() => provider.GetUserRoles(user));
+
+                directory.Down = false;
+                string[] roles = null;
+                for (var i = 0; i < 100 && roles == null; i++)
+                {
+                    try { roles = provider.GetUserRoles(user); }
+                    catch (FaultException<DirectoryFault>) { Thread.Sleep(100); }
+                }
+                Assert.Equal(new[] { "A/B" }, roles);
+
+                // A communication error two levels down keeps the roles loaded before.
+                directory.NestedDown = true;
+                for (var i = 0; i < 100 && directory.NestedFailures < 2; i++)
+                    Thread.Sleep(100);
+                Assert.True(directory.NestedFailures >= 2);
+                Assert.Equal(new[] { "A/B" }, provider.GetUserRoles(user));
+            }
         }
     }
 }

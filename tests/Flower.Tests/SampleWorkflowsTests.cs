@@ -6,6 +6,7 @@ namespace Flower.Tests
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Security.Principal;
     using System.ServiceModel;
     using System.Threading;
     using Flower.Client;
@@ -160,6 +161,29 @@ namespace Flower.Tests
                 }
             }
 
+            /// <summary>
+            /// The folder of a process suspended for 3 s, just after its suspension is over, the processor
+            /// having been stopped and started twice meanwhile (as processor(name).stop() and .start() do).
+            /// </summary>
+            public string SuspendedAfterStopsAndStarts()
+            {
+                ApplicationContext.GetProcessorSettings().AllowStartStopToUsers = WindowsIdentity.GetAnonymous().Name;
+                var pid = Dir.Save("/Processors/Test/Running", new ProcessEntry { Workflow = typeof(Sample.Workflows.Broken).AssemblyQualifiedName });
+                _client.CreateScript().SetText("@Suspend")
+                    .AddParameter("pid", pid)
+                    .AddParameter("until", ScriptHelper.GetJsDate(DateTime.Now.AddSeconds(3)))
+                    .Execute();
+                for (var i = 0; i < 2; i++)
+                {
+                    _service.IsRunning(false);
+                    _service.IsRunning(true);
+                }
+                for (var i = 0; i < 100 && Dir.CountChildren("/Processors/Test/Suspended", DirectoryEntryTypes.Link) > 0; i++)
+                    Thread.Sleep(100);
+                Thread.Sleep(1000);
+                return Folder(pid);
+            }
+
             public void Stop()
             {
                 _service.DoStop();
@@ -213,6 +237,12 @@ namespace Flower.Tests
         public void BrokenEndsBroken()
         {
             Run(r => Assert.Equal("Broken", r.Broken()));
+        }
+
+        [Fact]
+        public void SuspendedProcessIsResumedOnceAfterTheProcessorIsStoppedAndStarted()
+        {
+            Run(r => Assert.Equal("Pending", r.SuspendedAfterStopsAndStarts()));
         }
     }
 }
