@@ -6,10 +6,10 @@ namespace Flower.Tests
     using System.Linq;
     using System.Reflection;
     using System.Runtime.Serialization;
-    using System.Threading.Tasks;
     using System.Security.Principal;
     using System.ServiceModel;
     using System.Threading;
+    using System.Threading.Tasks;
     using Flower.Client;
     using Flower.Directory.Util;
     using Flower.Processing;
