@@ -155,7 +155,6 @@ namespace Flower.Directory.Util
                             }
 
                             // Remove barriers for this and all the completed transactions from the front of the queue.
-                            ConcurrentQueue<AutodisposableEvent> bq = barriersQueue;
                             AutodisposableEvent bar;
                             // The draining and the release are made under lock (Locks), so of two
                             // transactions completing at once the second sees the first's barrier
@@ -165,7 +164,7 @@ namespace Flower.Directory.Util
                                 bool queueDrained = true;
                                 // Barriers of transactions that already completed are dequeued from
                                 // the front, with this one, so later waiters do not stall on them.
-                                while (bq.TryPeek(out bar))
+                                while (barriersQueue.TryPeek(out bar))
                                 {
                                     if (!ReferenceEquals(thisBarrier, bar) && !bar.IsSet)
                                     {
@@ -173,13 +172,13 @@ namespace Flower.Directory.Util
                                         break;
                                     }
                                     else
-                                        bq.TryDequeue(out bar);
+                                        barriersQueue.TryDequeue(out bar);
                                 }
 
                                 if (queueDrained)
                                 {
                                     // Remove queue from locks.
-                                    if (bq.Count == 0)
+                                    if (barriersQueue.Count == 0)
                                     {
                                         Log.Trace(() => string.Format("Lock {0} removed by the transaction {1}.", resource, args.Transaction.TransactionInformation.LocalIdentifier));
 
