@@ -143,11 +143,11 @@ namespace Flower.MemoryDirectory
             if (i == path.Length) return this;
             string name = path[i];
             // Only the first child with a matching name is followed.
-            foreach (DirectoryEntryContainer recommendedEntry in Children)
+            foreach (DirectoryEntryContainer existingEntry in Children)
             {
-                if (recommendedEntry.Entry.Name == name)
+                if (existingEntry.Entry.Name == name)
                 {
-                    return recommendedEntry.GetDeepestExistingRecursively(path, i + 1, out depth);
+                    return existingEntry.GetDeepestExistingRecursively(path, i + 1, out depth);
                 }
             }
             return this;
