@@ -336,7 +336,6 @@ namespace Flower.MemoryDirectory
 			String path;
 			List<DirectoryEntry> result;
 			// The result is assigned inside try and returned only after the read lock is released.
-			IList<DirectoryEntry> retVal;
 			try
 			{
 				path = DirectoryUtil.IsId(parent) ? GetPathById(parent) : parent;
@@ -349,13 +348,12 @@ namespace Flower.MemoryDirectory
 					foreach (var child in SortAndLimit(parentEntry.Children, entryTypes, property, order, offset, limit))
 						result.Add(_emulateSerialization ? BlobUtil.Clone(child.Entry) : child.Entry);
 				}
-				retVal = result;
 			}
 			finally
 			{
 				_lock.ExitReadLock();
 			}
-			return retVal;
+			return result;
 		}
 
 		/// <summary>
@@ -411,8 +409,8 @@ namespace Flower.MemoryDirectory
 				var childPath = DirectoryUtil.IsId(child) ? GetPathById(child) : child;
 				// This finds the deepest existing node, so a child path that is partly missing
 				// still resolves ancestors from the part that does exist.
-				var dexist = _root.GetDeepestExistingRecursively(DirectoryUtil.SplitPath(childPath), 0, out _);
-				var retVal = dexist.GetAncestor(ancestorEntryTypes, n);
+				var deepestExisting = _root.GetDeepestExistingRecursively(DirectoryUtil.SplitPath(childPath), 0, out _);
+				var retVal = deepestExisting.GetAncestor(ancestorEntryTypes, n);
 				return retVal != null ?
 						(_emulateSerialization ? BlobUtil.Clone(retVal.Entry) : retVal.Entry) :
 						null;
@@ -562,8 +560,8 @@ namespace Flower.MemoryDirectory
 			_lock.EnterWriteLock();
 			try
 			{
-				var what1 = DirectoryUtil.IsId(what) ? GetPathById(what) : what;
-				var whatEnt = _root.GetRecursively(DirectoryUtil.SplitPath(what1), 0);
+				var whatPath = DirectoryUtil.IsId(what) ? GetPathById(what) : what;
+				var whatEnt = _root.GetRecursively(DirectoryUtil.SplitPath(whatPath), 0);
 				// Removing a path that does not exist does nothing. An id that is not known still
 				// throws from GetPathById.
 				whatEnt?.RemoveFromParent(id => _idMap.Remove(id));
