@@ -78,7 +78,7 @@ namespace Flower.Processing.Activities
             if (path == null)
             {
                 string svcPath = "/Processors/" + processor.ProcessorName + "/queue";
-                var svc = ((IServicesProvider)processor.Client).GetService<Services.IQueueService>(svcPath);
+                var svc = processor.Client.GetService<Services.IQueueService>(svcPath);
                 return new QueueDequeue(processor, svc, processor.Pid + "/" + typeof(TMsg).FullName, processor.Pid);
             }
 
@@ -95,7 +95,7 @@ namespace Flower.Processing.Activities
             {
                 Directory.Util.DirectoryUtil.CutPathTailSegment(path, out svcPath2, out recipient);
 
-                var svc = ((IServicesProvider)processor.Client).GetService<Services.IQueueService>(svcPath2);
+                var svc = processor.Client.GetService<Services.IQueueService>(svcPath2);
                 return new QueueDequeue(processor, svc, recipient, svcPath2);
             }
 
@@ -712,7 +712,7 @@ namespace Flower.Processing.Activities
             if (path == null)
             {
                 string svcPath = "/Processors/" + processor.ProcessorName + "/queue";
-                var svc = ((IServicesProvider)processor.Client).GetService<Services.IQueueService>(svcPath);
+                var svc = processor.Client.GetService<Services.IQueueService>(svcPath);
                 return new QueueEnqueue(processor, svc, processor.Pid + "/" + typeof(TMsg).FullName, processor.Pid);
             }
 
@@ -727,7 +727,7 @@ namespace Flower.Processing.Activities
             {
                 Directory.Util.DirectoryUtil.CutPathTailSegment(path, out svcPath2, out recipient);
 
-                var svc = ((IServicesProvider)processor.Client).GetService<Services.IQueueService>(svcPath2);
+                var svc = processor.Client.GetService<Services.IQueueService>(svcPath2);
                 return new QueueEnqueue(processor, svc, recipient, svcPath2);
             }
 
