@@ -90,13 +90,13 @@ namespace Flower.Processing.Activities
                 return new QueueDequeue(processor, svc, path + "/" + typeof(TMsg).FullName, path);
             }
 
-            string svcPath2, recipient;
+            string servicePath, recipient;
             if (path.StartsWith("/Services"))
             {
-                Directory.Util.DirectoryUtil.CutPathTailSegment(path, out svcPath2, out recipient);
+                Directory.Util.DirectoryUtil.CutPathTailSegment(path, out servicePath, out recipient);
 
-                var svc = processor.Client.GetService<Services.IQueueService>(svcPath2);
-                return new QueueDequeue(processor, svc, recipient, svcPath2);
+                var svc = processor.Client.GetService<Services.IQueueService>(servicePath);
+                return new QueueDequeue(processor, svc, recipient, servicePath);
             }
 
             string subsetPath = Directory.Util.DirectoryUtil.LocalSubsetToGlobal(processor.Pid, path);
@@ -722,13 +722,13 @@ namespace Flower.Processing.Activities
                 return new QueueEnqueue(processor, svc, path + "/" + typeof(TMsg).FullName, path);
             }
 
-            string svcPath2, recipient;
+            string servicePath, recipient;
             if (path.StartsWith("/Services"))
             {
-                Directory.Util.DirectoryUtil.CutPathTailSegment(path, out svcPath2, out recipient);
+                Directory.Util.DirectoryUtil.CutPathTailSegment(path, out servicePath, out recipient);
 
-                var svc = processor.Client.GetService<Services.IQueueService>(svcPath2);
-                return new QueueEnqueue(processor, svc, recipient, svcPath2);
+                var svc = processor.Client.GetService<Services.IQueueService>(servicePath);
+                return new QueueEnqueue(processor, svc, recipient, servicePath);
             }
 
             string subsetPath = Directory.Util.DirectoryUtil.LocalSubsetToGlobal(processor.Pid, path);
