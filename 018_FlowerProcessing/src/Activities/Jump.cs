@@ -341,7 +341,7 @@ namespace Flower.Processing.Activities
         internal Func<IContext, System.Threading.Tasks.Task> Action { get; set; }
 
         private System.Threading.Tasks.Task _runningTask;
-        private Exception _runningTaskExcepton;
+        private Exception _runningTaskException;
 
         public override bool IsBlocking
         {
@@ -354,18 +354,18 @@ namespace Flower.Processing.Activities
             // once the task completes.
             if (_runningTask == null)
             {
-                _runningTaskExcepton = null;
+                _runningTaskException = null;
                 // The continuation never faults; it only captures t.Exception (an
                 // AggregateException, or null on success) for the second call.
-                _runningTask = Action(processor).ContinueWith(t => _runningTaskExcepton = t.Exception);
+                _runningTask = Action(processor).ContinueWith(t => _runningTaskException = t.Exception);
                 return new Interruptions.Async {Task = _runningTask};
             }
 
             // Second call: clears the task, so the step starts the action again when it runs
             // next, and rethrows the task's failure here so normal exception handling applies.
             _runningTask = null;
-            if (_runningTaskExcepton != null)
-                throw _runningTaskExcepton;
+            if (_runningTaskException != null)
+                throw _runningTaskException;
 
             processor.State.__ActivityPointer += 1;
             return null;
