@@ -738,7 +738,7 @@ namespace Flower.Processing.Activities
         public override Interruption Do(Processor processor)
         {
             string path = (Subset != null ? Subset(processor) : null);
-            IEnqueue sm = ResolvePath(processor, path);
+            IEnqueue target = ResolvePath(processor, path);
 
             // A null message gives null data, and Format is then not evaluated.
             TMsg msg = Message(processor);
@@ -752,14 +752,14 @@ namespace Flower.Processing.Activities
                 };
 
             // False means the target set refused the message; queue services always accept.
-            if (!sm.Enqueue(m))
+            if (!target.Enqueue(m))
             {
                 if (Interrupt)
                 {
                     return Interruptions.Waiting.Instance;
                 }
 
-                if (sm is SetEnqueue)
+                if (target is SetEnqueue)
                 {
                     // Registers this process to be woken when the set has room.
                     processor.State.__WaitLinks.Add((Directory.Util.DirectoryUtil
