@@ -35,8 +35,7 @@ namespace Flower.Processing.Advices
             Log.Info("Statistics collected:");
             foreach (var stat in snapshot)
             {
-                var s = stat;
-                Log.Info(() => string.Format("{0}: total time {1}, avg. time {2}, number of execs {3}.", s.ActivityName, s.TotalTime, s.AvgTime, s.NumberOfExecutions));
+                Log.Info(() => string.Format("{0}: total time {1}, avg. time {2}, number of execs {3}.", stat.ActivityName, stat.TotalTime, stat.AvgTime, stat.NumberOfExecutions));
             }
         }
 
