@@ -72,7 +72,7 @@ namespace Flower.Processing.Advices
                         NumberOfExecutions = 1,
                         TotalTime          = ended - started
                     },
-                    (methodName, stat) =>
+                    (actKey, stat) =>
                     {
                         // AddOrUpdate can run this delegate concurrently on the same entry, so
                         // the increments are made under the entry's lock.
