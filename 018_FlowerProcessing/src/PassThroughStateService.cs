@@ -23,9 +23,9 @@ namespace Flower.Processing
 
         private readonly IFlowerClient _flowerClient;
 
-        public PassThroughStateService(IFlowerClient directory)
+        public PassThroughStateService(IFlowerClient flowerClient)
         {
-            _flowerClient = directory;
+            _flowerClient = flowerClient;
         }
 
         public Guid Save(string pid, Blob state, bool isKeyState)
