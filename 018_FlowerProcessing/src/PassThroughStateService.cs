@@ -38,7 +38,7 @@ namespace Flower.Processing
             _flowerClient.CreateScript()
                 .SetText("@SaveState")
                 .AddParameter("pid", pid)
-                .AddParameter("state", (DirectoryEntry)MakeStateDirectoryEntry(state, stateId))
+                .AddParameter("state", MakeStateDirectoryEntry(state, stateId))
                 .Execute();
 
             return stateId;
