@@ -47,15 +47,15 @@ namespace Flower.Processing
         public ProcessState GetLatestState(string pid)
         {
             // Asks for one child sorted descending, which is the newest state, or nothing.
-            var stateDescriptor = _flowerClient.Directory.GetChildren(pid, DirectoryEntryTypes.State, SortProperty.CreatedOn, SortOrder.Desc, 0, 1);
+            var latestStates = _flowerClient.Directory.GetChildren(pid, DirectoryEntryTypes.State, SortProperty.CreatedOn, SortOrder.Desc, 0, 1);
             // Returns null, not an exception, for a process with no saved state.
-            if (stateDescriptor == null || stateDescriptor.Count <= 0)
+            if (latestStates == null || latestStates.Count <= 0)
                 return null;
 
             return new ProcessState
             {
-                Id = Guid.Parse(stateDescriptor[0].Name),
-                Data = ((State)stateDescriptor[0]).Data
+                Id = Guid.Parse(latestStates[0].Name),
+                Data = ((State)latestStates[0]).Data
             };
         }
 
