@@ -1155,9 +1155,9 @@ namespace Flower.Processor
 		private void CheckRunningStateChangeAllowed()
 		{
 			var user = GetCurrentUser();
-			var roleProvider = new WindowsPrincipal(user);
+			var principal = new WindowsPrincipal(user);
 			var allowed = _settings.AllowStartStopToUsersList.Any(u => user.Name.Equals(u, StringComparison.OrdinalIgnoreCase)) ||
-							_settings.AllowStartStopToRolesList.Any(roleProvider.IsInRole);
+							_settings.AllowStartStopToRolesList.Any(principal.IsInRole);
 
 			if (!allowed)
 			{
