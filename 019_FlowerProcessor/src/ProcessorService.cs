@@ -974,15 +974,15 @@ namespace Flower.Processor
 			IList<string> processIds;
 			do
 			{
-				var r = TransactionHelper.Scope(IsolationLevel.ReadCommitted, TimeSpan.FromSeconds(30), () =>_flowerClient.CreateScript().SetText("@GetSuspended")
+				var result = TransactionHelper.Scope(IsolationLevel.ReadCommitted, TimeSpan.FromSeconds(30), () =>_flowerClient.CreateScript().SetText("@GetSuspended")
 					.AddParameter("processorName", _settings.ProcessorName)
 					.AddParameter("offset", offset)
 					.AddParameter("limit", offset + PROCESSES_CHECK_BATCH_SIZE)
 					.Execute());
 
-				processIds = r.Get<IList<string>>("pids"); 
-				var timeouts = r.Get<IList<double>>("timeouts"); 
-				var linkIds = r.Get<IList<string>>("linkIds");
+				processIds = result.Get<IList<string>>("pids"); 
+				var timeouts = result.Get<IList<double>>("timeouts"); 
+				var linkIds = result.Get<IList<string>>("linkIds");
 				if (processIds != null) {
 					for (var i = 0; i < processIds.Count; i++) {
 						//NOTE: here we are using single-threaded context. It's safe.
