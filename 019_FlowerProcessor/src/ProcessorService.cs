@@ -921,7 +921,7 @@ namespace Flower.Processor
 				if (!_options.HasFlag(Options.DoNotCastAppDomains)) {
 					// Unregistered before the unload, while the proxy still points to a live
 					// domain.
-					_sponsor.Unregister(((MarshalByRefObject) processorHost));
+					_sponsor.Unregister((MarshalByRefObject) processorHost);
 					//Unload application domain.
 					AppDomain.Unload(processorHost.AppDomain);
 				}
