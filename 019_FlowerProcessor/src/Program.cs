@@ -27,10 +27,9 @@ namespace Flower.Processor
 
 		static Program()
 		{
-			var cd = AppDomain.CurrentDomain.BaseDirectory;
 			// Windows services start with the system directory as the current directory, so
 			// relative paths would resolve there without this.
-			Directory.SetCurrentDirectory(cd);
+			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 			Log = LogManager.CreateLog("Main");
 		}
 
