@@ -167,7 +167,7 @@ namespace Flower.Workflow
                 internal byte[] Data { get; set; }
                 [DataMember]
                 internal int DataFormat { get; set; }
-            };
+            }
         }
     }
 
