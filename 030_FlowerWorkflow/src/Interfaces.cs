@@ -77,7 +77,7 @@ namespace Flower.Workflow
         IProcessBuilder While(Expression<Func<IContext, bool>> condition);
         IProcessBuilder For(Action<IContext> init, Expression<Func<IContext, bool>> condition, Action<IContext> loop);
         /// <summary>
-        /// The item action receives a string and the message, the string presumably being its id.
+        /// The item action receives the message name and the message.
         /// The wait expression decides whether to wait when the subset is empty.
         /// </summary>
         IProcessBuilder ForEach<T>(
