@@ -6,7 +6,6 @@ using Flower.Services.Data;
 using Jurassic;
 using ArrayInstance=Jurassic.Library.ArrayInstance;
 using BooleanInstance=Jurassic.Library.BooleanInstance;
-using FunctionInstance=Jurassic.Library.FunctionInstance;
 using ObjectInstance=Jurassic.Library.ObjectInstance;
 using NumberInstance=Jurassic.Library.NumberInstance;
 using StringInstance=Jurassic.Library.StringInstance;
@@ -346,62 +345,62 @@ namespace Flower.Directory.Scripting
 
             public void Visit(Assembly assembly)
             {
-                Result = new AssemblyObject(((FunctionInstance)_engine.Object).InstancePrototype,  assembly);
+                Result = new AssemblyObject(_engine.Object.InstancePrototype, assembly);
             }
 
             public void Visit(Folder folder)
             {
-                Result = new FolderObject(((FunctionInstance)_engine.Object).InstancePrototype, folder);
+                Result = new FolderObject(_engine.Object.InstancePrototype, folder);
             }
 
             public void Visit(Link link)
             {
-                Result = new LinkObject(((FunctionInstance)_engine.Object).InstancePrototype, link);
+                Result = new LinkObject(_engine.Object.InstancePrototype, link);
             }
 
             public void Visit(Message message)
             {
-                Result = new MessageObject(((FunctionInstance)_engine.Object).InstancePrototype, message);
+                Result = new MessageObject(_engine.Object.InstancePrototype, message);
             }
 
             public void Visit(Process process)
             {
-                Result = new ProcessObject(((FunctionInstance)_engine.Object).InstancePrototype, process);
+                Result = new ProcessObject(_engine.Object.InstancePrototype, process);
             }
 
             public void Visit(Processor processor)
             {
-                Result = new ProcessorObject(((FunctionInstance)_engine.Object).InstancePrototype, processor);
+                Result = new ProcessorObject(_engine.Object.InstancePrototype, processor);
             }
 
             public void Visit(Role role)
             {
-                Result = new RoleObject(((FunctionInstance)_engine.Object).InstancePrototype, role);
+                Result = new RoleObject(_engine.Object.InstancePrototype, role);
             }
 
             public void Visit(ServiceContainer serviceContainer)
             {
-                Result = new ServiceContainerObject(((FunctionInstance)_engine.Object).InstancePrototype, serviceContainer);
+                Result = new ServiceContainerObject(_engine.Object.InstancePrototype, serviceContainer);
             }
 
             public void Visit(Set set)
             {
-                Result = new SetObject(((FunctionInstance)_engine.Object).InstancePrototype, set);
+                Result = new SetObject(_engine.Object.InstancePrototype, set);
             }
 
             public void Visit(State state)
             {
-                Result = new StateObject(((FunctionInstance)_engine.Object).InstancePrototype, state);
+                Result = new StateObject(_engine.Object.InstancePrototype, state);
             }
 
             public void Visit(Workflow workflow)
             {
-                Result = new WorkflowObject(((FunctionInstance)_engine.Object).InstancePrototype, workflow);
+                Result = new WorkflowObject(_engine.Object.InstancePrototype, workflow);
             }
 
             public void Visit(DirectoryEntryInfo directoryEntryInfo)
             {
-                Result = new DirectoryEntryInfoObject(((FunctionInstance)_engine.Object).InstancePrototype, directoryEntryInfo);
+                Result = new DirectoryEntryInfoObject(_engine.Object.InstancePrototype, directoryEntryInfo);
             }
         }
     }

@@ -106,7 +106,7 @@ namespace Flower.Directory.Scripting
             var nodes = Xml.SelectNodes(xpath, nsmgr);
             if (nodes != null)
                 foreach (XmlNode node in nodes)
-                    array.Push(new XmlObject(((FunctionInstance)this.Engine.Object).InstancePrototype, node, _format));
+                    array.Push(new XmlObject(this.Engine.Object.InstancePrototype, node, _format));
             return array;
         }
 
@@ -115,7 +115,7 @@ namespace Flower.Directory.Scripting
         {
             var array = this.Engine.Array.Construct();
             foreach (XmlNode node in Xml.ChildNodes)
-                array.Push(new XmlObject(((FunctionInstance)this.Engine.Object).InstancePrototype, node, _format));
+                array.Push(new XmlObject(this.Engine.Object.InstancePrototype, node, _format));
             return array;
         }
 

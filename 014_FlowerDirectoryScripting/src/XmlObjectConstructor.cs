@@ -11,7 +11,7 @@ namespace Flower.Directory.Scripting
     public class XmlObjectConstructor : ClrFunction
     {
         public XmlObjectConstructor(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "xml", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "xml", engine.Object.InstancePrototype)
         {
         }
 
@@ -29,7 +29,7 @@ namespace Flower.Directory.Scripting
     public class BoolToXmlFunction : ClrFunction
     {
         public BoolToXmlFunction(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "boolToXml", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "boolToXml", engine.Object.InstancePrototype)
         {
         }
 
@@ -43,7 +43,7 @@ namespace Flower.Directory.Scripting
     public class IntToXmlFunction : ClrFunction
     {
         public IntToXmlFunction(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "intToXml", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "intToXml", engine.Object.InstancePrototype)
         {
         }
 
@@ -57,7 +57,7 @@ namespace Flower.Directory.Scripting
     public class DoubleToXmlFunction : ClrFunction
     {
         public DoubleToXmlFunction(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "doubleToXml", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "doubleToXml", engine.Object.InstancePrototype)
         {
         }
 
@@ -71,7 +71,7 @@ namespace Flower.Directory.Scripting
     public class StringToXmlFunction : ClrFunction
     {
         public StringToXmlFunction(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "stringToXml", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "stringToXml", engine.Object.InstancePrototype)
         {
         }
 

@@ -33,7 +33,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
     public class AssemblyObjectConstructor : ClrFunction
     {
         public AssemblyObjectConstructor(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "Assembly", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "Assembly", engine.Object.InstancePrototype)
         {
         }
 

@@ -34,7 +34,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
     public class FolderObjectConstructor : ClrFunction
     {
         public FolderObjectConstructor(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "Folder", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "Folder", engine.Object.InstancePrototype)
         {
         }
 

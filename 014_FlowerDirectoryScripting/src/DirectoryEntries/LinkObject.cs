@@ -51,7 +51,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
     public class LinkObjectConstructor : ClrFunction
     {
         public LinkObjectConstructor(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "Link", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "Link", engine.Object.InstancePrototype)
         {
         }
 

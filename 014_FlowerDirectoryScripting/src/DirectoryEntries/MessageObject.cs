@@ -50,7 +50,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
     public class MessageObjectConstructor : ClrFunction
     {
         public MessageObjectConstructor(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "Message", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "Message", engine.Object.InstancePrototype)
         {
         }
 

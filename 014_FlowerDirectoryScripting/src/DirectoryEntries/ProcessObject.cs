@@ -51,7 +51,7 @@ namespace Flower.Directory.Scripting.DirectoryEntries
     public class ProcessObjectConstructor : ClrFunction
     {
         public ProcessObjectConstructor(ScriptEngine engine)
-            : base(((FunctionInstance)engine.Function).InstancePrototype, "Process", ((FunctionInstance)engine.Object).InstancePrototype)
+            : base(engine.Function.InstancePrototype, "Process", engine.Object.InstancePrototype)
         {
         }
 
