@@ -72,7 +72,7 @@ namespace Flower.Directory.Scripting.Functions.Locking {
           foreach (var m in q) {
             owners.Add(m.Name);
           }
-          Wait.Exec(dir, r, pid, "/PutWaiters");
+          Wait.Exec(dir, r, pid, WaitingFolders.PutWaiters);
         }
       }
       return new Dictionary<string, object> {

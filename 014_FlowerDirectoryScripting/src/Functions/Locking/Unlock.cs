@@ -45,7 +45,7 @@ namespace Flower.Directory.Scripting.Functions.Locking {
           }
           // One put-waiter is woken after every decrement, even while the count is still above
           // zero.
-          ReleaseWaiters.Exec(dir, r, "/PutWaiters", 1);
+          ReleaseWaiters.Exec(dir, r, WaitingFolders.PutWaiters, 1);
         }
       }
     }

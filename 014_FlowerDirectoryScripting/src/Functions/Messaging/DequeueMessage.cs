@@ -31,12 +31,12 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
       Flower.Directory.Util.DemandLock.Acquire(subset);
       var children = dir.GetChildren(subset, Services.Data.DirectoryEntryTypes.Message, Services.Data.SortProperty.CreatedOn, Services.Data.SortOrder.Asc, 0, 1);
       if (children.Count == 0) {
-        Wait.Exec(dir, subset, pid, "/GetWaiters");
+        Wait.Exec(dir, subset, pid, WaitingFolders.GetWaiters);
         return null;
       }
       // After removal one slot is free, so one producer waiting on PutWaiters is woken.
       dir.Remove(children[0].Id);
-      ReleaseWaiters.Exec(dir, subset, "/PutWaiters", 1);
+      ReleaseWaiters.Exec(dir, subset, WaitingFolders.PutWaiters, 1);
       return new Dictionary<string, Object> { { "message", children[0] } };
     }
   }

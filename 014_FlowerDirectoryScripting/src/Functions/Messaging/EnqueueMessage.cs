@@ -50,7 +50,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
       // Capacity 0 means unlimited. Otherwise, with capacity 5 and 5 messages present, the caller
       // is parked.
       if (cap != 0 && cap <= dir.CountChildren(path, DirectoryEntryTypes.Message)) {
-        Wait.Exec(dir, subset, pid, "/PutWaiters");
+        Wait.Exec(dir, subset, pid, WaitingFolders.PutWaiters);
         return FalseResult;
       }
       if (message.AccessControlList.Count == 0) {
@@ -59,7 +59,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
       }
       dir.Save(path, message);
       // Each stored message wakes at most one consumer.
-      ReleaseWaiters.Exec(dir, subset, "/GetWaiters", 1);
+      ReleaseWaiters.Exec(dir, subset, WaitingFolders.GetWaiters, 1);
       return TrueResult;
     }
 

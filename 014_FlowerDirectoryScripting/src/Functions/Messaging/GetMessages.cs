@@ -38,7 +38,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
       if (children.Count == 0) {
         // An empty page parks the caller on GetWaiters, but an empty list is still returned rather
         // than null.
-        Wait.Exec(dir, subset, pid, "/GetWaiters");
+        Wait.Exec(dir, subset, pid, WaitingFolders.GetWaiters);
       }
       foreach (Services.Data.Message m in children) {
         messages.Add(m);

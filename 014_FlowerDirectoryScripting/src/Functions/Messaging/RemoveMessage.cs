@@ -34,7 +34,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
       Flower.Directory.Util.DemandLock.Acquire(subset);
       dir.Remove(message);
       // Removing a message frees a slot, so one producer is woken.
-      ReleaseWaiters.Exec(dir, subset, "/PutWaiters", 1);
+      ReleaseWaiters.Exec(dir, subset, WaitingFolders.PutWaiters, 1);
     }
   }
 }

@@ -31,7 +31,7 @@ namespace Flower.Directory.Scripting.Functions.Processes {
         dir.Move(pid, processesUri + "/" + status);
         if (status == "Finished") {
           // Finishing wakes every waiter on the process, so all joiners resume.
-          ReleaseWaiters.Exec(dir, processesUri + "/Finished/" + pid, "/Waiters", Int32.MaxValue);
+          ReleaseWaiters.Exec(dir, processesUri + "/Finished/" + pid, WaitingFolders.Waiters, Int32.MaxValue);
         }
       }
     }
