@@ -172,8 +172,7 @@ namespace Flower.Directory.Scripting
                 engine.SetGlobalValue("$in", JsConvert.ScriptParamsToObject(jsIn, args));
                 engine.SetGlobalValue("$out", jsOut);
                 engine.Execute(script);
-                var ret = JsConvert.ObjectToScriptParams(engine.GetGlobalValue<ObjectInstance>("$out")).ToList();
-                return ret;
+                return JsConvert.ObjectToScriptParams(engine.GetGlobalValue<ObjectInstance>("$out")).ToList();
             }
             finally
             {

@@ -60,9 +60,9 @@ namespace Flower.Directory.Scripting.Functions {
 
       var pendingPath = "/Processors/" + processorName + "/Pending";
       var pendingInfo = dir.GetInfo(pendingPath);
-      var processorInfo = dir.GetInfo("/Processors/" + processorName + "/Running");
+      var runningInfo = dir.GetInfo("/Processors/" + processorName + "/Running");
 
-      if (pendingInfo == null || processorInfo == null) {
+      if (pendingInfo == null || runningInfo == null) {
         return MakeResult(null, null);
       }
 
@@ -73,28 +73,26 @@ namespace Flower.Directory.Scripting.Functions {
 
       // Only roles with CreateChildren on the processor's Running folder get full access to the new
       // process, read access to its state, and write access to local sets.
-      foreach (var acl in processorInfo.AccessControlList) {
+      foreach (var acl in runningInfo.AccessControlList) {
         if (acl.Permission.HasFlag(Permission.CreateChildren)) {
           newProcessAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.CreateChildren | Permission.Read | Permission.Write });
-          newStateAcl .Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
+          newStateAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
           adminRoles.Add(acl.Role);
         }
       }
 
-      var proc = newProcess;
       // An access list supplied by the script wins; the derived one is used only when it is
       // empty.
-      if (proc.AccessControlList.Count == 0) {
-        proc.AccessControlList = newProcessAcl;
+      if (newProcess.AccessControlList.Count == 0) {
+        newProcess.AccessControlList = newProcessAcl;
       }
       // The saved path identifies the process and is the parent of its state and Waiters folder.
-      var path = dir.Save(pendingPath, proc);
+      var path = dir.Save(pendingPath, newProcess);
 
-      var state = initialState;
-      if (state.AccessControlList.Count == 0) {
-        state.AccessControlList = newStateAcl;
+      if (initialState.AccessControlList.Count == 0) {
+        initialState.AccessControlList = newStateAcl;
       }
-      dir.Save(path, state);
+      dir.Save(path, initialState);
 
       dir.Save(path, new Folder {
         Name = "Waiters",
