@@ -46,12 +46,12 @@ namespace Flower.Directory.Scripting
             if (obj == null)
                 throw new ArgumentNullException("obj");
             
-            var dov = obj as DirectoryEntryObject;
-            if (dov == null)
+            var entryObject = obj as DirectoryEntryObject;
+            if (entryObject == null)
                 throw new ArgumentException(string.Format("Argument type {0} is invalid.", obj.GetType().FullName), "obj");
             // Entry may be overridden to copy script-side properties back into the entry first, so
             // the result reflects what the script changed.
-            return dov.Entry;
+            return entryObject.Entry;
         }
 
         /// <summary>

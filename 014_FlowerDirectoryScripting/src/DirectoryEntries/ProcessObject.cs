@@ -14,8 +14,8 @@ namespace Flower.Directory.Scripting.DirectoryEntries
         {
             get
             {
-                var e = (Process)_entry;
-                e.Workflow = this.GetString("workflow");
+                var entry = (Process)_entry;
+                entry.Workflow = this.GetString("workflow");
                 return base.Entry;
             }
         }

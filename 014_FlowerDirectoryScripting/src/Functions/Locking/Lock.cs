@@ -41,38 +41,38 @@ namespace Flower.Directory.Scripting.Functions.Locking {
     public static Dictionary<string, Object> Exec(IDirectory dir, IList<String> resources, string owner, string pid) {
       var waiting = new List<String>();
       var owners = new List<String>();
-      foreach (var r in resources) {
+      foreach (var resource in resources) {
         // The demand lock serialises callers on the resource, so the read of the queue and the
         // write of the count act as one step.
-        Flower.Directory.Util.DemandLock.Acquire(r);
-        var q = dir.GetChildren(r, DirectoryEntryTypes.Message, SortProperty.CreatedOn, SortOrder.Asc, 0, long.MaxValue);
+        Flower.Directory.Util.DemandLock.Acquire(resource);
+        var queue = dir.GetChildren(resource, DirectoryEntryTypes.Message, SortProperty.CreatedOn, SortOrder.Asc, 0, long.MaxValue);
         var lockAcquired = true;
         // The lock is free only when the queue is empty or the caller already heads it; for
         // example, a holder at count 2 locking again goes to 3.
-        if (q.Count > 0 && q[0].Name != owner) {
+        if (queue.Count > 0 && queue[0].Name != owner) {
           lockAcquired = false;
         }
         if (lockAcquired) {
-          if (q.Count > 0) {
-            var m = (Message) q[0];
+          if (queue.Count > 0) {
+            var m = (Message) queue[0];
             var b = m.Data;
             m.Data = (BlobUtil.To<int>(b) + 1).ToBlob(b.Format);
-            dir.Save(r, m);
+            dir.Save(resource, m);
           }
           else {
             // The first holder is added as a message with count 1 through the normal enqueue path,
             // so set capacity and ACL rules apply.
-            Messaging.EnqueueMessage.Exec(dir, r, new Message { Name = owner, Data = (1).ToBlob(BlobFormat.TextXml), }, pid);
+            Messaging.EnqueueMessage.Exec(dir, resource, new Message { Name = owner, Data = (1).ToBlob(BlobFormat.TextXml), }, pid);
           }
         }
         else {
           // All queued names are reported as owners, and the caller is parked on PutWaiters to be
           // woken by Unlock.
-          waiting.Add(r);
-          foreach (var m in q) {
+          waiting.Add(resource);
+          foreach (var m in queue) {
             owners.Add(m.Name);
           }
-          Wait.Exec(dir, r, pid, WaitingFolders.PutWaiters);
+          Wait.Exec(dir, resource, pid, WaitingFolders.PutWaiters);
         }
       }
       return new Dictionary<string, object> {

@@ -29,9 +29,9 @@ namespace Flower.Directory.Scripting.Functions.Locking {
 
     [ClrScript]
     public static void Exec(IDirectory dir, IList<String> resources, string owner) {
-      foreach (var r in resources) {
-        Flower.Directory.Util.DemandLock.Acquire(r);
-        var m = dir.Get(r + "/" + owner) as Message;
+      foreach (var resource in resources) {
+        Flower.Directory.Util.DemandLock.Acquire(resource);
+        var m = dir.Get(resource + "/" + owner) as Message;
         // A resource the owner does not hold is skipped, and no waiter is woken for it.
         if (m != null) {
           var b = m.Data;
@@ -45,7 +45,7 @@ namespace Flower.Directory.Scripting.Functions.Locking {
           }
           // One put-waiter is woken after every decrement, even while the count is still above
           // zero.
-          ReleaseWaiters.Exec(dir, r, WaitingFolders.PutWaiters, 1);
+          ReleaseWaiters.Exec(dir, resource, WaitingFolders.PutWaiters, 1);
         }
       }
     }

@@ -34,19 +34,19 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
     [ClrScript]
     public static Dictionary<string, Object> Exec(IDirectory dir, string subset, Services.Data.Message message, string pid) {
       Flower.Directory.Util.DemandLock.Acquire(subset);
-      var e = dir.Get(subset);
-      var q = e;
+      var entry = dir.Get(subset);
+      var queue = entry;
       // The path may not exist yet, or may not be a Set; then the capacity comes from the nearest
       // Set ancestor.
-      if (q == null || !(q is Set)) {
-        q = dir    .GetAncestor(subset, 0, DirectoryEntryTypes.Set);
-        if (q == null) {
+      if (queue == null || !(queue is Set)) {
+        queue = dir.GetAncestor(subset, 0, DirectoryEntryTypes.Set);
+        if (queue == null) {
           return FalseResult;
         }
       }
       // An existing entry is addressed by its id; otherwise the raw path is used.
-      var path = e != null ? e.Id : subset;
-      var cap = ((Set) q).Capacity;
+      var path = entry != null ? entry.Id : subset;
+      var cap = ((Set) queue).Capacity;
       // Capacity 0 means unlimited. Otherwise, with capacity 5 and 5 messages present, the caller
       // is parked.
       if (cap != 0 && cap <= dir.CountChildren(path, DirectoryEntryTypes.Message)) {
@@ -55,7 +55,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
       }
       if (message.AccessControlList.Count == 0) {
         // A message without its own ACL inherits one built from the set's ACL.
-        message.AccessControlList = SetAclToMessageAcl(q.AccessControlList);
+        message.AccessControlList = SetAclToMessageAcl(queue.AccessControlList);
       }
       dir.Save(path, message);
       // Each stored message wakes at most one consumer.
@@ -69,7 +69,7 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
     /// </summary>
     private static ICollection<AccessControlEntry> SetAclToMessageAcl(ICollection<AccessControlEntry> setAcl) {
       if (setAcl != null) {
-        var l = new List<AccessControlEntry>();
+        var messageAcl = new List<AccessControlEntry>();
         foreach (var acl in setAcl) {
           var newAcl = new AccessControlEntry {
             Role       = acl.Role,
@@ -79,10 +79,10 @@ namespace Flower.Directory.Scripting.Functions.Messaging {
             newAcl.Permission |= Permission.Write;
           }
           if (newAcl.Permission != 0) {
-            l.Add(newAcl);
+            messageAcl.Add(newAcl);
           }
         }
-        return l;
+        return messageAcl;
       }
       return null;
     }

@@ -25,13 +25,13 @@ namespace Flower.Directory.Scripting.Functions.Processes {
     [ClrScript]
     public static void Exec(IDirectory dir, string pid, string status) {
       Flower.Directory.Util.DemandLock.Acquire(pid);
-      var path         = dir.GetPathById(pid);
-      var processesUri = DirectoryUtil.AncestorPath(path, 2);
+      var path          = dir.GetPathById(pid);
+      var processorPath = DirectoryUtil.AncestorPath(path, 2);
       if (DirectoryUtil.LastPathSegment(DirectoryUtil.AncestorPath(path, 1)) != status) {
-        dir.Move(pid, processesUri + "/" + status);
+        dir.Move(pid, processorPath + "/" + status);
         if (status == "Finished") {
           // Finishing wakes every waiter on the process, so all joiners resume.
-          ReleaseWaiters.Exec(dir, processesUri + "/Finished/" + pid, WaitingFolders.Waiters, Int32.MaxValue);
+          ReleaseWaiters.Exec(dir, processorPath + "/Finished/" + pid, WaitingFolders.Waiters, Int32.MaxValue);
         }
       }
     }

@@ -34,11 +34,11 @@ namespace Flower.Directory.Scripting.Functions.Processes {
       if (process == null) {
         return;
       }
-      var l = new List<AccessControlEntry>();
+      var stateAcl = new List<AccessControlEntry>();
       foreach (AccessControlEntry acl in process.AccessControlList) {
-        l.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
+        stateAcl.Add(new AccessControlEntry { Role = acl.Role, Permission = Permission.Read });
       }
-      state.AccessControlList = l;
+      state.AccessControlList = stateAcl;
       try {
         dir.Save(pid, state);
       }
