@@ -217,9 +217,9 @@ namespace Flower.Directory.Scripting
             if (obj == null)
                 throw new ArgumentNullException("obj");
 
-            foreach (var name in obj.Properties)
+            foreach (var property in obj.Properties)
             {
-                var param = MakeScriptParameter(name.Key.ToString(), name.Value);
+                var param = MakeScriptParameter(property.Key.ToString(), property.Value);
                 if (param != null)
                     yield return param;
             }

@@ -98,10 +98,10 @@ namespace Flower.Directory.Scripting
             var xmlns = this.Engine.GetGlobalValue("$xmlns") as ObjectInstance;
             if (xmlns != null)
                 foreach (var ns in
-                    from name in xmlns.Properties
-                    let value = name.Value
+                    from property in xmlns.Properties
+                    let value = property.Value
                     where value != null && !(value is Null) && !(value is Undefined)
-                    select name)
+                    select property)
                     nsmgr.AddNamespace(ns.Key.ToString(), ns.Value.ToString());
             var nodes = Xml.SelectNodes(xpath, nsmgr);
             if (nodes != null)
