@@ -5,14 +5,6 @@ using System.Collections.Generic;
 namespace Flower.Actors
 {
     /// <summary>
-    /// A message carries its own handling logic and runs against the actor's processor.
-    /// </summary>
-    public interface IMessage<in TProcessor>
-    {
-        void Process(TProcessor processor);
-    }
-
-    /// <summary>
     /// Common contract for single actors and actor groups; Queue may be null when no single queue
     /// exists.
     /// </summary>
