@@ -284,8 +284,8 @@ namespace Flower.Actors
         /// </summary>
         public bool WaitAllMessages(TimeSpan? timeout)
         {
-            var now = DateTime.Now;
-            while (timeout == null || DateTime.Now - now < timeout.Value)
+            var start = DateTime.Now;
+            while (timeout == null || DateTime.Now - start < timeout.Value)
             {
                 if (_queue.Count == 0)
                     return true;

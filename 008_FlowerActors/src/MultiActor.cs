@@ -77,7 +77,7 @@ namespace Flower.Actors
             }
             // Acts when the longest queue has more than 2 items and exceeds the shortest by over
             // half: max 10, min 4 gives 0.6.
-            if (max > RebalancingThreshold && (double)(max - minLength) / (double)max > 0.5)
+            if (max > RebalancingThreshold && (double)(max - minLength) / max > 0.5)
             {
                 TMessage[] stolen;
                 lock (_queueCollections[maxidx])
@@ -97,10 +97,10 @@ namespace Flower.Actors
             }
         }
 
-        private void OnError(object sender, ActorExceptionEventArgs<TMessage> processorExceptionEventArgs)
+        private void OnError(object sender, ActorExceptionEventArgs<TMessage> e)
         {
             if (Error != null)
-                Error(sender, processorExceptionEventArgs);
+                Error(sender, e);
         }
 
         /// <summary>
