@@ -390,11 +390,11 @@ namespace Flower.Client
 
                 Script.Result result = CreateScript().SetText("@GetResolveLinks").AddParameter("path", path).Execute();
 
-                var asm1 = result.Get<Flower.Services.Data.Assembly>("result");
+                var assemblyEntry = result.Get<Flower.Services.Data.Assembly>("result");
 
                 // Assembly.Load of a raw image gives an assembly with no load context; a null
                 // result means the directory had no such assembly.
-                return asm1 != null ? Assembly.Load(asm1.Image) : null;
+                return assemblyEntry != null ? Assembly.Load(assemblyEntry.Image) : null;
             }
             catch (Exception ex)
             {
@@ -427,11 +427,11 @@ namespace Flower.Client
                 Action = AppContextExpirationManagerAction.Stop
             });
 
-            foreach (ManualResetEventSlim t in _threadStopEvents)
+            foreach (ManualResetEventSlim stopEvent in _threadStopEvents)
             {
                 // Each background thread gets 30 seconds to acknowledge Stop; a timeout is logged
                 // and disposal continues.
-                if (!t.Wait(TimeSpan.FromSeconds(30)))
+                if (!stopEvent.Wait(TimeSpan.FromSeconds(30)))
                 {
                     Log.Error("Failed to stop thread correctly.");
                 }

@@ -54,8 +54,7 @@ namespace Flower.Client
         {
             CheckParameterExists(name);
             // Each overload maps a CLR type to its ScriptParameter subtype. The argument's static
-            // type at the call site picks the overload, which is why ScriptHelper casts its
-            // arguments.
+            // type at the call site picks the overload.
             _params.Add(new BoolScriptParameter
             {
                 Name = name, 

@@ -58,18 +58,18 @@ namespace Flower.Client
             if (pid != null)
                 script.AddParameter("pid", pid);
             var res = script.Execute();
-            var resources1 = res.Get<IList<String>>("resources");
+            var heldResources = res.Get<IList<String>>("resources");
             var owners = res.Get<IList<String>>("owners");
             // A missing "resources" result counts as no failures. The "owners" list is expected to
             // run parallel to "resources" and be at least as long.
-            if (resources1 == null)
+            if (heldResources == null)
                 return new LockFailure[]{};
-            var failures = new LockFailure[resources1.Count];
-            for (int i = 0; i < resources1.Count; i++)
+            var failures = new LockFailure[heldResources.Count];
+            for (int i = 0; i < heldResources.Count; i++)
             {
                 failures[i] = new LockFailure
                 {
-                    Resource = resources1[i],
+                    Resource = heldResources[i],
                     Owner = owners[i]
                 };
             }
@@ -94,7 +94,7 @@ namespace Flower.Client
             var script = client.CreateScript()
                 .SetText(ENQUEUE_SCRIPT)
                 .AddParameter("subset", subset)
-                .AddParameter("message", (DirectoryEntry)message);
+                .AddParameter("message", message);
             // As in Lock, "pid" is omitted rather than sent as null.
             if (pid != null)
                 script.AddParameter("pid", pid);
@@ -109,7 +109,7 @@ namespace Flower.Client
             var script = client.CreateScript()
                 .SetText(ENQUEUE_MULTIPLE_SCRIPT)
                 .AddParameter("subset", subset)
-                .AddParameter("messages", (IEnumerable<DirectoryEntry>)messages);
+                .AddParameter("messages", messages);
             // Returns the server's "result" count, or 0 if the script returns none.
             return script.Execute().Get<int>("result");
         }
