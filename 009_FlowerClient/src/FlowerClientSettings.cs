@@ -30,7 +30,7 @@ namespace Flower.Client
         }
 
         /// <summary>
-        /// Периодичность проверки <see cref="ApplicationContextElement"/> на устаревание.
+        /// Периодичность проверки контекстов приложения на устаревание.
         /// </summary>
         public TimeSpan ApplicationContextExpirationCheckInterval
         {
@@ -48,7 +48,7 @@ namespace Flower.Client
         }
 
         /// <summary>
-        /// Адрес, по которому доступна WCF-реализация <see cref="ICallbackClient"/>.
+        /// Адрес, по которому доступна WCF-реализация <see cref="Flower.Services.IQueueService"/> для коллбэков.
         /// </summary>
         public string CallbackEndpointAddress
         {

@@ -16,7 +16,7 @@ namespace Flower.Client
     public interface IFlowerClient : IServicesProvider, ILockManager, IDisposable
     {
         /// <summary>
-        /// Получить клиент датаграммной службы.
+        /// Получить клиент службы директории.
         /// </summary>
         IDirectory Directory
         {
@@ -41,15 +41,15 @@ namespace Flower.Client
         /// <param name="property">Свойство, по которому упорядочивать элементы.</param>
         /// <param name="order">Порядок.</param>
         /// <param name="offset">Позиция.</param>
-        /// <param name="limit">Сколько феличить.</param>
+        /// <param name="limit">Сколько выбрать.</param>
         IList<Message<TMsg>> GetMessages<TMsg>(String subset, SortProperty property, SortOrder order, long offset,
                                                long limit);
 
         /// <summary>
-        /// Вернуть сообщение из датаграммы.
+        /// Вернуть сообщение из директории.
         /// </summary>
         /// <typeparam name="TMsg">Тип сообщения.</typeparam>
-        /// <param name="which">WDP на сообщение.</param>
+        /// <param name="which">Путь к сообщению.</param>
         Message<TMsg> GetMessage<TMsg>(String which);
 
         /// <summary>
