@@ -27,7 +27,7 @@ namespace Flower.Security
         }
 
         private static readonly Log Log = LogManager.CreateLog(typeof (AuthorizationProvider).Name);
-        private static readonly int RolesPathPrefix = "/Roles/".Length;
+        private static readonly int RolesPathPrefixLength = "/Roles/".Length;
 
         private readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim();
 
@@ -233,7 +233,7 @@ namespace Flower.Security
             if (isRoot && exceptions.Count > 0) throw new AggregateException(exceptions);
             return new RoleContainer
             {
-                FullName = basePath.Length > RolesPathPrefix ? basePath.Substring(RolesPathPrefix) : String.Empty,
+                FullName = basePath.Length > RolesPathPrefixLength ? basePath.Substring(RolesPathPrefixLength) : String.Empty,
                 Role = role,
                 NestedRoles = nestedRoles
             };
