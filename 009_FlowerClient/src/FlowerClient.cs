@@ -108,7 +108,7 @@ namespace Flower.Client
         private class LoadAppContextMessage : IMessage<AppContextsLoader>
         {
             public string ServiceContainerPath;
-            public BlockingCollection<AppContextContainer> AppContext;
+            public BlockingCollection<AppContextContainer> Reply;
 
             public void Process(AppContextsLoader processor)
             {
@@ -134,15 +134,15 @@ namespace Flower.Client
                 {
                     // GetOrAdd may run LoadAppContext for a key another loader is also loading;
                     // only one result is kept, though both register with the expiration manager.
-                    message.AppContext.Add(_client._appContexts.GetOrAdd(message.ServiceContainerPath, LoadAppContext));
+                    message.Reply.Add(_client._appContexts.GetOrAdd(message.ServiceContainerPath, LoadAppContext));
                 }
                 catch (IndexOutOfRangeException)
                 {
-                    message.AppContext.Add(new AppContextContainer { AppContext = null });
+                    message.Reply.Add(new AppContextContainer { AppContext = null });
                 }
                 catch (Exception ex)
                 {
-                    message.AppContext.Add(new AppContextContainer { Exception = ex });
+                    message.Reply.Add(new AppContextContainer { Exception = ex });
                 }
             }
 
@@ -648,16 +648,16 @@ namespace Flower.Client
                 return GetServiceInstance<TSvc>(appContext.AppContext, containerPath, serviceId);
             }
 
-            var appContextContainer = new BlockingCollection<AppContextContainer>();
+            var reply = new BlockingCollection<AppContextContainer>();
 
             _appContextsLoader.Send(new LoadAppContextMessage
             {
                 ServiceContainerPath = containerPath,
-                AppContext = appContextContainer
+                Reply = reply
             });
 
             // Blocks until a loader replies; the loader always replies once per message.
-            AppContextContainer loadedAppContext = appContextContainer.Take();
+            AppContextContainer loadedAppContext = reply.Take();
 
             if (loadedAppContext.Exception != null)
             {
