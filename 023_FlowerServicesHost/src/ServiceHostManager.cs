@@ -56,13 +56,13 @@ namespace Flower.Services.Host
 
                     if (_flowerClient == null)
                     {
-                        Log.Error("An object '" + "flowerClient" + "' doesn't implement " + typeof(IFlowerClient).Name + ".");
+                        Log.Error("An object 'flowerClient' doesn't implement " + typeof(IFlowerClient).Name + ".");
                         return false;
                     }
                 }
                 catch (NoSuchObjectDefinitionException)
                 {
-                    Log.Error("An object '" + "flowerClient" + "' is not defined in " + "Flower.Services.Host.config" + ".");
+                    Log.Error("An object 'flowerClient' is not defined in Flower.Services.Host.config.");
                     return false;
                 }
 
