@@ -119,9 +119,9 @@ namespace Flower.Services.Host
 
 		#region Дочерние службы
 
-		private System.ServiceModel.ServiceHost _directoryServiceHost;
-		private System.ServiceModel.ServiceHost _stateServiceHost;
-		private System.ServiceModel.ServiceHost _queueServiceHost;
+		private ServiceHost _directoryServiceHost;
+		private ServiceHost _stateServiceHost;
+		private ServiceHost _queueServiceHost;
 		private ServiceHostInfo[] _serviceHosts;
 
 		#endregion
@@ -158,7 +158,7 @@ namespace Flower.Services.Host
 				Log.Trace("Starting the directory service.");
 				try
 				{
-					_directoryServiceHost = new System.ServiceModel.ServiceHost(new Directory(_directory));
+					_directoryServiceHost = new ServiceHost(new Directory(_directory));
 					_directoryServiceHost.Open();
 				}
 				catch (Exception ex)
@@ -177,7 +177,7 @@ namespace Flower.Services.Host
 				Log.Trace("Starting the state service.");
 				try
 				{
-					_stateServiceHost = new System.ServiceModel.ServiceHost(MakeStateService());
+					_stateServiceHost = new ServiceHost(MakeStateService());
 					_stateServiceHost.Open();
 				}
 				catch (Exception ex)
@@ -191,7 +191,7 @@ namespace Flower.Services.Host
 				Log.Trace("Starting the queue service.");
 				try
 				{
-					_queueServiceHost = new System.ServiceModel.ServiceHost(MakeQueueService());
+					_queueServiceHost = new ServiceHost(MakeQueueService());
 					_queueServiceHost.Open();
 				}
 				catch (Exception ex)
@@ -288,7 +288,7 @@ namespace Flower.Services.Host
 		/// A host that failed to construct is null and one that failed to open is faulted; Close
 		/// would throw on either, so the first is skipped and the second aborted.
 		/// </summary>
-		private static void CloseServiceHost(System.ServiceModel.ServiceHost serviceHost)
+		private static void CloseServiceHost(ServiceHost serviceHost)
 		{
 			if (serviceHost == null)
 				return;
