@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -55,56 +56,56 @@ namespace Flower.Services.Host
 			set { _queueService = value; }
 		}
 
-		private static System.Collections.Generic.IEnumerable<string> SplitSemicolonSeparatedList(string list)
+		private static IEnumerable<string> SplitSemicolonSeparatedList(string list)
 		{
 			// Empty and blank items are dropped: " a; ;b; " yields "a" and "b". Split runs at
 			// once, so a null value throws in the setter.
 			return list.Split(';').Select(item => item.Trim()).Where(item => item.Length > 0);
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowSaveStateToUsers;
+		private IEnumerable<string> _allowSaveStateToUsers;
 		public string AllowSaveStateToUsers
 		{
 			set { _allowSaveStateToUsers = SplitSemicolonSeparatedList(value); }
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowSaveStateToRoles;
+		private IEnumerable<string> _allowSaveStateToRoles;
 		public string AllowSaveStateToRoles
 		{
 			set { _allowSaveStateToRoles = SplitSemicolonSeparatedList(value); }
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowEnqueueToUsers;
+		private IEnumerable<string> _allowEnqueueToUsers;
 		public string AllowEnqueueToUsers
 		{
 			set { _allowEnqueueToUsers = SplitSemicolonSeparatedList(value); }
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowEnqueueToRoles;
+		private IEnumerable<string> _allowEnqueueToRoles;
 		public string AllowEnqueueToRoles
 		{
 			set { _allowEnqueueToRoles = SplitSemicolonSeparatedList(value); }
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowDequeueToUsers;
+		private IEnumerable<string> _allowDequeueToUsers;
 		public string AllowDequeueToUsers
 		{
 			set { _allowDequeueToUsers = SplitSemicolonSeparatedList(value); }
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowDequeueToRoles;
+		private IEnumerable<string> _allowDequeueToRoles;
 		public string AllowDequeueToRoles
 		{
 			set { _allowDequeueToRoles = SplitSemicolonSeparatedList(value); }
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowQueueManagementToUsers;
+		private IEnumerable<string> _allowQueueManagementToUsers;
 		public string AllowQueueManagementToUsers
 		{
 			set { _allowQueueManagementToUsers = SplitSemicolonSeparatedList(value); }
 		}
 
-		private System.Collections.Generic.IEnumerable<string> _allowQueueManagementToRoles;
+		private IEnumerable<string> _allowQueueManagementToRoles;
 		public string AllowQueueManagementToRoles
 		{
 			set { _allowQueueManagementToRoles = SplitSemicolonSeparatedList(value); }
@@ -371,7 +372,7 @@ namespace Flower.Services.Host
 		private void NotifyProcessorsOnStartup()
 		{
 			Log.Trace("Notifying processors on the directory startup.");
-			System.Collections.Generic.IList<DirectoryEntry> processors;
+			IList<DirectoryEntry> processors;
 			// The override covers only the listing; it is disposed before any processor is
 			// contacted.
 			using (new AuthorizationOverride("Administrator"))
