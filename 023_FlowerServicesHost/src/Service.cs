@@ -15,7 +15,6 @@ using Flower.Services.Data;
 using Flower.Directory.Util;
 using Spring.Aop.Framework;
 using Spring.Aop.Support;
-using Log = Flower.Logging.Log;
 
 namespace Flower.Services.Host
 {
