@@ -9,7 +9,7 @@ namespace Flower.Services.Data
     public class DirectoryEntryScriptParameter : ScriptParameter
     {
         [DataMember]
-        public Data.DirectoryEntry Value { get; set; }
+        public DirectoryEntry Value { get; set; }
 
         public override void AcceptVisitor(IScriptParameterVisitor visitor)
         {
