@@ -32,33 +32,33 @@ namespace Flower.Directory.Management
 			ResolveEventHandler resolveHandler = (sender, args) =>
 			{
 				Log.Trace(() => string.Format("Resolving assembly {0}.", args.Name));
-				var argument = new AssemblyName(args.Name);
+				var requestedName = new AssemblyName(args.Name);
 				foreach (var path in paths)
 				{
 					// Ordinal file name test: an input "C:\x\Foo.dll" serves a request for "Foo",
 					// "C:\x\MyFoo.dll" does not.
-					if (Path.GetFileName(path.Replace('\\', '/')) == argument.Name + ".dll")
+					if (Path.GetFileName(path.Replace('\\', '/')) == requestedName.Name + ".dll")
 					{
 						Log.Trace(
 							string.Format("Assembly {0} found in the input. Loading from {1}.", args.Name, path));
 						return Assembly.ReflectionOnlyLoadFrom(path);
 					}
 				}
-				dependencies.Add(argument);
-				var path2 = System.IO.Directory.GetCurrentDirectory() + "\\" + argument.Name + ".dll";
-				if(File.Exists(path2))
+				dependencies.Add(requestedName);
+				var candidatePath = System.IO.Directory.GetCurrentDirectory() + "\\" + requestedName.Name + ".dll";
+				if(File.Exists(candidatePath))
 				{
 					Log.Trace(string.Format("Loading assembly {0} from the current directory {1}.", args.Name, System.IO.Directory.GetCurrentDirectory()));
-					return Assembly.ReflectionOnlyLoadFrom(path2);
+					return Assembly.ReflectionOnlyLoadFrom(candidatePath);
 				}
-				path2 = AppDomain.CurrentDomain.BaseDirectory + argument.Name + ".dll";
-				if(File.Exists(path2))
+				candidatePath = AppDomain.CurrentDomain.BaseDirectory + requestedName.Name + ".dll";
+				if(File.Exists(candidatePath))
 				{
 					Log.Trace(string.Format("Loading assembly {0} from the current domain base path {1}.", args.Name, AppDomain.CurrentDomain.BaseDirectory));
-					return Assembly.ReflectionOnlyLoadFrom(path2);
+					return Assembly.ReflectionOnlyLoadFrom(candidatePath);
 				}
 				Log.Trace(string.Format("Loading assembly {0} by name.", args.Name));
-				return Assembly.ReflectionOnlyLoad(argument.FullName);
+				return Assembly.ReflectionOnlyLoad(requestedName.FullName);
 			};
 			// The handler must be attached before the first load, because reflection-only loading
 			// resolves references only through this event. The finally block detaches it so later
@@ -66,9 +66,9 @@ namespace Flower.Directory.Management
 			AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += resolveHandler;
 			try
 			{
-				foreach (var current in paths)
+				foreach (var assemblyPath in paths)
 				{
-					var assembly = Assembly.ReflectionOnlyLoadFrom(current);
+					var assembly = Assembly.ReflectionOnlyLoadFrom(assemblyPath);
 					var name = assembly.GetName();
 					Log.Info(string.Format("Uploading assembly {0}.", assembly.FullName));
 					// An existing entry's Id is reused below, so a second upload of the same
@@ -82,7 +82,7 @@ namespace Flower.Directory.Management
 					// Workflows are updated before the image is saved, so a failure here leaves
 					// the assembly entry untouched.
 					directory.UpdateWorkflowsOfAssembly(assembly);
-					var assembly2 = new Services.Data.Assembly
+					var assemblyEntry = new Services.Data.Assembly
 					{
 						Id = (info != null) ? info.Id : null,
 						Name = DirectoryUtil.MakeAssemblyEntryName(name),
@@ -100,27 +100,27 @@ namespace Flower.Directory.Management
 							}
 						}
 					};
-					using (var fileStream = new FileStream(current, FileMode.Open, FileAccess.Read, FileShare.Read,
+					using (var fileStream = new FileStream(assemblyPath, FileMode.Open, FileAccess.Read, FileShare.Read,
 						ASSEMBLY_READ_BUFFER_SIZE))
 					{
 						// The copy goes through a MemoryStream so the image becomes one
 						// exact-length byte array; the 1 MiB capacity only presizes it.
 						var memoryStream = new MemoryStream(ASSEMBLY_READ_BUFFER_SIZE);
 						fileStream.CopyTo(memoryStream);
-						assembly2.Image = memoryStream.ToArray();
+						assemblyEntry.Image = memoryStream.ToArray();
 					}
-					var text = directory.Save(parent, assembly2);
+					var assemblyEntryId = directory.Save(parent, assemblyEntry);
 					var lastAssemblyLink = directory.Get(parent + "/Latest") as Link;
 					if (lastAssemblyLink != null)
 					{
 						var fullPath = directory.GetPathById(lastAssemblyLink.Target);
 						string path;
-						string text2;
-						DirectoryUtil.CutPathTailSegment(fullPath, out path, out text2);
+						string latestVersion;
+						DirectoryUtil.CutPathTailSegment(fullPath, out path, out latestVersion);
 						// new Version throws if the target's last segment is not a version string.
-						if (name.Version.CompareTo(new Version(text2)) > 0)
+						if (name.Version.CompareTo(new Version(latestVersion)) > 0)
 						{
-							lastAssemblyLink.Target = text;
+							lastAssemblyLink.Target = assemblyEntryId;
 							directory.Save(path, lastAssemblyLink);
 						}
 					}
@@ -129,7 +129,7 @@ namespace Flower.Directory.Management
 						directory.Save(parent, new Link
 						{
 							Name = "Latest",
-							Target = text,
+							Target = assemblyEntryId,
 							AccessControlList = new List<AccessControlEntry>
 							{
 								new AccessControlEntry
@@ -153,16 +153,16 @@ namespace Flower.Directory.Management
 			}
 			// Names starting with "System" or "Flower" are never reported. A dependency resolved
 			// several times appears once per resolution.
-			var list =
+			var missingDependencies =
 				dependencies.Where(dep =>
 					!dep.Name.StartsWith("System", StringComparison.Ordinal) &&
 					!dep.Name.StartsWith("Flower", StringComparison.Ordinal) &&
 					!directory.Exists(DirectoryUtil.AssemblyNameToPath(dep), DateTime.MinValue)).Select(
 						dep => dep.FullName).ToList();
-			if (list.Count > 0)
+			if (missingDependencies.Count > 0)
 			{
 				Log.Warning(string.Format("The following dependencies are not found in the directory:\n{0}",
-					string.Join("\n", list)));
+					string.Join("\n", missingDependencies)));
 			}
 		}
 
@@ -177,17 +177,17 @@ namespace Flower.Directory.Management
 			foreach (var type in ExtractWorkflowDefinitionTypes(assembly))
 			{
 				Log.Info(string.Format("Workflow definition found {0}.", type.FullName));
-				var text = GetWorkflowPath(type);
-				if (text == null)
+				var workflowPath = GetWorkflowPath(type);
+				if (workflowPath == null)
 				{
 					// Without a Path attribute the namespace becomes the folder chain, e.g.
 					// "A.B.Flow" gives "/Workflows/A/B/Flow".
-					text = "/Workflows/" + ((type.FullName) ?? type.Name).Replace('.', '/');
+					workflowPath = "/Workflows/" + (type.FullName ?? type.Name).Replace('.', '/');
 				}
 				string path;
-				string exact;
-				DirectoryUtil.CutPathTailSegment(text, out path, out exact);
-				var directoryEntry = directory.Get(text);
+				string workflowName;
+				DirectoryUtil.CutPathTailSegment(workflowPath, out path, out workflowName);
+				var directoryEntry = directory.Get(workflowPath);
 				var workflow = directoryEntry as Services.Data.Workflow;
 				if (directoryEntry != null)
 				{
@@ -203,38 +203,38 @@ namespace Flower.Directory.Management
 								if (assemblyName.Version.CompareTo(assembly.GetName().Version) < 0)
 								{
 									Log.Info(string.Format("Version of the assembly being uploaded is greater than the assembly version of the definition type {0} of the workflow {1}. The workflow needs to be updated.",
-										workflow.DefinitionType, text));
+										workflow.DefinitionType, workflowPath));
 									workflow.DefinitionType = type.AssemblyQualifiedName;
 									directory.Save(path, workflow);
 								}
 								else
 								{
-									Log.Info(string.Format("The workflow {0} exists and doesn't need to be updated.", text));
+									Log.Info(string.Format("The workflow {0} exists and doesn't need to be updated.", workflowPath));
 								}
 							}
 							else
 							{
 								Log.Warning(string.Format("Failed to determine the assembly version of the definition type {0} of the workflow {1}. ",
-									workflow.DefinitionType, text));
+									workflow.DefinitionType, workflowPath));
 							}
 						}
 						else
 						{
 							Log.Warning(string.Format("The definition type {0} of the workflow {1} is not assembly qualified. Unable to determine assembly version.",
-								workflow.DefinitionType, text));
+								workflow.DefinitionType, workflowPath));
 						}
 					}
 					else
 					{
-						Log.Warning(string.Format("Directory entry {0} already exists and it is not a workflow.", text));
+						Log.Warning(string.Format("Directory entry {0} already exists and it is not a workflow.", workflowPath));
 					}
 				}
 				else
 				{
-					Log.Info(string.Format("Creating workflow {0}.", text));
+					Log.Info(string.Format("Creating workflow {0}.", workflowPath));
 					directory.Save(path, new Services.Data.Workflow
 					{
-						Name = exact,
+						Name = workflowName,
 						DefinitionType = type.AssemblyQualifiedName,
 						AccessControlList = GetWorkflowRoles(type).Select(role => new AccessControlEntry
 						{
@@ -249,21 +249,20 @@ namespace Flower.Directory.Management
 		private static IEnumerable<System.Type> ExtractWorkflowDefinitionTypes(Assembly assembly)
 		{
 			return from type in assembly.GetTypes()
-				let flag = type.FindInterfaces((it, _) => it.IsGenericType && it.GetGenericTypeDefinition().FullName == typeof (IWorkflow<,>).FullName, null).Length > 0
-				where flag
+				where type.FindInterfaces((it, _) => it.IsGenericType && it.GetGenericTypeDefinition().FullName == typeof (IWorkflow<,>).FullName, null).Length > 0
 				select type;
 		}
 
 		private static string GetWorkflowPath(System.Type type)
 		{
-			foreach (var current in type.GetCustomAttributesData())
+			foreach (var attribute in type.GetCustomAttributesData())
 			{
-				if (current.Constructor.DeclaringType != null &&
-				    current.Constructor.DeclaringType.FullName == typeof (PathAttribute).FullName)
+				if (attribute.Constructor.DeclaringType != null &&
+				    attribute.Constructor.DeclaringType.FullName == typeof (PathAttribute).FullName)
 				{
 					// The first Path attribute wins, and the type's short name is appended, e.g.
 					// Path("Sales") on Order gives "/Workflows/Sales/Order".
-					return "/Workflows/" + current.ConstructorArguments[0].Value.ToString() + "/" + type.Name;
+					return "/Workflows/" + attribute.ConstructorArguments[0].Value.ToString() + "/" + type.Name;
 				}
 			}
 			return null;
@@ -272,12 +271,12 @@ namespace Flower.Directory.Management
 		private static IEnumerable<string> GetWorkflowRoles(System.Type type)
 		{
 			var anyRoleDefined = false;
-			foreach (var current in type.GetCustomAttributesData())
+			foreach (var attribute in type.GetCustomAttributesData())
 			{
-				if (current.Constructor.DeclaringType != null &&
-				    current.Constructor.DeclaringType.FullName == typeof (AllowStartToAttribute).FullName)
+				if (attribute.Constructor.DeclaringType != null &&
+				    attribute.Constructor.DeclaringType.FullName == typeof (AllowStartToAttribute).FullName)
 				{
-					yield return current.ConstructorArguments[0].Value.ToString();
+					yield return attribute.ConstructorArguments[0].Value.ToString();
 					anyRoleDefined = true;
 				}
 			}
