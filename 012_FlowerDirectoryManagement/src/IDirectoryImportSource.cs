@@ -47,6 +47,6 @@ namespace Flower.Directory.Management
 		/// Only the files directly in the folder at path whose names match pattern are returned, as
 		/// paths in the form the source itself uses.
 		/// </summary>
-		System.Collections.Generic.IEnumerable<string> EnumerateFiles(string path, string pattern);
+		IEnumerable<string> EnumerateFiles(string path, string pattern);
 	}
 }
