@@ -46,7 +46,7 @@ namespace Flower.Directory.Management.Scripting
             }
         }
 
-        private ObjectInstance MapQueueServiceMessasge(QueueServiceMessage message)
+        private ObjectInstance MapQueueServiceMessage(QueueServiceMessage message)
         {
             var result = Engine.Object.Construct();
             // The Guid is turned into a string because scripts cannot hold a Guid; getMessagesById
@@ -73,7 +73,7 @@ namespace Flower.Directory.Management.Scripting
                 var result = Engine.Array.New();
 
                 foreach(var message in messages) {
-                    result.Push(MapQueueServiceMessasge(message));
+                    result.Push(MapQueueServiceMessage(message));
                 }
                 return result;
             }
@@ -124,7 +124,7 @@ namespace Flower.Directory.Management.Scripting
                 var result = Engine.Array.New();
 
                 foreach(var message in messages) {
-                    result.Push(MapQueueServiceMessasge(message));
+                    result.Push(MapQueueServiceMessage(message));
                 }
                 return result;
             }
