@@ -92,10 +92,10 @@ namespace Flower.Directory.Management.Scripting
             writer.WriteLine("C: {0} U: {1}", entry.CreatedOn, entry.UpdatedOn);
             // A role is listed under every permission flag it holds, so one role can appear in R,
             // W and CC together.
-            var rls = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.Read) select perm.Role; 
-            var wls = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.Write) select perm.Role; 
-            var cls = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.CreateChildren) select perm.Role; 
-            writer.WriteLine("R: {0} W: {1} CC: {2}", String.Join(", ", rls), String.Join(", ", wls), String.Join(", ", cls));
+            var readRoles = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.Read) select perm.Role; 
+            var writeRoles = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.Write) select perm.Role; 
+            var createChildrenRoles = from perm in entry.AccessControlList where perm.Permission.HasFlag(Permission.CreateChildren) select perm.Role; 
+            writer.WriteLine("R: {0} W: {1} CC: {2}", String.Join(", ", readRoles), String.Join(", ", writeRoles), String.Join(", ", createChildrenRoles));
         }
 
         private static void WriteXml(this XmlObject xmlObject, TextWriter writer)
