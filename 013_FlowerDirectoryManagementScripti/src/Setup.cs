@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Transactions;
-using Flower.Directory.Management.Scripting;
 using Flower.Directory.Scripting;
 using Flower.Services.Data;
 using Jurassic;
