@@ -71,9 +71,9 @@ namespace Flower.Directory.Management.Cmd
 
         private static void ParseArgs(string[] procArgs, out string[] scripts, out string[] args)
         {
-            var scrps = new List<string>();
-            var arg = new List<string>();
-            var target = scrps;
+            var scriptPaths = new List<string>();
+            var scriptArgs = new List<string>();
+            var target = scriptPaths;
 
             foreach (var procArg in procArgs)
             {
@@ -81,15 +81,15 @@ namespace Flower.Directory.Management.Cmd
                 // including another "/", goes to $args.
                 if (procArg == "/")
                 {
-                    target = arg;
+                    target = scriptArgs;
                     continue;
                 }
 
                 target.Add(procArg);
             }
 
-            scripts = scrps.ToArray();
-            args = arg.ToArray();
+            scripts = scriptPaths.ToArray();
+            args = scriptArgs.ToArray();
         }
 
         private static void RunInteractively(ScriptEngine scriptEngine)
