@@ -7,11 +7,11 @@ namespace Flower.Controllers
 {
     public class LogInController : Controller
     {
-        private IUser iu;
+        private IUser _users;
        
-        public LogInController(IUser i)
+        public LogInController(IUser users)
         {
-            iu = i;
+            _users = users;
         }
 
         //
@@ -27,12 +27,11 @@ namespace Flower.Controllers
         [HttpPost]
         public ActionResult LogIn(customer cu)
         {
-            String result = iu.LogIn(cu);
-            String ad = "admin";
+            String result = _users.LogIn(cu);
             // The session keeps who logged in, for the pages only the admin may use.
             Session["user"] = result;
 
-            if (result == ad)
+            if (result == "admin")
             {
                 return RedirectToAction("Admin", "Admin");
             }
