@@ -14,8 +14,7 @@ namespace Flower.Controllers
         }
       public JsonResult validateEmail(string un)
         {
-           bool valid=false;
-           valid = _customer.validateEMAIL(un);
+           bool valid = _customer.validateEMAIL(un);
             return Json(valid, JsonRequestBehavior.AllowGet);
         }
 
