@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Flower.Services.Data;
 
 namespace Flower.SqlServer.Directory.DbGenerator
 {
@@ -12,7 +13,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
         {
             new EntryDefinition
             {
-                Name = "Assembly", DirectoryEntryType = 1,
+                Name = "Assembly", DirectoryEntryType = (int)DirectoryEntryTypes.Assembly,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Image", new ColumnInfo { Type = "varbinary(MAX)" } }
@@ -20,11 +21,11 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition
             {
-                Name = "Folder", DirectoryEntryType = 2
+                Name = "Folder", DirectoryEntryType = (int)DirectoryEntryTypes.Folder
             },
             new EntryDefinition
             {
-                Name = "Link", DirectoryEntryType = 4,
+                Name = "Link", DirectoryEntryType = (int)DirectoryEntryTypes.Link,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Target", new ColumnInfo { Type = "nvarchar(MAX)" } }
@@ -32,7 +33,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition
             {
-                Name = "Message", DirectoryEntryType = 8,
+                Name = "Message", DirectoryEntryType = (int)DirectoryEntryTypes.Message,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Data", new ColumnInfo { Type = "varbinary(MAX)" } },
@@ -41,7 +42,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition 
             {
-                Name = "Process", DirectoryEntryType = 16,
+                Name = "Process", DirectoryEntryType = (int)DirectoryEntryTypes.Process,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Workflow", new ColumnInfo { Type = "nvarchar(MAX)" } }
@@ -49,7 +50,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition
             {
-                Name = "Processor", DirectoryEntryType = 32,
+                Name = "Processor", DirectoryEntryType = (int)DirectoryEntryTypes.Processor,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Configuration", new ColumnInfo { Type = "varbinary(MAX)" } },
@@ -58,7 +59,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition
             {
-                Name = "Role", DirectoryEntryType = 64,
+                Name = "Role", DirectoryEntryType = (int)DirectoryEntryTypes.Role,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Users", new ColumnInfo { Type = "TNVarcharSet", DontGenrateInsertUpdate = true, Readonly = true } }
@@ -69,7 +70,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition
             {
-                Name = "ServiceContainer", DirectoryEntryType = 128,
+                Name = "ServiceContainer", DirectoryEntryType = (int)DirectoryEntryTypes.ServiceContainer,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Configuration", new ColumnInfo { Type = "varbinary(MAX)" } },
@@ -78,7 +79,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition
             {
-                Name = "Set", DirectoryEntryType = 256,
+                Name = "Set", DirectoryEntryType = (int)DirectoryEntryTypes.Set,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "MessageType", new ColumnInfo { Type = "nvarchar(MAX)" } },
@@ -87,7 +88,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition 
             {
-                Name = "State", DirectoryEntryType = 512,
+                Name = "State", DirectoryEntryType = (int)DirectoryEntryTypes.State,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "Data", new ColumnInfo { Type = "varbinary(MAX)" } },
@@ -96,7 +97,7 @@ namespace Flower.SqlServer.Directory.DbGenerator
             },
             new EntryDefinition
             {
-                Name = "Workflow", DirectoryEntryType = 1024,
+                Name = "Workflow", DirectoryEntryType = (int)DirectoryEntryTypes.Workflow,
                 SpecificColumns = new Dictionary<string, ColumnInfo>
                     {
                         { "DefinitionType", new ColumnInfo { Type = "nvarchar(MAX)" } },
