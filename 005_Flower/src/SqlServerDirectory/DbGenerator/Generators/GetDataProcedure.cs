@@ -30,11 +30,11 @@ namespace Flower.SqlServerDirectory.DbGenerator.Generators
 			{
 				if (entryDefinitionEntry.SpecificColumns != null && entryDefinitionEntry.SpecificColumns.Any(col => !col.Value.DontGenrateInsertUpdate))
 				{
-					var updateScript = new StringBuilder(GetData)
+					var getDataScript = new StringBuilder(GetData)
 						.Replace("/*--EntryName--*/", entryDefinitionEntry.Name)
 						.Replace("/*--SpecificColumns--*/", string.Join(",\n", entryDefinitionEntry.SpecificColumns.Where(col => !col.Value.DontGenrateInsertUpdate).Select(col => string.Format("\t\t[{0}]", col.Key))));
 
-					writer.WriteLine(updateScript.ToString());
+					writer.WriteLine(getDataScript.ToString());
 					writer.WriteLine();
 				}
 			}

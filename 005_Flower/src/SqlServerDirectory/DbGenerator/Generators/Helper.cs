@@ -66,10 +66,10 @@ namespace Flower.SqlServerDirectory.DbGenerator.Generators
                 
 				if (entryDefinitionEntry.SpecificColumns != null && entryDefinitionEntry.SpecificColumns.Values.Any(col => !col.DontGenrateInsertUpdate))
 				{
-					var updateScript = new StringBuilder(Tabify(SpecificSelectTemplate, "\t" + tabs));
+					var selectScriptBuilder = new StringBuilder(Tabify(SpecificSelectTemplate, "\t" + tabs));
 					// Specific columns are joined with a newline plus the outer tabs and two more,
 					// so each lines up under the first.
-					selectScript = updateScript.Replace("/*--SpecificColumns--*/", string.Join(",\n" + tabs + "\t\t", entryDefinitionEntry.SpecificColumns.Where(col => !col.Value.DontGenrateInsertUpdate).Select(col => "[" + col.Key + "]"))).Replace("/*--EntityName--*/", entryDefinitionEntry.Name).ToString();
+					selectScript = selectScriptBuilder.Replace("/*--SpecificColumns--*/", string.Join(",\n" + tabs + "\t\t", entryDefinitionEntry.SpecificColumns.Where(col => !col.Value.DontGenrateInsertUpdate).Select(col => "[" + col.Key + "]"))).Replace("/*--EntityName--*/", entryDefinitionEntry.Name).ToString();
 				}
 				else
 				{
