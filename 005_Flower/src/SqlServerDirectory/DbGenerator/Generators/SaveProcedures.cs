@@ -90,16 +90,14 @@ namespace Flower.SqlServerDirectory.DbGenerator.Generators
                     {
                         if (i > 0)
                         {
-                            var tempKeyPair = list[i];
-                            if (!tempKeyPair.Value.DontGenrateInsertUpdate)
+                            if (!list[i].Value.DontGenrateInsertUpdate)
                             {
                                 dataSetsSb.AppendLine(",");
                                 valuesSb.Append(", ");
                                 columnsSb.Append(", ");
                             }
                         }
-                        var keyPair = list[i];
-                        if (!keyPair.Value.DontGenrateInsertUpdate)
+                        if (!list[i].Value.DontGenrateInsertUpdate)
                         {
                             dataSetsSb.AppendFormat("\t\t\t{0} = @{0}", list[i].Key);
                             columnsSb.AppendFormat("{0}", list[i].Key);
