@@ -368,7 +368,7 @@ namespace Flower.SqlServer
 			});
 
 			// Execute function.
-			object id = this._command.ExecuteScalar();
+			object scalar = this._command.ExecuteScalar();
 
 			int returnValue = result.Value is DBNull ? 0 : (int)result.Value;
 
@@ -376,7 +376,7 @@ namespace Flower.SqlServer
 				throw new SqlCommandErrorResultException(returnValue);
 
 			// ExecuteScalar gives null for an empty result and DBNull for a NULL value; both give 0.
-			return id == null || id is DBNull ? 0 : (int)id;
+			return scalar == null || scalar is DBNull ? 0 : (int)scalar;
 		}
 
 		public long ExecuteLong()
@@ -389,7 +389,7 @@ namespace Flower.SqlServer
 			});
 
 			// Execute function.
-			object id = this._command.ExecuteScalar();
+			object scalar = this._command.ExecuteScalar();
 
 			int returnValue = result.Value is DBNull ? 0 : (int)result.Value;
 
@@ -398,7 +398,7 @@ namespace Flower.SqlServer
 
 			// The scalar must already be a long; an int column fails the unboxing cast. An empty
 			// result (null) or a NULL value gives 0.
-			return id == null || id is DBNull ? 0 : (long)id;
+			return scalar == null || scalar is DBNull ? 0 : (long)scalar;
 		}
 
 		public string ExecuteString()
@@ -411,7 +411,7 @@ namespace Flower.SqlServer
 			});
 
 			// Execute function.
-			object id = this._command.ExecuteScalar();
+			object scalar = this._command.ExecuteScalar();
 
 			int returnValue = result.Value is DBNull ? 0 : (int)result.Value;
 
@@ -419,7 +419,7 @@ namespace Flower.SqlServer
 				throw new SqlCommandErrorResultException(returnValue);
 
 			// Both DBNull and a null scalar from an empty result give null here.
-			return id is DBNull ? null : (string)id;
+			return scalar is DBNull ? null : (string)scalar;
 		}
 
 		#endregion
