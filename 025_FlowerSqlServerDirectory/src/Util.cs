@@ -24,7 +24,7 @@ namespace Flower.SqlServer.Directory
         {
             // The first character is dropped as a prefix, so "x42" gives 42; an empty or null id,
             // or a non-numeric rest, throws.
-            return (long.Parse(id.Substring(1)));
+            return long.Parse(id.Substring(1));
         }
 
         /// <summary>
@@ -58,8 +58,8 @@ namespace Flower.SqlServer.Directory
         /// </returns>
         public static IEnumerable<DirectoryEntryTypes> AllDirectoryEntryTypes()
         {
-            // 2047 has its eleven low bits set, so the loop below counts eleven bits.
-            int allTypes = 2047;
+            // All (2047) has its eleven low bits set, so the loop below counts eleven bits.
+            int allTypes = (int)DirectoryEntryTypes.All;
             int bitCount = 0;
 
             do
