@@ -453,9 +453,9 @@ namespace Flower.SqlServerDirectory
 
     public string GetPathById(string id)
     {
-      long l;
+      long longId;
       try {
-        l = Util.IdToLong(id);
+        longId = Util.IdToLong(id);
       }
       catch (Exception)
       {
@@ -471,7 +471,7 @@ namespace Flower.SqlServerDirectory
             command
               .SetText("dbo.GetPathById")
               .AddParameter("@UserRoles", _authorizationProvider.GetUserRoles(GetCurrentUser()))
-              .AddParameter("@Id", l)
+              .AddParameter("@Id", longId)
               .ExecuteStringFunction();
           // The procedure returns null both when the id is missing and when the caller's roles do
           // not allow it to be seen.
@@ -578,12 +578,12 @@ namespace Flower.SqlServerDirectory
                 try {
                   try {
                     lock (connection)
-                    using (var cmduser = new SqlCommandBuilder(connection))
+                    using (var processorsCommand = new SqlCommandBuilder(connection))
                     {
-                      cmduser
+                      processorsCommand
                         .SetText("dbo.GetWorkflowPreferredProcessors")
                         .AddParameter("@Id", Util.IdToLong(directoryEntry.Id));
-                      IEnumerable<string> processors = cmduser.ExecuteReader(rdr => rdr.GetString(0));
+                      IEnumerable<string> processors = processorsCommand.ExecuteReader(rdr => rdr.GetString(0));
                       foreach (string proc in processors) {
                         wf.PreferredProcessors.Add(proc);
                       }
@@ -681,7 +681,7 @@ namespace Flower.SqlServerDirectory
       // "dbo.GetWorkflowChildrenOffsetLimitNameAscending", and a mixed type set gives
       // "dbo.GetChildrenInfo...". A procedure must exist for every combination that can be
       // reached.
-      string procCtname =
+      string procName =
         "dbo.Get" +
         (isSingleEntryType ? entryTypes.ToString() : string.Empty) +
         "Children" +
@@ -701,7 +701,7 @@ namespace Flower.SqlServerDirectory
         using (var command = new SqlCommandBuilder(connection))
         {
           command
-            .SetText(procCtname)
+            .SetText(procName)
             .AddParameter("@UserRoles", _authorizationProvider.GetUserRoles(GetCurrentUser()))
             .AddParameter("@Parent", parent);
           if (!isSingleEntryType) {
@@ -883,9 +883,9 @@ namespace Flower.SqlServerDirectory
                 try {
                   try {
                     lock (connection)
-                    using (var cmduser = new SqlCommandBuilder(connection))
+                    using (var processorsCommand = new SqlCommandBuilder(connection))
                     {
-                      cmduser
+                      processorsCommand
                         .SetText("dbo.GetWorkflowsPreferredProcessors")
                         .AddParameter("@Ids", children.Select(c => Util.IdToLong(c.Id)))
                         .ExecuteReaderWithAction(rdr => ReadApplyWorkflowPreferredProcessor(children, rdr));
@@ -938,7 +938,7 @@ namespace Flower.SqlServerDirectory
         // and applies only when it is above the offset.
         bool limited = limit > offset; // @Offset + @Limit always > @Offset if there's no overflow
         bool paged = offset > 0 || limited;
-        string procCtname =
+        string procName =
           "dbo.GetChildrenInfo" +
           (paged ? "Offset" : string.Empty) +
           (limited ? "Limit" : string.Empty) +
@@ -947,7 +947,7 @@ namespace Flower.SqlServerDirectory
         using (var command = new SqlCommandBuilder(connection))
         {
           command
-            .SetText(procCtname)
+            .SetText(procName)
             .AddParameter("@UserRoles", _authorizationProvider.GetUserRoles(GetCurrentUser()))
             .AddParameter("@Parent", parent)
             .AddParameter("@Type", (int)entryTypes);
