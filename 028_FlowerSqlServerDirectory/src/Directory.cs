@@ -1185,8 +1185,7 @@ namespace Flower.SqlServerDirectory
                 // Result 1 is ignored, so removing an entry that does not exist does nothing.
                 break;
               default:
-                // Here this condition is always true because the result is neither 1 nor 2, so
-                // other results are rethrown. Results of zero or less reach the break.
+                // Results above 2 are rethrown; results of zero or less reach the break.
                 if (exception.Result > 1)
                   throw;
 
