@@ -50,10 +50,10 @@ namespace Flower.SqlServerDirectory
         /// </summary>
         public static IEnumerable<DirectoryEntryTypes> AllDirectoryEntryTypes()
         {
-            // 2047 has eleven low bits set, so the loop counts 11 bits. The method yields the
+            // All (2047) has eleven low bits set, so the loop counts 11 bits. The method yields the
             // flags 1, 2, 4, and so on up to 1024. Adding a new entry type requires widening this
             // mask.
-            var allTypes = 2047;
+            var allTypes = (int)DirectoryEntryTypes.All;
             var bitsCount = 0;
             do
             {
