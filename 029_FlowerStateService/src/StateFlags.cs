@@ -1,7 +1,4 @@
 using System;
-using System.Transactions;
-using C5;
-using Flower.Services.Data;
 
 namespace Flower.StateService
 {
