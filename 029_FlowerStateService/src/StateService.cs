@@ -470,30 +470,28 @@ namespace Flower.StateService
 
             lock (_currentStates)
             {
+                StateInfo prevState;
+                if (_currentStates.TryGetValue(state.Pid, out prevState))
                 {
-                    StateInfo prevState;
-                    if (_currentStates.TryGetValue(state.Pid, out prevState))
-                    {
-                        Log.Trace(() => string.Format("Previous state {0} of the process {1} found and will be deleted.", prevState.Id, state.Pid));
+                    Log.Trace(() => string.Format("Previous state {0} of the process {1} found and will be deleted.", prevState.Id, state.Pid));
 
-                        // The replaced state leaves the timeout heap as well, so it can no longer
-                        // time out and be propagated over the newer one.
-                        UnregisterState(prevState);
+                    // The replaced state leaves the timeout heap as well, so it can no longer
+                    // time out and be propagated over the newer one.
+                    UnregisterState(prevState);
 
-                        _tasks.Enqueue(Task.Factory.StartNew(() => {
-                            try
-                            {
-                                Log.Trace(() => string.Format("Deleting state {0}.", prevState.Id));
-                                // The deletion runs outside the lock. A failure is only logged and
-                                // leaves the old record in storage.
-                                _storage.Delete(prevState.Id);
-                            }
-                            catch (Exception ex)
-                            {
-                                Log.Error("Failed to delete a state.", ex);
-                            }
-                        }));
-                    }
+                    _tasks.Enqueue(Task.Factory.StartNew(() => {
+                        try
+                        {
+                            Log.Trace(() => string.Format("Deleting state {0}.", prevState.Id));
+                            // The deletion runs outside the lock. A failure is only logged and
+                            // leaves the old record in storage.
+                            _storage.Delete(prevState.Id);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error("Failed to delete a state.", ex);
+                        }
+                    }));
                 }
 
                 // Only non-key states get a timeout. A key state is sent to the directory straight
