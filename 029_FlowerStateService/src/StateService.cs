@@ -38,14 +38,14 @@ namespace Flower.StateService
         private readonly Thread _tasksCompletionWatch;
         private readonly Timer _stateTimeoutsTimer;
 
-        private readonly Timer _retriesTimer;
+        private readonly Timer _delayedActionsTimer;
 
         /// <summary>
         /// The service is stopping (Hurry up!).
         /// </summary>
         private volatile bool _isStopped = false;
         
-        private static readonly Flower.Logging.Log Log = LogManager.CreateLog(typeof(StateService).Name);
+        private static readonly Log Log = LogManager.CreateLog(typeof(StateService).Name);
 
         private static readonly TimeSpan DelayedActionCheckInterval = TimeSpan.FromSeconds(1);
         private static readonly TimeSpan StateTimeoutCheckInterval = TimeSpan.FromSeconds(1);
@@ -110,7 +110,7 @@ namespace Flower.StateService
 
                 _stateTimeoutsTimer = new Timer(StateTimeoutManager, null, StateTimeoutCheckInterval, StateTimeoutCheckInterval);
 
-                _retriesTimer = new Timer(CheckDelayedActions, null, DelayedActionCheckInterval, DelayedActionCheckInterval);
+                _delayedActionsTimer = new Timer(CheckDelayedActions, null, DelayedActionCheckInterval, DelayedActionCheckInterval);
 
                 if (restoreWithoutDelay)
                 {
@@ -130,7 +130,7 @@ namespace Flower.StateService
 
                 // Nobody can dispose a service whose constructor throws, so what it has started
                 // is stopped here.
-                if (_retriesTimer != null) _retriesTimer.Dispose();
+                if (_delayedActionsTimer != null) _delayedActionsTimer.Dispose();
                 if (_stateTimeoutsTimer != null) _stateTimeoutsTimer.Dispose();
                 _stopTasksWatching.Set();
                 if (_tasksCompletionWatch != null) _tasksCompletionWatch.Join();
@@ -311,7 +311,7 @@ namespace Flower.StateService
                 _isStopped = true;
 
                 // Stop timers first.
-                _retriesTimer.Dispose();
+                _delayedActionsTimer.Dispose();
                 _stateTimeoutsTimer.Dispose();
 
                 // Then stop all other stuff.
