@@ -39,9 +39,9 @@ namespace Flower.SqlServer.StateService
 			using( var connection = new SqlConnection( _connectionString ) )
 			{
 				connection.Open();
-				using( var commands = new SqlCommandBuilder( connection ) )
+				using( var command = new SqlCommandBuilder( connection ) )
 				{
-					commands.SetText( "dbo.Save" )
+					command.SetText( "dbo.Save" )
 						.AddParameter( "@Id", state.Id )
 						.AddParameter( "@Data", state.Data.Data )
 						.AddParameter( "@DataFormat", (int)state.Data.Format )
@@ -58,9 +58,9 @@ namespace Flower.SqlServer.StateService
 			using( var connection = new SqlConnection( _connectionString ) )
 			{
 				connection.Open();
-				using( var commands = new SqlCommandBuilder( connection ) )
+				using( var command = new SqlCommandBuilder( connection ) )
 				{
-					commands.SetText( "dbo.Delete" )
+					command.SetText( "dbo.Delete" )
 						.AddParameter( "@Id", stateId )
 						.Execute();
 				}
@@ -72,9 +72,9 @@ namespace Flower.SqlServer.StateService
 			using( var connection = new SqlConnection( _connectionString ) )
 			{
 				connection.Open();
-				using( var commands = new SqlCommandBuilder( connection ) )
+				using( var command = new SqlCommandBuilder( connection ) )
 				{
-					return commands.SetText( "dbo.GetLatestState" )
+					return command.SetText( "dbo.GetLatestState" )
 						.AddParameter( "@Pid", pid )
 						.ExecuteSingleRow( ReadStateInfo );
 				}
@@ -86,9 +86,9 @@ namespace Flower.SqlServer.StateService
 			using( var connection = new SqlConnection( _connectionString ) )
 			{
 				connection.Open();
-				using( var commands = new SqlCommandBuilder( connection ) )
+				using( var command = new SqlCommandBuilder( connection ) )
 				{
-					return commands.SetText( "dbo.GetAllStates" )
+					return command.SetText( "dbo.GetAllStates" )
 						.ExecuteReader( ReadStateInfo ).ToList();
 				}
 			}
@@ -99,9 +99,9 @@ namespace Flower.SqlServer.StateService
 			using( var connection = new SqlConnection( _connectionString ) )
 			{
 				connection.Open();
-				using( var commands = new SqlCommandBuilder( connection ) )
+				using( var command = new SqlCommandBuilder( connection ) )
 				{
-					commands.SetText( "dbo.UpdateFlags" )
+					command.SetText( "dbo.UpdateFlags" )
 						.AddParameter( "@Id", stateId )
 						.AddParameter( "@Flags", (int)flags )
 						.Execute();
