@@ -275,19 +275,19 @@ namespace Flower.SqlServer.QueueService
                     .GroupBy(msg => msg.Recipient)
                     .Select(msgGroup =>
                         {
-                            var ws = default(List<string>);
+                            List<string> waiterList;
                             // Removing the key is what stops the AddRange below from emitting this
                             // recipient a second time.
-                            if (waiters.TryGetValue(msgGroup.Key, out ws))
+                            if (waiters.TryGetValue(msgGroup.Key, out waiterList))
                                 waiters.Remove(msgGroup.Key);
                             else
-                                ws = new List<string>();
+                                waiterList = new List<string>();
 
                             return new Recipient
                                 {
                                     Id = msgGroup.Key,
                                     Messages = msgGroup.ToList(),
-                                    Waiters = ws
+                                    Waiters = waiterList
                                 };
                         }));
 
