@@ -240,8 +240,8 @@ namespace Flower.Directory.Host.Default.Advices
                 },
                 {
                     "Save", inv => string.Format("  parent: {0}\n  entry: {1}\n",
-                        ((object[])inv.Arguments)[0],
-                        DirectoryEntryRenderer.Render((DirectoryEntry) ((object[]) inv.Arguments)[1]))
+                        inv.Arguments[0],
+                        DirectoryEntryRenderer.Render((DirectoryEntry) inv.Arguments[1]))
                 },
                 {
                     "Move", inv => string.Format("  what: {0}\n  where: {1}\n", inv.Arguments)
