@@ -276,13 +276,13 @@ namespace Flower.Directory.Host.Default
 				return processors;
 			}
 
-			Workflow w;
+			Workflow workflowEntry;
 			using (new AuthorizationOverride("Administrator"))
 			{
-				w = _directory.Get(workflow) as Workflow;
+				workflowEntry = _directory.Get(workflow) as Workflow;
 			}
 
-			if (w == null)
+			if (workflowEntry == null)
 			{
 				Log.Trace(() => string.Format("Workflow {0} is not found in the directory.", workflow));
 				return null;
@@ -290,10 +290,10 @@ namespace Flower.Directory.Host.Default
 
 			Log.Trace(() => string.Format("Workflow {0} loaded from the directory.", workflow));
 
-			if (w.PreferredProcessors.Count > 0)
+			if (workflowEntry.PreferredProcessors.Count > 0)
 			{
 				processors = new C5.HashSet<string>();
-				processors.AddAll(w.PreferredProcessors);
+				processors.AddAll(workflowEntry.PreferredProcessors);
 			}
 			// A workflow with no preferred processors caches null, meaning any processor may be
 			// chosen; unknown workflows are not cached and are looked up again each time.
