@@ -250,9 +250,9 @@ namespace Flower.Directory.Host.Default.Advices
                 {
                     // Any three-part path under Processors loads an unknown processor into the
                     // cache, even when the last part is not "Pending".
-                    var proc2 = GetProcessor(processors, p=>p.Name == pathParts[1]) ?? LoadProcessorByName(processors, pathParts[1]);
+                    var processorByPath = GetProcessor(processors, p=>p.Name == pathParts[1]) ?? LoadProcessorByName(processors, pathParts[1]);
                     if (pathParts[2] == "Pending")
-                        proc = proc2;
+                        proc = processorByPath;
                 }
             }
             if (proc != null && proc.NotificationInterface != null)
