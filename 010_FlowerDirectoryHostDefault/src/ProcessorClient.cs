@@ -7,33 +7,33 @@ namespace Flower.Directory.Host.Default
     /// Client-side implementation of IProcessor that forwards each call to a remote processor
     /// service through a WcfClient, so callers can use it wherever an IProcessor is expected.
     /// </summary>
-    public class ProcessorClient : Flower.Services.IProcessor
+    public class ProcessorClient : IProcessor
     {
-        private readonly Flower.Services.WcfClient<Flower.Services.IProcessor> _client;
+        private readonly WcfClient<IProcessor> _client;
         
         public ProcessorClient()
         {
-            _client = new Flower.Services.WcfClient<Flower.Services.IProcessor>();
+            _client = new WcfClient<IProcessor>();
         }
         
         public ProcessorClient(string endpointConfigurationName)
         {
-            _client = new Flower.Services.WcfClient<Flower.Services.IProcessor>(endpointConfigurationName);
+            _client = new WcfClient<IProcessor>(endpointConfigurationName);
         }
         
         public ProcessorClient(string endpointConfigurationName, string remoteAddress)
         {
-            _client = new Flower.Services.WcfClient<Flower.Services.IProcessor>(endpointConfigurationName, remoteAddress);
+            _client = new WcfClient<IProcessor>(endpointConfigurationName, remoteAddress);
         }
         
         public ProcessorClient(string endpointConfigurationName, EndpointAddress remoteAddress)
         {
-            _client = new Flower.Services.WcfClient<Flower.Services.IProcessor>(endpointConfigurationName, remoteAddress);
+            _client = new WcfClient<IProcessor>(endpointConfigurationName, remoteAddress);
         }
         
         public ProcessorClient(Binding binding, EndpointAddress remoteAddress)
         {
-            _client = new Flower.Services.WcfClient<Flower.Services.IProcessor>(binding, remoteAddress);
+            _client = new WcfClient<IProcessor>(binding, remoteAddress);
         }
         public void CheckPendingProcesses()
         {
