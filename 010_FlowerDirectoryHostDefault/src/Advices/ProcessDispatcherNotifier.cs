@@ -234,20 +234,20 @@ namespace Flower.Directory.Host.Default.Advices
 
         private void OnRemove(IMethodInvocation invocation)
         {
-            var id = invocation.Arguments[0] as string;
+            var what = invocation.Arguments[0] as string;
 
             // Only paths are matched here; a removal given by id is not reported.
-            if (id.StartsWith("/Processors/Active/"))
+            if (what.StartsWith("/Processors/Active/"))
             {
-                string[] parts = DirectoryUtil.SplitPath(id);
+                string[] parts = DirectoryUtil.SplitPath(what);
                 if (parts.Length == 3)
                 {
                     _dispatcher.RefreshProcessor(parts[2]);
                 }
             }
-            else if (id.StartsWith("/Workflows/"))
+            else if (what.StartsWith("/Workflows/"))
             {
-                _dispatcher.RefreshWorkflow(id);
+                _dispatcher.RefreshWorkflow(what);
             }
         }
 
