@@ -1,4 +1,4 @@
--- Database objects of Flower.SqlServer.QueueService (026). Run it in the queue database.
+-- Database objects of Flower.SqlServer.QueueService. Run it in the queue database.
 -- It may share a database with the directory or the state store; run the directory script first then,
 -- since the table types here are created only when missing.
 
