@@ -1,4 +1,4 @@
--- Database objects of Flower.SqlServer.StateService (027), the storage of the state service (029).
+-- Database objects of Flower.SqlServer.StateService, the storage of the state service (Flower.StateService).
 -- Run it in the state database; it may share a database with the directory and the queue.
 
 CREATE TABLE [dbo].[ProcessState]
