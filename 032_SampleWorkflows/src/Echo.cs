@@ -25,7 +25,10 @@ namespace Sample.Services {
     /// <summary>
     /// Client of the Echo service, the object "Echo" of the container /Services/Samples/Clients.
     /// Each call opens a fresh channel; EchoAsync runs the Echo operation on a task, since Mono's
-    /// WCF doesn't carry task-based operations.
+    /// WCF doesn't carry task-based operations. The calls take turns: Mono's net.tcp listener
+    /// encodes the replies of all its sessions with one encoder, so two replies written at once
+    /// can each carry the other session's dictionary strings, and their callers can't read them
+    /// or never get them; the leaves of a processor share this client.
     /// </summary>
     public class EchoClient : IEchoAsync {
         private readonly WcfClient<IEchoAsync> _client;
@@ -35,7 +38,9 @@ namespace Sample.Services {
         }
 
         public string Echo(string message) {
-            return _client.Eval(svc => svc.Echo(message));
+            lock (_client) {
+                return _client.Eval(svc => svc.Echo(message));
+            }
         }
 
         public Task<string> EchoAsync(string message) {
